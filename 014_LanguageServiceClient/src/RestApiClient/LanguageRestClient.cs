@@ -1,0 +1,63 @@
+using System;
+using System.Threading.Tasks;
+using RestSharp;
+using System.Net;
+using System.Net.Http;
+
+namespace LanguageServiceClient.RestApiClient
+{
+    public class LanguageRestClient
+    {
+        private RestClient _restClient;
+
+        public LanguageRestClient(string url)
+        {
+            _restClient = new RestClient(url);
+        }
+
+        public LanguageRestClient(HttpClient httpClient)
+        {
+            _restClient = new RestClient(httpClient);
+        }
+
+        public async Task<string?> GetTranslation(string engStr, string localeStr)
+        {
+            // Text and locale go as parameters; for GET, RestSharp sends them in the query string.
+            var request = new RestRequest("t4ttranslator/translatestr").AddParameter("eng", engStr).AddParameter("locale", localeStr);
+
+            RestResponse response = await _restClient.GetAsync(request);
+
+            if (response.StatusCode == HttpStatusCode.OK && !(response.Content  is null))
+            {
+                // Strips spaces and double quotes from both ends, so a JSON string body loses its
+                // quotes; quotes belonging to the translation at either end are lost too.
+                var value = response.Content.Trim(new [] { ' ', '"' });
+                return value;
+            }
+            Console.WriteLine($"LanguageRestClient: Failed to get translation. Status = {response.StatusCode} Error: {response.ErrorMessage}");
+            Console.WriteLine($"Uri: {_restClient.BuildUri(response.Request)}");
+            Console.WriteLine($"ResponseUri: {response.ResponseUri}");
+            // Null means non-OK status or no body; callers fall back to the English text.
+            return null;
+        }
+        public async Task<string> GetVersion()
+        {
+            var request = new RestRequest("t4ttranslator/version");
+
+            RestResponse response = await _restClient.GetAsync(request);
+
+            if (response.StatusCode == HttpStatusCode.OK && !(response.Content is null))
+            {
+                var value = response.Content.Trim(new[] { ' ', '"' });
+                return value;
+            }
+            // Message says translation although this is the version request.
+            Console.WriteLine($"LanguageRestClient: Failed to get translation. Status = {response.StatusCode} Error: {response.ErrorMessage}");
+            Console.WriteLine($"Uri: {_restClient.BuildUri(response.Request)}");
+            Console.WriteLine($"ResponseUri: {response.ResponseUri}");
+            // Failure returns this text instead of null, so callers cannot tell it from a real
+            // version without comparing strings.
+            return "version not found";
+        }
+    }
+}
