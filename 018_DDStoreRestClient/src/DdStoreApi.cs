@@ -39,7 +39,7 @@ namespace DDStoreRestClient
                 options: options,
                 configureDefaultHeaders: null,
                 configureSerialization: null,
-                disposeHttpClient: false
+                useClientFactory: false
             );
 
             InitRestClient(apiKey);
@@ -61,7 +61,7 @@ namespace DDStoreRestClient
                 options: options,
                 configureDefaultHeaders: null,
                 configureSerialization: null,
-                disposeHttpClient: false
+                useClientFactory: false
             );
 
             InitRestClient(apiKey);
@@ -77,7 +77,7 @@ namespace DDStoreRestClient
             if (baseUrl == null) throw new ArgumentNullException("baseUrl");
             var options = new RestClientOptions(){BaseUrl = new Uri(baseUrl)};
             _client = new RestClient(
-                client: httpClient,
+                httpClient: httpClient,
                 options: options,
                 disposeHttpClient: false,
                 configureSerialization: null
@@ -98,7 +98,7 @@ namespace DDStoreRestClient
                 }
             };
             _client = new RestClient(
-                client: httpClient,
+                httpClient: httpClient,
                 options: options,
                 disposeHttpClient: false,
                 configureSerialization: null

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using RestSharp;
-using DDStoreRestClient.Client;
 
 namespace DDStoreRestClient.Api
 {
@@ -22,7 +21,7 @@ namespace DDStoreRestClient.Api
         {
             // The relative path resolves against the RestClient's base URL; the synchronous twin
             // GetApiVersion uses the same route, so change both together.
-            RestRequest request = new RestRequest("ddstore/api/v1/version/api", Method.GET);
+            RestRequest request = new RestRequest("ddstore/api/v1/version/api", Method.Get);
             // The second argument is passed as null here, the same value the constructor passes to
             // BaseApi.
             return await base.ExecuteAsync<string>(request, null);
@@ -34,7 +33,7 @@ namespace DDStoreRestClient.Api
         /// <returns>String with API version</returns>
         public string GetApiVersion()
         {
-            RestRequest request = new RestRequest("ddstore/api/v1/version/api", Method.GET);
+            RestRequest request = new RestRequest("ddstore/api/v1/version/api", Method.Get);
             return base.Execute<string>(request, null);
         }
 
@@ -45,7 +44,7 @@ namespace DDStoreRestClient.Api
         public async Task<string> GetDatabaseVersionAsync()
         {
             // Same route as GetDatabaseVersion; keep the two in step if the service path changes.
-            RestRequest request = new RestRequest("ddstore/api/v1/version/db", Method.GET);
+            RestRequest request = new RestRequest("ddstore/api/v1/version/db", Method.Get);
             return await base.ExecuteAsync<string>(request, null);
         }
 
@@ -56,7 +55,7 @@ namespace DDStoreRestClient.Api
         public string GetDatabaseVersion()
         {
             // Each call builds a new RestRequest, so calls never share request state.
-            RestRequest request = new RestRequest("ddstore/api/v1/version/db", Method.GET);
+            RestRequest request = new RestRequest("ddstore/api/v1/version/db", Method.Get);
             return base.Execute<string>(request, null);
         }
     }
