@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ComponentModel.DataAnnotations;
 
-using LedModuleStoreApi.Models;
+using LedModuleStoreRestClient.Models;
 using LedModuleStoreApi.Services;
 
 using Microsoft.AspNetCore.Http;

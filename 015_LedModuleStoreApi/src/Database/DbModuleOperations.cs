@@ -1,5 +1,6 @@
+using evvito.Utils;
 using System.Xml.Linq;
-using LedModuleStoreApi.Models;
+using LedModuleStoreRestClient.Models;
 using LedModuleStoreApi.Services;
 
 namespace LedModuleStoreApi.Database;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using LedModuleStoreApi.Models;
+using LedModuleStoreRestClient.Models;
 
 using Microsoft.EntityFrameworkCore;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using LedModuleStoreApi.Models;
+using LedModuleStoreRestClient.Models;
 
 namespace LedModuleStoreApi.Services
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace LedModuleStoreRestClient.Models
 {
@@ -32,5 +33,25 @@ namespace LedModuleStoreRestClient.Models
         /// array rather than null.
         /// </summary>
         public List<ModuleProperty> Properties { get; set; } = new List<ModuleProperty>();
+
+        /// <summary>
+        /// Hash of the module's content (name, type, description, date, URL and property values),
+        /// the same in every process, so the store can recognise a module file imported before.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            var text = string.Join("\n", Name, Type, Description, LastModified.ToString("o"), DocUrl,
+                string.Join("\n", Properties.Select(p => p.Info?.Name + "=" + p.Value)));
+            unchecked
+            {
+                // FNV-1a; string.GetHashCode differs from process to process.
+                int hash = (int)2166136261;
+                foreach (char c in text)
+                {
+                    hash = (hash ^ c) * 16777619;
+                }
+                return hash;
+            }
+        }
     }
 }
