@@ -34,18 +34,18 @@ public class Program
             }
             catch (System.Xml.XmlException e)
             {
-                return Results.UnprocessableEntity("Not an XML document: " + e.Message);
+                return Results.Text("Not an XML document: " + e.Message, statusCode: 422);
             }
 
             var device = doc.Root!.Name == "ECGDescriptions" ? doc.Root.Element("ECGDescription") : doc.Root;
             var metaData = device?.Element("MetaData");
             if (metaData == null)
             {
-                return Results.UnprocessableEntity("No ECGDescription/MetaData in the file.");
+                return Results.Text("No ECGDescription/MetaData in the file.", statusCode: 422);
             }
             if (option == "raw" && string.IsNullOrWhiteSpace(metaData.Element("GTIN")?.Value))
             {
-                return Results.BadRequest("Unknown device: the file names no GTIN.");
+                return Results.Text("Unknown device: the file names no GTIN.", statusCode: 400);
             }
 
             return Results.Text(Convert(new XElement(device!), option == "family").ToString(), "application/xml");
