@@ -227,7 +227,7 @@ namespace RentaVik.XmlData
         /// bank and address are -1 and DeviceType/AdditionalType identify the property instead. The
         /// method returns null when there is no value to write.
         /// </summary>
-        public RawProgrammablePropertyData GetProgrammableData(string PI, int instance, bool forceInstanceEqual = false)
+        public RawProgrammablePropertyData GetProgrammableData(string PI, int instance = 0, bool forceInstanceEqual = false)
         {
             RawProgrammablePropertyData p = new RawProgrammablePropertyData() { name = PgmName, };
 
@@ -350,13 +350,13 @@ namespace RentaVik.XmlData
             return Format.GetFormatBase(instance);
         }
 
-        public string GetSetValue(int instance)
+        public string GetSetValue(int instance = 0)
         {
             // A missing format entry is reported as "0", not null.
             return Format.GetFormatBase(instance)?.SetValue ?? "0";
         }
 
-        public int GetSetValueInt(int instance)
+        public int GetSetValueInt(int instance = 0)
         {
             string Str = Format.GetFormatBase(instance)?.SetValue;
             if (int.TryParse(Str, out int Data))

@@ -5,7 +5,9 @@ namespace RentaVik.XmlData
         None,
         Unknown,
         QuasiConstant,
-        FrequentlyChanging
+        FrequentlyChanging,
+        NonVolatile = QuasiConstant,
+        Volatile = FrequentlyChanging,
     }
 
     public enum AllocationInterfaceEnum
@@ -16,6 +18,13 @@ namespace RentaVik.XmlData
         OSR,
         INV,
         INV2,
+        GENERIC = Default,
+        Dali = DALI,
+        Protocolball = NFC,
+        OsrSer = OSR,
+        OsrSerGlobal = OSR,
+        Inv2 = INV2,
+        CALVARIXSIMPLE = INV2,
     }
 
     public enum ProgrammingRoleEnum
@@ -25,7 +34,15 @@ namespace RentaVik.XmlData
         User,
         OEM,
         Unknown,
-        None
+        None,
+        Plugin,
+        eGoUserMaster,
+        Primary = Master,
+        Administrator = Master,
+        apply = Master,
+        Secondary = Service,
+        Tertiary = User,
+        Monitoring = User,
     }
 
     public enum FormatTypeEnum
@@ -38,13 +55,21 @@ namespace RentaVik.XmlData
         ExpValues, // Must be finding Base
         Scale, // Must finding Parameters as list of possible value
         HexBytes, // Must be finding FormatHexBytes as Serialize of two different XmlElement
-        OldEnum // Old way, props will be moved into EnumItems
+        OldEnum, // Old way, props will be moved into EnumItems
+        @string,
+        bytes = HexBytes,
+        UnsignedInt = Scale,
+        EnumPattern = EnumValues,
     }
 
     public enum PrinterTypeEnum
     {
         None = 0,
-        Zebra
+        Zebra,
+        NoPrint = None,
+        Csv = None,
+        LabelIstCSV = None,
+        ZebraPrint = Zebra,
     }
 
     /// <summary>
@@ -62,6 +87,11 @@ namespace RentaVik.XmlData
     {
         Correct,
         TooOld,
-        NotSupported
+        NotSupported,
+        OK = Correct,
+        OldVersion = TooOld,
+        FilenameTooOld = TooOld,
+        UnsupportedVersion = NotSupported,
+        MustUpdate = NotSupported,
     }
 }

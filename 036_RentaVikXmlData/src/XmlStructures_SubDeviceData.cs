@@ -258,7 +258,7 @@ namespace RentaVik.XmlData
         }
 
         //--------------------------------------------------------------
-        public List<RawProgrammablePropertyData> ExtractProgrammableData(string PI, int pInstance, bool ignoreAccessType)
+        public List<RawProgrammablePropertyData> ExtractProgrammableData(string PI, int pInstance = 0, bool ignoreAccessType = false)
         {
             return this.ExtractGeneralProgrammableData(PI, pInstance, ignoreAccessType, false);
         }
