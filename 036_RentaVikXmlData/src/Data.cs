@@ -141,23 +141,18 @@ namespace RentaVik.XmlData
 
     /// <summary>
     /// Key that identifies a driver model by GTIN, firmware major and hardware major; used for
-    /// entries of the resource lists below.
+    /// entries of the resource lists below. It is an EcgIdentification under the list's names.
     /// </summary>
-    public class EcgModelFingerprint
+    public class EcgModelFingerprint : RentaVik.Common.EcgIdentification
     {
-        [System.Xml.Serialization.XmlAttribute] public ulong GTIN;
-        [System.Xml.Serialization.XmlAttribute] public int FwHigh;
-        [System.Xml.Serialization.XmlAttribute] public int HwHigh;
+        [System.Xml.Serialization.XmlAttribute] public int FwHigh { get => FwMajor; set => FwMajor = value; }
+        [System.Xml.Serialization.XmlAttribute] public int HwHigh { get => HwMajor; set => HwMajor = value; }
 
-        public EcgModelFingerprint()
+        public EcgModelFingerprint() : base(0, 0, 0)
         { }
 
-        public EcgModelFingerprint(ulong gTIN, int fwHigh, int hwHigh)
-        {
-            GTIN = gTIN;
-            FwHigh = fwHigh;
-            HwHigh = hwHigh;
-        }
+        public EcgModelFingerprint(ulong gTIN, int fwHigh, int hwHigh) : base(gTIN, fwHigh, hwHigh)
+        { }
     }
 
     /// <summary>

@@ -30,8 +30,17 @@ namespace RentaVik.XmlData
         [XmlElement(ElementName = "OperatingModes")]
         public OperatingModesData OperatingModes;
 
-        [XmlElement("DataSource")]
+        [XmlElement(ElementName = "LEDModule")]
+        public LedModuleData LEDModule;
+
+        /// <summary>
+        /// The active-reference sources: &lt;DataSource&gt;&lt;Ref ID=... /&gt;&lt;/DataSource&gt;, as the
+        /// production file generator writes them.
+        /// </summary>
+        [XmlArray("DataSource"), XmlArrayItem("Ref")]
         public List<DataSourceReference> DataSources;
+
+        public bool ShouldSerializeDataSources() => DataSources?.Count > 0;
 
         [XmlElement(ElementName = "Permissions")]
         public PermissionData Permissions;

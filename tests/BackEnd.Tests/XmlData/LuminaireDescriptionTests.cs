@@ -60,6 +60,18 @@ public class LuminaireDescriptionTests
                     </Format>
                   </Property>
                 </SubDevice>
+                <SubDevice PgmName="INFO-0" Programming="true" MultipleInstance="false" ForceInstanceEqual="false" CRCCheckNotSupported="false" LockProgramming="false">
+                  <Property AdditionalType="0" AccessType="RW" PgmName="INFO-0:Year" Volatile="false">
+                    <Allocation Interface="NFC" Instance="0" NetworkByteOrder="true">
+                      <MemAddress Bank="31" Bit="0" Byte="0" />
+                      <Size BitCount="0" ByteCount="1" />
+                    </Allocation>
+                    <Format ActiveRef="true">
+                      <Scale Instance="0" SetValue="0" Type="xsd:unsignedByte" />
+                      <ActiveRef ID="Year" Offset="0" />
+                    </Format>
+                  </Property>
+                </SubDevice>
               </SubDevices>
               <OperatingModes Programming="false" LockProgramming="false">
                 <Mode Name="Two channels" Active="true">
@@ -67,6 +79,12 @@ public class LuminaireDescriptionTests
                   <Module Ref="CV:Channels" Value="2" />
                 </Mode>
               </OperatingModes>
+              <LEDModule Name="LM 350" ID="7" Type="LED" Custom="false">
+                <Property PgmName="Current" SetValue="350" />
+              </LEDModule>
+              <DataSource>
+                <Ref ID="Year" SourceType="System.Date.YY" DataType="xsd:unsignedByte" ByteSize="1" />
+              </DataSource>
             </ECGDescription>
             <ECGDescription Programming="false">
               <MetaData>
@@ -145,14 +163,27 @@ public class LuminaireDescriptionTests
     {
         EcgDescriptionData ecg = Load().GetFirstEcg();
 
-        RawProgrammablePropertyData opMode = Assert.Single(ecg.ExtractSubdevicesProgrammingData("NFC", 0));
+        RawProgrammablePropertyData opMode = ecg.ExtractSubdevicesProgrammingData("NFC", 0).Single(o => o.name == "GFM-1:OpMode");
         Assert.Equal((30, 4, (byte)0x1C, (byte)(5 << 2)), (opMode.bank, opMode.address, opMode.bitMask, opMode.bitData));
         Assert.Equal(1u << 9, ecg.RequiredProgrammingPermissionsMask());
 
         // OperatingModes Programming="false": the settings the modes make are not written.
         ecg.MarkOperatingModeSettings();
-        Assert.Empty(ecg.ExtractSubdevicesProgrammingData("NFC", 0));
+        Assert.DoesNotContain(ecg.ExtractSubdevicesProgrammingData("NFC", 0), o => o.name == "GFM-1:OpMode");
         Assert.Equal(0u, ecg.RequiredProgrammingPermissionsMask());
+    }
+
+    [Fact]
+    public void ActiveReference_TakesTheValueOfItsDataSource()
+    {
+        EcgDescriptionData ecg = Load().GetFirstEcg();
+        Assert.True(ecg.HasActiveRef());
+
+        ecg.PrepareDataSources(0);
+        ecg.UpdateAllActiveReferences();
+
+        RawProgrammablePropertyData year = Assert.Single(ecg.ExtractSubdevicesActiveRefData("NFC", 0));
+        Assert.Equal(new[] { (byte)(DateTime.Today.Year % 100) }, year.byteData);
     }
 
     [Fact]
