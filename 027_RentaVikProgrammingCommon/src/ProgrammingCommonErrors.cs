@@ -275,6 +275,7 @@ namespace RentaVik.ProgrammingCommon
         ProgrammingPostExecutions = PostProcessingStarted,
         TestingProgramming = VerificationStarted,
         SUCCESS = ProgrammingSuccessful,
+        Success = ProgrammingSuccessful,
         P_SUCCESS = ProgrammingSuccessful,
         ProgramCompleted = ProgrammingSuccessful,
         INFO_ProgrammingComplete = ProgrammingSuccessful,

@@ -53,6 +53,11 @@ namespace RentaVik.ProgrammingCommon
 
         public string SaveId { get; set; }
 
+        /// <summary>
+        /// True when the interface can program a box of several drivers at once (NFC readers).
+        /// </summary>
+        public virtual bool BoxProgrammingEnabled => false;
+
         public override string ToString()
         {
             return $"{Name} {FormattedID} {Version}".Trim();
@@ -222,6 +227,8 @@ namespace RentaVik.ProgrammingCommon
         }
 
         public uint ReaderType { get; }
+
+        public override bool BoxProgrammingEnabled => true;
 
         public ReaderConnection ConnectionDetails { get; }
 

@@ -104,7 +104,8 @@ namespace RentaVik.ProgrammingCommon
     }
 
     /// <summary>
-    /// Raised when the drivers lack permissions the configuration needs; lists their names.
+    /// Raised when the drivers lack permissions the configuration needs; lists their names. A
+    /// handler sets StopExecution to refuse programming with reduced permissions.
     /// </summary>
     public class MissinPermissionsEventArgs : EventArgs
     {
@@ -114,6 +115,8 @@ namespace RentaVik.ProgrammingCommon
         }
 
         public List<string> MissingPermissions { get; }
+
+        public bool StopExecution { get; set; }
     }
 
     /// <summary>
