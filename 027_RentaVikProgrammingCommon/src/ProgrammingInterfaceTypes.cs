@@ -68,7 +68,9 @@ namespace RentaVik.ProgrammingCommon
 
     /// <summary>
     /// NFC reader type codes as the reader reports them (ReaderInfo.readerType()). Bit 16 marks a
-    /// later hardware revision of the same model (CPR30 with a nonzero reader revision).
+    /// later hardware revision of the same model (CPR30 with a nonzero reader revision). The codes
+    /// 45, 86, 142, 398 and 654 are the ones the scanners and pictures name; 73, 74, 75, 80 and 90
+    /// appear nowhere else and only have to differ from every other code (71, 72 and 62 included).
     /// </summary>
     public enum ReaderType : uint
     {
