@@ -260,7 +260,7 @@ namespace OneToTenHW
         /// means a read of address 0 succeeds. Returns false on maxWait expiry (0 or less waits
         /// without limit) or on haltRequest.
         /// </summary>
-        public bool WaitForEcgConnectionStatus(OneToTenEcgConnectionStatus status, CancellationToken haltRequest, int maxWait)
+        public bool WaitForEcgConnectionStatus(OneToTenEcgConnectionStatus status, CancellationToken haltRequest, int maxWait = 0)
         {
             CancellationTokenSource maxWaitTimer = null;
             if (maxWait > 0)

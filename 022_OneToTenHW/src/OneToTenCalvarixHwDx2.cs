@@ -265,7 +265,7 @@ namespace OneToTenHW
             return true;
         }
 
-        public bool WaitForEcgConnectionStatus(OneToTenEcgConnectionStatus status, CancellationToken haltRequest, int maxWait)
+        public bool WaitForEcgConnectionStatus(OneToTenEcgConnectionStatus status, CancellationToken haltRequest, int maxWait = 0)
         {
             CancellationTokenSource maxWaitTimer = null;
             if (maxWait > 0)

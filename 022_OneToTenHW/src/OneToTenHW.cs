@@ -6,7 +6,7 @@ namespace OneToTenHW
     /// <summary>
     /// Connected is tested by a successful read of address 0.
     /// </summary>
-    public enum OneToTenEcgConnectionStatus { Connected, Disconnected };
+    public enum OneToTenEcgConnectionStatus { Connected, Disconnected, AllConnected = Connected, ConnectedOneEcg = Connected, ConnectedNoEcgs = Disconnected };
     /// <summary>
     /// Common interface for programming adapters. Boolean results report whether the exchange
     /// succeeded.
@@ -23,7 +23,7 @@ namespace OneToTenHW
         bool Write(int address, byte[] data);
         bool LedControl(int ledStatus);
         void SetMaxBlockSize(int maxBlockSize);
-        bool WaitForEcgConnectionStatus(OneToTenEcgConnectionStatus status, CancellationToken haltRequest, int maxWait);
+        bool WaitForEcgConnectionStatus(OneToTenEcgConnectionStatus status, CancellationToken haltRequest, int maxWait = 0);
         SerialPort GetPort();
     }
 }
