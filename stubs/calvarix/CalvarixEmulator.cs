@@ -168,17 +168,13 @@ namespace CalvarixStub
             }
             if (cmd != 0x35 && cmd != 0x37 && cmd != 0x51 && cmd != 0x55 && cmd != 0x57)
                 return;
+            // The driver answers only the commands of its kind (Dx2: 51/55/57, Dx1: 35/37).
             bool legacy = cmd == 0x35 || cmd == 0x37;
-            bool ok = false;
             byte[] read = null;
-            if (!OneToTen.Connected || legacy == OneToTen.Dx2)
-                ok = false;
-            else if (cmd == 0x51)
-                ok = OneToTen.SelectBank(data[0]);
-            else if (cmd == 0x35 || cmd == 0x55)
-                ok = data.Length == 1 && OneToTen.TryRead(offset, data[0], out read);
-            else
-                ok = OneToTen.TryWrite(offset, data);
+            bool ok = OneToTen.Connected && legacy != OneToTen.Dx2 && data.Length > 0 && (
+                cmd == 0x51 ? OneToTen.SelectBank(data[0])
+                : cmd == 0x35 || cmd == 0x55 ? OneToTen.TryRead(offset, data[0], out read)
+                : OneToTen.TryWrite(offset, data));
             Echo(f, received);
             if (!ok)
                 return;
