@@ -54,9 +54,18 @@ namespace SerialStubs
             cfmakeraw(termios);
             tcsetattr(slave, TCSANOW, termios);
 
-            if (File.Exists(LinkPath) || new FileInfo(LinkPath).LinkTarget != null)
-                File.Delete(LinkPath);
-            File.CreateSymbolicLink(LinkPath, slavePath);
+            if (new FileInfo(LinkPath).LinkTarget != null)
+                File.Delete(LinkPath);      // a link left by an emulator that was killed
+            try
+            {
+                File.CreateSymbolicLink(LinkPath, slavePath);
+            }
+            catch
+            {
+                close(slave);
+                close(master);
+                throw;
+            }
         }
 
         /// <summary>Reads what the client sent; 0 when nothing came within timeoutMs.</summary>
