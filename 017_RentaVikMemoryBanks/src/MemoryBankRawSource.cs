@@ -7,6 +7,14 @@ namespace RentaVik.MemoryBanks
     {
         NFC2,
         Dali,
-        DaliAfterLockByte
+        DaliAfterLockByte,
+
+        // Names the callers use: bytes read from an NFC tag, and whole banks read from address 0.
+        ReadFromTag = NFC2,
+        WrittenToDevice = Dali,
+        DaliAnswer = Dali,
+        DaliMemoryBank = Dali,
+        FROM_ECG = Dali,
+        ArrayOfBytes = Dali
     }
 }
