@@ -175,6 +175,39 @@ namespace RentaVik.Importers
         /// <summary>
         /// The provided file could not be read as an update archive or lacks the version or devices file.
         /// </summary>
-        FileError
+        FileError,
+        /// <summary>
+        /// The update archive belongs to another product family.
+        /// </summary>
+        OtherFamily,
+        /// <summary>
+        /// Only a part of the update archive could be imported.
+        /// </summary>
+        UpdateSucessPartialImported,
+        /// <summary>
+        /// The update archive holds more than one candidate file.
+        /// </summary>
+        MultipleFilesError,
+        /// <summary>
+        /// The online service holds a newer database and handed it over.
+        /// </summary>
+        UpdateAvailable,
+
+        // Names the callers in 026, 032 and 035 use (the last ones as DatabaseUpdateResult).
+        NotUpdated = AlreadyUptoDate,
+        UpToDate = AlreadyUptoDate,
+        AlreadyUpToDate = AlreadyUptoDate,
+        Updated = Successful,
+        UpdateSucessAllImported = Successful,
+        WriteError = Error,
+        UpdateFail = Error,
+        UpdateError = Error,
+        FileCorrupted = Exception,
+        FileDoesntExist = FileError,
+        NoFileError = FileError,
+        Available = UpdateAvailable,
+        UpdateFetched = UpdateAvailable,
+        UpdatedSuccess = UpdateAvailable,
+        OK = UpdateAvailable
     };
 }

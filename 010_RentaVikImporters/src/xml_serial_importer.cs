@@ -314,5 +314,11 @@ namespace RentaVik.Importers
     {
         GTIN,
         ModelID,
+        PASSIVE,
+        SERIAL,
+
+        // Names 011 uses.
+        ByGtin = GTIN,
+        ByModelId = ModelID,
     }
 }
