@@ -113,7 +113,7 @@ public class ImportersTests : IDisposable
     }
 
     [Fact]
-    public void DatabaseArchiveWithEntriesOutsideTheDataFolderIsRefused()
+    public void DatabaseArchiveIsInstalledUnlessAnEntryLiesOutsideTheDataFolder()
     {
         string Zip(string name, params (string Name, string Text)[] entries)
         {
@@ -134,5 +134,16 @@ public class ImportersTests : IDisposable
         Assert.Equal(DbUpdateResult.AlreadyUptoDate, OnPremDatabaseImporter.ProcessUpdateArchive(Zip("old.zip", ("devices.xml", ""), ("VERSION", "0.0")), out _));
         Assert.Equal(DbUpdateResult.Exception, OnPremDatabaseImporter.ProcessUpdateArchive(Zip("bad.zip", ("devices.xml", ""), ("VERSION", "v9")), out string err));
         Assert.StartsWith("Exception while opening", err);
+
+        // A good archive is installed into the data folder (under /usr/share here), then not again.
+        string good = Zip("good.zip", ("devices.xml", "<d />"), ("sub/a.xml", "<a />"), ("VERSION", "1.2.0.0"));
+        try
+        {
+            Assert.Equal(DbUpdateResult.Successful, OnPremDatabaseImporter.ProcessUpdateArchive(good, out _));
+            Assert.Equal("<a />", File.ReadAllText(Path.Combine(OnPremDatabaseImporter.OnPremDatabaseUpdateFolder, "sub", "a.xml")));
+            Assert.Equal("1.2.0.0", OnPremDatabaseImporter.GetCurrentDatabaseVersion());
+            Assert.Equal(DbUpdateResult.AlreadyUptoDate, OnPremDatabaseImporter.ProcessUpdateArchive(good, out _));
+        }
+        finally { Directory.Delete(OnPremDatabaseImporter.OnPremDatabaseProgDataFolder, true); }
     }
 }
