@@ -44,6 +44,10 @@ public class MemoryBankTests
         var m = new MemoryBankMSK(MemoryBankRawSource.Dali, msk);
         Assert.Equal((0x11u, 0x22u, (byte)1, 0x33u, 0x44u, 0x55u), (m.MasterPassword, m.MasterPasswordNew, m.MasterPasswordStatus, m.ServicePassword, m.UserPermissions, m.ServicePermissions));
         Assert.Equal(0u, new MemoryBankMSK(MemoryBankRawSource.Dali, msk.Take(32).ToArray()).MasterPassword);
+
+        var pwm = new MemoryBankPwmConfig();
+        pwm.DecodeNfcRawData(bio.Take(16).Concat(new byte[] { 0x01, 0xF4, 10, 90, 50, 1 }).ToArray());
+        Assert.Equal((0x12345678u, (ushort)500, (byte)10, (byte)90, (byte)50), (pwm.MasterPassword, pwm.DefaultCurrent, pwm.TuningFactorMin, pwm.TuningFactorMax, pwm.TuningFactor));
     }
 
     [Fact]
