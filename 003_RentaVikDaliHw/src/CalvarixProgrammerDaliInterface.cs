@@ -263,6 +263,14 @@ namespace RentaVik.DaliHw
             }
         }
 
+        /// <summary>
+        /// This programmer sends every command to the bus and records none, so the list is empty.
+        /// </summary>
+        public override string GetGeneratedCommandList(string outputType)
+        {
+            return string.Empty;
+        }
+
         public override void Close()
         {
             if ((comDevice != null) && comDevice.IsOpen)

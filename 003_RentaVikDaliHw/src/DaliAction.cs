@@ -152,7 +152,7 @@ namespace RentaVik.DaliHw
         /// Splits the 16-bit code into high byte = address and low byte = opcode. Example: 0x0BA0
         /// gives high 0x0B and low 0xA0.
         /// </summary>
-        public DaliActionStandardCommand(UInt16 DaliCommandCode, bool keepAnswer, string comment = "")
+        public DaliActionStandardCommand(UInt16 DaliCommandCode, bool keepAnswer = false, string comment = "")
         {
             Setup(eDaliActionType.StandardCommand, (byte)(DaliCommandCode >> 8), (byte)(DaliCommandCode & 0xFF), 0, keepAnswer);
             // A special name found by the high byte wins over the opcode name. The caller's
@@ -170,7 +170,7 @@ namespace RentaVik.DaliHw
         /// Same naming rules as the 16-bit overload, with the address and opcode bytes given
         /// separately.
         /// </summary>
-        public DaliActionStandardCommand(byte addressByte, byte opcodeByte, bool keepAnswer, string comment = "")
+        public DaliActionStandardCommand(byte addressByte, byte opcodeByte = 0, bool keepAnswer = false, string comment = "")
         {
             Setup(eDaliActionType.StandardCommand, addressByte, opcodeByte, 0, keepAnswer);
             if (DaliSpecialCommandNames.ContainsKey(addressByte))
@@ -188,7 +188,7 @@ namespace RentaVik.DaliHw
         /// expectedAnswer only feeds the log text and is not stored. It is left out when a special
         /// name matches by the high byte.
         /// </summary>
-        public DaliActionStandardQueryCommand(UInt16 DaliCommandCode, bool keepAnswer, uint expectedAnswer, string comment = "")
+        public DaliActionStandardQueryCommand(UInt16 DaliCommandCode, bool keepAnswer, uint expectedAnswer = 0, string comment = "")
         {
             // Built with the StandardCommand type, the same as a plain command. Only the log text
             // differs.

@@ -11,6 +11,11 @@ namespace RentaVik.DaliHw
 {
     public abstract class DaliHwInterface
     {
+        /// <summary>
+        /// DALI device type 8 (colour control).
+        /// </summary>
+        public const byte DT8_CODE = 8;
+
         protected string LastComment = "";
 
         /// <summary>

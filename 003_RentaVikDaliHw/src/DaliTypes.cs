@@ -30,7 +30,13 @@ namespace RentaVik.DaliHw
         /// <summary>
         /// A Simulated Answer.
         /// </summary>
-        Simulation = 255
+        Simulation = 255,
+
+        // Names the programming and readback engines use for the same answers.
+        Value = Valid,
+        DataReceived = Valid,
+        NoAnswer = Timeout,
+        Error = Invalid
 
     }
 
@@ -45,7 +51,15 @@ namespace RentaVik.DaliHw
         SingleMultiChannel,
         MulipleSingle,
         BunchOfEcgs,
-        
-        
+        /// <summary>
+        /// Named by the programming engine; AnalizyMemoryBank0 does not return it.
+        /// </summary>
+        MultiNoId,
+
+        // Names the programming and readback engines use for the results above.
+        OneNewAndFullCompliant = Single,
+        OneMultiInstance = SingleMultiChannel,
+        Multi = MulipleSingle,
+        MultiDetected = BunchOfEcgs,
     }
 }

@@ -21,7 +21,10 @@ namespace RentaVik.DaliHw
         /// <summary>
         /// Device is configured as RGBW Device
         /// </summary>
-        RGBW = 2
+        RGBW = 2,
+        // Names the readback engine uses.
+        Tc = TumableWhite,
+        ColorOnly = RGBW
     }
 
     /// <summary>

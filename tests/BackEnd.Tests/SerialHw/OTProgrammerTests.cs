@@ -3,7 +3,8 @@ using RentaVik.OTProgrammerHw;
 
 namespace BackEnd.Tests.SerialHw;
 
-// Each test starts its own ComBox stand-in on its own ./COMn, so the tests may run in parallel.
+// Each test starts its own ComBox stand-in on its own ./COMn.
+[Collection("SerialHw")]
 public class OTProgrammerTests
 {
     static OTProgrammerHwInterface Programmer(string port)

@@ -3,7 +3,8 @@ using OneToTenHW;
 
 namespace BackEnd.Tests.SerialHw;
 
-// Each test starts its own PRG-MUL2 stand-in on its own ./COMn, so the tests may run in parallel.
+// Each test starts its own PRG-MUL2 stand-in on its own ./COMn.
+[Collection("SerialHw")]
 public class OneToTenTests
 {
     [Fact]
