@@ -1,14 +1,9 @@
-using DdstoreRestClient.Contracts.ddResource;
-using DdstoreRestClient.Models.Resources;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Swashbuckle.AspNetCore.Annotations;
 using System.ComponentModel.DataAnnotations;
-using evvito.Authorization;
-using evvito.Controllers.Utils;
-using evvito.Extensions;
 using evvito.Models;
 using evvito.Services.DriverService;
 using evvito.Services.DriverService.Contracts;
@@ -16,7 +11,6 @@ using evvito.Services.FeatureService;
 using evvito.Services.FeatureService.Contracts;
 using evvito.Services.TranslationService;
 using evvito.Services.ValidationService.Contracts;
-using Property = evvito.Models.Property;
 using evvito.Services.ProjectService;
 using evvito.Database.Contracts;
 

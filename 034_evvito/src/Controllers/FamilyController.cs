@@ -5,8 +5,6 @@ using System.IO;
 using System.Threading.Tasks;
 using evvito.Middlewares;
 using evvito.Models;
-using evvito.Controllers.Utils;
-using evvito.Controllers.Authorization;
 using evvito.Services.FamilyProgService;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Mvc;

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Swashbuckle.AspNetCore.Annotations;
-using evvito.Controllers.Authorization;
 using evvito.Models;
 using evvito.Services.DriverService;
 using evvito.Services.LumInfoService;
@@ -16,9 +15,7 @@ using evvito.Services.LumInfoService.Contracts;
 using evvito.Services.ProjectService;
 using evvito.Services.ValidationService.Contracts;
 using Microsoft.Extensions.Logging.Abstractions;
-using evvito.Services.Localization;
 using evvito.Services.TranslationService;
-using evvito.Controllers.Utils;
 
 namespace evvito.Controllers
 {

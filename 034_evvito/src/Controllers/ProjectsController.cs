@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using LedModuleStoreRestClient.Model;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -8,10 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Swashbuckle.AspNetCore.Annotations;
-using SwaggerApiCommon.Utility;
-using evvito.Controllers.Utils;
 using evvito.Models;
-using evvito.Models.Communication;
 using evvito.Services;
 using evvito.Services.DriverService;
 using evvito.Services.FamilyProgService;

@@ -59,7 +59,7 @@ public class ThermalProtectionShutDownResistanceError : DiagnosticMsg
 
 public class PhysMinDimLevelValidationWarning : DiagnosticMsg
 {
-    public PhysMinDimLevelValidationWarning(double minLevel, long[] relatedProperties)
+    public PhysMinDimLevelValidationWarning(double minLevel, params long[] relatedProperties)
     {
         Type = MsgType.Warning;
         MsgId = 23;
@@ -77,7 +77,7 @@ public class MinDimLevelGreaterPhysMinValidationWarning : DiagnosticMsg
     /// Two texts: when the recommended minimum exceeds the physical minimum, the message names all
     /// three levels; otherwise it names only the current and physical ones.
     /// </summary>
-    public MinDimLevelGreaterPhysMinValidationWarning(double physMin, double curMin, double recMin, long[] relatedProperties)
+    public MinDimLevelGreaterPhysMinValidationWarning(double physMin, double curMin, double recMin, params long[] relatedProperties)
     {
         Type = MsgType.Warning;
         MsgId = 67;
@@ -126,7 +126,7 @@ public class MinLargerThanMaxError : DiagnosticMsg
 
 public class DaliPropertyOutOfRangeWarning : DiagnosticMsg
 {
-    public DaliPropertyOutOfRangeWarning(string min, string max, long[] relatedProperties)
+    public DaliPropertyOutOfRangeWarning(string min, string max, params long[] relatedProperties)
     {
         Type = MsgType.Warning;
         MsgId = 34;

@@ -37,7 +37,7 @@ namespace evvito.Models
     /// </summary>
     public class UnexpectedErrorDiagnosticMsg : DiagnosticMsg
     {
-        public UnexpectedErrorDiagnosticMsg( long [] relatedProperty)
+        public UnexpectedErrorDiagnosticMsg( params long [] relatedProperty)
         {
             // Name stays fixed English for identification, while Description is the translated
             // text.
@@ -136,7 +136,7 @@ namespace evvito.Models
 
     public class LumInfoUnexpectedErrorDiagnosticMsg : DiagnosticMsg
     {
-        public LumInfoUnexpectedErrorDiagnosticMsg(long[] relatedProperty)
+        public LumInfoUnexpectedErrorDiagnosticMsg(params long[] relatedProperty)
         {
             Type = MsgType.Error;
             MsgId = 7;
@@ -235,7 +235,7 @@ namespace evvito.Models
 
     public class TuningFactorInconsistencyDiagnosticMsg: DiagnosticMsg
     {
-        public TuningFactorInconsistencyDiagnosticMsg(long[] relatedProperty)
+        public TuningFactorInconsistencyDiagnosticMsg(params long[] relatedProperty)
         {
             Type = MsgType.Warning;
             MsgId = 15;
@@ -247,7 +247,7 @@ namespace evvito.Models
 
     public class SoftSwitchOffInconsistentState:DiagnosticMsg
     {
-        public SoftSwitchOffInconsistentState(long[] relatedProperty)
+        public SoftSwitchOffInconsistentState(params long[] relatedProperty)
         {
             Type = MsgType.Warning;
             MsgId = 16;

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
-using evvito.Constants;
-using evvito.Database.Contexts;
 using evvito.Database.Contracts;
 using evvito.Models;
 using evvito.Services.DriverService.Contracts;

@@ -14,7 +14,6 @@ using evvito.Services.FeatureService.Contracts;
 using evvito.Services.ProjectService;
 using evvito.Services.PropertyService.Contracts;
 using evvito.Services.SwitchService.Contracts;
-using evvito.Services.TranslationService.Contracts;
 
 namespace evvito.Services.DriverService
 {

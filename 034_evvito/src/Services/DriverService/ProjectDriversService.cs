@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using evvito.Data;
 using evvito.Database.Contracts;
 using evvito.Models;
 using evvito.Services;
@@ -20,7 +19,6 @@ using evvito.Services.ProjectService;
 using evvito.Services.PropertyService;
 using evvito.Services.PropertyService.Contracts;
 using evvito.Services.SwitchService.Contracts;
-using evvito.Services.TranslationService.Contracts;
 using evvito.Utils;
 
 namespace evvito.Services.DriverService

@@ -1,7 +1,6 @@
 using System.Xml.Linq;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using evvito.Services.XmlUtils;
 using evvito.Models;
 using evvito.Services.LumInfoService.Contracts;
 

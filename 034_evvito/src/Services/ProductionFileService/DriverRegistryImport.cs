@@ -8,7 +8,6 @@ using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.DriverService.Contracts;
 using evvito.Services.PropertyService.Contracts;
 using evvito.Services.ProjectService.Contracts;
-using evvito.Services.XmlUtils;
 using Microsoft.Extensions.Logging;
 using evvito.Utils;
 using evvito.Services.ProductionFileService.Contracts;

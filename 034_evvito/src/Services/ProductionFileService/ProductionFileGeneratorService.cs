@@ -12,7 +12,6 @@ using Microsoft.Extensions.Logging;
 using evvito.Database;
 using evvito.Database.Contracts;
 using evvito.Models;
-using evvito.Models.Config;
 using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.DriverService;
 using evvito.Services.DriverService.Contracts;
@@ -714,7 +713,7 @@ namespace evvito.Services.ProductionFileService
                 }
             }
 
-            var driverKeySet = new DriverKeySet(oemKeyType, masterKeyProp.ProgrammingValue, serviceKeyProp?.ProgrammingValue, isTypeApassword, isKeySetEncrypted: true);
+            var driverKeySet = new DriverKeySet(oemKeyType, masterKeyProp.ProgrammingValue, serviceKeyProp?.ProgrammingValue, isTypeApassword, true);
 
             return driverKeySet;
         }

@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using evvito.Models;
 using evvito.Services.PropertyService.Contracts;
 using evvito.Services.ProductionFileService.PropertyMappings.Utils;
-using evvito.Services.XmlUtils;
 
 namespace evvito.Services.PropertyService;
 

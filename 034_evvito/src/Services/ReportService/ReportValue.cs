@@ -10,12 +10,12 @@ namespace evvito.Services.ReportService
         public string PropName { get; }
         public bool Show { get; set; } = true;
 
-        public ReportValue(string name, string value, string unit, string propName)
+        public ReportValue(string displayName, string value, string unit, string propertyName)
         {
-            Name = name;
+            Name = displayName;
             Value = value;
             Unit = unit;
-            PropName = propName;
+            PropName = propertyName;
         }
 
         /// <summary>

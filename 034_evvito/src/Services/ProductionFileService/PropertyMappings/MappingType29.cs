@@ -420,7 +420,7 @@ public class MappingType29 : IPropertyMapping
 
         // The cast assumes the module lookup returns a LedModuleInfo, and an InvalidCastException
         // is thrown otherwise.
-        var moduleProperties = new TWPropertyMap(moduleInfo.Properties, ((LedModuleInfo)moduleInfo).Type);
+        var moduleProperties = new TWPropertyMap(moduleInfo.Properties, ((LedModuleStoreRestClient.Models.LedModuleInfo)moduleInfo).Type);
 
         return moduleProperties;
     }
@@ -432,9 +432,9 @@ public class MappingType29 : IPropertyMapping
     {
         var calculator = new TWCalculator();
         var result = calculator.Calculate(
-            propertiesMap: propertiesMap,
-            moduleProperties: moduleProperties,
-            smallestSequenceEnabled: true);
+            propertiesMap,
+            moduleProperties,
+            true);
 
         bool error = calculator.DetectFailedTWCalculations(result);
         if (error)

@@ -109,7 +109,7 @@ public class ValidationContext
         return p.Format == Format.TimeStamp ? Time2Long(p.ProgrammingValue) : long.Parse(p.ProgrammingValue);
     }
 
-    public long GetPropertyValueAsLongOrDefault(string propertyName, long defaultValue)
+    public long GetPropertyValueAsLongOrDefault(string propertyName, long defaultValue = 0)
     {
         if (PropertyMap.TryGetValue(propertyName, out InternalProperty p))
         {
@@ -137,7 +137,7 @@ public class ValidationContext
         return double.Parse(p.Value, CultureInfo.InvariantCulture);
     }
 
-    public double GetPropertyValueAndOffAsDouble(string propertyName, double offValue)
+    public double GetPropertyValueAndOffAsDouble(string propertyName, double offValue = 0)
     {
         if (PropertyIsNotOff(propertyName))
         {

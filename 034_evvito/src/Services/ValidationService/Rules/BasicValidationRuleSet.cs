@@ -1,5 +1,4 @@
 using evvito.Models;
-using evvito.Models.ModelExtensions;
 using evvito.Services.ValidationService.Contracts;
 using evvito.Utils;
 

@@ -9,7 +9,7 @@ namespace evvito.Services.ProductionFileService.PropertyMappings.Utils;
 /// </summary>
 public static class PropertyCalcUtil
 {
-    public static string CalcLong(InternalProperty property, Func<long, long> calcFuction)
+    public static string CalcLong(this InternalProperty property, Func<long, long> calcFuction)
     {
         if (property.ScaleValue != null
             && property.ScaleValue.IsOffValue(property.ProgrammingValue))
@@ -21,7 +21,7 @@ public static class PropertyCalcUtil
         return calcFuction.Invoke(propertyValue).ToString();
     }
 
-    public static bool CheckLong(InternalProperty property, Func<long, bool> calcFuction)
+    public static bool CheckLong(this InternalProperty property, Func<long, bool> calcFuction)
     {
         if (property.ScaleValue != null
             && property.ScaleValue.IsOffValue(property.ProgrammingValue))
@@ -34,7 +34,7 @@ public static class PropertyCalcUtil
         return result;
     }
 
-    public static string CalcBool(InternalProperty property, Func<bool, bool> calcFuction)
+    public static string CalcBool(this InternalProperty property, Func<bool, bool> calcFuction)
     {
         if (property.ScaleValue != null
             && property.ScaleValue.IsOffValue(property.ProgrammingValue))
