@@ -190,7 +190,7 @@ public class ProjectInfoDatabaseService : DatabaseServiceCommon, IProjectInfoDat
 
     public GeoLocation GetProjectGeoLocation(long projectId)
     {
-        return _context.GeoLocation.SingleOrDefault(x => x.ProjectId == projectId);
+        return _context.GeoLocation.SingleOrDefault(x => x.ProjectId == projectId) ?? new GeoLocation { ProjectId = projectId };
     }
 
     public void SetOrUpdateProjectGeoLocation(long projectId, GeoLocation location)
