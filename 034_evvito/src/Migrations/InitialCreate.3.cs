@@ -306,7 +306,8 @@ namespace evvito.Migrations
                 columns: table => new
                 {
                     EnumPropertyValueId = table.Column<int>(nullable: false),
-                    Value = table.Column<int>(nullable: false)
+                    Value = table.Column<int>(nullable: false),
+                    Label = table.Column<string>(nullable: true)
                 },
                 constraints: table =>
                 {

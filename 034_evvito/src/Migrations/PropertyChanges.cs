@@ -41,7 +41,8 @@ namespace evvito.Migrations
                 name: "Default",
                 table: "EnumPropertyValue",
                 nullable: true,
-                oldClrType: typeof(long));
+                oldClrType: typeof(long),
+                oldType: "bigint");
 
             migrationBuilder.AddColumn<string>(
                 name: "ListReference",
@@ -64,7 +65,8 @@ namespace evvito.Migrations
                 name: "Value",
                 table: "EnumPropertyElement",
                 nullable: false,
-                oldClrType: typeof(long));
+                oldClrType: typeof(long),
+                oldType: "bigint");
 
             migrationBuilder.CreateTable(
                 name: "TimeStampPropertyValue",

@@ -1,5 +1,6 @@
 using System.Net;
 using evvito.Database;
+using evvito.Models;
 using evvito.Services.SecurityService;
 using evvito.Services.SecurityService.Contracts;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -108,10 +109,31 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         Assert.Equal(HttpStatusCode.NotFound, (await _oem1.GetAsync($"{Projects}/{id}")).StatusCode);
     }
 
+    /// <summary>A driver with one enum property and one feature, written straight to the database.</summary>
+    long AddDriver(long projectId)
+    {
+        using var scope = fixture.App.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<EvviToContext>();
+        var driver = new ProjectDriverInfo { ProjectId = projectId, Xml = "<Driver />" };
+        db.ProjectDriverInfo.Add(driver);
+        db.SaveChanges();
+        db.DDInfo.Add(new DdInfo { ProjectId = projectId, DriverId = driver.Id, Gtin = "4052899000011" });
+        db.Feature.Add(new Feature { ProjectId = projectId, DriverId = driver.Id, Name = "dim", PropertiesSet = "dim.mode" });
+        db.InternalProperty.Add(new InternalProperty
+        {
+            ProjectId = projectId, DriverId = driver.Id, Format = Format.EnumValues, ProgrammingValue = "1",
+            Info = new DisplayInfo { Name = "dim.mode", DisplayName = "Mode" },
+            EnumValue = new EnumPropertyValue { Default = "0", Values = [new() { Value = "0", Label = "Off" }, new() { Value = "1", Label = "On" }] },
+        });
+        db.SaveChanges();
+        return driver.Id;
+    }
+
     [Fact]
-    public async Task Copy_TakesOptionsAndLocation()
+    public async Task Copy_TakesOptionsLocationAndDrivers()
     {
         var id = await CreateProject("Original");
+        var driverId = AddDriver(id);
         await _oem1.PutAsync($"{Projects}/{id}/options", Json("""{"singleProgramming":false,"programAs":"slave","reworkKey":"12","verify":true}"""));
         await _oem1.PutAsync($"{Projects}/{id}/location", Json("""{"latitude":48.1,"longitude":11.6,"timeZone":1}"""));
 
@@ -123,6 +145,16 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         Assert.Equal("OC", (string)(await Get($"{Projects}/{copyId}"))["orderCode"]!);
         Assert.Equal("slave", (string)(await Get($"{Projects}/{copyId}/options"))["programAs"]!);
         Assert.Equal(48.1, (double)(await Get($"{Projects}/{copyId}/location"))["latitude"]!);
+
+        using var scope = fixture.App.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<EvviToContext>();
+        var copiedDriver = db.ProjectDriverInfo.Single(d => d.ProjectId == copyId);
+        Assert.NotEqual(driverId, copiedDriver.Id);
+        Assert.Equal("4052899000011", db.DDInfo.Single(d => d.DriverId == copiedDriver.Id).Gtin);
+        Assert.Equal("dim", db.Feature.Single(f => f.DriverId == copiedDriver.Id).Name);
+        var property = db.InternalProperty.Include(p => p.EnumValue).ThenInclude(e => e.Values).Single(p => p.DriverId == copiedDriver.Id);
+        Assert.Equal(("dim.mode", "On", 2), (property.Info.Name, property.Value, property.EnumValue.Values.Count));
+        Assert.Single(db.InternalProperty.Where(p => p.DriverId == driverId));
     }
 
     [Fact]
