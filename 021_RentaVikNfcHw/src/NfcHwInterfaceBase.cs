@@ -1246,11 +1246,11 @@ namespace RentaVik.NfcHw
 				{
 					int addInfo;
 					// Correct the error code using the remaining protocol non-standard error messages
-					if (respData.Length >= 2 && int.TryParse(respData.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out addInfo))
+					if (respData.Length >= 6 && int.TryParse(respData.Substring(4, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out addInfo))
 					{
-						// The first response byte is folded into bits 8 and up, so callers get
-						// (extra code << 8) | state. Example: state 0x95 with response "0F..."
-						// gives 0x0F95.
+						// The error code after the command and status bytes is folded into bits 8
+						// and up, so callers get (error code << 8) | state. Example: a locked block
+						// answers "B09512" and gives 0x1295.
 						return state | (addInfo << 8);
 					}
 					return state;
@@ -1321,7 +1321,8 @@ namespace RentaVik.NfcHw
 				{
 					int addInfo;
 					// Correct the error code using the remaining protocol non-standard error messages
-					if (respData.Length >= 2 && int.TryParse(respData.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out addInfo))
+					// The transponder's error code follows the command, status and its flags byte.
+					if (respData.Length >= 8 && int.TryParse(respData.Substring(6, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out addInfo))
 					{
 						return state | (addInfo << 8);
 					}
