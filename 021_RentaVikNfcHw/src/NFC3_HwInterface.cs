@@ -82,7 +82,7 @@ namespace RentaVik.NfcHw {
 
             for (int i = 0; i < data.Length; i += 4) {
                 // The block index is taken modulo 256 by the byte cast.
-                sendData[7] = (byte)(startBlock + i);
+                sendData[7] = (byte)(startBlock + i / 4);
                 Array.Copy(data, i, sendData, 8, 4);
                 iRet = NfcReaderInstance.transceive("BF" + BitConverter.ToString(sendData).Replace("-", ""), out retMsg);
                 Thread.Sleep(35);
@@ -110,7 +110,7 @@ namespace RentaVik.NfcHw {
 
             // Only the status of the last frame is returned.
             for (int i = 0; i < data.Length; i += 4) {
-                sendData[15] = (byte)(start_block + i);
+                sendData[15] = (byte)(start_block + i / 4);
                 Array.Copy(data, i, sendData, 16, 4);
                 iRet = NfcReaderInstance.transceive("BF" + BitConverter.ToString(sendData).Replace("-", ""), out retMsg);
                 Thread.Sleep(35);

@@ -54,7 +54,8 @@ public class NfcHwTests
             NortavioReader.Tag(FuDan, "FuDan FM13NTx83V0", registers: registers), NortavioReader.Tag(M24, "ST M24LR64-R"));
         Assert.True(nfc.IsConnected());
 
-        var tags = nfc.PerformInventory();
+        // The engines' inventory: repeated until the expected count is seen often enough in a row.
+        var tags = nfc.WaitForDetectedEcgs(4, CancellationToken.None, null, null);
 
         Assert.Equal(new[] { Generic, St, FuDan, M24 }, tags.Select(t => t.UUID));
         Assert.Equal(new[] { NfcTagType.Unknown, NfcTagType.ST_ST25DVC, NfcTagType.FuDan_P04V, NfcTagType.Unknown }, tags.Select(t => t.Type));
@@ -116,6 +117,32 @@ public class NfcHwTests
         nfc.UnlockPassword2(new List<TagInfoData> { tag }, 40);
         Assert.Equal(0, nfc.WriteAddressed(tag, 40, data));
         Assert.Equal(data, nfc.ReadBlocks(tag, 40, 1));
+    }
+
+    [Fact]
+    public void Nfc1AndNfc3IdentificationAndNfc3Writes()
+    {
+        byte[] nfc1 = new byte[2048];
+        nfc1[2] = 1;   // status byte of an NFC1 ECG
+        new byte[] { 0, 0, 0, 0, 0, 0x12, 0x34, 0x56, 0x78, 4, 2, 0, 0, 0, 0, 0, 0, 0x01, 0x02, 5, 0 }.CopyTo(nfc1, 0x100);
+        byte[] nfc3 = new byte[2048];
+        new byte[] { 0, 0, 0x9A, 0xBC, 0xDE, 0xF0, 7, 3 }.CopyTo(nfc3, 28);
+        var nfc = Connect("nfc13", NortavioReader.Tag(Generic, "ISO 15693", nfc1), NortavioReader.Tag(St, "ISO 15693", nfc3));
+        var tags = nfc.PerformInventory();
+
+        var reader1 = new NFC1_HwInterface(nfc);
+        Assert.True(reader1.IsNfc1(tags[0]));
+        reader1.ReadTagDeviceIdentification(tags[0]);
+        Assert.Equal((0x12345678UL, (byte)4, (byte)5, "258"), (tags[0].GTIN, tags[0].Fw_high, tags[0].Hw_high, tags[0].SerialNumber));
+
+        var reader3 = new NFC3_HwInterface(nfc);
+        reader3.ReadTagDeviceIdentification(tags[1]);
+        Assert.Equal((0x9ABCDEF0UL, (byte)7, (byte)3), (tags[1].GTIN, tags[1].Fw_high, tags[1].Hw_high));
+        byte[] data = { 1, 2, 3, 4, 5, 6, 7, 8 };
+        reader3.WriteAddressed(tags[1], 4, data);
+        Assert.Equal(data, reader3.ReadBlocks(tags[1], 4, 2));
+        reader3.WriteBroadcast(tags[1], 9, data);
+        Assert.All(tags, t => Assert.Equal(data, reader3.ReadBlocks(t, 9, 2)));
     }
 
     [Fact]
