@@ -127,7 +127,8 @@ namespace RentaVik.OTProgrammerHw
             try
             {
                 String[] portNames = GetPortNames();
-                return portNames.Contains(PortName);
+                // On Linux "COMn" opens the file ./COMn, which GetPortNames does not list.
+                return portNames.Contains(PortName) || System.IO.File.Exists(PortName);
             }
             catch (Exception e)
             {
