@@ -336,7 +336,7 @@ namespace RentaVik.CommonHw
                     {
                         success = false;
                     }
-                    version = replyBuffer[5];
+                    version = replyBuffer[4];
                 }
             }
             catch { }

@@ -1,4 +1,6 @@
 using BackEnd.Tests.NfcHw;
+using CalvarixStub;
+using ComboxStub;
 using RentaVik.CommonHw;
 using RentaVik.ProgrammingCommon;
 
@@ -37,6 +39,20 @@ public class InterfacesScanTests
         Assert.Equal("00C0FFEE", sn);
         Assert.False(InterfacesScan.CheckTpcNfcReader("127.0.0.1:10002", out _, out _, out _));
         Assert.False(InterfacesScan.CheckTpcNfcReader("127.0.0.1", out _, out _, out _));
+    }
+
+    [Fact]
+    public void SerialProgrammersAreFoundOnTheirPorts()
+    {
+        using var combox = ComboxEmulator.Start("COM61");
+        using var calvarix = CalvarixEmulator.Start("COM62");
+
+        Assert.True(InterfacesScan.DetectOtProgrammer(61, out int version));
+        Assert.Equal(combox.FirmwareVersion, version);
+        Assert.False(InterfacesScan.DetectOtProgrammer(62, out _));
+        Assert.True(InterfacesScan.DetectCalvarixProgrammer(62, out version));
+        Assert.Equal(calvarix.FirmwareVersion, version);
+        Assert.False(InterfacesScan.DetectCalvarixProgrammer(61, out _));
     }
 
     [Fact]
