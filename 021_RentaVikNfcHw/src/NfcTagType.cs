@@ -37,24 +37,4 @@ namespace RentaVik.NfcHw
         /// <summary>A tag with one password area (not ST25DV or FuDan): the NFC2 engine's M24 path.</summary>
         Nfc2Type = Unknown,
     }
-
-    /// <summary>
-    /// How block addresses are sent: M24 chips (M24LR64) take two address bytes.
-    /// </summary>
-    public enum NfcExtendedAddressType
-    {
-        None = 0,
-        M24,
-    }
-
-    /// <summary>
-    /// Outcome of a read whose data carries a CRC.
-    /// </summary>
-    public enum NfcReadResult
-    {
-        Success = 0,
-        ReaderError,
-        CrcError,
-        BlockInvalid,
-    }
 }
