@@ -255,6 +255,21 @@ namespace RentaVik.XmlData
         }
 
         /// <summary>
+        /// The value each active reference put into its property (after UpdateAllActiveReferences),
+        /// by reference ID: a Scale value as a decimal number, any other format as its set text.
+        /// </summary>
+        public Dictionary<string, string> GetActiveRefFormatValues()
+        {
+            var values = new Dictionary<string, string>();
+            foreach (SubDeviceData sub in SubDevices?.SubDevice?.Where(o => o.Programming && o.Properties != null) ?? Enumerable.Empty<SubDeviceData>())
+                foreach (var property in sub.Properties.Where(p => p.Format?.ActiveRefEnable == true && p.Format.ActiveRef != null))
+                    foreach (ActiveRefData aref in property.Format.ActiveRef)
+                        values.TryAdd(aref.ID, property.Format.GetFormatType() == FormatTypeEnum.Scale
+                            ? sub.GetUlongScaleSetValue(property.PgmName, 0).ToString() : property.GetSetValue());
+            return values;
+        }
+
+        /// <summary>
         /// Computes every data source for the given driver index.
         /// </summary>
         public void PrepareDataSources(int hint)
