@@ -351,8 +351,8 @@ namespace RentaVik.FamilyProgramming
                     var responseText = response.Content.ReadAsStringAsync().Result;
                     LogMessage(string.Format("Cloud conversion response: {0}: {1}", ((int)response.StatusCode), responseText));
 
-                    // The first request's content was handed to SendAsync, so the retry builds a
-                    // new body and request. A 200 on the retry is read as JSON error messages and
+                    // The failed conversion is followed by a check of the same file, with a new
+                    // body and request. A 200 on the check is read as JSON error messages and
                     // reported as ConversionFailed, not as converted data.
                     body = new MultipartFormDataContent();
                     body.Add(new ByteArrayContent(File.ReadAllBytes(source.FilePath)), "prodFile", "file.osrtup");
@@ -361,7 +361,7 @@ namespace RentaVik.FamilyProgramming
                     {
                         Method = HttpMethod.Post,
 
-                        RequestUri = new Uri(BaseUrl + FamilyConversionUrl + driverInfo),
+                        RequestUri = new Uri(BaseUrl + FamilyCheckUrl + driverInfo),
                         Headers =
                         {
                             { "X-API-KEY", TunerCloud.ApiKeySecret },
