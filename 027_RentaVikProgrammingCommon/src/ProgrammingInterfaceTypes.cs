@@ -67,19 +67,6 @@ namespace RentaVik.ProgrammingCommon
     }
 
     /// <summary>
-    /// Interface codes reported to the cloud (OnlineServices' ProgrammingResultsApi parses
-    /// ProgrammedEcgData.InterfaceType into it); the same values as 026's
-    /// ApplicationConstants.ProgInterfaceType, which 023 cannot reach because 026 references 023.
-    /// </summary>
-    public enum ProgInterfaceType
-    {
-        Unknown = 0,
-        DALI = 0x01,
-        OSRSER = 0x02,
-        NFC = 0x04,
-    }
-
-    /// <summary>
     /// NFC reader type codes as the reader reports them (ReaderInfo.readerType()). Bit 16 marks a
     /// later hardware revision of the same model (CPR30 with a nonzero reader revision). The codes
     /// 45, 86, 142, 398 and 654 are the ones the scanners and pictures name; 73, 74, 75, 80 and 90
