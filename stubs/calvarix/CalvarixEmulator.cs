@@ -24,8 +24,6 @@ namespace CalvarixStub
 {
     public sealed class CalvarixEmulator : IDisposable
     {
-        const int AnswerDelayMs = 1;
-
         readonly PseudoTerminal pty;
         readonly Thread thread;
         volatile bool stopping;
@@ -151,12 +149,11 @@ namespace CalvarixStub
             if (Mode == 4 && cmd == 0x37 && data.Length == 2)
             {
                 byte? answer = Dali.Process(data[0], data[1]);
+                // The answer follows the echo at once: the clients wait 70-100 ms for both, and an
+                // answer sent after that window would be read as the next exchange's echo.
                 Echo(f, received);
                 if (answer.HasValue)
-                {
-                    Thread.Sleep(AnswerDelayMs);
                     Send(0x38, 0x00, 0x01, answer.Value);
-                }
                 return;
             }
             if (Mode != 3)
@@ -178,7 +175,6 @@ namespace CalvarixStub
             Echo(f, received);
             if (!ok)
                 return;
-            Thread.Sleep(AnswerDelayMs);
             if (read != null)
                 Send(new byte[] { (byte)(cmd + 1), offset, (byte)read.Length }.Concat(read).ToArray());
             else

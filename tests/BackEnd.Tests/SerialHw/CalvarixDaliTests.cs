@@ -17,8 +17,8 @@ public class CalvarixDaliTests
     [Fact]
     public void QueriesADriver()
     {
-        using var prg = CalvarixEmulator.Start("COM61");
-        var dali = Open("COM61");
+        using var prg = CalvarixEmulator.Start("COM81");
+        var dali = Open("COM81");
         try
         {
             Assert.Equal(new byte[] { 6 }, dali.GetDeviceTypesList(0));
@@ -32,8 +32,8 @@ public class CalvarixDaliTests
     [Fact]
     public void ReadsMemoryBank0()
     {
-        using var prg = CalvarixEmulator.Start("COM62");
-        var dali = Open("COM62");
+        using var prg = CalvarixEmulator.Start("COM82");
+        var dali = Open("COM82");
         try
         {
             var answers = dali.ReadAddressedMB0(0);
@@ -46,8 +46,8 @@ public class CalvarixDaliTests
     [Fact]
     public void WritesABankAndReadsItBack()
     {
-        using var prg = CalvarixEmulator.Start("COM63");
-        var dali = Open("COM63");
+        using var prg = CalvarixEmulator.Start("COM83");
+        var dali = Open("COM83");
         try
         {
             byte[] data = { 0x11, 0x22, 0x33, 0x44 };
@@ -71,8 +71,8 @@ public class CalvarixDaliTests
     [Fact]
     public void ProgramsDaliVariablesThroughTheMicrocodeAndReadsThemBack()
     {
-        using var prg = CalvarixEmulator.Start("COM66");
-        var dali = Open("COM66");
+        using var prg = CalvarixEmulator.Start("COM86");
+        var dali = Open("COM86");
         try
         {
             var vars = new List<DaliVariable> { new("MaxLevel", 200), new("DimmingCurve", 1), new("LowGroup", 0x05) };
@@ -92,8 +92,8 @@ public class CalvarixDaliTests
     [Fact]
     public void AddressingFindsTheDrivers()
     {
-        using var prg = CalvarixEmulator.Start("COM64", daliGears: 2, addressed: false);
-        var dali = Open("COM64");
+        using var prg = CalvarixEmulator.Start("COM84", daliGears: 2, addressed: false);
+        var dali = Open("COM84");
         try
         {
             var addresses = dali.PerformAddressing(false);
@@ -106,10 +106,10 @@ public class CalvarixDaliTests
     [Fact]
     public void NoProgrammerOrABadChecksumFails()
     {
-        Assert.ThrowsAny<Exception>(() => Open("COM69"));
+        Assert.ThrowsAny<Exception>(() => Open("COM89"));
 
-        using var prg = CalvarixEmulator.Start("COM65");
-        var dali = Open("COM65");
+        using var prg = CalvarixEmulator.Start("COM85");
+        var dali = Open("COM85");
         try
         {
             prg.CorruptNextFrame = true;
