@@ -1,7 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Windows;
-using RentaVik.SelretecBt;
+
 
 namespace RentaVik.CommonWpf.Views
 {

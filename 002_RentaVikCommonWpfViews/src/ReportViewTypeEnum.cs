@@ -13,5 +13,10 @@ public enum ReportViewTypeEnum
     /// <summary>
     /// Report from methods used in the SimpleTool, Write, Read and Scan
     /// </summary>
-    SimpleToolReport
+    SimpleToolReport,
+
+    /// <summary>
+    /// The name the production tool uses for the default report (it loads a production file).
+    /// </summary>
+    EasyReport = DefaultReport
 }

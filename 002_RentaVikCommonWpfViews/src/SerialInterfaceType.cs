@@ -23,5 +23,11 @@ public enum SerialInterfaceType
     /// <summary>
     /// Calvarix serial port.
     /// </summary>
-    Calvarix
+    Calvarix,
+
+    // The names that the programs use for the same types.
+    NONE = None,
+    SelretecInterface = SELRETEC,
+    OldDali = OSR,
+    NewDali = Calvarix
 }

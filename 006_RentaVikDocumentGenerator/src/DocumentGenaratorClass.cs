@@ -279,8 +279,8 @@ namespace RentaVik.DocumentGenerator
         public DocTableRowCustomWidth(  String[] texts, String rStyle) {
             Init(texts.ToList(),rStyle , null);
         }
-        public DocTableRowCustomWidth(  String[] texts, String rStyle ,List<int> cWidth) {
-            Init(texts.ToList(),rStyle , cWidth);
+        public DocTableRowCustomWidth(  String[] texts, String rStyle = "" ,List<int> cellWith = null) {
+            Init(texts.ToList(),rStyle , cellWith);
         }
         
         public DocTableRowCustomWidth(  List< String > texts ) {            
