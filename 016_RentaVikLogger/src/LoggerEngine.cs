@@ -26,7 +26,7 @@ namespace RentaVik.Logger
         /// Ctoring. It can create the log with GUI or only with file output.
         /// </summary>
         /// <param name="initGui">if false, no GUI log will be created.</param>
-        public LoggerEngine(bool initGui)
+        public LoggerEngine(bool initGui = true)
         {
             // A second construction leaves Messages, the window and the file unset on that object,
             // and the static instance keeps pointing at the first.
@@ -83,12 +83,8 @@ namespace RentaVik.Logger
         /// <param name="txt">The actual message content.</param>
         private void AddToLog(string src, LogMessageSeverity sev, LogDestination dest, string txt)
         {
-            LoggerMessage msg = new LoggerMessage();
+            LoggerMessage msg = new LoggerMessage(src, sev, dest, txt);
             msg.LogTime = DateTime.Now;
-            msg.Source = src;
-            msg.Severity = sev;
-            msg.Destination = dest;
-            msg.Text = txt;
 
             // Every message is kept in memory regardless of destination, and the list only grows.
             Messages.Add(msg);

@@ -4,14 +4,14 @@ using RentaVik.Common;
 namespace RentaVik.Logger
 {
     /// <summary>
-    /// Logger message obejct.
+    /// Logger message obejct: a log message (Source, Severity, Destination, Text) with the time it was logged.
     /// </summary>
-    public class LoggerMessage
+    public class LoggerMessage : LogEventArgs
     {
-        public string Source { get; set; }
-        public string Text { get; set; }
-        public LogMessageSeverity Severity { get; set; }
-        public LogDestination Destination { get; set; }
+        public LoggerMessage(string source, LogMessageSeverity severity, LogDestination destination, string text)
+            : base(source, severity, destination, text) { }
+
+        public string Text => Message;
         public DateTime LogTime { get; set; }
         /// <summary>
         /// Fields are joined with "; " in a fixed order of time, severity, source and text. The
