@@ -12,7 +12,7 @@ public static class BetaWindowHelper
 	/// <summary>
 	/// Show the Beta-Dialog in the Application
 	/// </summary>
-	public static void ShowBetaDialog(uint expireAfter)
+	public static void ShowBetaDialog(uint expireAfter = 0)
 	{
 		var dlg = new BetaWindow();
 
