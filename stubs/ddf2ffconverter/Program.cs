@@ -6,7 +6,8 @@
 //                              each SubDevice gets Name = lower-case PgmName (the feature), each of
 //                              its Properties gets Name = "{feature}.{lower-case PgmName}", and a
 //                              <Features><Feature Name Properties="a.b,a.c"/></Features> list
-//                              follows MetaData.
+//                              follows MetaData. A value set in the file (SetValue) becomes the
+//                              value's Default; each Mode without Features gets all features.
 //   POST /ddf2ff?option=family the family variant: MetaData and Features only.
 //   POST /ddf2ff?option=raw    a raw (programmed) file, <ECGDescription> or <ECGDescriptions>
 //                              holding one: converted like a DD file; 400 when it names no GTIN.
@@ -72,6 +73,16 @@ public class Program
                 propertyNames.Add(propertyName);
             }
             features.Add(new XElement("Feature", new XAttribute("Name", featureName), new XAttribute("Properties", string.Join(",", propertyNames))));
+        }
+        foreach (var value in device.Descendants("Format").Elements().Where(v => v.Attribute("SetValue") != null).ToList())
+        {
+            value.SetAttributeValue("Default", value.Attribute("SetValue")!.Value);
+            value.Attribute("SetValue")!.Remove();
+        }
+        var featureNames = string.Join(",", features.Elements().Select(f => (string?)f.Attribute("Name")));
+        foreach (var mode in device.Descendants("Mode").Where(m => m.Attribute("Features") == null))
+        {
+            mode.SetAttributeValue("Features", featureNames);
         }
 
         if (family)

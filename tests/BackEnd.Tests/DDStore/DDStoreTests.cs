@@ -25,18 +25,7 @@ public sealed class DDStoreFixture : IDisposable
 
     public DDStoreFixture()
     {
-        var source = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(source, "BackEnd.slnx"))) source = Path.GetDirectoryName(source)!;
-        source = Path.Combine(source, "005_DDStoreApi", "data");
-        var data = Path.Combine(AppContext.BaseDirectory, "data");
-        if (Directory.Exists(data)) Directory.Delete(data, true);
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(data, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
+        CopySampleData();
         Environment.SetEnvironmentVariable("import_pwd", ImportPassword);
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("VARIANT")))
             Environment.SetEnvironmentVariable("VARIANT", "local");
@@ -51,6 +40,22 @@ public sealed class DDStoreFixture : IDisposable
             s.AddHttpClient<IAuthServiceClient, AuthServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler())));
     }
 
+    /// <summary>A fresh copy of 005's sample data beside the binaries, where DDStoreApi finds it.</summary>
+    public static void CopySampleData()
+    {
+        var source = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(source, "BackEnd.slnx"))) source = Path.GetDirectoryName(source)!;
+        source = Path.Combine(source, "005_DDStoreApi", "data");
+        var data = Path.Combine(AppContext.BaseDirectory, "data");
+        if (Directory.Exists(data)) Directory.Delete(data, true);
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(data, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+    }
+
     public StoreClient Client(string? apiKey = null) => new(Store.CreateClient(), "http://localhost", apiKey);
 
     public void Dispose()
@@ -61,6 +66,7 @@ public sealed class DDStoreFixture : IDisposable
     }
 }
 
+[Collection("DD store data")]
 public class DDStoreTests(DDStoreFixture fixture) : IClassFixture<DDStoreFixture>
 {
     const string Gtin = "4052899000011";

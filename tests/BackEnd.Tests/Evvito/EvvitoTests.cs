@@ -1,6 +1,11 @@
 using System.Net;
 using evvito.Database;
 using evvito.Models;
+using evvito.Services.DriverService;
+using evvito.Services.DriverService.Contracts;
+using evvito.Services.ProductionFileService;
+using evvito.Services.ProductionFileService.Contracts;
+using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.SecurityService;
 using evvito.Services.SecurityService.Contracts;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -15,11 +20,15 @@ namespace BackEnd.Tests.Evvito;
 
 /// <summary>
 /// evvito on a fresh PostgreSQL database made by its migrations (server from db_connection_string,
-/// default 127.0.0.1 postgres/postgres), signing in through the auth stand-in hosted in-process.
+/// default 127.0.0.1 postgres/postgres), signing in through the auth stand-in hosted in-process;
+/// its DD store client reaches 005 DDStoreApi on the sample data, and its converter client the
+/// ddf2ff stand-in, both in-process (the data folder is shared with the DD store tests).
 /// </summary>
 public sealed class EvvitoFixture : IDisposable
 {
     readonly WebApplicationFactory<AuthService.Program> _auth = new();
+    readonly WebApplicationFactory<Ddf2FfConverter.Program> _ddf2ff = new();
+    readonly WebApplicationFactory<DDStoreApi.Program> _store;
     readonly string _adminConnection;
     readonly string _database = "evvito_test_" + Guid.NewGuid().ToString("N")[..8];
     public readonly WebApplicationFactory<evvito.Program> App;
@@ -37,8 +46,16 @@ public sealed class EvvitoFixture : IDisposable
 
         // SwaggerCommon reads the entry assembly's XML docs, which is the test host here.
         File.Copy(Path.Combine(AppContext.BaseDirectory, "evvito.xml"), Path.Combine(AppContext.BaseDirectory, "testhost.xml"), true);
+        BackEnd.Tests.DDStore.DDStoreFixture.CopySampleData();
+        _store = new WebApplicationFactory<DDStoreApi.Program>().WithWebHostBuilder(b => b.ConfigureServices(s =>
+            s.AddHttpClient<DDStoreApi.Services.SecurityService.Contracts.IAuthServiceClient, DDStoreApi.Services.SecurityService.AuthServiceClient>()
+                .ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler())));
         App = new WebApplicationFactory<evvito.Program>().WithWebHostBuilder(b => b.ConfigureTestServices(s =>
-            s.AddHttpClient<IAuthServiceClient, AuthServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler())));
+        {
+            s.AddHttpClient<IAuthServiceClient, AuthServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler());
+            s.AddHttpClient<IDDStoreClient, DDStoreClient>().ConfigurePrimaryHttpMessageHandler(() => _store.Server.CreateHandler());
+            s.AddHttpClient<IDDf2FFServiceClient, DDf2FFServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _ddf2ff.Server.CreateHandler());
+        }));
         using var scope = App.Services.CreateScope();
         scope.ServiceProvider.GetRequiredService<EvviToContext>().Database.Migrate();
     }
@@ -53,6 +70,8 @@ public sealed class EvvitoFixture : IDisposable
     public void Dispose()
     {
         App.Dispose();
+        _store.Dispose();
+        _ddf2ff.Dispose();
         _auth.Dispose();
         NpgsqlConnection.ClearAllPools();
         using var connection = new NpgsqlConnection(_adminConnection);
@@ -62,6 +81,7 @@ public sealed class EvvitoFixture : IDisposable
     }
 }
 
+[Collection("DD store data")]
 public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
 {
     const string Projects = "/zenbevio/api/v1/projects";
@@ -205,5 +225,121 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         Assert.Equal(HttpStatusCode.NotFound, (await oem2.GetAsync($"{Projects}/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await oem2.DeleteAsync($"{Projects}/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _oem1.GetAsync($"{Projects}/{id}")).StatusCode);
+    }
+
+    const string Drivers = "/zenbevio/api/v1/drivers";
+    const string Gtin = "4052899000011";
+
+    Task<HttpResponseMessage> AddStoreDriver(long projectId, string fw) => _oem1.PostAsync($"{Drivers}?projectId={projectId}&gtin={Gtin}&fwVersion={fw}&hwVersion=1", null);
+
+    static MultipartFormDataContent Upload(string field, byte[] file, string name) => new() { { new ByteArrayContent(file), field, name } };
+
+    /// <summary>Each driver of a project as "gtin/fw/value of da.minlevel".</summary>
+    async Task<string[]> DriverSummary(long projectId)
+    {
+        var result = new List<string>();
+        foreach (var driver in await Get($"{Drivers}?projectId={projectId}"))
+        {
+            var properties = await Get($"{Drivers}/{driver["driverId"]}/properties?projectId={projectId}");
+            result.Add($"{driver["gtin"]}/{driver["fwVersion"]}/{properties.Single(p => (string)p["info"]!["name"]! == "da.minlevel")["value"]}");
+        }
+        return result.ToArray();
+    }
+
+    /// <summary>A project with the FW 2 sample driver, its minimum level set to 10, and its production file.</summary>
+    async Task<byte[]> ProductionFile(string name)
+    {
+        var id = await CreateProject(name);
+        var driverId = await (await AddStoreDriver(id, "2")).Content.ReadAsStringAsync();
+        var patch = await _oem1.PatchAsync($"{Drivers}/{driverId}/namedproperties?projectId={id}", Json("""[{"name":"da.minlevel","value":"10"}]"""));
+        Assert.Equal(HttpStatusCode.OK, patch.StatusCode);
+        var generate = await _oem1.GetAsync($"{Projects}/{id}/generate");
+        var downloadId = await generate.Content.ReadAsStringAsync();
+        Assert.True(generate.IsSuccessStatusCode, downloadId);
+        return await _oem1.GetByteArrayAsync($"{Projects}/{id}/productionfile?downloadId={downloadId}");
+    }
+
+    async Task<long> Import(byte[] file, string name)
+    {
+        var response = await _oem1.PostAsync($"{Projects}/import", Upload("file", file, name));
+        Assert.True(response.StatusCode == HttpStatusCode.Created, await response.Content.ReadAsStringAsync());
+        return long.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task AddDriver_FromFeatureFile()
+    {
+        var id = await CreateProject("Driver");
+        var added = await AddStoreDriver(id, "2");
+        Assert.True(added.StatusCode == HttpStatusCode.OK, await added.Content.ReadAsStringAsync());
+        var driverId = await added.Content.ReadAsStringAsync();
+        Assert.Equal(["da"], (await Get($"{Drivers}/{driverId}/features?projectId={id}")).Select(f => (string)f["name"]!));
+        var properties = (await Get($"{Drivers}/{driverId}/properties?projectId={id}")).ToDictionary(p => (string)p["info"]!["name"]!, p => (string)p["value"]!);
+        Assert.Equal(("1", "254", "700", "1"), (properties["da.minlevel"], properties["da.maxlevel"], properties["led.current"], properties["led.ser"]));
+        Assert.Equal("Standard", (string)(await Get($"{Drivers}/{driverId}/opmodes/selected?projectId={id}"))["name"]!);
+        Assert.Equal([$"{Gtin}/2/1"], await DriverSummary(id));
+
+        // Unknown driver; the same GTIN twice in one project.
+        Assert.Equal(HttpStatusCode.NotFound, (await _oem1.PostAsync($"{Drivers}?projectId={id}&gtin=4052899999999", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await AddStoreDriver(id, "3")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ProductionFile_ImportAndReport()
+    {
+        var pf = await ProductionFile("Exported");
+        var id = await Import(pf, "Imported.osrtup");
+        Assert.Equal("Imported", (string)(await Get($"{Projects}/{id}"))["name"]!);
+        Assert.Equal([$"{Gtin}/2/10"], await DriverSummary(id));
+
+        var report = await _oem1.PostAsync($"{Projects}/reportfrompf", Upload("pf", pf, "Exported.osrtup"));
+        var text = await report.Content.ReadAsStringAsync();
+        Assert.True(report.StatusCode == HttpStatusCode.OK, text);
+        Assert.Contains("SDC35D", text);
+
+        var broken = await _oem1.PostAsync($"{Projects}/import", Upload("file", "not a zip"u8.ToArray(), "Broken.osrtup"));
+        Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
+    }
+
+    [Fact]
+    public async Task Family_ConvertsToNewerGeneration_CheckAndRefusals()
+    {
+        var pf = await ProductionFile("Family");
+        var converted = await _oem1.PostAsync($"/zenbevio/api/v1/family/multidriver?driverInfos={Gtin},3,1", Upload("prodFile", pf, "file.osrtup"));
+        var convertedFile = await converted.Content.ReadAsByteArrayAsync();
+        Assert.True(converted.StatusCode == HttpStatusCode.OK, System.Text.Encoding.UTF8.GetString(convertedFile));
+        Assert.Equal([$"{Gtin}/3/10"], await DriverSummary(await Import(convertedFile, "Converted.osrtup")));
+
+        var check = await _oem1.PostAsync($"/zenbevio/api/v1/family/check?gtin={Gtin}&fwVersion=3&hwVersion=1", Upload("prodFile", pf, "file.osrtup"));
+        Assert.True((bool)JToken.Parse(await check.Content.ReadAsStringAsync())["isValid"]!);
+
+        // A lower generation, and more drivers than the file holds.
+        var back = await _oem1.PostAsync($"/zenbevio/api/v1/family/check?gtin={Gtin}&fwVersion=2&hwVersion=1", Upload("prodFile", convertedFile, "file.osrtup"));
+        Assert.Equal(HttpStatusCode.NotFound, back.StatusCode);
+        var two = await _oem1.PostAsync($"/zenbevio/api/v1/family/multidriver?driverInfos={Gtin},3,1;{Gtin},2,1", Upload("prodFile", pf, "file.osrtup"));
+        Assert.Equal(HttpStatusCode.NotFound, two.StatusCode);
+    }
+
+    [Fact]
+    public async Task CopyFromDriver_TurnsReadbackIntoProductionFile()
+    {
+        var dd = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "xml", "sdc35d_as.xml"))
+            .Replace("""<Scale Min="1" Max="254" Default="1" />""", """<Scale Min="1" Max="254" Default="1" SetValue="42" />""")
+            .Replace("""<Mode Name="Standard" />""", """<Mode Name="Standard" Features="da" />""");
+        var raw = new MemoryStream();
+        using (var package = System.IO.Packaging.Package.Open(raw, FileMode.Create))
+        {
+            var part = package.CreatePart(new Uri("/driverdata.raw", UriKind.Relative), "");
+            using var encrypted = fixture.App.Services.GetRequiredService<ICryptographyService>().Encrypt(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(dd)));
+            using var partStream = part.GetStream();
+            encrypted.CopyTo(partStream);
+        }
+
+        var copy = await _oem1.PostAsync($"{Projects}/copyfromdriver", Upload("pf", raw.ToArray(), "read.osrtur"));
+        var file = await copy.Content.ReadAsByteArrayAsync();
+        Assert.True(copy.StatusCode == HttpStatusCode.OK, System.Text.Encoding.UTF8.GetString(file));
+        Assert.Equal([$"{Gtin}/2/42"], await DriverSummary(await Import(file, "Copy.osrtup")));
+
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await _oem1.PostAsync($"{Projects}/copyfromdriver", Upload("pf", raw.ToArray(), "read.osrtup"))).StatusCode);
     }
 }

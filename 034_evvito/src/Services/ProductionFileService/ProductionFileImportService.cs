@@ -1,14 +1,137 @@
+using System.IO.Packaging;
+using System.Xml.Linq;
+using evvito.Services.CryptographyService.Contracts;
+using evvito.Services.DriverService;
+using evvito.Services.DriverService.Contracts;
 using evvito.Services.ProductionFileService.Contracts;
+using evvito.Services.ProjectService.Contracts;
+using evvito.Services.PropertyService.Contracts;
+using evvito.Utils;
 
 namespace evvito.Services.ProductionFileService;
 
 /// <summary>
-/// Not written yet (issue 9 covers project management only): importing fails, so the import
-/// endpoints answer with their error status.
+/// Imports a production file (.osrtup, as ProductionFileGeneratorService writes it) as a new
+/// project: each ECGDescription is converted to a feature file and added as a driver, with its
+/// values, multiplicity and the file's options; the file's master and service keys are kept for
+/// the caller. A temporary project (for a report or a family conversion) takes drivers that are no
+/// longer supported; any other import refuses them.
 /// </summary>
-public class ProductionFileImportService : IProductionFileImportService
+public class ProductionFileImportService : ImportBase, IProductionFileImportService
 {
-    public long ImportPf(string fileName, Stream stream, string owner, bool temporary) => throw new NotImplementedException();
+    private readonly IProjectDriversService _projectDriversService;
+    private readonly ICryptographyService _cryptograpyService;
+    private readonly IDDf2FFServiceClient _DDf2FFServiceClient;
+    private readonly ILedModuleStoreClient _ledModuleStoreClient;
+
+    public ProductionFileImportService(IProjectInfoService projectInfoService,
+        IProjectDriversService projectDriversService,
+        ICryptographyService cryptograpyService,
+        IDDf2FFServiceClient DDf2FFServiceClient,
+        IPropertyService propertyService,
+        ILedModuleStoreClient ledModuleStoreClient,
+        ILogger<ProductionFileImportService> logger)
+        : base(projectInfoService, propertyService, logger)
+    {
+        _projectDriversService = projectDriversService;
+        _cryptograpyService = cryptograpyService;
+        _DDf2FFServiceClient = DDf2FFServiceClient;
+        _ledModuleStoreClient = ledModuleStoreClient;
+    }
+
     public string MasterKey { get; private set; }
     public string ServiceKey { get; private set; }
+
+    public long ImportPf(string fileName, Stream stream, string owner, bool temporary)
+    {
+        var luminaire = ExtractXml(stream).Root;
+        var metaData = luminaire.Element("MetaData");
+        var ecgs = luminaire.Element("ECGDescriptions")?.Elements("ECGDescription").ToList();
+        if (metaData == null || ecgs == null || ecgs.Count == 0)
+        {
+            throw new ProductionFileInvalidException("The production file holds no driver.");
+        }
+        MasterKey = metaData.Element("OEM")?.Attribute("code")?.Value;
+        ServiceKey = metaData.Element("ServiceKey")?.Attribute("code")?.Value;
+
+        // All drivers are converted and checked before the project is created, so an invalid file
+        // creates no project.
+        var featureFiles = ecgs.Select(ecg => HandleInvalidLedModuleId(_DDf2FFServiceClient.ConvertDDFile2FeatureFile(ecg.ToString()), DoesLedModuleExist)).ToList();
+        if (!temporary)
+        {
+            foreach (var info in featureFiles.Select(_projectDriversService.GetDriverDDInfo))
+            {
+                if (!_projectDriversService.CheckIfDriverIsSupported(info))
+                {
+                    throw new DriverXmlNotFoundException(info.Gtin, info.FwVersion, info.HwVersion);
+                }
+            }
+        }
+
+        var projectId = CreateProject(fileName, owner, metaData.Element("Customer")?.Value ?? "");
+        var driverIds = new List<long>();
+        for (var i = 0; i < featureFiles.Count; i++)
+        {
+            var driverId = _projectDriversService.AddDriverFromFile(projectId, featureFiles[i]);
+            UpdateLedModuleId(_propertyService, projectId, driverId);
+            var multiplicity = int.TryParse(ecgs[i].Element("MetaData")?.Element("Multiplicity")?.Value, out var count) ? count : 1;
+            if (multiplicity > 1)
+            {
+                _projectDriversService.SetDriverMultiplicity(projectId, driverId, multiplicity);
+            }
+            driverIds.Add(driverId);
+        }
+
+        var options = _projectInfoService.GetPfOptions(projectId);
+        options.LockSetup = IsTrue(metaData, "LockSettings");
+        options.Verify = IsTrue(metaData, "VerifyParameters");
+        options.SingleProgramming = IsTrue(metaData, "IsEnableSingleProgramming");
+        options.DisableFamilyProgramming = metaData.Element("FamilyProgramming")?.Value.ToLower() == "false";
+        options.ProgramAs = metaData.Element("Role")?.Value.ToUpper() == "S" ? "slave" : "master";
+        var rework = metaData.Element("Rework")?.Attribute("code")?.Value;
+        if (rework != null)
+        {
+            options.ReworkKey = rework.StartsWith("0x") ? Convert.ToInt64(rework, 16).ToString() : rework;
+            options.IsProtected = metaData.Element("Rework").Attribute("selected")?.Value.ToLower() == "true";
+        }
+        _projectInfoService.UpdatePfOptions(projectId, options);
+
+        SetGeoLocationFromImport(projectId, driverIds[0]);
+        return projectId;
+    }
+
+    private static bool IsTrue(XElement metaData, string name) => metaData.Element(name)?.Value.ToLower() == "true";
+
+    private XDocument ExtractXml(Stream stream)
+    {
+        try
+        {
+            using var package = Package.Open(stream, FileMode.Open, FileAccess.Read);
+            var uri = PackUriHelper.CreatePartUri(new Uri("LuminarieProductionV4.xml", UriKind.Relative));
+            using var entryStream = package.GetPart(uri).GetStream();
+            using var decryptedStream = _cryptograpyService.Decrypt(entryStream);
+            decryptedStream.Seek(0, SeekOrigin.Begin);
+            return XDocument.Load(decryptedStream);
+        }
+        catch (Exception e)
+        {
+            throw new ProductionFileInvalidException("The production file cannot be read.", e);
+        }
+    }
+
+    private bool DoesLedModuleExist(long ledModuleId)
+    {
+        if (ledModuleId == 0)
+        {
+            return false;
+        }
+        try
+        {
+            return _ledModuleStoreClient.Api.ModulesApi.GetModule(ledModuleId, null) != null;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
 }
