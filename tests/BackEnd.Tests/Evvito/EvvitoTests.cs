@@ -259,6 +259,21 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         return await _oem1.GetByteArrayAsync($"{Projects}/{id}/productionfile?downloadId={downloadId}");
     }
 
+    static string SampleDd => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "xml", "sdc35d_as.xml"));
+
+    /// <summary>A package holding one part, the XML encrypted as evvito encrypts it.</summary>
+    byte[] Pack(string partName, string xml)
+    {
+        var file = new MemoryStream();
+        using (var package = System.IO.Packaging.Package.Open(file, FileMode.Create))
+        {
+            using var encrypted = fixture.App.Services.GetRequiredService<ICryptographyService>().Encrypt(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
+            using var partStream = package.CreatePart(new Uri("/" + partName, UriKind.Relative), "").GetStream();
+            encrypted.CopyTo(partStream);
+        }
+        return file.ToArray();
+    }
+
     async Task<long> Import(byte[] file, string name)
     {
         var response = await _oem1.PostAsync($"{Projects}/import", Upload("file", file, name));
@@ -299,6 +314,10 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
 
         var broken = await _oem1.PostAsync($"{Projects}/import", Upload("file", "not a zip"u8.ToArray(), "Broken.osrtup"));
         Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
+        // A driver the store does not support is refused by an import, not by a report.
+        var unknown = Pack("LuminarieProductionV4.xml", $"<LuminaireDescription><MetaData /><ECGDescriptions>{SampleDd.Replace(Gtin, "4052899999999")}</ECGDescriptions></LuminaireDescription>");
+        Assert.Equal(HttpStatusCode.BadRequest, (await _oem1.PostAsync($"{Projects}/import", Upload("file", unknown, "Unknown.osrtup"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _oem1.PostAsync($"{Projects}/reportfrompf", Upload("pf", unknown, "Unknown.osrtup"))).StatusCode);
     }
 
     [Fact]
@@ -323,23 +342,42 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     [Fact]
     public async Task CopyFromDriver_TurnsReadbackIntoProductionFile()
     {
-        var dd = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "xml", "sdc35d_as.xml"))
+        var dd = SampleDd
             .Replace("""<Scale Min="1" Max="254" Default="1" />""", """<Scale Min="1" Max="254" Default="1" SetValue="42" />""")
             .Replace("""<Mode Name="Standard" />""", """<Mode Name="Standard" Features="da" />""");
-        var raw = new MemoryStream();
-        using (var package = System.IO.Packaging.Package.Open(raw, FileMode.Create))
-        {
-            var part = package.CreatePart(new Uri("/driverdata.raw", UriKind.Relative), "");
-            using var encrypted = fixture.App.Services.GetRequiredService<ICryptographyService>().Encrypt(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(dd)));
-            using var partStream = part.GetStream();
-            encrypted.CopyTo(partStream);
-        }
-
-        var copy = await _oem1.PostAsync($"{Projects}/copyfromdriver", Upload("pf", raw.ToArray(), "read.osrtur"));
+        var raw = Pack("driverdata.raw", dd);
+        var copy = await _oem1.PostAsync($"{Projects}/copyfromdriver", Upload("pf", raw, "read.osrtur"));
         var file = await copy.Content.ReadAsByteArrayAsync();
         Assert.True(copy.StatusCode == HttpStatusCode.OK, System.Text.Encoding.UTF8.GetString(file));
         Assert.Equal([$"{Gtin}/2/42"], await DriverSummary(await Import(file, "Copy.osrtup")));
 
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await _oem1.PostAsync($"{Projects}/copyfromdriver", Upload("pf", raw.ToArray(), "read.osrtup"))).StatusCode);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await _oem1.PostAsync($"{Projects}/copyfromdriver", Upload("pf", raw, "read.osrtup"))).StatusCode);
+    }
+
+    [Fact]
+    public void DriverInfoExtractor_InstancesSwitchesPermissions_NonXmlGivesNoMetaData()
+    {
+        var extractor = new DriverInfoExtractor();
+        extractor.Load("""
+            <ECGDescription><MetaData><GTIN>1</GTIN><FW_Major>4</FW_Major><InterfaceType>DALI-2</InterfaceType><InterfaceType>NFC</InterfaceType></MetaData>
+            <Features><Feature Name="dim" Properties="dim.level,dim.mode" MappingType="7" /></Features>
+            <SubDevices><SubDevice PgmName="DIM" Name="dim">
+              <Property PgmName="DIM:Level" Name="dim.level"><Format><Scale Instance="0" Default="1" SetValue="5" /><Scale Instance="1" Default="2" /></Format></Property>
+              <Property PgmName="DIM:Mode" Name="dim.mode"><Format><EnumValues Default="1"><EnumValue Value="0" Label="Off" /><EnumValue Value="1" Label="On" /></EnumValues></Format></Property>
+            </SubDevice></SubDevices>
+            <OperatingModes><Mode Name="A" Features="dim"><Setting Ref="Bank1:Op" Value="1" /><Setting Ref="dim.mode" Value="0" /></Mode>
+              <Mode Name="B" Active="true"><Setting Ref="Bank1:Op" Value="2" /></Mode></OperatingModes>
+            <Permissions><PermW Value="3">Dimming</PermW></Permissions></ECGDescription>
+            """);
+        Assert.Equal(("1", "4", "DALI-2,NFC"), (extractor.MetaData.Gtin, extractor.MetaData.FwVersion, extractor.MetaData.InterfaceType));
+        Assert.Equal("7", extractor.Features.Single().MappingType);
+        Assert.Equal(["dim.level_0=5@DIM:Level", "dim.level_1=2@DIM:Level", "dim.mode=1@DIM:Mode"], extractor.Properties.Select(p => $"{p.Info.Name}={p.ProgrammingValue}@{p.MappedElement}"));
+        Assert.Equal(["A|Bank1:Op=1;dim.mode=0|dim", "B|Bank1:Op=2|"], extractor.OperatingModes.Select(m => $"{m.Name}|{m.ValuesSet}|{m.FeatureSet}"));
+        // The active mode gives the switch its value; a setting of a property is no switch.
+        Assert.Equal(("Bank1:Op", "2"), (extractor.Switches.Single().Name, extractor.Switches.Single().Value));
+        Assert.Equal(("Dimming", 3), (extractor.Permissions.Single().Name, extractor.Permissions.Single().BitIndex));
+
+        extractor.Load("not xml");
+        Assert.Null(extractor.MetaData);
     }
 }

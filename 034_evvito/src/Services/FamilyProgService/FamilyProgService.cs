@@ -187,9 +187,11 @@ public class FamilyProgService : IFamilyProgService
             // An enum value the new driver lacks takes the nearest value it has.
             var values = property.EnumValue.AvailableValues;
             var match = values.FirstOrDefault(v => v.Value == old.ProgrammingValue);
-            if (match == null && long.TryParse(old.ProgrammingValue, out var oldValue))
+            if (match == null)
             {
-                match = values.Where(v => long.TryParse(v.Value, out _)).OrderBy(v => Math.Abs(long.Parse(v.Value) - oldValue)).FirstOrDefault();
+                match = long.TryParse(old.ProgrammingValue, out var oldValue)
+                    ? values.Where(v => long.TryParse(v.Value, out _)).OrderBy(v => Math.Abs(long.Parse(v.Value) - oldValue)).FirstOrDefault()
+                    : null;
                 messages.Add(match == null ? new FamilyEnumValueNoMatch(old.Info.Name, old.Value) : new FamilyEnumValueBestMatch(old.Info.Name, old.Value, match.Label));
             }
             if (match != null)
