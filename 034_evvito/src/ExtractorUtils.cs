@@ -13,7 +13,12 @@ public static class ExtractorUtils
 
     public static long GetLongAttributeOrDefault(XElement element, string name, long defaultValue)
     {
+        // Keys are written in hex ("0x000000FF") into production files.
         var value = element?.Attribute(name)?.Value;
+        if (value != null && value.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+        {
+            return long.TryParse(value[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var hex) ? hex : defaultValue;
+        }
         return value != null && long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : defaultValue;
     }
 

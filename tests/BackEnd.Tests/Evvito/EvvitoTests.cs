@@ -253,6 +253,7 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         var driverId = await (await AddStoreDriver(id, "2")).Content.ReadAsStringAsync();
         var patch = await _oem1.PatchAsync($"{Drivers}/{driverId}/namedproperties?projectId={id}", Json("""[{"name":"da.minlevel","value":"10"}]"""));
         Assert.Equal(HttpStatusCode.OK, patch.StatusCode);
+        await _oem1.PutAsync($"{Projects}/{id}/options", Json("""{"singleProgramming":false,"programAs":"slave","verify":true}"""));
         var generate = await _oem1.GetAsync($"{Projects}/{id}/generate");
         var downloadId = await generate.Content.ReadAsStringAsync();
         Assert.True(generate.IsSuccessStatusCode, downloadId);
@@ -306,6 +307,8 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         var id = await Import(pf, "Imported.osrtup");
         Assert.Equal("Imported", (string)(await Get($"{Projects}/{id}"))["name"]!);
         Assert.Equal([$"{Gtin}/2/10"], await DriverSummary(id));
+        var options = await Get($"{Projects}/{id}/options");
+        Assert.Equal(("slave", true, false), ((string)options["programAs"]!, (bool)options["verify"]!, (bool)options["singleProgramming"]!));
 
         var report = await _oem1.PostAsync($"{Projects}/reportfrompf", Upload("pf", pf, "Exported.osrtup"));
         var text = await report.Content.ReadAsStringAsync();
@@ -363,6 +366,7 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
             <Features><Feature Name="dim" Properties="dim.level,dim.mode" MappingType="7" /></Features>
             <SubDevices><SubDevice PgmName="DIM" Name="dim">
               <Property PgmName="DIM:Level" Name="dim.level"><Format><Scale Instance="0" Default="1" SetValue="5" /><Scale Instance="1" Default="2" /></Format></Property>
+              <Property PgmName="MSK:MasterPwd" Name="key.mp"><Format><Scale Type="xsd:MSKPassword" Default="0x000000FF" /></Format></Property>
               <Property PgmName="DIM:Mode" Name="dim.mode"><Format><EnumValues Default="1"><EnumValue Value="0" Label="Off" /><EnumValue Value="1" Label="On" /></EnumValues></Format></Property>
             </SubDevice></SubDevices>
             <OperatingModes><Mode Name="A" Features="dim"><Setting Ref="Bank1:Op" Value="1" /><Setting Ref="dim.mode" Value="0" /></Mode>
@@ -371,7 +375,7 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
             """);
         Assert.Equal(("1", "4", "DALI-2,NFC"), (extractor.MetaData.Gtin, extractor.MetaData.FwVersion, extractor.MetaData.InterfaceType));
         Assert.Equal("7", extractor.Features.Single().MappingType);
-        Assert.Equal(["dim.level_0=5@DIM:Level", "dim.level_1=2@DIM:Level", "dim.mode=1@DIM:Mode"], extractor.Properties.Select(p => $"{p.Info.Name}={p.ProgrammingValue}@{p.MappedElement}"));
+        Assert.Equal(["dim.level_0=5@DIM:Level", "dim.level_1=2@DIM:Level", "key.mp=255@MSK:MasterPwd", "dim.mode=1@DIM:Mode"], extractor.Properties.Select(p => $"{p.Info.Name}={p.ProgrammingValue}@{p.MappedElement}"));
         Assert.Equal(["A|Bank1:Op=1;dim.mode=0|dim", "B|Bank1:Op=2|"], extractor.OperatingModes.Select(m => $"{m.Name}|{m.ValuesSet}|{m.FeatureSet}"));
         // The active mode gives the switch its value; a setting of a property is no switch.
         Assert.Equal(("Bank1:Op", "2"), (extractor.Switches.Single().Name, extractor.Switches.Single().Value));

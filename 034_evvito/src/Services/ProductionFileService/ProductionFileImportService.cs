@@ -82,25 +82,27 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
             driverIds.Add(driverId);
         }
 
+        // Options the file does not name keep their defaults.
         var options = _projectInfoService.GetPfOptions(projectId);
-        options.LockSetup = IsTrue(metaData, "LockSettings");
-        options.Verify = IsTrue(metaData, "VerifyParameters");
-        options.SingleProgramming = IsTrue(metaData, "IsEnableSingleProgramming");
-        options.DisableFamilyProgramming = metaData.Element("FamilyProgramming")?.Value.ToLower() == "false";
-        options.ProgramAs = metaData.Element("Role")?.Value.ToUpper() == "S" ? "slave" : "master";
-        var rework = metaData.Element("Rework")?.Attribute("code")?.Value;
-        if (rework != null)
+        bool Flag(string name, bool current) => bool.TryParse(metaData.Element(name)?.Value, out var value) ? value : current;
+        options.LockSetup = Flag("LockSettings", options.LockSetup);
+        options.Verify = Flag("VerifyParameters", options.Verify);
+        options.SingleProgramming = Flag("IsEnableSingleProgramming", options.SingleProgramming);
+        options.DisableFamilyProgramming = !Flag("FamilyProgramming", !options.DisableFamilyProgramming);
+        var role = metaData.Element("Role")?.Value.ToUpper();
+        options.ProgramAs = role == "S" ? "slave" : role == "M" ? "master" : options.ProgramAs;
+        var rework = metaData.Element("Rework");
+        if (rework?.Attribute("code") != null)
         {
-            options.ReworkKey = rework.StartsWith("0x") ? Convert.ToInt64(rework, 16).ToString() : rework;
-            options.IsProtected = metaData.Element("Rework").Attribute("selected")?.Value.ToLower() == "true";
+            var code = rework.Attribute("code").Value;
+            options.ReworkKey = code.StartsWith("0x") ? Convert.ToInt64(code, 16).ToString() : code;
+            options.IsProtected = bool.TryParse(rework.Attribute("selected")?.Value, out var selected) && selected;
         }
         _projectInfoService.UpdatePfOptions(projectId, options);
 
         SetGeoLocationFromImport(projectId, driverIds[0]);
         return projectId;
     }
-
-    private static bool IsTrue(XElement metaData, string name) => metaData.Element(name)?.Value.ToLower() == "true";
 
     private XDocument ExtractXml(Stream stream)
     {
