@@ -253,7 +253,7 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         var driverId = await (await AddStoreDriver(id, "2")).Content.ReadAsStringAsync();
         var patch = await _oem1.PatchAsync($"{Drivers}/{driverId}/namedproperties?projectId={id}", Json("""[{"name":"da.minlevel","value":"10"}]"""));
         Assert.Equal(HttpStatusCode.OK, patch.StatusCode);
-        await _oem1.PutAsync($"{Projects}/{id}/options", Json("""{"singleProgramming":false,"programAs":"slave","verify":true}"""));
+        await _oem1.PutAsync($"{Projects}/{id}/options", Json("""{"singleProgramming":false,"programAs":"slave","verify":true,"reworkKey":"12","isProtected":true}"""));
         var generate = await _oem1.GetAsync($"{Projects}/{id}/generate");
         var downloadId = await generate.Content.ReadAsStringAsync();
         Assert.True(generate.IsSuccessStatusCode, downloadId);
@@ -308,7 +308,8 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         Assert.Equal("Imported", (string)(await Get($"{Projects}/{id}"))["name"]!);
         Assert.Equal([$"{Gtin}/2/10"], await DriverSummary(id));
         var options = await Get($"{Projects}/{id}/options");
-        Assert.Equal(("slave", true, false), ((string)options["programAs"]!, (bool)options["verify"]!, (bool)options["singleProgramming"]!));
+        Assert.Equal(("slave", true, false, "12", true), ((string)options["programAs"]!, (bool)options["verify"]!, (bool)options["singleProgramming"]!,
+            (string)options["reworkKey"]!, (bool)options["isProtected"]!));
 
         var report = await _oem1.PostAsync($"{Projects}/reportfrompf", Upload("pf", pf, "Exported.osrtup"));
         var text = await report.Content.ReadAsStringAsync();

@@ -51,8 +51,8 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
         {
             throw new ProductionFileInvalidException("The production file holds no driver.");
         }
-        MasterKey = metaData.Element("OEM")?.Attribute("code")?.Value;
-        ServiceKey = metaData.Element("ServiceKey")?.Attribute("code")?.Value;
+        MasterKey = KeyValue(metaData.Element("OEM")?.Attribute("code")?.Value);
+        ServiceKey = KeyValue(metaData.Element("ServiceKey")?.Attribute("code")?.Value);
 
         // All drivers are converted and checked before the project is created, so an invalid file
         // creates no project.
@@ -94,14 +94,19 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
         var rework = metaData.Element("Rework");
         if (rework?.Attribute("code") != null)
         {
-            var code = rework.Attribute("code").Value;
-            options.ReworkKey = code.StartsWith("0x") ? Convert.ToInt64(code, 16).ToString() : code;
+            options.ReworkKey = KeyValue(rework.Attribute("code").Value);
             options.IsProtected = bool.TryParse(rework.Attribute("selected")?.Value, out var selected) && selected;
         }
         _projectInfoService.UpdatePfOptions(projectId, options);
 
         SetGeoLocationFromImport(projectId, driverIds[0]);
         return projectId;
+    }
+
+    /// <summary>A key as the file writes it ("0x000000FF" or decimal), as its property value (decimal).</summary>
+    private static string KeyValue(string code)
+    {
+        return code != null && code.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? Convert.ToInt64(code, 16).ToString() : code;
     }
 
     private XDocument ExtractXml(Stream stream)
