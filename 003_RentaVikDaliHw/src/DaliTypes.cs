@@ -41,7 +41,7 @@ namespace RentaVik.DaliHw
     }
 
     /// <summary>
-    /// Values are implicit, 0 to 4 in declaration order. Inserting or reordering members renumbers
+    /// Values are implicit, 0 to 5 in declaration order. Inserting or reordering members renumbers
     /// every later one. Unknown (0) is the value of an unset field.
     /// </summary>
     public enum EcgDetectionStatus
