@@ -911,7 +911,7 @@ namespace RentaVik.DaliHw
         /// count. MaxTimeout_ms of 0 means no time limit. When the limit passes, a TimeoutException
         /// is thrown.
         /// </summary>
-        public DaliAnswerData WaitForEcgConnected(byte address, int delayBetweenQueries_ms, int safeQueries, int MaxTimeout_ms = 0)
+        public DaliAnswerData WaitForEcgConnected(byte address, int delayBetweenQueries_ms = 100, int safeQueries = 4, int MaxTimeout_ms = 0)
         {
             DaliAnswerData query;
             var stillQueries = 0;

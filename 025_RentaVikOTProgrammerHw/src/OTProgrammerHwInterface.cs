@@ -302,7 +302,7 @@ namespace RentaVik.OTProgrammerHw
         }
 
         //20150319 added
-        public ushort WaitForOTDriverDetected(int delayBetweenQueries_ms, int safeQueries, int MaxWaitTime_ms = 0)
+        public ushort WaitForOTDriverDetected(int delayBetweenQueries_ms = 100, int safeQueries = 3, int MaxWaitTime_ms = 0)
         {
             int iSafeRun = 0;
             ushort modelID = 0;

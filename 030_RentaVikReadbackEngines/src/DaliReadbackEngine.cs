@@ -983,5 +983,14 @@ namespace RentaVik.ReadbackEngines {
         public void PrepareCancelToken() {
             haltRequestSource = new CancellationTokenSource();
         }
+
+        /// <summary>Barcodes are read by NFC readers only.</summary>
+        public string GetReadBarcode() {
+            throw new NotSupportedException();
+        }
+
+        public void ReadBarcodeBlocking(ProgrammingInterfaceBase PI) {
+            throw new NotSupportedException();
+        }
     }
 }

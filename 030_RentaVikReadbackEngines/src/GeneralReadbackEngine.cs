@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using RentaVik.Common;
 using RentaVik.DaliHw;
 using RentaVik.NfcHw;
-using RentaVik.OneToTenHw;
-using RentaVik.OtProgrammerHw;
+using OneToTenHW;
+using RentaVik.OTProgrammerHw;
 using RentaVik.ProgrammingCommon;
 using RentaVik.XmlData;
 

@@ -64,5 +64,26 @@ namespace RentaVik.ReadbackEngines
 
             return new EcgFullInfo(tagInfo.GTIN, 0, 0, (int)tagInfo.Fw_high, (int)tagInfo.Hw_high);
         }
+
+        /// <summary>Monitoring banks, and the luminaire GTIN, are read from NFC2 tags only.</summary>
+        public List<EcgMonitoringReadbackBlock> PerformMonitoringDataRead(TagInfoData tag)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void EditMonitorData(TagInfoData tag, byte bank, byte offset, int length, long newData)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void ResetMonitoringBank(TagInfoData tag, byte bank)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string ReadLuminaireGtin(TagInfoData tag)
+        {
+            return null;
+        }
     }
 }

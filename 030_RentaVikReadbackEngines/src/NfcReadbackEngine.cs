@@ -8,7 +8,7 @@ using RentaVik.Common;
 using RentaVik.NfcHw;
 using RentaVik.ProgrammingCommon;
 using RentaVik.XmlData;
-using MemoryBanks;
+using RentaVik.MemoryBanks;
 
 namespace RentaVik.ReadbackEngines
 {
@@ -819,6 +819,15 @@ namespace RentaVik.ReadbackEngines
         public void StartConnectedEcgReadback(byte address, bool skipMonitoring, bool disableThread)
         {
             StartConnectedEcgReadback(skipMonitoring, disableThread);
+        }
+
+        /// <summary>
+        /// A tag is read whole, through its TOC, so every bank asked for is in the result; the
+        /// bank list and readProperties are not used.
+        /// </summary>
+        public void StartConnectedEcgReadback(byte address, List<byte> banks, bool readProperties, bool disableThread)
+        {
+            StartConnectedEcgReadback(false, disableThread);
         }
 
         /// <summary>
