@@ -1,0 +1,58 @@
+using BackEnd.Tests.NfcHw;
+using RentaVik.NfcHw;
+using RentaVik.ProgrammingCommon;
+using RentaVik.ReadbackEngines;
+
+namespace BackEnd.Tests.ReadbackEngines;
+
+[Collection(NortavioReader.Name)]
+public class NfcReadbackTests
+{
+    static NfcSelretecInterface Reader(string test, byte[] memory)
+    {
+        NortavioReader.Use(test, new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x4321, firmware = "2.1.7",
+                                       tags = new[] { NortavioReader.Tag("E004010000000011", "ISO 15693", memory) } });
+        return new NfcSelretecInterface(ReaderPortType.Usb, 0x4321, "CPR30", 86, "2.1.7");
+    }
+
+    [Fact]
+    public void Nfc2ReadbackReadsTheBanksOfTheToc()
+    {
+        // Device ID (GTIN, firmware 3, hardware 2, two TOC entries, protected memory from 0x80),
+        // then a TOC of bank 0 (32 bytes at 0x80) and bank 0x1D (16 bytes at 0xA0).
+        byte[] memory = Enumerable.Range(0, 2048).Select(i => (byte)(i >= 0x80 && i < 0xB0 ? i * 3 : 0)).ToArray();
+        byte[] id = { 0x00, 0x03, 0xAF, 0x9E, 0x2C, 0x40, 3, 1, 2, 0, 2, 0, 0x00, 0x80, 0x00, 0x40, 0x00, 0x48 };
+        NFC2_HwInterface.AppendCrc(ref id, 18);
+        byte[] toc = { 0, 0x00, 1, 32, 0x00, 0x80, 0, 0x1D, 1, 16, 0x00, 0xA0 };
+        NFC2_HwInterface.AppendCrc(ref toc);
+        id.CopyTo(memory, 0);
+        toc.CopyTo(memory, 20);
+
+        var (engine, errors) = SerialReadbackTests.Engine(Reader("readback-nfc2", memory));
+        engine.StartReading(255, false, true);
+
+        var rb = engine.GetRawReadbackValues();
+        Assert.Empty(errors);
+        Assert.Equal(("NFC2", "15831280704", "3", "2"), (rb.Interface.Type, rb.Interface.Header.Gtin, rb.Interface.Header.Fw, rb.Interface.Header.Hw));
+        Assert.Equal(new[] { (0, memory[0x80..0xA0]), (1, memory[0xA0..0xB0]) }, rb.Interface.Toc.Select(t => (t.Index, t.DataBinary)));
+    }
+
+    [Fact]
+    public void Nfc1ReadbackReadsTheWholeTag()
+    {
+        // An NFC1 ECG (status byte 2) with the DALI bank 0 layout at 0x100; its device ID fails
+        // the NFC2 CRC.
+        byte[] memory = Enumerable.Range(0, 2048).Select(i => (byte)(i < 384 ? i * 5 + 1 : 0)).ToArray();
+        memory[2] = 1;
+        new byte[] { 0, 0, 0, 0, 0, 0x12, 0x34, 0x56, 0x78, 4, 2, 0, 0, 0, 0, 0, 0, 0x01, 0x02, 5, 0 }.CopyTo(memory, 0x100);
+
+        var (engine, errors) = SerialReadbackTests.Engine(Reader("readback-nfc1", memory));
+        engine.StartReading(255, false, true);
+
+        var rb = engine.GetRawReadbackValues();
+        Assert.Empty(errors);
+        Assert.Equal(("NFC1", "305419896", "4"), (rb.Interface.Type, rb.Interface.Header.Gtin, rb.Interface.Header.Fw));
+        Assert.Equal(memory[..384], Assert.Single(rb.Interface.Toc).DataBinary);
+        Assert.Equal("258", engine.ReadDriverInfo().SerialNumber);
+    }
+}

@@ -1,0 +1,82 @@
+using CalvarixStub;
+using ComboxStub;
+using RentaVik.Common;
+using RentaVik.ProgrammingCommon;
+using RentaVik.ReadbackEngines;
+using RentaVik.XmlData;
+
+namespace BackEnd.Tests.ReadbackEngines;
+
+// The readback jobs as the programs run them: the general engine picks the strategy for the
+// interface, reads on the caller's thread and hands on the result. Each test starts its stand-in
+// on its own ./COMn.
+[Collection("SerialHw")]
+public class SerialReadbackTests
+{
+    internal static (GeneralReadbackEngine engine, List<string> errors) Engine(ProgrammingInterfaceBase pi)
+    {
+        var engine = new GeneralReadbackEngine();
+        var errors = new List<string>();
+        engine.OnReadingCriticalError += (e, key) => errors.Add($"{e} {key}");
+        Assert.True(engine.ReadingStrategyFactory(pi));
+        return (engine, errors);
+    }
+
+    internal static ReadbackFormat Read(ProgrammingInterfaceBase pi)
+    {
+        var (engine, errors) = Engine(pi);
+        bool ok = false;
+        engine.OnReadingSuccessful += () => ok = true;
+        engine.StartReading(255, false, true);
+        Assert.Empty(errors);
+        Assert.True(ok);
+        return engine.GetRawReadbackValues();
+    }
+
+    [Fact]
+    public void OtReadbackDumpsTheDriverMemory()
+    {
+        using var box = ComboxEmulator.Start("COM81", modelId: 4321);
+        box.Memory[10] = 0x5A;      // the model ID is word 2
+        box.Memory[254] = 0xA5;
+
+        var rb = Read(new OtProgrammerInterface("COM81", "12"));
+
+        Assert.Equal(("OSRSER", "4321"), (rb.Interface.Type, rb.Interface.Header.Gtin));
+        Assert.Equal(Utils.ByteArrayToString(box.Memory[..255]), Assert.Single(rb.Interface.Mem).Data);
+        Assert.Equal(4321u, Engine(new OtProgrammerInterface("COM81", "12")).engine.ReadDriverInfo().ModelID);
+    }
+
+    [Fact]
+    public void OneToTenReadbackReadsTheBanksOfTheDriver()
+    {
+        using var prg = CalvarixEmulator.Start("COM82");
+        prg.OneToTen.Banks[1][5] = 0x42;
+        var pi = new CalvarixProgrammer110V("COM82", "16", "1");
+
+        var rb = Read(pi);
+
+        Assert.Equal(("INV2", "4000000000017"), (rb.Interface.Type, rb.Interface.Header.Gtin));
+        Assert.Equal(prg.OneToTen.Banks.Select(b => (b.Key, Utils.ByteArrayToString(b.Value))),
+                     rb.Interface.Data.Select(d => (d.Bank ?? -1, d.Data)));
+        var info = Engine(pi).engine.ReadDriverInfo();
+        Assert.Equal((4000000000017UL, "1001"), (info.GTIN, info.SerialNumber));
+    }
+
+    [Fact]
+    public void DaliReadbackReadsTheBanksPropertiesAndAddressOfTheGear()
+    {
+        using var prg = CalvarixEmulator.Start("COM83");
+        var gear = prg.Dali.Gears[0];
+        gear.Banks[1][5] = 0x42;
+        gear.MaxLevel = 200;
+
+        var rb = Read(new CalvarixProgrammerDali("COM83", "16", "1"));
+
+        Assert.Equal(("DALI", "4000000000024"), (rb.Interface.Type, rb.Interface.Header.Gtin));
+        Assert.Equal(gear.Banks.Select(b => (b.Key, Utils.ByteArrayToString(b.Value))),
+                     rb.Interface.Data.Where(d => d.Bank != null).Select(d => (d.Bank!.Value, d.Data)));
+        var props = rb.Interface.Data.Where(d => d.Property != null).ToDictionary(d => d.Property, d => d.Data);
+        Assert.Equal(("C8", "00"), (props["MaxLevel"], props["Address"]));
+    }
+}
