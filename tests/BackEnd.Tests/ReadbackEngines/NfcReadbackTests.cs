@@ -15,19 +15,33 @@ public class NfcReadbackTests
         return new NfcSelretecInterface(ReaderPortType.Usb, 0x4321, "CPR30", 86, "2.1.7");
     }
 
-    [Fact]
-    public void Nfc2ReadbackReadsTheBanksOfTheToc()
+    /// <summary>
+    /// An NFC2 ECG, switched off: device ID (GTIN, firmware 3, hardware 2, two TOC entries,
+    /// protected memory from 0x80, status register at 0x40, control registers at 0x48), then a TOC
+    /// of bank 0 (32 bytes at 0x80) and monitoring bank 28 (16 bytes at 0xA0).
+    /// </summary>
+    static byte[] Nfc2Memory()
     {
-        // Device ID (GTIN, firmware 3, hardware 2, two TOC entries, protected memory from 0x80),
-        // then a TOC of bank 0 (32 bytes at 0x80) and bank 0x1D (16 bytes at 0xA0).
         byte[] memory = Enumerable.Range(0, 2048).Select(i => (byte)(i >= 0x80 && i < 0xB0 ? i * 3 : 0)).ToArray();
         byte[] id = { 0x00, 0x03, 0xAF, 0x9E, 0x2C, 0x40, 3, 1, 2, 0, 2, 0, 0x00, 0x80, 0x00, 0x40, 0x00, 0x48 };
         NFC2_HwInterface.AppendCrc(ref id, 18);
-        byte[] toc = { 0, 0x00, 1, 32, 0x00, 0x80, 0, 0x1D, 1, 16, 0x00, 0xA0 };
+        byte[] toc = { 0, 0x00, 1, 32, 0x00, 0x80, 0, 28, 1, 16, 0x00, 0xA0 };
         NFC2_HwInterface.AppendCrc(ref toc);
+        byte[] status = { 0x00, 0x00 };
+        NFC2_HwInterface.AppendCrc(ref status);
+        byte[] control = { 0x80, 0, 0, 0x01, 0, 0, 0, 0, 0x00 };
+        NFC2_HwInterface.AppendCrc(ref control);
         id.CopyTo(memory, 0);
         toc.CopyTo(memory, 20);
+        status.CopyTo(memory, 0x40);
+        control.CopyTo(memory, 0x48);
+        return memory;
+    }
 
+    [Fact]
+    public void Nfc2ReadbackReadsTheBanksOfTheToc()
+    {
+        byte[] memory = Nfc2Memory();
         var (engine, errors) = SerialReadbackTests.Engine(Reader("readback-nfc2", memory));
         engine.StartReading(255, false, true);
 
@@ -35,6 +49,33 @@ public class NfcReadbackTests
         Assert.Empty(errors);
         Assert.Equal(("NFC2", "15831280704", "3", "2"), (rb.Interface.Type, rb.Interface.Header.Gtin, rb.Interface.Header.Fw, rb.Interface.Header.Hw));
         Assert.Equal(new[] { (0, memory[0x80..0xA0]), (1, memory[0xA0..0xB0]) }, rb.Interface.Toc.Select(t => (t.Index, t.DataBinary)));
+    }
+
+    [Fact]
+    public void Nfc2MonitoringBanksAreReadAndEdited()
+    {
+        byte[] memory = Nfc2Memory();
+        var (engine, errors) = SerialReadbackTests.Engine(Reader("monitoring-nfc2", memory));
+        List<EcgMonitoringReadbackBlock> result = null!;
+        using var finished = new AutoResetEvent(false);
+        engine.OnMonitoringDataUpdate += r => result = r;
+        engine.OnMonitoringThreadFinished += () => finished.Set();
+        List<EcgMonitoringReadbackBlock> Monitor()
+        {
+            engine.StartMonitoring(0, -1);
+            Assert.True(finished.WaitOne(30000));
+            return result;
+        }
+
+        // Each bank is shifted by its data offset: 2 for bank 0, 5 for bank 28.
+        var banks = Assert.Single(Monitor()).MonitoringRawData;
+        Assert.Equal(new[] { (0, new byte[2].Concat(memory[0x80..0xA0])), (28, new byte[5].Concat(memory[0xA0..0xB0])) },
+                     banks.Select(b => ((int)b.BankID, b.Data.AsEnumerable())));
+
+        // Offset 3 is the first byte of the bank; the value goes in most significant byte first.
+        engine.EditMonitoringData(0, 1, 3, 2, 0x1234);
+        Assert.Empty(errors);
+        Assert.Equal(new byte[] { 0x12, 0x34 }.Concat(memory[0xA2..0xB0]), Monitor()[0].MonitoringRawData[1].Data[5..]);
     }
 
     [Fact]

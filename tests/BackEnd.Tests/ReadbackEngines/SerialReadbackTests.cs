@@ -71,12 +71,17 @@ public class SerialReadbackTests
         gear.Banks[1][5] = 0x42;
         gear.MaxLevel = 200;
 
-        var rb = Read(new CalvarixProgrammerDali("COM83", "16", "1"));
+        byte[] luminaireGtin = { 0x03, 0xA3, 0x52, 0x94, 0x40, 0x05 };
+        luminaireGtin.CopyTo(gear.Banks[1], 3);
+        var pi = new CalvarixProgrammerDali("COM83", "16", "1");
+
+        var rb = Read(pi);
 
         Assert.Equal(("DALI", "4000000000024"), (rb.Interface.Type, rb.Interface.Header.Gtin));
         Assert.Equal(gear.Banks.Select(b => (b.Key, Utils.ByteArrayToString(b.Value))),
                      rb.Interface.Data.Where(d => d.Bank != null).Select(d => (d.Bank!.Value, d.Data)));
         var props = rb.Interface.Data.Where(d => d.Property != null).ToDictionary(d => d.Property, d => d.Data);
         Assert.Equal(("C8", "00"), (props["MaxLevel"], props["Address"]));
+        Assert.Equal("4000000000005", Engine(pi).engine.ReadLuminaireGtin());
     }
 }
