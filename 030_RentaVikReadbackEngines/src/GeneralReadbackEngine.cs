@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using RentaVik.Common;
 using RentaVik.DaliHw;
 using RentaVik.NfcHw;
-using OneToTenHW;
-using RentaVik.OTProgrammerHw;
 using RentaVik.ProgrammingCommon;
 using RentaVik.XmlData;
 

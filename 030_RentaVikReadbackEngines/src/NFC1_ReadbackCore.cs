@@ -120,7 +120,10 @@ namespace RentaVik.ReadbackEngines
             return new EcgIdentificationData(initializedTag);
         }
 
-        /// <summary>Monitoring banks, and the luminaire GTIN, are read from NFC2 tags only.</summary>
+        /// <summary>
+        /// Monitoring banks and the luminaire GTIN (memory bank 1) are found through the TOC of an
+        /// NFC2 tag; this generation has none.
+        /// </summary>
         public List<EcgMonitoringReadbackBlock> PerformMonitoringDataRead(TagInfoData tag)
         {
             throw new NotSupportedException();

@@ -65,7 +65,10 @@ namespace RentaVik.ReadbackEngines
             return new EcgFullInfo(tagInfo.GTIN, 0, 0, (int)tagInfo.Fw_high, (int)tagInfo.Hw_high);
         }
 
-        /// <summary>Monitoring banks, and the luminaire GTIN, are read from NFC2 tags only.</summary>
+        /// <summary>
+        /// Monitoring banks and the luminaire GTIN (memory bank 1) are found through the TOC of an
+        /// NFC2 tag; this generation has none.
+        /// </summary>
         public List<EcgMonitoringReadbackBlock> PerformMonitoringDataRead(TagInfoData tag)
         {
             throw new NotSupportedException();

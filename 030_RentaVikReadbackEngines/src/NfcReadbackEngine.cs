@@ -8,7 +8,6 @@ using RentaVik.Common;
 using RentaVik.NfcHw;
 using RentaVik.ProgrammingCommon;
 using RentaVik.XmlData;
-using RentaVik.MemoryBanks;
 
 namespace RentaVik.ReadbackEngines
 {
