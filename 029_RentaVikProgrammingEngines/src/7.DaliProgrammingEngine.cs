@@ -256,6 +256,42 @@ namespace RentaVik.ProgrammingEngines
             return ScanForConnectedDrivers(pi);
         }
 
+        /// <summary>
+        /// Opens the interface, powers the bus, reads memory bank 0 of every addressed driver and
+        /// closes it again. Null when the interface cannot be opened.
+        /// </summary>
+        private List<EcgInformation> ScanForConnectedDrivers(ProgrammingInterfaceBase pi)
+        {
+            DaliHwInterface dMagic = pi is CalvarixProgrammerDali
+                ? new CalvarixProgrammerDaliInterface(haltRequest.Token, false)
+                : new MagicHardwareInterface(haltRequest.Token, false);
+            try
+            {
+                dMagic.Open(pi.ID, (pi as ProgrammingInterfaceDaliBase)?.SerialNumber);
+                dMagic.CheckAndPowerOn();
+                return dMagic.ScanAddressedEcgsAndReadMB0().Values.Where(mb0 => mb0 != null)
+                    .Select(mb0 => new EcgInformation(mb0.GTIN, mb0.Fw_high, mb0.Hw_high) { SerialNumber = mb0.SerialNumber })
+                    .ToList();
+            }
+            catch (Exception ex)
+            {
+                Log(this.ToString(), LogMessageSeverity.Critical, LogDestination.Log, "Cannot scan the DALI bus. Exception: " + ex.Message);
+                return null;
+            }
+            finally
+            {
+                try
+                {
+                    dMagic.SwitchPowerOff();
+                    dMagic.Close();
+                }
+                catch (Exception e)
+                {
+                    Utils.ConsoleOut("Cannot close the DALI Magic. Exception: " + e.Message);
+                }
+            }
+        }
+
         public void UpdateProductionFileData(string dataId, string value, int instance)
         {
             if(DataInUseReference != null)

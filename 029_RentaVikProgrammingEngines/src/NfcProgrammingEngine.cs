@@ -1,4 +1,3 @@
-using Syrovio.Tools._3DimProtocol.Encryption;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -141,6 +140,9 @@ namespace RentaVik.ProgrammingEngines
                 HaltProgrammingSource.Cancel();
         }
 
+        // NFC tags are read one at a time by the reader, so there is no bus to scan.
+        public List<EcgInformation> ScanForECGs(ProgrammingInterfaceBase pi) => null;
+
         /// <summary>
         /// Runs one NFC session: connect, then repeat detect, choose core, program and wait for
         /// removal until halted or an error occurs, then always clean up and raise
@@ -263,6 +265,7 @@ namespace RentaVik.ProgrammingEngines
                     // A generic tag is first read as NFC2; if its identification can't be read,
                     // NFC1 is tried, and if that fails too, the session ends.
                     case NfcHw.NfcTagType.Nfc2_GenericTag:
+                    case NfcHw.NfcTagType.ST_ST25DVC: case NfcHw.NfcTagType.FuDan_P04V: case NfcHw.NfcTagType.FuDan_T083V: case NfcHw.NfcTagType.Infineon_NLM001:
                     {
                         bool coreSelected = false;
                         NfcHw.NFC2_HwInterface nfc2HW_IF = new NfcHw.NFC2_HwInterface(IF);
