@@ -1,0 +1,53 @@
+using ComboxStub;
+using RentaVik.ProgrammingCommon;
+using RentaVik.ProgrammingEngines;
+using RentaVik.XmlData;
+
+namespace BackEnd.Tests.ProgrammingEngines;
+
+[Collection("SerialHw")]
+public class OTProgrammingEngineTests
+{
+    // One OT driver (model 1234), little-endian: its serial number at bytes 4-7, a 16-bit current at byte 16.
+    private const string Luminaire = """
+        <LuminaireDescription Version="4">
+          <MetaData><LuminaireName>OT</LuminaireName></MetaData>
+          <ECGDescriptions>
+            <ECGDescription Programming="true">
+              <MetaData><ModelID>1234</ModelID><GTIN>4052899000001</GTIN><InterfaceType BoxQty="0">OSRSER</InterfaceType></MetaData>
+              <SubDevices>
+                <SubDevice PgmName="MODELINFO-0" Programming="false">
+                  <Property AccessType="R" PgmName="MODELINFO-0:SerialNumber">
+                    <Allocation Interface="OSRSER" Instance="0" NetworkByteOrder="false"><MemAddress Bank="0" Bit="0" Byte="4" /><Size BitCount="0" ByteCount="4" /></Allocation>
+                    <Format><Scale Instance="0" SetValue="0" Type="xsd:unsignedInt" /></Format>
+                  </Property>
+                </SubDevice>
+                <SubDevice PgmName="CFG-0" Programming="true">
+                  <Property AccessType="RW" PgmName="CFG-0:Current">
+                    <Allocation Interface="OSRSER" Instance="0" NetworkByteOrder="false"><MemAddress Bank="0" Bit="0" Byte="16" /><Size BitCount="0" ByteCount="2" /></Allocation>
+                    <Format><Scale Instance="0" SetValue="700" Type="xsd:unsignedShort" /></Format>
+                  </Property>
+                </SubDevice>
+              </SubDevices>
+            </ECGDescription>
+          </ECGDescriptions>
+        </LuminaireDescription>
+        """;
+
+    [Fact]
+    public void ProgramsAndVerifiesTheComBoxDriver()
+    {
+        using var box = ComboxEmulator.Start("COM51", modelId: 1234);
+        new byte[] { 0x78, 0x56, 0x34, 0x12 }.CopyTo(box.Memory, 4);
+        var engine = new GeneralProgrammingEngine();
+        var programmed = new List<ProgrammedEcgData>();
+        engine.OnProgrammedSerialsUpdate += programmed.AddRange;
+        var options = new ProgrammingTaskOption { SelectedPI = new OtProgrammerInterface("COM51", ""), VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+
+        Assert.True(engine.ProgrammingStrategyFactory(LuminaireDescriptionData.Decode(Luminaire), options));
+        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(LuminaireDescriptionData.Decode(Luminaire), options));
+
+        Assert.Equal(new byte[] { 0xBC, 0x02 }, box.Memory[16..18]);
+        Assert.Equal(("305419896", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
+    }
+}
