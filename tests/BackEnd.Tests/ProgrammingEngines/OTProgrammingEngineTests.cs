@@ -37,12 +37,12 @@ public class OTProgrammingEngineTests
     [Fact]
     public void ProgramsAndVerifiesTheComBoxDriver()
     {
-        using var box = ComboxEmulator.Start("COM51", modelId: 1234);
+        using var box = ComboxEmulator.Start("COM61", modelId: 1234);
         new byte[] { 0x78, 0x56, 0x34, 0x12 }.CopyTo(box.Memory, 4);
         var engine = new GeneralProgrammingEngine();
         var programmed = new List<ProgrammedEcgData>();
         engine.OnProgrammedSerialsUpdate += programmed.AddRange;
-        var options = new ProgrammingTaskOption { SelectedPI = new OtProgrammerInterface("COM51", ""), VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+        var options = new ProgrammingTaskOption { SelectedPI = new OtProgrammerInterface("COM61", ""), VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
 
         Assert.True(engine.ProgrammingStrategyFactory(LuminaireDescriptionData.Decode(Luminaire), options));
         Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(LuminaireDescriptionData.Decode(Luminaire), options));
