@@ -37,15 +37,16 @@ public class OTProgrammingEngineTests
     [Fact]
     public void ProgramsAndVerifiesTheComBoxDriver()
     {
-        using var box = ComboxEmulator.Start("COM61", modelId: 1234);
+        using var box = ComboxEmulator.Start("COM71", modelId: 1234);
         new byte[] { 0x78, 0x56, 0x34, 0x12 }.CopyTo(box.Memory, 4);
         var engine = new GeneralProgrammingEngine();
         var programmed = new List<ProgrammedEcgData>();
         engine.OnProgrammedSerialsUpdate += programmed.AddRange;
-        var options = new ProgrammingTaskOption { SelectedPI = new OtProgrammerInterface("COM61", ""), VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+        var options = new ProgrammingTaskOption { SelectedPI = new OtProgrammerInterface("COM71", ""), VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
 
-        Assert.True(engine.ProgrammingStrategyFactory(LuminaireDescriptionData.Decode(Luminaire), options));
-        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(LuminaireDescriptionData.Decode(Luminaire), options));
+        var luminaire = LuminaireDescriptionData.Decode(Luminaire);
+        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
+        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(luminaire, options));
 
         Assert.Equal(new byte[] { 0xBC, 0x02 }, box.Memory[16..18]);
         Assert.Equal(("305419896", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));

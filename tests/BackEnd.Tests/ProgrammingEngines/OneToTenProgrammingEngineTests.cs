@@ -32,15 +32,16 @@ public class OneToTenProgrammingEngineTests
     [Fact]
     public void ProgramsAndVerifiesThePrgMul2Driver()
     {
-        using var prg = CalvarixEmulator.Start("COM67");
+        using var prg = CalvarixEmulator.Start("COM72");
         prg.OneToTen.Banks[2] = MemoryBankImages.Blank(0x1F);
         var engine = new GeneralProgrammingEngine();
         var programmed = new List<ProgrammedEcgData>();
         engine.OnProgrammedSerialsUpdate += programmed.AddRange;
-        var options = new ProgrammingTaskOption { SelectedPI = new CalvarixProgrammer110V("COM67", "", ""), VerifyProgramming = true, SingleProgramming = true };
+        var options = new ProgrammingTaskOption { SelectedPI = new CalvarixProgrammer110V("COM72", "", ""), VerifyProgramming = true, SingleProgramming = true };
 
-        Assert.True(engine.ProgrammingStrategyFactory(LuminaireDescriptionData.Decode(Luminaire), options));
-        Assert.Equal(ProgrammingErrorsEnum.PGM_SUCCESSFUL, engine.StartProgramming(LuminaireDescriptionData.Decode(Luminaire), options));
+        var luminaire = LuminaireDescriptionData.Decode(Luminaire);
+        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
+        Assert.Equal(ProgrammingErrorsEnum.PGM_SUCCESSFUL, engine.StartProgramming(luminaire, options));
 
         Assert.Equal(new byte[] { 0x55, 0xFF, 0x02, 0xBC }, prg.OneToTen.Banks[2][2..6]);
         Assert.Equal(("1001", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
