@@ -1,0 +1,79 @@
+using BackEnd.Tests.NfcHw;
+using RentaVik.NfcHw;
+using RentaVik.ProgrammingCommon;
+using RentaVik.ProgrammingEngines;
+using RentaVik.XmlData;
+
+namespace BackEnd.Tests.ProgrammingEngines;
+
+[Collection(NortavioReader.Name)]
+public class NfcProgrammingEngineTests
+{
+    // An NFC2 driver (GTIN 4000000000031, firmware 1, hardware 1): a 16-bit value at byte 4 of bank 1.
+    private const string Luminaire = """
+        <LuminaireDescription Version="4">
+          <MetaData><LuminaireName>NFC</LuminaireName><OEM code="0" toBeProgrammed="false" LockPartial="false" Type="0" /></MetaData>
+          <ECGDescriptions>
+            <ECGDescription Programming="true">
+              <MetaData><FW_Major>1</FW_Major><GTIN>4000000000031</GTIN><HW_Major>1</HW_Major><InterfaceType BoxQty="0">NFC</InterfaceType></MetaData>
+              <SubDevices>
+                <SubDevice PgmName="CFG-0" Programming="true">
+                  <Property AccessType="RW" PgmName="CFG-0:Current">
+                    <Allocation Interface="NFC" Instance="0" NetworkByteOrder="true"><MemAddress Bank="1" Bit="0" Byte="4" /><Size BitCount="0" ByteCount="2" /></Allocation>
+                    <Format><Scale Instance="0" SetValue="700" Type="xsd:unsignedShort" /></Format>
+                  </Property>
+                </SubDevice>
+                <SubDevice PgmName="MSK-0" Programming="false">
+                  <Property AccessType="RW" PgmName="MSK-0:MasterPwd"><Format><Scale Instance="0" SetValue="0" Type="xsd:MSKPassword" /></Format></Property>
+                  <Property AccessType="RW" PgmName="MSK-0:ServicePwd"><Format><Scale Instance="0" SetValue="0" Type="xsd:MSKPassword" /></Format></Property>
+                </SubDevice>
+              </SubDevices>
+            </ECGDescription>
+          </ECGDescriptions>
+        </LuminaireDescription>
+        """;
+
+    /// <summary>
+    /// NFC2 layout: device ID (TOC of banks 0, 1 and 27 (MSK, no passwords), status and control registers, nothing
+    /// password-protected below 0x400), bank 0 at 0x80 with GTIN, firmware, serial 4242 and hardware.
+    /// </summary>
+    private static byte[] Nfc2Memory()
+    {
+        byte[] memory = new byte[2048];
+        byte[] id = { 0x03, 0xA3, 0x52, 0x94, 0x40, 0x1F, 1, 0, 1, 0, 3, 0, 0x04, 0x00, 0x00, 0x40, 0x00, 0x48 };
+        byte[] toc = { 0, 0, 1, 32, 0x00, 0x80, 0, 1, 1, 16, 0x00, 0xA0, 0, 27, 1, 32, 0x00, 0xC0 };
+        byte[] status = { 0x00, 0x00 }, control = { 0x80, 0, 0, 0x01, 0, 0, 0, 0, 0x00 };
+        foreach (var (data, at) in new[] { (id, 0), (toc, 20), (status, 0x40), (control, 0x48) })
+        {
+            byte[] withCrc = data;
+            NFC2_HwInterface.AppendCrc(ref withCrc);
+            withCrc.CopyTo(memory, at);
+        }
+        byte[] bank0 = { 0, 0x03, 0xA3, 0x52, 0x94, 0x40, 0x1F, 1, 0, 0, 0, 0, 0, 0, 0, 0x10, 0x92, 1, 0 };
+        bank0.CopyTo(memory, 0x80);
+        return memory;
+    }
+
+    [Fact]
+    public void ProgramsAndVerifiesAVirtualNfc2Tag()
+    {
+        NortavioReader.Use("engine-nfc2", new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x1234, firmware = "2.1.7",
+            tags = new[] { NortavioReader.Tag("E004010000000031", "ISO 15693", Nfc2Memory()) } });
+        var engine = new GeneralProgrammingEngine();
+        var programmed = new List<ProgrammedEcgData>();
+        engine.OnProgrammedSerialsUpdate += programmed.AddRange;
+        var options = new ProgrammingTaskOption { SelectedPI = new NfcSelretecInterface(ReaderPortType.USB, 0x1234, "CPR30", 86, ""), VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+
+        var luminaire = LuminaireDescriptionData.Decode(Luminaire);
+        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
+        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(luminaire, options));
+
+        Assert.Equal(("4242", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
+        // Read back through a reader of its own: the bank 1 value, network byte order.
+        var nfc = new NFC2_HwInterface();
+        Assert.True(nfc.ConnectReader(((NfcSelretecInterface)options.SelectedPI).ConnectionDetails));
+        nfc.ConfigureReader();
+        var tag = Assert.Single(nfc.WaitForDetectedEcgs(1, CancellationToken.None, null, null));
+        Assert.Equal(new byte[] { 0x02, 0xBC, 0, 0 }, nfc.ReadBlocks(tag, 0xA4 / 4, 1));
+    }
+}
