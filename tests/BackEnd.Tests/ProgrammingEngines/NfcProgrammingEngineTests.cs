@@ -54,11 +54,14 @@ public class NfcProgrammingEngineTests
         return memory;
     }
 
-    [Fact]
-    public void ProgramsAndVerifiesAVirtualNfc2Tag()
+    // A plain ISO15693 tag takes the M24 write path; a tag the inventory names by its chip (ST25DV) the multi-section one.
+    [Theory]
+    [InlineData("E004010000000031", "ISO 15693")]
+    [InlineData("E002260000000032", "ST ST25DV64KC")]
+    public void ProgramsAndVerifiesAVirtualNfc2Tag(string uid, string chip)
     {
-        NortavioReader.Use("engine-nfc2", new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x1234, firmware = "2.1.7",
-            tags = new[] { NortavioReader.Tag("E004010000000031", "ISO 15693", Nfc2Memory()) } });
+        NortavioReader.Use("engine-" + uid, new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x1234, firmware = "2.1.7",
+            tags = new[] { NortavioReader.Tag(uid, chip, Nfc2Memory()) } });
         var engine = new GeneralProgrammingEngine();
         var programmed = new List<ProgrammedEcgData>();
         engine.OnProgrammedSerialsUpdate += programmed.AddRange;
