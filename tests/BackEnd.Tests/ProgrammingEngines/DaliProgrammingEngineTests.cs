@@ -49,4 +49,17 @@ public class DaliProgrammingEngineTests
         Assert.Equal(200, prg.Dali.Gears[0].PowerOnLevel);
         Assert.Equal(("1", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
     }
+
+    [Fact]
+    public void ScanFindsTheGearsOnTheBus()
+    {
+        using var prg = CalvarixEmulator.Start("COM74", daliGears: 2);
+        var engine = new GeneralProgrammingEngine();
+        var pi = new CalvarixProgrammerDali("COM74", "", "");
+        Assert.True(engine.ProgrammingStrategyFactory(LuminaireDescriptionData.Decode(Luminaire), new ProgrammingTaskOption { SelectedPI = pi }));
+
+        var found = engine.ScanForECGs(pi);
+
+        Assert.Equal(new[] { (4000000000024ul, 1ul), (4000000000024ul, 2ul) }, found.Select(e => (e.GTIN, e.SerialNumber)).OrderBy(e => e.Item2));
+    }
 }

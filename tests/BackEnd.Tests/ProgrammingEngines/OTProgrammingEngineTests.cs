@@ -9,7 +9,7 @@ namespace BackEnd.Tests.ProgrammingEngines;
 public class OTProgrammingEngineTests
 {
     // One OT driver (model 1234), little-endian: its serial number at bytes 4-7, a 16-bit current at byte 16.
-    private const string Luminaire = """
+    internal const string Luminaire = """
         <LuminaireDescription Version="4">
           <MetaData><LuminaireName>OT</LuminaireName></MetaData>
           <ECGDescriptions>
@@ -50,5 +50,18 @@ public class OTProgrammingEngineTests
 
         Assert.Equal(new byte[] { 0xBC, 0x02 }, box.Memory[16..18]);
         Assert.Equal(("305419896", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
+    }
+
+    [Fact]
+    public void ADriverOfAnotherModelIsNotWritten()
+    {
+        using var box = ComboxEmulator.Start("COM75", modelId: 999);
+        var engine = new GeneralProgrammingEngine();
+        var options = new ProgrammingTaskOption { SelectedPI = new OtProgrammerInterface("COM75", ""), SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+        var luminaire = LuminaireDescriptionData.Decode(Luminaire);
+
+        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
+        Assert.Equal(ProgrammingErrorsEnum.ERR_EcgModelIdMismatch, engine.StartProgramming(luminaire, options));
+        Assert.Equal(new byte[2], box.Memory[16..18]);
     }
 }
