@@ -369,18 +369,6 @@ namespace RentaVik.ProgrammingEngines
               break;
             }
 
-            // Read-back bytes are reversed into the order the expected data uses. Enum patterns
-            // are left as read, and so are unsigned ints whose scale type is "xsd:string" or
-            // "HexBytes".
-            if (propertyInUse.Allocations.First().NetworkByteOrder && propertyInUse.Format.GetFormatType() != FormatTypeEnum.EnumPattern)
-            {
-              if (!(propertyInUse.Format.GetFormatType() == FormatTypeEnum.UnsignedInt && (Common.Utils.StrCmp(propertyInUse.Format.Scale.First().Type, "xsd:string") || Common.Utils.StrCmp(propertyInUse.Format.Scale.First().Type, "HexBytes"))))
-              {
-                Array.Reverse(dataReceived);
-              }
-            }
-
-
             byte bytesToCheck = 0;
             byte[] dataToCheck = null;
 

@@ -8,7 +8,7 @@ namespace BackEnd.Tests.ProgrammingEngines;
 [Collection("SerialHw")]
 public class OTProgrammingEngineTests
 {
-    // One OT driver (model 1234), little-endian: its serial number at bytes 4-7, a 16-bit current at byte 16.
+    // One OT driver (model 1234): its serial number at bytes 4-7 (little-endian), a 16-bit current at byte 16 (network order).
     internal const string Luminaire = """
         <LuminaireDescription Version="4">
           <MetaData><LuminaireName>OT</LuminaireName></MetaData>
@@ -24,7 +24,7 @@ public class OTProgrammingEngineTests
                 </SubDevice>
                 <SubDevice PgmName="CFG-0" Programming="true">
                   <Property AccessType="RW" PgmName="CFG-0:Current">
-                    <Allocation Interface="OSRSER" Instance="0" NetworkByteOrder="false"><MemAddress Bank="0" Bit="0" Byte="16" /><Size BitCount="0" ByteCount="2" /></Allocation>
+                    <Allocation Interface="OSRSER" Instance="0" NetworkByteOrder="true"><MemAddress Bank="0" Bit="0" Byte="16" /><Size BitCount="0" ByteCount="2" /></Allocation>
                     <Format><Scale Instance="0" SetValue="700" Type="xsd:unsignedShort" /></Format>
                   </Property>
                 </SubDevice>
@@ -48,7 +48,7 @@ public class OTProgrammingEngineTests
         Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
         Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(luminaire, options));
 
-        Assert.Equal(new byte[] { 0xBC, 0x02 }, box.Memory[16..18]);
+        Assert.Equal(new byte[] { 0x02, 0xBC }, box.Memory[16..18]);
         Assert.Equal(("305419896", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
     }
 
