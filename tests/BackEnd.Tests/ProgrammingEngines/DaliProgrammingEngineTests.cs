@@ -62,4 +62,21 @@ public class DaliProgrammingEngineTests
 
         Assert.Equal(new[] { (4000000000024ul, 1ul), (4000000000024ul, 2ul) }, found.Select(e => (e.GTIN, e.SerialNumber)).OrderBy(e => e.Item2));
     }
+
+    // No hardware: the engine records the commands it would send as a CSV list.
+    [Fact]
+    public void SimulationWritesTheCommandList()
+    {
+        var engine = new GeneralProgrammingEngine();
+        var pi = new DaliSimulationInterface();
+        var options = new ProgrammingTaskOption { SelectedPI = pi, SingleProgramming = true };
+        var luminaire = LuminaireDescriptionData.Decode(Luminaire);
+
+        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
+        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(luminaire, options));
+
+        Assert.Contains("Write Memory (d:2),Programming MB 1", pi.OutputData);
+        Assert.Contains("Write Memory (d:188),Programming MB 1", pi.OutputData);
+        Assert.Contains("163,200,2,,,,,,,,,,,10,Set DTR 0,Programming DALI Properties", pi.OutputData);
+    }
 }
