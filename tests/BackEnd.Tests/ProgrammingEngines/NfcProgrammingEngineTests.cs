@@ -33,6 +33,36 @@ public class NfcProgrammingEngineTests
         </LuminaireDescription>
         """;
 
+    private static readonly NfcSelretecInterface Reader = new(ReaderPortType.USB, 0x1234, "CPR30", 86, "");
+
+    /// <summary>
+    /// One programming run of the engine, as the program starts it, on a reader carrying one tag.
+    /// </summary>
+    private static (ProgrammingErrorsEnum, List<ProgrammedEcgData>) Program(string luminaireXml, string uid, string chip, byte[] memory)
+    {
+        NortavioReader.Use("engine-" + uid, new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x1234, firmware = "2.1.7",
+            tags = new[] { NortavioReader.Tag(uid, chip, memory) } });
+        var engine = new GeneralProgrammingEngine();
+        var programmed = new List<ProgrammedEcgData>();
+        engine.OnProgrammedSerialsUpdate += programmed.AddRange;
+        var options = new ProgrammingTaskOption { SelectedPI = Reader, VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+        var luminaire = LuminaireDescriptionData.Decode(luminaireXml);
+        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
+        return (engine.StartProgramming(luminaire, options), programmed);
+    }
+
+    /// <summary>
+    /// Reads the tag back through a reader of its own.
+    /// </summary>
+    private static byte[] ReadBack(int address, int length)
+    {
+        var nfc = new NFC2_HwInterface();
+        Assert.True(nfc.ConnectReader(Reader.ConnectionDetails));
+        nfc.ConfigureReader();
+        var tag = Assert.Single(nfc.WaitForDetectedEcgs(1, CancellationToken.None, null, null));
+        return nfc.ReadByteAddress(tag, address, length)[..length];
+    }
+
     /// <summary>
     /// NFC2 layout: device ID (TOC of banks 0, 1 and 27 (MSK, no passwords), status and control registers, nothing
     /// password-protected below 0x400), bank 0 at 0x80 with GTIN, firmware, serial 4242 and hardware.
@@ -60,23 +90,34 @@ public class NfcProgrammingEngineTests
     [InlineData("E002260000000032", "ST ST25DV64KC")]
     public void ProgramsAndVerifiesAVirtualNfc2Tag(string uid, string chip)
     {
-        NortavioReader.Use("engine-" + uid, new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x1234, firmware = "2.1.7",
-            tags = new[] { NortavioReader.Tag(uid, chip, Nfc2Memory()) } });
-        var engine = new GeneralProgrammingEngine();
-        var programmed = new List<ProgrammedEcgData>();
-        engine.OnProgrammedSerialsUpdate += programmed.AddRange;
-        var options = new ProgrammingTaskOption { SelectedPI = new NfcSelretecInterface(ReaderPortType.USB, 0x1234, "CPR30", 86, ""), VerifyProgramming = true, SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+        var (result, programmed) = Program(Luminaire, uid, chip, Nfc2Memory());
 
-        var luminaire = LuminaireDescriptionData.Decode(Luminaire);
-        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
-        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(luminaire, options));
-
+        Assert.Equal(ProgrammingErrorsEnum.OK, result);
         Assert.Equal(("4242", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
-        // Read back through a reader of its own: the bank 1 value, network byte order.
-        var nfc = new NFC2_HwInterface();
-        Assert.True(nfc.ConnectReader(((NfcSelretecInterface)options.SelectedPI).ConnectionDetails));
-        nfc.ConfigureReader();
-        var tag = Assert.Single(nfc.WaitForDetectedEcgs(1, CancellationToken.None, null, null));
-        Assert.Equal(new byte[] { 0x02, 0xBC, 0, 0 }, nfc.ReadBlocks(tag, 0xA4 / 4, 1));
+        Assert.Equal(new byte[] { 0x02, 0xBC }, ReadBack(0xA4, 2));   // bank 1, network byte order
+    }
+
+    [Fact]
+    public void ProgramsAVirtualNfc1Tag()
+    {
+        // NFC1: status bytes 0-3 (driver off, first generation), identification at 0x100 (GTIN 3-8, serial 11-18).
+        byte[] memory = new byte[512];
+        new byte[] { 0, 0, 0, 0x03, 0xA3, 0x52, 0x94, 0x40, 0x1F, 1, 0, 0, 0, 0, 0, 0, 0, 0x10, 0x92, 1, 0 }.CopyTo(memory, 0x100);
+        memory.AsSpan(0x1C0, 0x20).Fill(0xFF);
+        // The OEM password banks an NFC1 file carries, at 0x1C0 and 0x1D0; blank (0xFF) on the tag, so unlocked.
+        string pwd(int n, int at) => $"""
+            <SubDevice PgmName="Pwd{n}-1" Programming="false">
+              <Property AccessType="RW" PgmName="Pwd{n}-1:EncryptedPassword"><Allocation Interface="NFC" Instance="0" NetworkByteOrder="true"><MemAddress Bank="0" Bit="0" Byte="{at}" /><Size BitCount="0" ByteCount="2" /></Allocation><Format><Scale Instance="0" SetValue="0" Type="xsd:unsignedShort" /></Format></Property>
+              <Property AccessType="R" PgmName="Pwd{n}-1:PwdStatusInfoCopy-PwdSet"><Allocation Interface="NFC" Instance="0" NetworkByteOrder="true"><MemAddress Bank="0" Bit="0" Byte="{at + 2}" /><Size BitCount="0" ByteCount="1" /></Allocation><Format><Scale Instance="0" SetValue="0" Type="xsd:unsignedByte" /></Format></Property>
+            </SubDevice>
+            """;
+        string luminaire = Luminaire.Replace("Bank=\"1\" Bit=\"0\" Byte=\"4\"", "Bank=\"0\" Bit=\"0\" Byte=\"64\"")
+            .Replace("</SubDevices>", pwd(1, 0x1C0) + pwd(2, 0x1D0) + "</SubDevices>");
+
+        var (result, programmed) = Program(luminaire, "E004010000000041", "ISO 15693", memory);
+
+        Assert.Equal(ProgrammingErrorsEnum.OK, result);
+        Assert.Equal(("4242", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
+        Assert.Equal(new byte[] { 0x02, 0xBC }, ReadBack(64, 2));   // a flat address on NFC1
     }
 }
