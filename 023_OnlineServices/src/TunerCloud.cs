@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Threading;
 using RentaVik.Common;
+using RentaVik.Importers;
+using RentaVik.ProgrammingCommon;
+using RentaVik.XmlData;
 
 namespace OnlineServices
 {
@@ -79,6 +83,29 @@ namespace OnlineServices
             InitInstance();
             Configuration.CloudEnabled = isEnable;
             WriteConfiguration(Configuration);
+        }
+
+        /// <summary>
+        /// The session of this run of the tool; evvito has no session route, so it is made here.
+        /// </summary>
+        public static string SessionID { get; private set; } = "";
+
+        public static void CreateUserSession()
+        {
+            InitInstance();
+            SessionID = Guid.NewGuid().ToString();
+        }
+
+        // evvito serves no route that takes programming data or programming results, nor one that
+        // hands out the on-prem family database: these calls send nothing and say so.
+        public static bool UploadProgrammingData(LuminaireDescriptionData luminaire) => false;
+
+        public static bool UploadProgrammingResult(ProgrammedEcgData result) => false;
+
+        public static DbUpdateResult CloudUpdateFamilyOnPremDatabase(string currentVersion, out byte[] database, CancellationTokenSource cancelSource = null)
+        {
+            database = null;
+            return DbUpdateResult.UpdateError;
         }
     }
 }

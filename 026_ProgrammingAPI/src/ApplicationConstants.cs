@@ -99,7 +99,17 @@ namespace ProgrammingAPI
             ReadingCanceledByUser = 1011,
             ReadingWaitingForOneEcg = 1012,
             ReadingInProgress = 1013,
-            ReadingDone = 1014
+            ReadingDone = 1014,
+
+            // The programming steps 026 reports from the engines' messages.
+            WaitingForECG = 1015,
+            WaitingForExpectedECG = 1016,
+            WaitingForAnyNewECG = 1017,
+            Programming = 1018,
+            FamilyProgramming = 1019,
+            CheckingProgramming = 1020,
+            ProgrammingProcess = ProgrammingStarted,
+            TestingProgramming = VerificationStarted
         }
 
         // ProgInterfaceType values represent the supported interface mode in the specific setting

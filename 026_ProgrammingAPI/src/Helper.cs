@@ -1,12 +1,4 @@
-using Common;
-using Common.FamilyForProgramming;
-using Common.FamilySupport;
 using Microsoft.Win32;
-using ResultManager;
-using ProgrammingEngines;
-using ProgrammingAPI.Readback;
-using ReadbackEngines;
-using ProgrammingCommon;
 
 namespace ProgrammingAPI
 {

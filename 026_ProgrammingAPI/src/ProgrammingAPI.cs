@@ -26,6 +26,7 @@ using RentaVik.FamilyProgramming;
 using OnlineServices;
 
 using CommonHw = RentaVik.CommonHw;
+using DatabaseUpdateResult = RentaVik.Importers.DbUpdateResult;
 
 namespace ProgrammingAPI
 {
@@ -1751,7 +1752,7 @@ namespace ProgrammingAPI
         /// </summary>
         static ApplicationConstants.ReturnCode ProgrammingError2DLLReturnCode(ProgrammingErrorsEnum code)
         {
-            return code;
+            return (ApplicationConstants.ReturnCode)code;
         }
 
         /// <summary>

@@ -31,6 +31,14 @@ namespace RentaVik.ProgrammingCommon
     }
 
     /// <summary>
+    /// The pass value of ProgrammedEcgData.PassFailCode.
+    /// </summary>
+    public static class ProgrammingResultCode
+    {
+        public const int Ok = 0;
+    }
+
+    /// <summary>
     /// The outcome of one programmed driver, as the results database and the cloud upload keep it.
     /// PassFailCode 0 is a pass; InterfaceType names the interface ("DALI", "NFC", "OSRSER", "INV"...),
     /// InterfaceCode carries the reader type, BoxSize the number of drivers programmed together.
