@@ -27,7 +27,13 @@ namespace ProgrammingAPI
             /// <summary>
             /// Fixed at 100, well clear of the sequential values above.
             /// </summary>
-            ListGenerator = 100
+            ListGenerator = 100,
+
+            // The command-line tool's names.
+            NONE = None,
+            OT_PROGRAMMER = OSRSER,
+            NFC_COM = NFC_Com,
+            NFC_IP = NFC_Ip
         }
 
         internal enum ReadbackType

@@ -37,7 +37,10 @@ namespace ProgrammingAPI
             Timeout,
             UpdateAvailable,
             NoUpdates,
-            Error
+            Error,
+            CHECK_TIMEOUT = Timeout,
+            NEW_UPDATE_AVAILABLE = UpdateAvailable,
+            NO_UPDATE_AVAILABLE = NoUpdates
         }
 
         public static string Version

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using ProgrammingAPI;
 using System.Linq;
-using ProgrammingAPI.Helper;
+using static ProgrammingAPI.Helper;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using RentaVik.ProgrammingCommon;
@@ -348,7 +348,7 @@ namespace ZalveMex {
                                 Console.WriteLine("Please enter COM Port number of the PRG-MUL2");
                                 return CommandErrorCodes.GeneralApplicationError;
                             }
-                            interfaceType = InterfaceType.CALVARIX;
+                            interfaceType = InterfaceType.PRG_MUL2_Dali;
                             i++;
                         }
                         else if (arguments[i + 1].Contains("DALI:", StringComparison.InvariantCultureIgnoreCase)) {
@@ -397,7 +397,7 @@ namespace ZalveMex {
                                 Console.WriteLine("Please enter COM Port number of the PRG-MUL2");
                                 return CommandErrorCodes.GeneralApplicationError;
                             }
-                            interfaceType = InterfaceType.CALVARIX;
+                            interfaceType = InterfaceType.PRG_MUL2_1to10;
                             i++;
                         }
                         else if (arguments[i + 1].Contains("NFCCOM:", StringComparison.InvariantCultureIgnoreCase)) {
