@@ -26,6 +26,7 @@ using RentaVik.FamilyProgramming;
 using OnlineServices;
 
 using CommonHw = RentaVik.CommonHw;
+using DatabaseUpdateResult = RentaVik.Importers.DbUpdateResult;
 
 namespace ProgrammingAPI
 {
@@ -36,7 +37,10 @@ namespace ProgrammingAPI
             Timeout,
             UpdateAvailable,
             NoUpdates,
-            Error
+            Error,
+            CHECK_TIMEOUT = Timeout,
+            NEW_UPDATE_AVAILABLE = UpdateAvailable,
+            NO_UPDATE_AVAILABLE = NoUpdates
         }
 
         public static string Version
@@ -1751,7 +1755,7 @@ namespace ProgrammingAPI
         /// </summary>
         static ApplicationConstants.ReturnCode ProgrammingError2DLLReturnCode(ProgrammingErrorsEnum code)
         {
-            return code;
+            return (ApplicationConstants.ReturnCode)code;
         }
 
         /// <summary>
