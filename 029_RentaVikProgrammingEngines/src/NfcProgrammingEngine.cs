@@ -140,7 +140,7 @@ namespace RentaVik.ProgrammingEngines
                 HaltProgrammingSource.Cancel();
         }
 
-        // NFC tags are read one at a time by the reader, so there is no bus to scan.
+        // No bus to scan on a reader: the caller reads a tag's identification itself (as for OT, null).
         public List<EcgInformation> ScanForECGs(ProgrammingInterfaceBase pi) => null;
 
         /// <summary>
