@@ -90,5 +90,20 @@ public class ZalveMexTests
         Assert.Equal(0xC9, Run("-PI", "OSRSER:COM93", bad).Code);
         Assert.Equal(0xC8, Run("-PI", "OSRSER:COM93", Path.Combine(dir, "none.osrtup")).Code);
         Assert.Equal(255, Run("-PI", "OSRSER:X7", bad).Code);
+        Assert.Equal(0xFA2 & 0xFF, Run("-checkfp").Code);   // evvito hands out no family database
+    }
+
+    [Fact]
+    public void ChecksForAnUpdateThroughTheUpdater()
+    {
+        string site = Path.Combine(Directory.CreateTempSubdirectory().FullName, "version.txt");
+        File.WriteAllText(site, "2.1.0");
+        string settings = Path.Combine(AppContext.BaseDirectory, "wyupdate.json");
+        File.WriteAllText(settings, $$"""{ "installed": "2.0.3", "site": "{{site}}" }""");
+        try
+        {
+            Assert.Equal(0xFA1 & 0xFF, Run("-check").Code);
+        }
+        finally { File.Delete(settings); }
     }
 }
