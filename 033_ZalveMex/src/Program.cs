@@ -800,7 +800,7 @@ namespace ZalveMex {
             if (e.FileAsByteArray != null) {
                 if (readbackOutputFile == null) {
                     readbackOutputFile = string.Format("DeviceReadback_{0}_{1}_{2}.osrtur", e.Gtin, e.Fw, e.Hw);
-                    System.IO.File.WriteAllBytes(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\" + readbackOutputFile, e.FileAsByteArray);
+                    System.IO.File.WriteAllBytes(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), readbackOutputFile), e.FileAsByteArray);
                 }
                 else {
                     System.IO.File.WriteAllBytes(readbackOutputFile, e.FileAsByteArray);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using BackEnd.Tests.NfcHw;
 using ComboxStub;
 using RentaVik.Importers;
 
@@ -38,7 +39,7 @@ public class ZalveMexTests
     // The cloud settings the program writes go to a folder of the test's own.
     private static readonly string DataHome = Directory.CreateTempSubdirectory().FullName;
 
-    private static (int Code, string Output) Run(params string[] args)
+    internal static (int Code, string Output) Run(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, RedirectStandardInput = true };
         start.Environment["XDG_DATA_HOME"] = DataHome;
@@ -105,5 +106,23 @@ public class ZalveMexTests
             Assert.Equal(0xFA1 & 0xFF, Run("-check").Code);
         }
         finally { File.Delete(settings); }
+    }
+}
+
+[Collection(NortavioReader.Name)]
+public class ZalveMexNfcTests
+{
+    [Fact]
+    public void ReadsAnNfc1DriverThroughTheReader()
+    {
+        // NFC1 identification at 0x100: GTIN 3-8, firmware 9, serial 11-18, hardware 19.
+        byte[] memory = new byte[2048];
+        new byte[] { 0x03, 0xAF, 0xA3, 0x9C, 0xD1, 0x00, 2, 0, 0, 0, 0, 0, 0, 0, 0x30, 0x39, 1 }.CopyTo(memory, 0x103);
+        NortavioReader.Use("zalvemex", new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x4321, firmware = "2.1.7",
+                                             tags = new[] { NortavioReader.Tag("E004010000000011", "ISO 15693", memory) } });
+        Assert.Contains("GTIN: 4052899123456, FW: 2, HW: 1, S/N: 12345", ZalveMexTests.Run("-ecginfo", "-PI", "NFC:0x4321").Output);
+        string readback = Path.Combine(Directory.CreateTempSubdirectory().FullName, "back.osrtur");
+        Assert.Equal(0, ZalveMexTests.Run("-r", "-o", readback, "-PI", "NFC:0x4321").Code);
+        Assert.True(File.Exists(readback));
     }
 }
