@@ -144,12 +144,12 @@ public partial class TcpAddDialog : Window
             ReaderSerialNumber = readerSerialNumber;
             ReaderVersion = readerVersion;
             ReaderType = readerId;
-            txtStatus.Text = $"{Languages.Resources.LangStrings.wFound}{Environment.NewLine}S/N: {readerSerialNumber}";
+            txtStatus.Text = $"{(global::Languages.Resources.LangStrings.wFound)}{Environment.NewLine}S/N: {readerSerialNumber}";
             btnAdd.IsEnabled = true;
         }
         else
         {
-            txtStatus.Text = $"{Languages.Resources.LangStrings.tNotFound}";
+            txtStatus.Text = $"{(global::Languages.Resources.LangStrings.tNotFound)}";
             btnAdd.IsEnabled = false;
         }
 

@@ -107,5 +107,98 @@ namespace OnlineServices
             database = null;
             return DbUpdateResult.UpdateError;
         }
+
+        // Called by the WPF apps 032 and 035.
+        public static event Action EventUserIsConnected;
+        public static event Action EventDriverCloudIsReady;
+        public static event Action EventDriverCloudFailure;
+
+        /// <summary>
+        /// The product name the tool reports itself under (sent as User-Agent).
+        /// </summary>
+        public static string ReportedName { get; private set; } = "";
+
+        public static void ChangeReportedName(string name)
+        {
+            InitInstance();
+            ReportedName = name ?? "";
+            HttpInstance.DefaultRequestHeaders.UserAgent.Clear();
+            HttpInstance.DefaultRequestHeaders.UserAgent.TryParseAdd(ReportedName);
+        }
+
+        public static bool IsInternetAvailable { get; private set; }
+
+        private static DateTime lastInternetCheck = DateTime.MinValue;
+
+        /// <summary>
+        /// Asks the cloud portal (TunerApiUrl) whether it answers at all, within ServerCheckTimeout;
+        /// the result is kept for OverrideInternetCheck minutes (zero or less: checked every time).
+        /// </summary>
+        public static void CheckInternetAvailable()
+        {
+            InitInstance();
+            if (Configuration.OverrideInternetCheck > 0 && DateTime.Now - lastInternetCheck < TimeSpan.FromMinutes(Configuration.OverrideInternetCheck))
+                return;
+            IsInternetAvailable = ServerAnswers(TunerCloudBase);
+            lastInternetCheck = DateTime.Now;
+        }
+
+        private static bool ServerAnswers(string url)
+        {
+            try
+            {
+                using var cancel = new CancellationTokenSource(Configuration.ServerCheckTimeout > 0 ? Configuration.ServerCheckTimeout : 10000);
+                using var reply = HttpInstance.GetAsync(url, cancel.Token).GetAwaiter().GetResult();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Checks the cloud portal and the driver cloud (DriverCloudUrl, the DD store) and raises
+        /// EventUserIsConnected and EventDriverCloudIsReady when both answer, else EventDriverCloudFailure.
+        /// </summary>
+        public static void StartDriverCloudConnection()
+        {
+            InitInstance();
+            if (IsCloudEnabled && ServerAnswers(TunerCloudBase) && ServerAnswers(Configuration.DriverCloudUrl))
+            {
+                EventUserIsConnected?.Invoke();
+                EventDriverCloudIsReady?.Invoke();
+            }
+            else
+            {
+                EventDriverCloudFailure?.Invoke();
+            }
+        }
+
+        /// <summary>
+        /// Fetches the Simple Programming Tool database from the DD store
+        /// (GET ddstore/api/v1/ddfile/simpledb?curVersion=): 200 with the zip when the store holds a
+        /// newer one, 204 when the client is up to date.
+        /// </summary>
+        public static DbUpdateResult CloudUpdateSimpleProgrammingToolDatabase(string currentVersion, out byte[] database, CancellationToken cancel = default)
+        {
+            InitInstance();
+            database = null;
+            try
+            {
+                var url = $"{Configuration.DriverCloudUrl?.TrimEnd('/')}/ddstore/api/v1/ddfile/simpledb?curVersion={Uri.EscapeDataString(currentVersion ?? "")}";
+                using var reply = HttpInstance.GetAsync(url, cancel).GetAwaiter().GetResult();
+                if (reply.StatusCode == System.Net.HttpStatusCode.NoContent)
+                    return DbUpdateResult.AlreadyUptoDate;
+                if (!reply.IsSuccessStatusCode)
+                    return DbUpdateResult.UpdateError;
+                database = reply.Content.ReadAsByteArrayAsync(cancel).GetAwaiter().GetResult();
+                return DbUpdateResult.UpdateAvailable;
+            }
+            catch
+            {
+                return DbUpdateResult.UpdateError;
+            }
+        }
     }
 }

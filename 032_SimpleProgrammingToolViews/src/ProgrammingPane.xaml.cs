@@ -1,5 +1,4 @@
 using RentaVik.XmlData;
-using RentaVik.Engines;
 using RentaVik.Common;
 using RentaVik;
 using System.Windows.Controls;
