@@ -297,7 +297,7 @@ namespace RentaVik.Importers
             return summaryData;
         }
 
-        public static void UpdateZipInMemory(MemoryStream stream, string fileName, string newData, bool encrypt)
+        public static void UpdateZipInMemory(MemoryStream stream, string fileName, string newData, bool encrypt = true)
         {
             try
             {

@@ -102,7 +102,7 @@ namespace OnlineServices
 
         public static bool UploadProgrammingResult(ProgrammedEcgData result) => false;
 
-        public static DbUpdateResult CloudUpdateFamilyOnPremDatabase(string currentVersion, out byte[] database, CancellationTokenSource cancelSource = null)
+        public static DbUpdateResult CloudUpdateFamilyOnPremDatabase(string currentVersion, out byte[] database, CancellationToken cancel = default)
         {
             database = null;
             return DbUpdateResult.UpdateError;
@@ -198,6 +198,64 @@ namespace OnlineServices
             catch
             {
                 return DbUpdateResult.UpdateError;
+            }
+        }
+
+        /// <summary>
+        /// Sends a readback (.osrtur bytes) to the portal's projects/copyfromdriver, which returns a
+        /// production file for the same values; false with the portal's answer in error otherwise.
+        /// </summary>
+        public static bool GetCopyFromReadback(byte[] readback, out byte[] productionFile, out string error)
+        {
+            InitInstance();
+            productionFile = null;
+            try
+            {
+                using var content = new MultipartFormDataContent();
+                content.Add(new ByteArrayContent(readback), "pf", "readback.osrtur");
+                using var request = new HttpRequestMessage(HttpMethod.Post, $"{TunerCloudBase.TrimEnd('/')}/zenbevio/api/v1/projects/copyfromdriver") { Content = content };
+                request.Headers.Add("X-API-KEY", ApiKeySecret);
+                using var reply = HttpInstance.Send(request);
+                if (!reply.IsSuccessStatusCode)
+                {
+                    error = $"{(int)reply.StatusCode}: {reply.Content.ReadAsStringAsync().GetAwaiter().GetResult()}";
+                    return false;
+                }
+                productionFile = reply.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+                error = "";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Downloads the production file a tuner4tronic:// link names: GET url?sn=&amp;key= with the API
+        /// key; null with the reason in error when it fails.
+        /// </summary>
+        public static byte[] DownloadProdutctionFile(int sn, string url, string passKey, out string error)
+        {
+            InitInstance();
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, $"{url}{(url.Contains('?') ? "&" : "?")}sn={sn}&key={Uri.EscapeDataString(passKey ?? "")}");
+                request.Headers.Add("X-API-KEY", ApiKeySecret);
+                using var reply = HttpInstance.Send(request);
+                if (!reply.IsSuccessStatusCode)
+                {
+                    error = $"{(int)reply.StatusCode}: {reply.Content.ReadAsStringAsync().GetAwaiter().GetResult()}";
+                    return null;
+                }
+                error = "";
+                return reply.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                return null;
             }
         }
     }

@@ -376,7 +376,7 @@ namespace RentaVik.ReadbackEngines
             OnDetectingEcgFinished?.Invoke(obj);
         }
 
-        public void StartReading(byte address, bool skipMonitoring, bool disableThread = false)
+        public void StartReading(byte address, bool skipMonitoring = false, bool disableThread = false)
         {
             ReadingEngineStrategy?.StartConnectedEcgReadback(address, skipMonitoring, disableThread);
         }

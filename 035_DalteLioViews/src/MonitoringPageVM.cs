@@ -11,7 +11,7 @@ using System.Windows.Input;
 using RentaVik.Common;
 using RentaVik.CommonWpf;
 using RentaVik.CommonWpf.Views;
-using RentaVik.DaliHw.DaliHwCommon;
+using RentaVik.DaliHw;
 using RentaVik.Logger;
 using RentaVik.ReadbackEngines;
 using RentaVik.XmlData;

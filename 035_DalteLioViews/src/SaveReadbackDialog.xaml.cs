@@ -1,11 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using Common.Controls.Timeline;
-using MemoryBanks;
-using ProgrammingEngines;
 
-using DalteLio.ViewModels;
 
 namespace DalteLio.Views
 {

@@ -1643,6 +1643,7 @@ namespace DalteLio.Views
             // programming is on only when the multiplicity combo is at index 0.
             ProgrammingTaskOption po = new ProgrammingTaskOption
             {
+                SelectedPI = GetSelectedProgrammingInterface(),
                 FamilyProgrammingDisabled = CheckDisableFamilyProgramming,
                 VerifyProgramming = CheckVerifyAfterProgramming,
                 UseThread = true

@@ -1,0 +1,35 @@
+using System.Drawing;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media.Imaging;
+
+namespace DalteLio.Views
+{
+    /// <summary>
+    /// The main window (missing from the first commit, written for MainWindowVM): it creates the
+    /// shared view models that the views reach through their static instances, then MainWindowVM,
+    /// which hooks this window's Loaded, Closing and Drop events.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public static MainWindow instance;
+
+        public MainWindow()
+        {
+            instance = this;
+            new GlobalDataVM();
+            new SettingsPaneSharedVM();
+            new SettingsPaneVM();
+            new ProgrammingPaneVM();
+            new MonitoringPageVM();
+            new DaliShortAddressVM();
+            InitializeComponent();
+            DataContext = new MainWindowVM();
+        }
+
+        public void ChangeIcon(Bitmap icon)
+        {
+            Icon = Imaging.CreateBitmapSourceFromHBitmap(icon.GetHbitmap(), System.IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+        }
+    }
+}
