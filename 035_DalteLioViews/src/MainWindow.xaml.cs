@@ -23,7 +23,11 @@ namespace DalteLio.Views
             new ProgrammingPaneVM();
             new MonitoringPageVM();
             new DaliShortAddressVM();
+            new SummaryViewVM();
             InitializeComponent();
+            summaryView.DataContext = SummaryViewVM.instance;
+            // The report view's model exists now, so the logging options can be applied to it.
+            SettingsPaneVM.instance.InitializeSettings();
             DataContext = new MainWindowVM();
         }
 

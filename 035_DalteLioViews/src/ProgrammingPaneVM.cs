@@ -41,6 +41,12 @@ namespace DalteLio.Views
             engine.OnCriticalError += (err, text) => StatusText = RentaVik.Languages.LangUtils.GetString(text, System.Globalization.CultureInfo.CurrentUICulture);
             engine.OnProgrammedSerialsUpdate += ecgs => Application.Current.Dispatcher.Invoke(() => { Results.AddBallasts(ecgs); OnPropertyChanged("Results"); });
             Results.OnCountersChanged += () => OnPropertyChanged("Counters");
+            engine.OnFamilyProgrammingShowErrors += messages => Application.Current.Dispatcher.Invoke(() =>
+            {
+                var view = new FamilyProgrammingMessagesView { Owner = Application.Current.MainWindow };
+                view.VM.LoadMessages(messages);
+                view.ShowDialog();
+            });
         }
 
         public LuminaireDescriptionData LuminaireConfiguration { get; private set; }
