@@ -314,11 +314,12 @@ namespace RentaVik.Importers
     {
         GTIN,
         ModelID,
-        PASSIVE,
-        SERIAL,
 
-        // Names 011 uses.
+        // Names 011 uses, and 032's for the same two lookups: a passive (NFC) or DALI read
+        // gives a GTIN, an OT serial read a model ID.
         ByGtin = GTIN,
         ByModelId = ModelID,
+        PASSIVE = GTIN,
+        SERIAL = ModelID,
     }
 }
