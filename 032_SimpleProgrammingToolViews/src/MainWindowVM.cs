@@ -235,6 +235,26 @@ namespace SimpleProgrammingTool.Views
                 _SoftwareUpdateCheckCmd = value;
             }
         }
+
+        private ICommand _CloseProgrammingModeCommand;
+        public ICommand CloseProgrammingModeCommand
+        {
+            get
+            {
+                if (_CloseProgrammingModeCommand == null)
+                {
+                    _CloseProgrammingModeCommand = new CommonWpf.EasyCommand((o) =>
+                    {
+                        CloseProgrammingMode();
+                    });
+                }
+                return _CloseProgrammingModeCommand;
+            }
+            set
+            {
+                _CloseProgrammingModeCommand = value;
+            }
+        }
         #endregion
 
         #region Private members
@@ -454,6 +474,8 @@ namespace SimpleProgrammingTool.Views
                 // so the two do not start at the same moment.
                 Task.Run(new Action(() => { Task.Delay(1500).Wait(); StartupSoftwareUpdateCheckTask(); }));
             }
+
+            SettingsPaneVM.instance.ApplyReportOptions();
 
             //Check log maintenance
             if (SettingsPaneVM.instance.CheckLoggingEnable == true)

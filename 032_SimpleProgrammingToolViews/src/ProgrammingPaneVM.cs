@@ -2,9 +2,11 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using RentaVik.CommonWpf;
+using RentaVik.CommonWpf.Views;
 using RentaVik.ProgrammingCommon;
 using RentaVik.ProgrammingEngines;
 using RentaVik.ReadbackEngines;
+using RentaVik.ResultsManager;
 using RentaVik.XmlData;
 
 namespace SimpleProgrammingTool.Views
@@ -13,7 +15,8 @@ namespace SimpleProgrammingTool.Views
     /// View model of the programming pane (missing from the first commit, written from MainWindowVM's
     /// calls and the configuration view's public steps): it holds the database entry of the driver
     /// that was read, loads the configuration view from it, and programs the configured values
-    /// through the programming engine on the interface chosen in the settings.
+    /// through the programming engine on the interface chosen in the settings. The programmed
+    /// drivers of the session are kept in a ResultsDB and shown in the report view.
     /// </summary>
     public class ProgrammingPaneVM : INotifyPropertyChanged
     {
@@ -28,12 +31,20 @@ namespace SimpleProgrammingTool.Views
 
         private readonly GeneralProgrammingEngine engine = new GeneralProgrammingEngine();
 
+        public ResultsDB Results { get; } = new ResultsDB();
+
         public ProgrammingPaneVM()
         {
             instance = this;
             engine.OnCurrentStatusUpdated += (msg, text) => StatusText = RentaVik.Languages.LangUtils.GetString(text, System.Globalization.CultureInfo.CurrentUICulture);
             engine.OnCriticalError += (err, text) => Application.Current.Dispatcher.Invoke(() => CommonWpfUtils.ErrorBox(RentaVik.Languages.LangUtils.GetString(text, System.Globalization.CultureInfo.CurrentUICulture)));
             engine.OnProgrammingSuccessful += () => StatusText = Languages.Resources.LangStrings.tMSCProgSuccess;
+            engine.OnProgrammedSerialsUpdate += ecgs => Application.Current.Dispatcher.Invoke(() =>
+            {
+                Results.AddBallasts(ecgs);
+                ReportViewVM.instance.FillReport(Results.GetDatabase());
+                ReportViewVM.instance.UpdateReportFile();
+            });
         }
 
         public LuminaireDescriptionData LuminaireConfiguration { get; private set; }
@@ -60,6 +71,7 @@ namespace SimpleProgrammingTool.Views
             if (lum == null || !ConfigurationViewVM.instance.LoadconfigurationFromEcgData(lum.GetFirstEcg(), readback))
                 return false;
             LuminaireConfiguration = lum;
+            ReportViewVM.instance.LoadLuminaireData(lum);
             return true;
         }
 
@@ -70,7 +82,7 @@ namespace SimpleProgrammingTool.Views
                 || !config.UpdateConfigurationToEcgData(LuminaireConfiguration))
                 return;
 
-            var options = new ProgrammingTaskOption { SelectedPI = SettingsPaneVM.instance.GetSelectedProgrammingInterface() };
+            var options = new ProgrammingTaskOption { SelectedPI = SettingsPaneVM.instance.GetSelectedProgrammingInterface(), UseThread = true };
             if (options.SelectedPI == null)
             {
                 CommonWpfUtils.ErrorBox(Languages.Resources.LangStrings.dNoProgrammingInterface);

@@ -1,9 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using OnlineServices;
 using RentaVik.CommonHw;
+using RentaVik.CommonWpf.Views;
 using RentaVik.ProgrammingCommon;
 
 namespace SimpleProgrammingTool.Views
@@ -11,7 +14,8 @@ namespace SimpleProgrammingTool.Views
     /// <summary>
     /// View model of the settings pane (missing from the first commit, written from MainWindowVM's
     /// calls): the programming interface found by the scan, the cloud switch (the cloud module's
-    /// CloudEnabled) and the start-up update and log maintenance switches.
+    /// CloudEnabled) and the start-up update and log maintenance switches. The chosen interface is
+    /// kept in the user settings and selected again at start when the scan finds it.
     /// </summary>
     public class SettingsPaneVM : INotifyPropertyChanged
     {
@@ -27,6 +31,8 @@ namespace SimpleProgrammingTool.Views
         public SettingsPaneVM()
         {
             instance = this;
+            if (Properties.Settings.Default.OptionsPiType != (int)ProgrammingInterfaceType.NONE)
+                ScanProgrammingInterfaces();
         }
 
         public SettingsPaneSharedVM Shared => SettingsPaneSharedVM.instance;
@@ -54,16 +60,24 @@ namespace SimpleProgrammingTool.Views
         }
 
         /// <summary>
-        /// Scans for programming interfaces (OT programmers included), keeps the selection when it
-        /// is found again, else takes the first, and shows the pane in a dialog.
+        /// Scans for programming interfaces (OT programmers included) and selects the saved one
+        /// when it is found again, else the first.
         /// </summary>
-        public void ShowSettingsPane()
+        private void ScanProgrammingInterfaces()
         {
             ProgrammingInterfaces = InterfacesScan.scanEverything(InterfaceScanType.ScanAllButList);
             OnPropertyChanged("ProgrammingInterfaces");
-            var selected = Shared.SelectedProgrammingInterface;
-            Shared.SelectedProgrammingInterface = ProgrammingInterfaces.FirstOrDefault(x => selected != null && x.ID == selected.ID && x.Type == selected.Type)
+            Shared.SelectedProgrammingInterface = ProgrammingInterfaces.FirstOrDefault(x => (int)x.Type == Properties.Settings.Default.OptionsPiType && x.ID == Properties.Settings.Default.OptionsPiID)
                 ?? ProgrammingInterfaces.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Shows the pane in a dialog on a fresh scan, then saves the chosen interface and hands the
+        /// report options on.
+        /// </summary>
+        public void ShowSettingsPane()
+        {
+            ScanProgrammingInterfaces();
 
             var window = new Window
             {
@@ -73,6 +87,21 @@ namespace SimpleProgrammingTool.Views
                 SizeToContent = SizeToContent.WidthAndHeight,
             };
             window.ShowDialog();
+
+            var selected = Shared.SelectedProgrammingInterface;
+            Properties.Settings.Default.OptionsPiType = (int)(selected?.Type ?? ProgrammingInterfaceType.NONE);
+            Properties.Settings.Default.OptionsPiID = selected?.ID ?? "";
+            Properties.Settings.Default.Save();
+            ApplyReportOptions();
+        }
+
+        /// <summary>
+        /// The report view makes the simple tool's report and, with logging on, writes it into the
+        /// Reports folder beside the tool's data, sweeping files older than 30 days.
+        /// </summary>
+        public void ApplyReportOptions()
+        {
+            ReportViewVM.instance.UpdateOptions(CheckLoggingEnable, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Tuner4TRONIC", "RentaVik4", "Reports"), "ZENBEVIO-S", 30, ReportViewTypeEnum.SimpleToolReport);
         }
 
         public ProgrammingInterfaceBase GetSelectedProgrammingInterface()
