@@ -6,9 +6,10 @@ using System.Windows.Media.Imaging;
 namespace DalteLio.Views
 {
     /// <summary>
-    /// The main window (missing from the first commit, written for MainWindowVM): it creates the
-    /// shared view models that the views reach through their static instances, then MainWindowVM,
-    /// which hooks this window's Loaded, Closing and Drop events.
+    /// The main window (missing from the first commit, written for MainWindowVM): it creates
+    /// MainWindowVM first, which hooks this window's Loaded, Closing and Drop events and makes the
+    /// GlobalDataVM and SettingsPaneSharedVM that every view shares, then the other view models
+    /// that the views reach through their static instances.
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -17,8 +18,7 @@ namespace DalteLio.Views
         public MainWindow()
         {
             instance = this;
-            new GlobalDataVM();
-            new SettingsPaneSharedVM();
+            var mainVM = new MainWindowVM();
             new SettingsPaneVM();
             new ProgrammingPaneVM();
             new MonitoringPageVM();
@@ -28,7 +28,7 @@ namespace DalteLio.Views
             summaryView.DataContext = SummaryViewVM.instance;
             // The report view's model exists now, so the logging options can be applied to it.
             SettingsPaneVM.instance.InitializeSettings();
-            DataContext = new MainWindowVM();
+            DataContext = mainVM;
         }
 
         public void ChangeIcon(Bitmap icon)

@@ -217,7 +217,7 @@ public class MainWindowVM : INotifyPropertyChanged
     /// closed first. In every other case the file is not opened. Command-line calls (fromPipe
     /// false) skip these checks. Any exception ends the open without a message.
     /// </summary>
-    private void OpenProductionFileFromCommandLine(string arguments, bool fromPipe)
+    internal void OpenProductionFileFromCommandLine(string arguments, bool fromPipe)
     {
         try
         {
@@ -1298,6 +1298,7 @@ public class MainWindowVM : INotifyPropertyChanged
                         string tempFilePath =
                             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                 "Tuner4TRONIC\\RentaVik4\\Temp\\CopyPaste.osrtup");
+                        Directory.CreateDirectory(Path.GetDirectoryName(tempFilePath));
                         File.WriteAllBytes(tempFilePath, toDriverArray);
                         Application.Current.Dispatcher.Invoke(() => OpenLuminaireFile(tempFilePath, false));
                     }
@@ -1857,14 +1858,25 @@ public class MainWindowVM : INotifyPropertyChanged
 
     /// <summary>
     /// The release notes are downloaded synchronously on the calling thread and loaded as RTF.
-    /// Confirming the dialog queues the update and closes the application.
+    /// Confirming the dialog queues the update and closes the application. A failed download is
+    /// shown as an update error and logged.
     /// </summary>
     private void SoftwareUpdaterPopupReleaseNotes()
     {
         byte[] data;
-        using (var httpClient = new HttpClient())
+        try
         {
-            data = httpClient.GetByteArrayAsync("https://updates.example/zenbevio/Release%20Notes.rtf").Result;
+            using (var httpClient = new HttpClient())
+            {
+                data = httpClient.GetByteArrayAsync("https://updates.example/zenbevio/Release%20Notes.rtf").Result;
+            }
+        }
+        catch (Exception e)
+        {
+            SoftwareUpdateText = Languages.Resources.LangStrings.tUpdaterUpdateCheckError;
+            LoggerEngine.Add(ToString(), LogMessageSeverity.Warning, LogDestination.File,
+                "Exception while downloading the release notes: " + e.ToString());
+            return;
         }
 
         var fileStream = new MemoryStream(data);

@@ -1,9 +1,13 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using RentaVik.CommonWpf;
+using RentaVik.CommonWpf.Views;
 using RentaVik.FamilyProgramming;
+using RentaVik.Importers;
+using RentaVik.LabelPrinting;
 using RentaVik.ProgrammingCommon;
 using RentaVik.ProgrammingEngines;
 using RentaVik.ResultsManager;
@@ -14,8 +18,9 @@ namespace DalteLio.Views
     /// <summary>
     /// View model of the programming view (missing from the first commit, written from the calls of
     /// MainWindowVM, SettingsPaneVM and DaliShortAddressVM): it holds the opened production file,
-    /// programs it through the programming engine with the options chosen in the settings, and
-    /// keeps the programmed drivers of the session in a ResultsDB.
+    /// programs it through the programming engine with the options chosen in the settings, keeps
+    /// the programmed drivers of the session in a ResultsDB, writes them back into the production
+    /// file and the report, and prints their labels when the settings enable it.
     /// </summary>
     public class ProgrammingPaneVM : INotifyPropertyChanged
     {
@@ -39,7 +44,18 @@ namespace DalteLio.Views
             engine.OnProgrammingThreadFinished += () => IsProgrammingProcessRunning = false;
             engine.OnCurrentStatusUpdated += (msg, text) => StatusText = RentaVik.Languages.LangUtils.GetString(text, System.Globalization.CultureInfo.CurrentUICulture);
             engine.OnCriticalError += (err, text) => StatusText = RentaVik.Languages.LangUtils.GetString(text, System.Globalization.CultureInfo.CurrentUICulture);
-            engine.OnProgrammedSerialsUpdate += ecgs => Application.Current.Dispatcher.Invoke(() => { Results.AddBallasts(ecgs); OnPropertyChanged("Results"); });
+            engine.OnProgrammedSerialsUpdate += ecgs => Application.Current.Dispatcher.Invoke(() =>
+            {
+                Results.AddBallasts(ecgs);
+                LastProgrammed = Results.GetDatabase().TakeLast(ecgs.Count).ToList();
+                // Written back into the production file as 026 ProgrammingAPI does.
+                var results = Results.GetLuminaireResultsStructure(CurrentOptions?.SelectedPI?.TypeString ?? "");
+                selvolix_decoder.UpdateFileInSelvolix(results.FilePath, "LuminaireResults.xml", selvolix_decoder.EncryptText(xml_serial_importer.EncodeLuminaireResultXml(results)));
+                ReportViewVM.instance.FillReport(Results.GetDatabase());
+                ReportViewVM.instance.UpdateReportFile();
+                OnPropertyChanged("Results");
+            });
+            engine.OnProgrammingSuccessful += () => Application.Current.Dispatcher.Invoke(PrintLabels);
             Results.OnCountersChanged += () => OnPropertyChanged("Counters");
             engine.OnFamilyProgrammingShowErrors += messages => Application.Current.Dispatcher.Invoke(() =>
             {
@@ -56,6 +72,10 @@ namespace DalteLio.Views
 
         public string Counters => $"{Results.GetSuccesses()} / {Results.GetFailures()}";
 
+        /// <summary>The options of the running programming, and the drivers it programmed last.</summary>
+        private ProgrammingTaskOption CurrentOptions;
+        private List<ProgrammedEcgResult> LastProgrammed = new List<ProgrammedEcgResult>();
+
         private string _StatusText = "";
         public string StatusText
         {
@@ -67,7 +87,7 @@ namespace DalteLio.Views
         public bool IsProgrammingProcessRunning
         {
             get { return _IsProgrammingProcessRunning; }
-            set { _IsProgrammingProcessRunning = value; OnPropertyChanged("IsProgrammingProcessRunning"); }
+            set { _IsProgrammingProcessRunning = value; GlobalDataVM.instance.IsProgrammingRunning = value; OnPropertyChanged("IsProgrammingProcessRunning"); }
         }
 
         private bool _IsProgramOpProgrammingViewVisible;
@@ -102,6 +122,7 @@ namespace DalteLio.Views
             Results.ClearResults();
             if (saved != null)
                 Results.LoadResultsFromXml(saved);
+            ReportViewVM.instance.FillReport(Results.GetDatabase());
             OnPropertyChanged("Counters");
         }
 
@@ -109,6 +130,7 @@ namespace DalteLio.Views
         {
             Results.AllowMultipleSN = SettingsPaneVM.instance.AllowMultipleSN;
             StatusText = "";
+            DaliShortAddressVM.instance.ResetControl();
             IsProgramOpProgrammingViewVisible = true;
         }
 
@@ -130,6 +152,7 @@ namespace DalteLio.Views
             IsProgramOpProgrammingViewVisible = false;
             LuminaireConfiguration = null;
             OnPropertyChanged("LuminaireConfiguration");
+            MainWindowVM.Instance.SwitchToFileOpenTab();
         }
 
         private void StartProgramming()
@@ -142,14 +165,53 @@ namespace DalteLio.Views
                 CommonWpfUtils.ErrorBox(Languages.Resources.LangStrings.dNoProgrammingInterface);
                 return;
             }
+            if (GlobalDataVM.instance.IsExtendedDaliAvailable && DaliShortAddressVM.instance.IsSelectiveProgrammingEnable)
+            {
+                options.AddressesToProgram = DaliShortAddressVM.instance.GetAddressesToProgram();
+                if (options.AddressesToProgram == null)
+                {
+                    CommonWpfUtils.ErrorBox(Languages.Resources.LangStrings.dAddressSelectionStringError);
+                    return;
+                }
+            }
             if (!options.FamilyProgrammingDisabled)
-                options.FamilyProgrammingEngine = new FamilyProgrammingCloud(SettingsPaneVM.instance.FamilyProgrammingCacheLife);
+            {
+                var family = new FamilyProgrammingCloud(SettingsPaneVM.instance.FamilyProgrammingCacheLife);
+                // With the local family services running, family programming goes to them.
+                if (OnPremServices != null && OnPremServices.IsServiceRunning())
+                    family.ChangeBaseUrl(OnPremServices.GetUrl());
+                options.FamilyProgrammingEngine = family;
+            }
             if (!engine.ProgrammingStrategyFactory(LuminaireConfiguration, options))
             {
                 CommonWpfUtils.ErrorBox(Languages.Resources.LangStrings.dErrorInternal);
                 return;
             }
+            CurrentOptions = options;
             engine.StartProgramming(LuminaireConfiguration, options);
+        }
+
+        /// <summary>
+        /// Labels for the drivers programmed last, as 026 ProgrammingAPI prints them: the spooling
+        /// folder's old label files are cleared, then one label per driver. Errors are logged.
+        /// </summary>
+        private void PrintLabels()
+        {
+            SettingsPaneVM settings = SettingsPaneVM.instance;
+            if (!settings.CheckLabelGenerationEnabled)
+                return;
+            try
+            {
+                var summaryData = SummaryDataContainer.DecodeReportData(selvolix_decoder.RetrieveSummaryData(LuminaireConfiguration.FilePath));
+                LabelPrinter.CleanLabelCsvFiles(settings.GetPrinterType(), settings.LabelGenerationSpoolingPath);
+                int copyCount = 0;
+                foreach (var ecgResult in LastProgrammed)
+                    LabelPrinter.PrintLabelDataToCsvFile(summaryData, ecgResult, LuminaireConfiguration, settings.GetPrinterType(), settings.LabelGenerationSpoolingPath, settings.GetLabelDefinitionFile(), settings.GetSelectedPrinter()?.Name ?? "", copyCount++);
+            }
+            catch (System.Exception e)
+            {
+                LabelPrinter.Log?.Invoke("Label printing failed: " + e.Message);
+            }
         }
     }
 }

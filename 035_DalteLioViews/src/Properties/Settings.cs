@@ -73,7 +73,8 @@ namespace DalteLio.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string OptionsSpoolingFolder { get => (string)this["OptionsSpoolingFolder"]; set => this["OptionsSpoolingFolder"] = value; }
 
-        [UserScopedSetting, DefaultSettingValue("")]
+        // An empty recent-files list: "[]" in the Base64 JSON form that MainWindowVM reads.
+        [UserScopedSetting, DefaultSettingValue("W10=")]
         public string RecentFilesListStore { get => (string)this["RecentFilesListStore"]; set => this["RecentFilesListStore"] = value; }
 
         [UserScopedSetting, DefaultSettingValue("False")]
