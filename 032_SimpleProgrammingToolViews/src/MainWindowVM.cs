@@ -817,11 +817,19 @@ namespace SimpleProgrammingTool.Views
         {
             byte[] fileBytes;
 
-            using (HttpClient client = new HttpClient())
+            try
             {
-                // The release notes are downloaded completely before the dialog opens. A download
-                // error surfaces from .Result as an exception.
-                fileBytes = client.GetByteArrayAsync("https://releases.example/zenbevio/Release%20Notes.rtf").Result;
+                using (HttpClient client = new HttpClient())
+                {
+                    // The release notes are downloaded completely before the dialog opens.
+                    fileBytes = client.GetByteArrayAsync("https://releases.example/zenbevio/Release%20Notes.rtf").Result;
+                }
+            }
+            catch (Exception ex)
+            {
+                SoftwareUpdateText = Languages.Resources.LangStrings.tUpdaterUpdateCheckError;
+                LoggerEngine.Add(ToString(), LogMessageSeverity.LOG_WARNING, LogDestination.APP | LogDestination.LOG_FILE, "Exception while downloading the release notes: " + ex.Message);
+                return;
             }
 
             Stream fileStream = new MemoryStream(fileBytes);
