@@ -32,7 +32,7 @@ namespace RentaVik.FamilyProgramming
         private static string CachePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), CacheSubDir);
         private static HttpClient HttpInstance = null;
         private string FamilyConversionUrl = "/zenbevio/api/v1/family/multidriver";
-        private string FamilyCheckUrl = "/zenbevio/api/v1/family/check";
+        private string FamilyCheckUrl = "/zenbevio/api/v1/family/checkmultidriver";
         private string BaseUrl = "";
 
         public FamilyProgrammingCloud()

@@ -8,7 +8,7 @@ using evvito.Services.ProjectService;
 using System.Linq;
 using System.Collections.Generic;
 using evvito.Services.ValidationService.Contracts;
-using evvito.Middlewares;
+using evvito.Utils;
 using Microsoft.AspNetCore.Authorization;
 
 namespace evvito.Controllers
@@ -22,7 +22,13 @@ namespace evvito.Controllers
     [ApiController]
     public class LedModulesController : ControllerBase
     {
-        
+        private readonly ILedModuleStoreClient _ledModuleStoreClient;
+
+        public LedModulesController(ILedModuleStoreClient ledModuleStoreClient)
+        {
+            _ledModuleStoreClient = ledModuleStoreClient;
+        }
+
         /// <summary>
         /// Get the list of ledmodules
         /// </summary>
@@ -35,14 +41,10 @@ namespace evvito.Controllers
             // Any failure, including an unreachable store, is turned into 404 without logging.
             try
             {
-                // The store client is built on every request from the request's base URL.
-                string lmsUrl = GetLedModuleStoreBaseUrl();
-
-                // A new client is created for each call and not kept in a field.
-                LedModuleStoreRestClient.LedModuleStoreApi _lmsClient = new LedModuleStoreRestClient.LedModuleStoreApi(lmsUrl);
-                // The result is projected to Id and Name only, so no other module data reaches the
-                // client.
-                var allLedModules = _lmsClient.ModulesApi.GetModules(false);
+                // The store answers with the modules of the caller's OEM (the client sends the
+                // caller's key). The result is projected to Id and Name only, so no other module
+                // data reaches the client.
+                var allLedModules = _ledModuleStoreClient.Api.ModulesApi.GetModules(false);
 
                 // ToList materializes the modules inside the try, so enumeration errors also end
                 // in the 404 branch.
@@ -57,17 +59,6 @@ namespace evvito.Controllers
                 return NotFound();
             }
 
-        }
-
-        /// <summary>
-        /// The store is addressed through this application's own base URL, as captured by the
-        /// middleware.
-        /// </summary>
-        private string GetLedModuleStoreBaseUrl()
-        {
-
-            // Depends on HttpContextMW having set AppBaseUrl earlier in the pipeline.
-            return HttpContextMW.AppBaseUrl;
         }
     }
 }

@@ -8,12 +8,20 @@ using evvito.Services.ProductionFileService.Contracts;
 using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.SecurityService;
 using evvito.Services.SecurityService.Contracts;
+using evvito.Utils;
+using LedModule = LedModuleStoreRestClient.Models.LedModule;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using RentaVik.Common;
+using RentaVik.FamilyProgramming;
+using RentaVik.ProgrammingCommon;
+using RentaVik.XmlData;
 using Xunit;
 
 namespace BackEnd.Tests.Evvito;
@@ -22,13 +30,15 @@ namespace BackEnd.Tests.Evvito;
 /// evvito on a fresh PostgreSQL database made by its migrations (server from db_connection_string,
 /// default 127.0.0.1 postgres/postgres), signing in through the auth stand-in hosted in-process;
 /// its DD store client reaches 005 DDStoreApi on the sample data, and its converter client the
-/// ddf2ff stand-in, both in-process (the data folder is shared with the DD store tests).
+/// ddf2ff stand-in, both in-process (the data folder is shared with the DD store tests); its LED
+/// module store client reaches 015 LedModuleStoreApi, in-process as its own tests host it.
 /// </summary>
 public sealed class EvvitoFixture : IDisposable
 {
     readonly WebApplicationFactory<AuthService.Program> _auth = new();
     readonly WebApplicationFactory<Ddf2FfConverter.Program> _ddf2ff = new();
     readonly WebApplicationFactory<DDStoreApi.Program> _store;
+    public readonly BackEnd.Tests.LedModuleStore.LedModuleStoreHost LedModules = new();
     readonly string _adminConnection;
     readonly string _database = "evvito_test_" + Guid.NewGuid().ToString("N")[..8];
     public readonly WebApplicationFactory<evvito.Program> App;
@@ -55,6 +65,7 @@ public sealed class EvvitoFixture : IDisposable
             s.AddHttpClient<IAuthServiceClient, AuthServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler());
             s.AddHttpClient<IDDStoreClient, DDStoreClient>().ConfigurePrimaryHttpMessageHandler(() => _store.Server.CreateHandler());
             s.AddHttpClient<IDDf2FFServiceClient, DDf2FFServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _ddf2ff.Server.CreateHandler());
+            s.AddHttpClient<ILedModuleStoreClient, LedModuleStoreClient>().ConfigurePrimaryHttpMessageHandler(() => LedModules.CreateHandler());
         }));
         using var scope = App.Services.CreateScope();
         scope.ServiceProvider.GetRequiredService<EvviToContext>().Database.Migrate();
@@ -72,6 +83,7 @@ public sealed class EvvitoFixture : IDisposable
         App.Dispose();
         _store.Dispose();
         _ddf2ff.Dispose();
+        LedModules.Dispose();
         _auth.Dispose();
         NpgsqlConnection.ClearAllPools();
         using var connection = new NpgsqlConnection(_adminConnection);
@@ -178,6 +190,45 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
+    public async Task LumInfo_PropertiesOfTheSelectedType_ReadAndWriteTheBlock()
+    {
+        var id = await CreateProject("LumInfo");
+        var driverId = long.Parse(await (await AddStoreDriver(id, "2")).Content.ReadAsStringAsync());
+        using (var scope = fixture.App.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<EvviToContext>();
+            var block = new string('F', 202);
+            db.InternalProperty.Add(new InternalProperty
+            {
+                ProjectId = id, DriverId = driverId, Format = Format.EnumValues, ProgrammingValue = "0", Info = new DisplayInfo { Name = "inf.ver" },
+                EnumValue = new EnumPropertyValue { Default = "0", Values = [new() { Value = "0", Label = "none" }, new() { Value = "3", Label = "Type 2" }] },
+            });
+            db.InternalProperty.Add(new InternalProperty
+            {
+                ProjectId = id, DriverId = driverId, Format = Format.HexBytes, ProgrammingValue = block, Info = new DisplayInfo { Name = "inf.con" },
+                HexBytesValue = new HexBytesPropertyValue { Default = block, Lenght = 101 },
+            });
+            db.SaveChanges();
+        }
+        var query = $"/zenbevio/api/v1/lumInfos/selected/properties?projectId={id}&driverId={driverId}";
+        Assert.Equal(HttpStatusCode.OK, (await _oem1.PutAsync($"/zenbevio/api/v1/lumInfos/selected?projectId={id}&driverId={driverId}&type=type2", null)).StatusCode);
+        var properties = (await Get(query)).ToDictionary(p => (string)p["info"]!["name"]!);
+        Assert.Equal("OFF", (string)properties["LuminaireInfo-2:LuminaireYearOfManufacture"]["value"]!);
+
+        var patch = await _oem1.PatchAsync(query, Json($$"""
+            [{"id":{{properties["LuminaireInfo-2:LuminaireYearOfManufacture"]["id"]}},"info":{"name":"LuminaireInfo-2:LuminaireYearOfManufacture"},"value":"24"},
+             {"id":{{properties["LuminaireInfo-2:LuminaireColor"]["id"]}},"info":{"name":"LuminaireInfo-2:LuminaireColor"},"value":"White"},
+             {"id":{{properties["LuminaireInfo-2:UseProgrammingDate"]["id"]}},"info":{"name":"LuminaireInfo-2:UseProgrammingDate"},"value":"1"}]
+            """));
+        var patched = await patch.Content.ReadAsStringAsync();
+        Assert.True(patch.StatusCode == HttpStatusCode.OK, patched);
+        Assert.Empty(JToken.Parse(patched)["messages"]!);
+        properties = (await Get(query)).ToDictionary(p => (string)p["info"]!["name"]!);
+        Assert.Equal(("24", "White", "1"), ((string)properties["LuminaireInfo-2:LuminaireYearOfManufacture"]["value"]!,
+            (string)properties["LuminaireInfo-2:LuminaireColor"]["value"]!, (string)properties["LuminaireInfo-2:UseProgrammingDate"]["value"]!));
+    }
+
+    [Fact]
     public async Task PfOptions_DefaultThenUpdated()
     {
         var id = await CreateProject("Options");
@@ -212,6 +263,16 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     public async Task Branding_FromToken()
     {
         Assert.Equal("default", await _oem1.GetStringAsync($"{Projects}/getbranding"));
+    }
+
+    [Fact]
+    public async Task LedModules_AreTheCallersOwn()
+    {
+        var module = new LedModule { Name = "listed", Type = "Linear", Description = "", DocUrl = "", IsPublished = true };
+        var id = fixture.LedModules.Client("oem1-key").ModulesApi.CreateLedModule(module);
+        Assert.Contains(await Get("/zenbevio/api/v1/ledmodules"), m => (long)m["id"]! == id && (string)m["name"]! == "listed");
+        var oem2 = JToken.Parse(await fixture.Client("oem2-key").GetStringAsync("/zenbevio/api/v1/ledmodules"));
+        Assert.DoesNotContain(oem2, m => (long)m["id"]! == id);
     }
 
     [Fact]
@@ -301,6 +362,26 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
+    public async Task ProjectWithoutDrivers_IsInvalid_AndNotGenerated()
+    {
+        var id = await CreateProject("Empty");
+        var summary = await Get($"{Projects}/{id}/verify");
+        Assert.False((bool)summary["isValid"]!);
+        Assert.Equal("Missing driver", (string)summary["messages"]!.Single()["name"]!);
+        Assert.Equal(HttpStatusCode.NotFound, (await _oem1.GetAsync($"{Projects}/{id}/generate")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ValueOutOfRange_IsReportedWithTheRange()
+    {
+        var id = await CreateProject("Range");
+        var driverId = await (await AddStoreDriver(id, "2")).Content.ReadAsStringAsync();
+        var patch = await _oem1.PatchAsync($"{Drivers}/{driverId}/namedproperties?projectId={id}", Json("""[{"name":"da.minlevel","value":"300"}]"""));
+        var summary = JToken.Parse(await patch.Content.ReadAsStringAsync());
+        Assert.Contains("Value is not in min max range (Min: 1, max: 254).", summary["messages"]!.Select(m => (string)m["description"]!));
+    }
+
+    [Fact]
     public async Task ProductionFile_ImportAndReport()
     {
         var pf = await ProductionFile("Exported");
@@ -341,6 +422,45 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         Assert.Equal(HttpStatusCode.NotFound, back.StatusCode);
         var two = await _oem1.PostAsync($"/zenbevio/api/v1/family/multidriver?driverInfos={Gtin},3,1;{Gtin},2,1", Upload("prodFile", pf, "file.osrtup"));
         Assert.Equal(HttpStatusCode.NotFound, two.StatusCode);
+    }
+
+    [Fact]
+    public async Task Family_ConvertsToOtherHardware_KeepsTheLuminaireName()
+    {
+        var pf = await ProductionFile("Family HW");
+        var converted = await _oem1.PostAsync($"/zenbevio/api/v1/family/multidriver?driverInfos={Gtin},2,2", Upload("prodFile", pf, "file.osrtup"));
+        var file = await converted.Content.ReadAsByteArrayAsync();
+        Assert.True(converted.StatusCode == HttpStatusCode.OK, System.Text.Encoding.UTF8.GetString(file));
+        var driver = (await Get($"{Drivers}?projectId={await Import(file, "Converted.osrtup")}")).Single();
+        Assert.Equal(("OUT75", "2"), ((string)driver["basicCode"]!, (string)driver["hwVersion"]!));
+
+        using var package = System.IO.Packaging.Package.Open(new MemoryStream(file));
+        using var xml = fixture.App.Services.GetRequiredService<ICryptographyService>().Decrypt(package.GetPart(new Uri("/LuminarieProductionV4.xml", UriKind.Relative)).GetStream());
+        xml.Position = 0;
+        Assert.Equal("Family HW", System.Xml.Linq.XDocument.Load(xml).Root!.Element("MetaData")!.Element("LuminaireName")!.Value);
+    }
+
+    [Fact]
+    public void Family_DesktopConversionThatFails_ReportsWhatStandsInTheWayOfTheTarget()
+    {
+        // A driver with a feature that the newer generation lacks, in a file on disk as 007 reads it.
+        var dd = SampleDd.Replace("</SubDevices>", """<SubDevice PgmName="XYZ"><Property PgmName="Level" Programming="true"><Format><Scale Min="0" Max="9" Default="0" /></Format></Property></SubDevice></SubDevices>""");
+        var xml = $"""<LuminaireDescription Version="4"><MetaData><LuminaireName>Desk</LuminaireName></MetaData><ECGDescriptions>{dd}</ECGDescriptions></LuminaireDescription>""";
+        var source = LuminaireDescriptionData.Decode(xml);
+        source.FilePath = Path.GetTempFileName();
+        File.WriteAllBytes(source.FilePath, Pack("LuminarieProductionV4.xml", xml));
+        // evvito on a port of its own, where 007 reaches it over HTTP with the key from TUNERCLOUD_APIKEY.
+        using var server = fixture.App.WithWebHostBuilder(_ => { });
+        server.UseKestrel(0);
+        server.StartServer();
+        Environment.SetEnvironmentVariable("TUNERCLOUD_APIKEY", "oem1-key");
+        var cloud = new FamilyProgrammingCloud(30);
+        cloud.ChangeBaseUrl(server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First());
+
+        var result = cloud.FamilyProgrammingSearchAndMap(source, [new EcgIdentification(4052899000011, 3, 1)], out _, out var errors);
+        File.Delete(source.FilePath);
+        Assert.Equal(FamilyProgrammingResult.ConversionFailed, result);
+        Assert.Contains("Driver feature xyz is not supported by the selected driver.", errors.messages.Select(m => m.description));
     }
 
     [Fact]

@@ -36,6 +36,8 @@ public sealed class LedModuleStoreHost : IDisposable
 
     public StoreClient Client(string? apiKey) => new(_api.CreateClient(), "http://localhost", apiKey);
 
+    public HttpMessageHandler CreateHandler() => _api.Server.CreateHandler();
+
     public void Dispose()
     {
         _api.Dispose();

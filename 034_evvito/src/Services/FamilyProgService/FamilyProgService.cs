@@ -57,6 +57,9 @@ public class FamilyProgService : IFamilyProgService
         var projectId = _importService.ImportPf("family", prodFile, oemId, true);
         try
         {
+            // The converted file keeps the luminaire name of the file it was made from.
+            var project = _projectInfoService.GetProject(projectId);
+            _projectInfoService.UpdateProject(projectId, _importService.LuminaireName ?? project.Name, project.OrderCode, project.Customer, project.Description);
             var (summary, targets) = MapToDrivers(projectId, driverInfos);
             if (!summary.IsValid)
             {
@@ -129,7 +132,7 @@ public class FamilyProgService : IFamilyProgService
             var target = targets[i];
             var storeGtin = familyInfo.Syrovio2InvGtinMapping.FirstOrDefault(m => m.Value == target.Gtin).Key ?? target.Gtin;
             var storeTarget = new DdInfo { Gtin = storeGtin, FwVersion = target.FwVersion, HwVersion = target.HwVersion };
-            if (drivers[i].Gtin == storeGtin && drivers[i].FwVersion == target.FwVersion)
+            if (drivers[i].Gtin == storeGtin && drivers[i].FwVersion == target.FwVersion && (target.HwVersion == "" || drivers[i].HwVersion == target.HwVersion))
             {
                 continue;
             }

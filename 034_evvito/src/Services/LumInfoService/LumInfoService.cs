@@ -106,7 +106,8 @@ namespace evvito.Services.LumInfoService
 
         private string GetLumInfoTypeName(LumInfoType lumInfoType, string name)
         {
-            return $"LuminaireInfo-{(int)lumInfoType}:{name}";
+            // The enum starts with none, so type2 is 3 and its layout LuminaireInfo-2.
+            return $"LuminaireInfo-{(int)lumInfoType - 1}:{name}";
         }
 
         private InternalProperty GetAutoGenerationProperty(long projectId, long driverId, string propertyName)

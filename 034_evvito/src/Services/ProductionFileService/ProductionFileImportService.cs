@@ -41,6 +41,7 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
 
     public string MasterKey { get; private set; }
     public string ServiceKey { get; private set; }
+    public string LuminaireName { get; private set; }
 
     public long ImportPf(string fileName, Stream stream, string owner, bool temporary)
     {
@@ -53,6 +54,7 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
         }
         MasterKey = KeyValue(metaData.Element("OEM")?.Attribute("code")?.Value);
         ServiceKey = KeyValue(metaData.Element("ServiceKey")?.Attribute("code")?.Value);
+        LuminaireName = metaData.Element("LuminaireName")?.Value;
 
         // All drivers are converted and checked before the project is created, so an invalid file
         // creates no project.

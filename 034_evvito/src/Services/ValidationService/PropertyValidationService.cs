@@ -57,9 +57,15 @@ public class PropertyValidationService : IPropertyValidationService
         }
     }
 
+    /// <summary>A project without drivers gets the missing-driver error, so that nothing is generated from it.</summary>
     public void Validate(long projectId)
     {
-        foreach (var driver in _driversService.GetDriversDDInfo(projectId))
+        var drivers = _driversService.GetDriversDDInfo(projectId).ToList();
+        if (drivers.Count == 0)
+        {
+            _messageStore.PostDiagnosticMessage(new DriverMissingDiagnosticMsg());
+        }
+        foreach (var driver in drivers)
         {
             Validate(projectId, driver.DriverId);
         }

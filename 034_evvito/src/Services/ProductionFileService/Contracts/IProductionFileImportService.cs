@@ -6,4 +6,5 @@ public interface IProductionFileImportService
     long ImportPf(string fileName, Stream stream, string owner, bool temporary);
     string MasterKey { get; }
     string ServiceKey { get; }
+    string LuminaireName { get; }
 }
