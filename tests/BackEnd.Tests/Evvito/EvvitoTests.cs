@@ -406,6 +406,28 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
+    public async Task ProductionFile_ImportTakesItsCustomLedModuleIntoTheImportersStore()
+    {
+        var module = new LedModule { Name = "Custom", Type = "Linear", Description = "", DocUrl = "" };
+        var moduleId = fixture.LedModules.Client("oem1-key").ModulesApi.CreateLedModule(module);
+        // The ECG description as the generator writes it for led.id naming oem1's module.
+        var dd = SampleDd.Replace("""<Scale Min="0" Max="65534" Default="0" />""", $"""<Scale Min="0" Max="1000000" Default="0" SetValue="{moduleId}" />""")
+            .Replace("</ECGDescription>", $"""<LEDModule Name="Custom" ID="{moduleId}" Type="Linear" /></ECGDescription>""");
+        var pf = Pack("LuminarieProductionV4.xml", $"<LuminaireDescription><MetaData /><ECGDescriptions>{dd}</ECGDescriptions></LuminaireDescription>");
+
+        var oem2 = fixture.Client("oem2-key");
+        var response = await oem2.PostAsync($"{Projects}/import", Upload("file", pf, "Module.osrtup"));
+        var id = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.Created, id);
+        var driverId = JToken.Parse(await oem2.GetStringAsync($"{Drivers}?projectId={id}")).Single()["driverId"];
+        var properties = JToken.Parse(await oem2.GetStringAsync($"{Drivers}/{driverId}/properties?projectId={id}"));
+        var ledId = long.Parse((string)properties.Single(p => (string)p["info"]!["name"]! == "led.id")["value"]!);
+        Assert.NotEqual(moduleId, ledId);
+        Assert.Equal("Custom", fixture.LedModules.Client("oem2-key").ModulesApi.GetModule(ledId).Name);
+        await oem2.DeleteAsync($"{Projects}/{id}");
+    }
+
+    [Fact]
     public async Task Family_ConvertsToNewerGeneration_CheckAndRefusals()
     {
         var pf = await ProductionFile("Family");

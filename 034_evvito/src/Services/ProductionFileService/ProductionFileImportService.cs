@@ -75,7 +75,15 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
         for (var i = 0; i < featureFiles.Count; i++)
         {
             var driverId = _projectDriversService.AddDriverFromFile(projectId, featureFiles[i]);
-            UpdateLedModuleId(_propertyService, projectId, driverId);
+            var ledModuleId = ImportLedModule(ecgs[i].Element("LEDModule"));
+            if (ledModuleId > 0)
+            {
+                UpdateLedModuleId(_propertyService, projectId, driverId, ledModuleId);
+            }
+            else
+            {
+                UpdateLedModuleId(_propertyService, projectId, driverId);
+            }
             var multiplicity = int.TryParse(ecgs[i].Element("MetaData")?.Element("Multiplicity")?.Value, out var count) ? count : 1;
             if (multiplicity > 1)
             {
@@ -126,6 +134,17 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
         {
             throw new ProductionFileInvalidException("The production file cannot be read.", e);
         }
+    }
+
+    /// <summary>
+    /// The id of the LED module the driver's description carries (as the generator writes it): a
+    /// module of the caller's store keeps its id, any other is taken in by LedModuleImporter
+    /// (standard id kept, custom module uploaded to the caller's store); 0 for none.
+    /// </summary>
+    private long ImportLedModule(XElement module)
+    {
+        var id = (long?)module?.Attribute("ID") ?? 0;
+        return DoesLedModuleExist(id) ? id : LedModuleImporter.Import(module, _logger, _ledModuleStoreClient);
     }
 
     private bool DoesLedModuleExist(long ledModuleId)
