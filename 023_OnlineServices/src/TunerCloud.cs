@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
 using RentaVik.Common;
 using RentaVik.Importers;
 using RentaVik.ProgrammingCommon;
@@ -13,8 +16,8 @@ namespace OnlineServices
     /// The cloud module (missing from the first commit, written from its callers in 007 and 023).
     /// It reads the CloudConfiguration file in ConfigPath, creating it with the defaults, and hands out
     /// the shared HTTP client and the base URL of the cloud portal, which is TunerApiUrl: the
-    /// project's own back end, evvito. The API key sent as X-API-KEY comes from the environment
-    /// variable TUNERCLOUD_APIKEY.
+    /// project's own back end, evvito, or for the programming uploads the stubs/cloudportal
+    /// stand-in. The API key sent as X-API-KEY comes from the environment variable TUNERCLOUD_APIKEY.
     /// </summary>
     public static class TunerCloud
     {
@@ -96,17 +99,56 @@ namespace OnlineServices
             SessionID = Guid.NewGuid().ToString();
         }
 
-        // evvito serves no route that takes programming data or programming results, nor one that
-        // hands out the on-prem family database: these calls send nothing and say so.
-        public static bool UploadProgrammingData(LuminaireDescriptionData luminaire) => false;
+        /// <summary>
+        /// Sends the luminaire's programming data (ProgrammingDataAPIParameters, under the reported
+        /// name and the tool's version) to the portal's programmingdata route.
+        /// </summary>
+        public static bool UploadProgrammingData(LuminaireDescriptionData luminaire) =>
+            Upload("programmingdata", () => new ProgrammingDataAPIParameters(luminaire, ReportedName, Assembly.GetEntryAssembly()?.GetName().Version?.ToString()));
 
-        public static bool UploadProgrammingResult(ProgrammedEcgData result) => false;
-
-        public static DbUpdateResult CloudUpdateFamilyOnPremDatabase(string currentVersion, out byte[] database, CancellationToken cancel = default)
+        /// <summary>
+        /// Sends one programmed driver's result, with this machine, session and company, to the
+        /// portal's programmingresults route.
+        /// </summary>
+        public static bool UploadProgrammingResult(ProgrammedEcgData result) => Upload("programmingresults", () =>
         {
-            database = null;
-            return DbUpdateResult.UpdateError;
+            var upload = new ProgrammingResultsApi();
+            upload.InitFromResult(result);
+            upload.InitSessionData(Utils.GetMachineId(), SessionID, CompanyID);
+            return upload;
+        });
+
+        /// <summary>
+        /// POSTs the body as JSON with the API key to zenbevio/api/v1/{route} at TunerApiUrl; true
+        /// when the portal took it. Nothing is sent while the cloud is off.
+        /// </summary>
+        private static bool Upload(string route, Func<object> body)
+        {
+            InitInstance();
+            if (!IsCloudEnabled)
+                return false;
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, $"{TunerCloudBase.TrimEnd('/')}/zenbevio/api/v1/{route}")
+                {
+                    Content = new StringContent(JsonConvert.SerializeObject(body()), Encoding.UTF8, "application/json")
+                };
+                request.Headers.Add("X-API-KEY", ApiKeySecret);
+                using var reply = HttpInstance.Send(request);
+                return reply.IsSuccessStatusCode;
+            }
+            catch
+            {
+                return false;
+            }
         }
+
+        /// <summary>
+        /// Fetches the on-prem family database update from the DD store
+        /// (GET ddstore/api/v1/ddfile/downloaddb?curVersion=), as the simple database below.
+        /// </summary>
+        public static DbUpdateResult CloudUpdateFamilyOnPremDatabase(string currentVersion, out byte[] database, CancellationToken cancel = default) =>
+            DownloadDatabase("downloaddb", currentVersion, out database, cancel);
 
         // Called by the WPF apps 032 and 035.
         public static event Action EventUserIsConnected;
@@ -180,13 +222,16 @@ namespace OnlineServices
         /// (GET ddstore/api/v1/ddfile/simpledb?curVersion=): 200 with the zip when the store holds a
         /// newer one, 204 when the client is up to date.
         /// </summary>
-        public static DbUpdateResult CloudUpdateSimpleProgrammingToolDatabase(string currentVersion, out byte[] database, CancellationToken cancel = default)
+        public static DbUpdateResult CloudUpdateSimpleProgrammingToolDatabase(string currentVersion, out byte[] database, CancellationToken cancel = default) =>
+            DownloadDatabase("simpledb", currentVersion, out database, cancel);
+
+        private static DbUpdateResult DownloadDatabase(string route, string currentVersion, out byte[] database, CancellationToken cancel)
         {
             InitInstance();
             database = null;
             try
             {
-                var url = $"{Configuration.DriverCloudUrl?.TrimEnd('/')}/ddstore/api/v1/ddfile/simpledb?curVersion={Uri.EscapeDataString(currentVersion ?? "")}";
+                var url = $"{Configuration.DriverCloudUrl?.TrimEnd('/')}/ddstore/api/v1/ddfile/{route}?curVersion={Uri.EscapeDataString(currentVersion ?? "")}";
                 using var reply = HttpInstance.GetAsync(url, cancel).GetAwaiter().GetResult();
                 if (reply.StatusCode == System.Net.HttpStatusCode.NoContent)
                     return DbUpdateResult.AlreadyUptoDate;

@@ -1,6 +1,13 @@
 using System.Diagnostics;
+using BackEnd.Tests.DDStore;
 using BackEnd.Tests.NfcHw;
 using ComboxStub;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using OnlineServices;
 using RentaVik.Importers;
 
 namespace BackEnd.Tests.ProgrammingApi;
@@ -91,7 +98,6 @@ public class ZalveMexTests
         Assert.Equal(0xC9, Run("-PI", "OSRSER:COM93", bad).Code);
         Assert.Equal(0xC8, Run("-PI", "OSRSER:COM93", Path.Combine(dir, "none.osrtup")).Code);
         Assert.Equal(255, Run("-PI", "OSRSER:X7", bad).Code);
-        Assert.Equal(0xFA2 & 0xFF, Run("-checkfp").Code);   // evvito hands out no family database
     }
 
     [Fact]
@@ -106,6 +112,58 @@ public class ZalveMexTests
             Assert.Equal(0xFA1 & 0xFF, Run("-check").Code);
         }
         finally { File.Delete(settings); }
+    }
+
+    // The cloud settings the program reads: the DD store and the cloud portal on Kestrel at free ports.
+    private static string UseCloud<T>(WebApplicationFactory<T> server, bool portal) where T : class
+    {
+        server.UseKestrel(0);
+        server.StartServer();
+        string url = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var config = new CloudConfiguration();
+        config.SetDefaults();
+        if (portal) config.TunerApiUrl = url; else config.DriverCloudUrl = url;
+        Directory.CreateDirectory(Path.Combine(DataHome, "Tuner4TRONIC", "RentaVik4"));
+        File.WriteAllText(Path.Combine(DataHome, "Tuner4TRONIC", "RentaVik4", "CloudConfiguration.xml"), config.Encode());
+        return url;
+    }
+
+    [Fact]
+    public void ChecksForAFamilyDatabaseUpdateAtTheDDStore()
+    {
+        DDStoreFixture.CopySampleData();
+        using var store = new WebApplicationFactory<DDStoreApi.Program>().WithWebHostBuilder(b => b.UseSetting("onprem", "True"));
+        UseCloud(store, portal: false);
+        try
+        {
+            Directory.CreateDirectory(OnPremDatabaseImporter.OnPremDatabaseUpdateFolder);
+            File.WriteAllText(OnPremDatabaseImporter.OnPremDatabaseVersionFile, "0.9.0");
+            Assert.Equal(0xFA1 & 0xFF, Run("-checkfp").Code);
+            // The store's update archive installs, and then is the current version.
+            Assert.Equal(DbUpdateResult.Successful, OnPremDatabaseImporter.ProcessUpdateArchive(Path.Combine(AppContext.BaseDirectory, "data", "updatedb.zip"), out _));
+            Assert.Equal(0xFA0 & 0xFF, Run("-checkfp").Code);
+        }
+        finally { Directory.Delete(OnPremDatabaseImporter.OnPremDatabaseProgDataFolder, true); }
+    }
+
+    [Fact]
+    public void UploadsTheProgrammingDataAndResultToThePortal()
+    {
+        using var auth = new WebApplicationFactory<AuthService.Program>();
+        using var portal = new WebApplicationFactory<CloudPortal.Program>().WithWebHostBuilder(b => b.ConfigureServices(s =>
+            s.AddHttpClient("auth").ConfigurePrimaryHttpMessageHandler(() => auth.Server.CreateHandler())));
+        var client = new HttpClient { BaseAddress = new Uri(UseCloud(portal, portal: true)) };
+        client.DefaultRequestHeaders.Add("X-API-KEY", "oem1-key");
+        using var box = ComboxEmulator.Start("COM95", modelId: 1234);
+        new byte[] { 0x78, 0x56, 0x34, 0x12 }.CopyTo(box.Memory, 4);
+        Environment.SetEnvironmentVariable("TUNERCLOUD_APIKEY", "oem1-key");
+        try
+        {
+            Assert.Equal(0, Run("-PI", "OSRSER:COM95", ProductionFile(Directory.CreateTempSubdirectory().FullName)).Code);
+        }
+        finally { Environment.SetEnvironmentVariable("TUNERCLOUD_APIKEY", null); }
+        Assert.Contains("\"gtin0\":\"4052899000001\"", client.GetStringAsync("/zenbevio/api/v1/programmingdata").Result);
+        Assert.Contains("\"serial\":\"305419896\"", client.GetStringAsync("/zenbevio/api/v1/programmingresults").Result);
     }
 }
 
