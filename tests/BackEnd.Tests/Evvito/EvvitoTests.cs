@@ -5,7 +5,6 @@ using evvito.Services.DriverService;
 using evvito.Services.DriverService.Contracts;
 using evvito.Services.ProductionFileService;
 using evvito.Services.ProductionFileService.Contracts;
-using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.SecurityService;
 using evvito.Services.SecurityService.Contracts;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -14,6 +13,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using RentaVik.Importers;
+using RentaVik.XmlData;
 using Xunit;
 
 namespace BackEnd.Tests.Evvito;
@@ -27,7 +28,7 @@ namespace BackEnd.Tests.Evvito;
 public sealed class EvvitoFixture : IDisposable
 {
     readonly WebApplicationFactory<AuthService.Program> _auth = new();
-    readonly WebApplicationFactory<Ddf2FfConverter.Program> _ddf2ff = new();
+    readonly WebApplicationFactory<Ddf2FfConverter.Program> _ddf2ff;
     readonly WebApplicationFactory<DDStoreApi.Program> _store;
     readonly string _adminConnection;
     readonly string _database = "evvito_test_" + Guid.NewGuid().ToString("N")[..8];
@@ -50,6 +51,8 @@ public sealed class EvvitoFixture : IDisposable
         _store = new WebApplicationFactory<DDStoreApi.Program>().WithWebHostBuilder(b => b.ConfigureServices(s =>
             s.AddHttpClient<DDStoreApi.Services.SecurityService.Contracts.IAuthServiceClient, DDStoreApi.Services.SecurityService.AuthServiceClient>()
                 .ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler())));
+        _ddf2ff = new WebApplicationFactory<Ddf2FfConverter.Program>().WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddHttpClient("ddstore").ConfigurePrimaryHttpMessageHandler(() => _store.Server.CreateHandler())));
         App = new WebApplicationFactory<evvito.Program>().WithWebHostBuilder(b => b.ConfigureTestServices(s =>
         {
             s.AddHttpClient<IAuthServiceClient, AuthServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler());
@@ -262,17 +265,15 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
 
     static string SampleDd => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "xml", "sdc35d_as.xml"));
 
-    /// <summary>A package holding one part, the XML encrypted as evvito encrypts it.</summary>
-    byte[] Pack(string partName, string xml)
+    /// <summary>A file as the desktop tools write it with 010: a zip holding the XML encrypted, and for a readback (as 035 saves it) the content types.</summary>
+    static byte[] DesktopFile(string entryName, string xml)
     {
-        var file = new MemoryStream();
-        using (var package = System.IO.Packaging.Package.Open(file, FileMode.Create))
-        {
-            using var encrypted = fixture.App.Services.GetRequiredService<ICryptographyService>().Encrypt(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
-            using var partStream = package.CreatePart(new Uri("/" + partName, UriKind.Relative), "").GetStream();
-            encrypted.CopyTo(partStream);
-        }
-        return file.ToArray();
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "file");
+        selvolix_decoder.CreateZipFile(path);
+        selvolix_decoder.UpdateFileAndEncryptInSelvolix(path, entryName, xml);
+        if (entryName == "driverdata.raw")
+            selvolix_decoder.UpdateFileInSelvolix(path, "[Content_Types].xml", xml_serial_importer.EncodeContentTypes(new() { DefaultsTags = [new("raw", "")] }));
+        return File.ReadAllBytes(path);
     }
 
     async Task<long> Import(byte[] file, string name)
@@ -307,6 +308,7 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         var id = await Import(pf, "Imported.osrtup");
         Assert.Equal("Imported", (string)(await Get($"{Projects}/{id}"))["name"]!);
         Assert.Equal([$"{Gtin}/2/10"], await DriverSummary(id));
+        Assert.True((bool)(await Get($"{Projects}/{id}/verify"))["isValid"]!);
         var options = await Get($"{Projects}/{id}/options");
         Assert.Equal(("slave", true, false, "12", true), ((string)options["programAs"]!, (bool)options["verify"]!, (bool)options["singleProgramming"]!,
             (string)options["reworkKey"]!, (bool)options["isProtected"]!));
@@ -319,9 +321,11 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         var broken = await _oem1.PostAsync($"{Projects}/import", Upload("file", "not a zip"u8.ToArray(), "Broken.osrtup"));
         Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
         // A driver the store does not support is refused by an import, not by a report.
-        var unknown = Pack("LuminarieProductionV4.xml", $"<LuminaireDescription><MetaData /><ECGDescriptions>{SampleDd.Replace(Gtin, "4052899999999")}</ECGDescriptions></LuminaireDescription>");
+        string Luminaire(string dd) => $"<LuminaireDescription><MetaData /><ECGDescriptions>{dd}</ECGDescriptions></LuminaireDescription>";
+        var unknown = DesktopFile("LuminarieProductionV4.xml", Luminaire(SampleDd.Replace(Gtin, "4052899999999")));
         Assert.Equal(HttpStatusCode.BadRequest, (await _oem1.PostAsync($"{Projects}/import", Upload("file", unknown, "Unknown.osrtup"))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _oem1.PostAsync($"{Projects}/reportfrompf", Upload("pf", unknown, "Unknown.osrtup"))).StatusCode);
+        Assert.Equal([$"{Gtin}/2/1"], await DriverSummary(await Import(DesktopFile("LuminarieProductionV4.xml", Luminaire(SampleDd)), "Desktop.osrtup")));
     }
 
     [Fact]
@@ -344,12 +348,17 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
-    public async Task CopyFromDriver_TurnsReadbackIntoProductionFile()
+    public async Task Readback_ImportsAndCopiesIntoProductionFile()
     {
-        var dd = SampleDd
-            .Replace("""<Scale Min="1" Max="254" Default="1" />""", """<Scale Min="1" Max="254" Default="1" SetValue="42" />""")
-            .Replace("""<Mode Name="Standard" />""", """<Mode Name="Standard" Features="da" />""");
-        var raw = Pack("driverdata.raw", dd);
+        // Bank 1 of the sample driver as the DALI readback (030) reads it: minimum level 42 at byte 24.
+        var bank1 = Enumerable.Repeat((byte)0xFF, 32).ToArray();
+        new byte[] { 42, 254, 0, 0, 0x02, 0xBC }.CopyTo(bank1, 24);
+        var readback = new ReadbackFormat("DALI");
+        readback.Interface.Header = new ReadbackHeader(Gtin, "2", "1");
+        readback.Interface.Data = [new(0, null, 1, null, Convert.ToHexString(bank1))];
+        var raw = DesktopFile("driverdata.raw", readback.GetXmlCode());
+        Assert.Equal([$"{Gtin}/2/42"], await DriverSummary(await Import(raw, "read.osrtur")));
+
         var copy = await _oem1.PostAsync($"{Projects}/copyfromdriver", Upload("pf", raw, "read.osrtur"));
         var file = await copy.Content.ReadAsByteArrayAsync();
         Assert.True(copy.StatusCode == HttpStatusCode.OK, System.Text.Encoding.UTF8.GetString(file));

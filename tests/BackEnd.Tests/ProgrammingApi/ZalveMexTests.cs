@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using BackEnd.Tests.Evvito;
 using BackEnd.Tests.NfcHw;
+using CalvarixStub;
 using ComboxStub;
 using RentaVik.Importers;
 
@@ -124,5 +126,46 @@ public class ZalveMexNfcTests
         string readback = Path.Combine(Directory.CreateTempSubdirectory().FullName, "back.osrtur");
         Assert.Equal(0, ZalveMexTests.Run("-r", "-o", readback, "-PI", "NFC:0x4321").Code);
         Assert.True(File.Exists(readback));
+    }
+}
+
+// Production files that evvito (034) generates from the DD store's sample drivers, the minimum level set to 10,
+// programmed by the command-line programmer into the stand-ins' drivers.
+[Collection("SerialHw")]
+public class ZalveMexEvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
+{
+    readonly HttpClient _oem1 = fixture.Client("oem1-key");
+
+    async Task<string> ProductionFile(string fw, string hw)
+    {
+        const string Api = "/zenbevio/api/v1";
+        var id = await (await _oem1.PostAsync($"{Api}/projects?name=Sample", null)).Content.ReadAsStringAsync();
+        var driverId = await (await _oem1.PostAsync($"{Api}/drivers?projectId={id}&gtin=4052899000011&fwVersion={fw}&hwVersion={hw}", null)).Content.ReadAsStringAsync();
+        await _oem1.PatchAsync($"{Api}/drivers/{driverId}/namedproperties?projectId={id}", new StringContent("""[{"name":"da.minlevel","value":"10"}]""", System.Text.Encoding.UTF8, "application/json"));
+        var downloadId = await _oem1.GetStringAsync($"{Api}/projects/{id}/generate");
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sample.osrtup");
+        File.WriteAllBytes(path, await _oem1.GetByteArrayAsync($"{Api}/projects/{id}/productionfile?downloadId={downloadId}"));
+        return path;
+    }
+
+    [Fact]
+    public async Task ProgramsTheOtSampleIntoTheComBoxDriver()
+    {
+        string file = await ProductionFile("2", "2");
+        using var box = ComboxEmulator.Start("COM94", modelId: 2001);
+        var program = ZalveMexTests.Run("-nocloud", "-PI", "OSRSER:COM94", file);
+        Assert.Equal((0, "OperationCompletedSuccess"), (program.Code, program.Output.Trim()));
+        Assert.Equal(new byte[] { 10, 254 }, box.Memory[16..18]);
+    }
+
+    [Fact]
+    public async Task ProgramsTheDaliSampleIntoAGear()
+    {
+        string file = await ProductionFile("2", "1");
+        using var prg = CalvarixEmulator.Start("COM95");
+        prg.Dali.Gears[0].Banks[0] = MemoryBankImages.Bank0(4052899000011, 7, lastBank: 1, fwMajor: 2);
+        var program = ZalveMexTests.Run("-nocloud", "-PI", "INVDALI:COM95", file);
+        Assert.Equal((0, "OperationCompletedSuccess"), (program.Code, program.Output.Trim()));
+        Assert.Equal(new byte[] { 10, 254 }, prg.Dali.Gears[0].Banks[1][24..26]);
     }
 }

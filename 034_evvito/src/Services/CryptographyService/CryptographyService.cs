@@ -10,7 +10,7 @@ namespace evvito.Services.CryptographyService
 {
     public class CryptographyService : ICryptographyService
     {
-        public const string Password = "<password>";
+        public const string Password = "<crypto-password>";
 
         // Our crypto key.
         private byte[] _cryptoKey;

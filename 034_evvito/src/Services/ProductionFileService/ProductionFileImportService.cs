@@ -1,4 +1,4 @@
-using System.IO.Packaging;
+using System.IO.Compression;
 using System.Xml.Linq;
 using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.DriverService;
@@ -113,9 +113,9 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
     {
         try
         {
-            using var package = Package.Open(stream, FileMode.Open, FileAccess.Read);
-            var uri = PackUriHelper.CreatePartUri(new Uri("LuminarieProductionV4.xml", UriKind.Relative));
-            using var entryStream = package.GetPart(uri).GetStream();
+            // A plain zip: 010's selvolix_decoder writes no [Content_Types].xml.
+            using var archive = new ZipArchive(stream, ZipArchiveMode.Read);
+            using var entryStream = archive.GetEntry("LuminarieProductionV4.xml").Open();
             using var decryptedStream = _cryptograpyService.Decrypt(entryStream);
             decryptedStream.Seek(0, SeekOrigin.Begin);
             return XDocument.Load(decryptedStream);
