@@ -188,12 +188,12 @@ namespace CalvarixStub
             pty.Dispose();
         }
 
-        /// <summary>dotnet run --project stubs/calvarix -- COM8 [--dali N] [--unaddressed] [--dx1] [--no-1to10]</summary>
+        /// <summary>dotnet run --project stubs/calvarix -- COM8 [--dali N] [--gear GTIN:FW:HW] [--unaddressed] [--dx1] [--no-1to10]</summary>
         public static void Main(string[] args)
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: Calvarix <port, e.g. COM8> [--dali N] [--unaddressed] [--dx1] [--no-1to10]");
+                Console.Error.WriteLine("usage: Calvarix <port, e.g. COM8> [--dali N] [--gear GTIN:FW:HW] [--unaddressed] [--dx1] [--no-1to10]");
                 Environment.Exit(2);
             }
             int i = Array.IndexOf(args, "--dali");
@@ -201,6 +201,11 @@ namespace CalvarixStub
             using var emu = Start(args[0], gears, !args.Contains("--unaddressed"));
             emu.OneToTen.Dx2 = !args.Contains("--dx1");
             emu.OneToTen.Connected = !args.Contains("--no-1to10");
+            // --gear gives the DALI gears another identity in bank 0 (e.g. a sample driver of the DD store).
+            int id = Array.IndexOf(args, "--gear");
+            if (id > 0 && id + 1 < args.Length && args[id + 1].Split(':') is [var gtin, var fw, var hw])
+                for (int n = 0; n < gears; n++)
+                    emu.Dali.Gears[n].Banks[0] = MemoryBankImages.Bank0(ulong.Parse(gtin), (ulong)n + 1, 1, byte.Parse(fw), hwMajor: byte.Parse(hw));
             Console.WriteLine($"Calvarix stand-in on {emu.PortPath}: 1-10V {(emu.OneToTen.Connected ? (emu.OneToTen.Dx2 ? "Dx2" : "Dx1") : "none")} driver, "
                 + $"{gears} DALI gear(s) at " + string.Join(",", emu.Dali.Gears.Select(x => x.ShortAddress == 0xFF ? "-" : x.ShortAddress.ToString()))
                 + "; Ctrl+C or SIGTERM stops it.");
