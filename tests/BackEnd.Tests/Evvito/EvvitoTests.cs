@@ -5,6 +5,7 @@ using evvito.Services.DriverService;
 using evvito.Services.DriverService.Contracts;
 using evvito.Services.ProductionFileService;
 using evvito.Services.ProductionFileService.Contracts;
+using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.SecurityService;
 using evvito.Services.SecurityService.Contracts;
 using evvito.Utils;
@@ -469,7 +470,8 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     public void Family_DesktopConversionThatFails_ReportsWhatStandsInTheWayOfTheTarget()
     {
         // A driver with a feature that the newer generation lacks, in a file on disk as 007 reads it.
-        var dd = SampleDd.Replace("</SubDevices>", """<SubDevice PgmName="XYZ"><Property PgmName="Level" Programming="true"><Format><Scale Min="0" Max="9" Default="0" /></Format></Property></SubDevice></SubDevices>""");
+        var dd = SampleDd.Replace("</SubDevices>", """<SubDevice PgmName="XYZ"><Property PgmName="Level" Programming="true"><Format><Scale Min="0" Max="9" Default="0" /></Format></Property></SubDevice></SubDevices>""")
+            .Replace("Features=\"da\"", "Features=\"da,xyz\"");
         var xml = $"""<LuminaireDescription Version="4"><MetaData><LuminaireName>Desk</LuminaireName></MetaData><ECGDescriptions>{dd}</ECGDescriptions></LuminaireDescription>""";
         var source = LuminaireDescriptionData.Decode(xml);
         source.FilePath = Path.GetTempFileName();
