@@ -36,7 +36,7 @@ namespace SwaggerCommon
                     c.SwaggerDoc("v1", new OpenApiInfo
                     {
                         Title = appTitle + " API",
-                        Version = "v1",
+                        Version = "1",
                         Description = description
                     });
                 }

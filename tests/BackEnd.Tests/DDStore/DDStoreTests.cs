@@ -19,7 +19,7 @@ namespace BackEnd.Tests.DDStore;
 public sealed class DDStoreFixture : IDisposable
 {
     public const string ImportPassword = "test-pwd";
-    readonly WebApplicationFactory<AuthService.Program> _auth;
+    readonly WebApplicationFactory<AuthService.Program> _auth = new();
     readonly WebApplicationFactory<Ddf2FfConverter.Program> _ddf2ff = new();
     public readonly WebApplicationFactory<DDStoreApi.Program> Store;
 
@@ -32,10 +32,6 @@ public sealed class DDStoreFixture : IDisposable
         _ddf2ff.UseKestrel(8000);
         _ddf2ff.StartServer();
 
-        _auth = new WebApplicationFactory<AuthService.Program>().WithWebHostBuilder(b => b
-            .UseSetting("ApiKeys:alpha-key:OemId", "oem3")
-            .UseSetting("ApiKeys:alpha-key:Scope", "full")
-            .UseSetting("ApiKeys:alpha-key:Branding", "BRAND_OSRAMALPHA"));
         Store = new WebApplicationFactory<DDStoreApi.Program>().WithWebHostBuilder(b => b.ConfigureServices(s =>
             s.AddHttpClient<IAuthServiceClient, AuthServiceClient>().ConfigurePrimaryHttpMessageHandler(() => _auth.Server.CreateHandler())));
     }
@@ -88,7 +84,8 @@ public class DDStoreTests(DDStoreFixture fixture) : IClassFixture<DDStoreFixture
         Assert.Contains("<BasicCode>SDC35D3</BasicCode>", _api.DdFileApi.GetDdFileBySearch(Gtin, "3").ToString());
         // SDC35D (no vendor) and OUT75 (rebranded OSRAMALPHA) share GTIN and firmware: the caller's brand picks one.
         Assert.Contains("<BasicCode>SDC35D</BasicCode>", _api.DdFileApi.GetDdFileBySearch(Gtin, "2").ToString());
-        Assert.Contains("<BasicCode>OUT75</BasicCode>", fixture.Client("alpha-key").DdFileApi.GetDdFileBySearch(Gtin, "2").ToString());
+        Assert.Contains("<BasicCode>OUT75</BasicCode>", fixture.Client("oem2-key").DdFileApi.GetDdFileBySearch(Gtin, "2").ToString());
+        Assert.Contains("<BasicCode>SDC35D</BasicCode>", fixture.Client("oem1-key").DdFileApi.GetDdFileBySearch(Gtin, "2").ToString());
         Assert.Contains("<Features>", _api.DdFileApi.GetDdFileBySearch(Gtin, "3", "1", "fea").ToString());
     }
 
@@ -140,7 +137,7 @@ public class DDStoreTests(DDStoreFixture fixture) : IClassFixture<DDStoreFixture
         Assert.Equal("SDC35D", Assert.Single(_api.DdInfosApi.GetDdInfos(offset: 1, limit: 1, scope: "pc")).BasicCode);
         Assert.Equal("SDC35D3", Assert.Single(_api.DdInfosApi.GetDdInfos(search: "DALI D3", scope: "pc")).BasicCode);
         Assert.Empty(_api.DdInfosApi.GetDdInfos(filter: "otprog", scope: "all"));
-        var alpha = Assert.Single(fixture.Client("alpha-key").DdInfosApi.GetDdInfos(filter: "otprog, outdoor", scope: "field"));
+        var alpha = Assert.Single(fixture.Client("oem2-key").DdInfosApi.GetDdInfos(filter: "otprog, outdoor", scope: "field"));
         Assert.Equal(4, alpha.BoxQty);
         Assert.True(_api.DdInfosApi.CheckIfDriverIsSupported(gtin: Gtin, fwVersion: "3", scope: "pc"));
         Assert.False(_api.DdInfosApi.CheckIfDriverIsSupported(modelId: "2001", scope: "cloud"));

@@ -211,7 +211,7 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     [Fact]
     public async Task Branding_FromToken()
     {
-        Assert.Equal("default", await _oem1.GetStringAsync($"{Projects}/getbranding"));
+        Assert.Equal("BRAND_OSRAMALPHA", await fixture.Client("oem2-key").GetStringAsync($"{Projects}/getbranding"));
     }
 
     [Fact]

@@ -36,6 +36,8 @@ public sealed class LedModuleStoreHost : IDisposable
 
     public StoreClient Client(string? apiKey) => new(_api.CreateClient(), "http://localhost", apiKey);
 
+    public HttpClient Anonymous() => _api.CreateClient();
+
     public void Dispose()
     {
         _api.Dispose();
@@ -43,6 +45,7 @@ public sealed class LedModuleStoreHost : IDisposable
     }
 }
 
+[Collection("DD store data")] // not beside evvito's tests, which also write testhost.xml
 public class LedModuleStoreApiTests : IClassFixture<LedModuleStoreHost>
 {
     private readonly ModulesApi _oem1;
@@ -75,6 +78,16 @@ public class LedModuleStoreApiTests : IClassFixture<LedModuleStoreHost>
     public void Version_IsTheAssemblyVersion()
     {
         Assert.Equal(typeof(LedModuleStoreApi.Program).Assembly.GetName().Version!.ToString(), _host.Client(null).VersionApi.GetApiVersion());
+    }
+
+    [Fact]
+    public async Task Swagger_PathsCarryTheApiVersion()
+    {
+        // SwaggerCommon reads the entry assembly's XML docs, which is the test host here.
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "LedModuleStoreApi.xml"), Path.Combine(AppContext.BaseDirectory, "testhost.xml"), true);
+        var http = _host.Anonymous();
+        Assert.Contains("\"/ledmodulestore/api/v1/version\"", await http.GetStringAsync("/ledmodulestore/api/swagger/v1/ledmodulestore.json"));
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/ledmodulestore/api/v1/version")).StatusCode);
     }
 
     [Fact]
