@@ -81,7 +81,7 @@ namespace RentaVik.XmlData
         public string GetEcgHashString() => Utils.GenerateEcgHash(GetGTIN(), (byte)GetFwMajor(), (byte)GetHwMajor());
 
         /// <summary>
-        /// For messages, e.g. "OTi DALI 35 (GTIN 4052899123456, FW 2, HW 1)".
+        /// For messages, e.g. "SDC 35W DALI (GTIN 4052899123456, FW 2, HW 1)".
         /// </summary>
         public string GetEcgReadableID() => $"{GetDeviceName()} (GTIN {MetaData?.GTIN}, FW {MetaData?.FW_Major}, HW {MetaData?.HW_Major})";
 

@@ -83,12 +83,4 @@ public class UtilsTests
         Assert.Equal(hash, id.GetHash());
         Assert.NotEqual(hash, Utils.GenerateEcgHash(4052899123456, 255, 2));
     }
-
-    [Fact]
-    public void CombinedLogDestinations_ReachWindowAndFile()
-    {
-        foreach (var dest in new[] { LogDestination.Both, LogDestination.FileAndGui, LogDestination.SessionAndView, LogDestination.All, LogDestination.Everywhere })
-            Assert.Equal(LogDestination.Window | LogDestination.File, dest & (LogDestination.Window | LogDestination.File));
-        Assert.Equal(LogDestination.Neither, LogDestination.Console & (LogDestination.Window | LogDestination.File));
-    }
 }

@@ -54,7 +54,7 @@ public class ImportersTests : IDisposable
         var results = new LuminaireResultsData { Max = 2 };
         for (int run = 1; run <= 2; run++)
         {
-            var ecg = new EcgMetadataData(4052899123456, 2, 1, 0, "OTi", "OTI-35", true, "NFC");
+            var ecg = new EcgMetadataData(4052899123456, 2, 1, 0, "SDC 35W DALI", "SDC35D", true, "NFC");
             ecg.EcgInfo.Add(new EcgResultIdentificationData("SN" + run, "OK", "1", "now"));
             results.ECGMetadata.Add(ecg);
             selvolix_decoder.UpdateFileInSelvolix(path, selvolix_decoder.OsrtupLuminaireResultsName,

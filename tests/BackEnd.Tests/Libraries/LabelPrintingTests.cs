@@ -13,7 +13,7 @@ public class LabelPrintingTests : IDisposable
           <ECGDescriptions>
             <ECGDescription Programming="true">
               <MetaData>
-                <BasicCode>OTI-35</BasicCode>
+                <BasicCode>SDC35D</BasicCode>
                 <FW_Major>2</FW_Major>
                 <GTIN>4052899123456</GTIN>
                 <InterfaceType BoxQty="0">NFC</InterfaceType>
@@ -41,7 +41,7 @@ public class LabelPrintingTests : IDisposable
     private static SummaryDataContainer Summary() => new()
     {
         EcgReports = new List<EcgSummaryData> { new() {
-            MetaData = new SummaryMetadataData("4052899123456", "OTI-35", "OTi 35", "", 2, ""),
+            MetaData = new SummaryMetadataData("4052899123456", "SDC35D", "SDC 35W", "", 2, ""),
             Sections = new List<SummarySectionData> {
                 new("Operating Current", "true", new List<SummaryValueData> { new("Output Current", "350", "mA") }),
                 new("Info", null, new List<SummaryValueData> { new("Year", "--", "") { Ref = ":LuminaireYearOfManufacture" } }) } } }
@@ -66,7 +66,7 @@ public class LabelPrintingTests : IDisposable
 
         Assert.Equal(new[] {
             "@label,GTIN,BC,Serial Number,Luminaire Name,Order Code,Operating_Current.Active,Operating_Current.Output_Current,Info.Year",
-            "label.lbl,4052899123456,OTI-35,SN7,Hall,A-17,Yes,350 mA,-- " },
+            "label.lbl,4052899123456,SDC35D,SN7,Hall,A-17,Yes,350 mA,-- " },
             File.ReadAllLines(spool + "\\Output.csv"));
     }
 

@@ -12,8 +12,8 @@ public class ResultsManagerTests
           <ECGDescriptions>
             <ECGDescription Programming="true">
               <MetaData>
-                <BasicCode>OTI-35</BasicCode>
-                <DeviceTypeName>OTi DALI 35</DeviceTypeName>
+                <BasicCode>SDC35D</BasicCode>
+                <DeviceTypeName>SDC 35W DALI</DeviceTypeName>
                 <FW_Major>2</FW_Major>
                 <GTIN>4052899123456</GTIN>
                 <HW_Major>1</HW_Major>
@@ -37,7 +37,7 @@ public class ResultsManagerTests
         db.AddBallasts(new List<ProgrammedEcgData> { new(ecg, "SN1", 0, "DALI") }); // a retried unit counts once
         Assert.Equal((2, 0, 0, 1), (db.GetSuccesses(), db.GetFailures(), db.GetRemainingBatch(), batchReached));
         Assert.True(db.BatchCompleted());
-        Assert.True(db.GetDatabase().All(r => r.IsSmart && r.GTIN == 4052899123456 && r.EcgBC == "OTI-35"));
+        Assert.True(db.GetDatabase().All(r => r.IsSmart && r.GTIN == 4052899123456 && r.EcgBC == "SDC35D"));
 
         var saved = db.GetLuminaireResultsStructure("DALI");
         var group = Assert.Single(saved.ECGMetadata);

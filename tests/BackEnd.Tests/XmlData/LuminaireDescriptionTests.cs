@@ -24,9 +24,9 @@ public class LuminaireDescriptionTests
           <ECGDescriptions>
             <ECGDescription Programming="true">
               <MetaData>
-                <BasicCode>OTI-35</BasicCode>
+                <BasicCode>SDC35D</BasicCode>
                 <DALIClearAddress>false</DALIClearAddress>
-                <DeviceTypeName>OTi DALI 35</DeviceTypeName>
+                <DeviceTypeName>SDC 35W DALI</DeviceTypeName>
                 <FW_Major>2</FW_Major>
                 <GTIN>4052899123456</GTIN>
                 <HW_Major>1</HW_Major>
@@ -89,7 +89,7 @@ public class LuminaireDescriptionTests
             <ECGDescription Programming="false">
               <MetaData>
                 <DALIClearAddress>false</DALIClearAddress>
-                <DeviceTypeName>OTi NFC 60</DeviceTypeName>
+                <DeviceTypeName>SDC 35W DALI V3</DeviceTypeName>
                 <FW_Major>3</FW_Major>
                 <GTIN>4052899654321</GTIN>
                 <HW_Major>0</HW_Major>
