@@ -27,7 +27,6 @@ namespace RentaVik.NfcHw
         Nfc2_EM2,
         Nfc2_EM3,
         Nfc2_NEW,
-        Nfc3_ECG,
         ElumiaPro,
         ElumiaESD,
 
@@ -36,5 +35,7 @@ namespace RentaVik.NfcHw
         Nfc2_GenericTag = Unknown,
         /// <summary>A tag with one password area (not ST25DV or FuDan): the NFC2 engine's M24 path.</summary>
         Nfc2Type = Unknown,
+        /// <summary>The third generation on a 2-kbit chip: the NFC3 programming and readback cores.</summary>
+        Nfc3_ECG = ISO15693_2k,
     }
 }

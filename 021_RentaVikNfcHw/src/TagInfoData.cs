@@ -42,9 +42,9 @@ namespace RentaVik.NfcHw
 
         /// <summary>
         /// The chip kind follows the transponder name (case ignored): "ST25DV" ST_ST25DVC, "x83V0"
-        /// FuDan_Any, "P04V" FuDan_P04V, "T083V" FuDan_T083V, "NLM001" Infineon_NLM001, any other
-        /// name with "15693" or "M24LR" Unknown, the rest None. "M24LR64" chips take extended
-        /// addresses.
+        /// FuDan_Any, "P04V" FuDan_P04V, "T083V" FuDan_T083V, "NLM001" Infineon_NLM001, "2K" (a
+        /// 2-kbit chip such as LRI2K: NFC3) ISO15693_2k, any other name with "15693" or "M24LR"
+        /// Unknown, the rest None. "M24LR64" chips take extended addresses.
         /// </summary>
         public TagInfoData(string uid, int tagHandlerType, string transponderName) : this(uid)
         {
@@ -56,6 +56,7 @@ namespace RentaVik.NfcHw
             else if (name.Contains("P04V")) Type = NfcTagType.FuDan_P04V;
             else if (name.Contains("T083V")) Type = NfcTagType.FuDan_T083V;
             else if (name.Contains("NLM001")) Type = NfcTagType.Infineon_NLM001;
+            else if (name.Contains("2K")) Type = NfcTagType.ISO15693_2k;
             else if (name.Contains("15693") || name.Contains("M24LR")) Type = NfcTagType.Unknown;
             else Type = NfcTagType.None;
             if (name.Contains("M24LR64"))

@@ -11,7 +11,7 @@
 //   51 00 01 bank     -> echo, 52 00 01 55                 (Dx2: select a bank)
 //   35 / 37           -> as 55 / 57 with 36 / 38 answers    (Dx1: flat 256-byte memory)
 //   39 00 01 00       -> nothing; the driver restarts (bank 0 selected)
-// DALI mode (DaliBus): 37 00 02 addr cmd -> echo, then 38 00 01 answer if any gear answers.
+// DALI mode (DaliBus): 37 00 02 addr cmd -> echo, then 38 00 01 answer if the gears answer alike.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -2,8 +2,8 @@
 // emulated DALI-2 control gear (IEC 62386-102 commands, memory banks, random-address search,
 // device types 6 and 8). Not real gear: each answer is computed from the gear's state.
 // Configuration commands (0x20..0x81, INITIALISE, RANDOMISE, device type 6's 0xE0..0xE4) act on
-// the second of two identical frames in a row. When several gears answer, the bus carries the AND
-// of their answers.
+// the second of two identical frames in a row. Gears that answer alike send one valid backward
+// frame; differing answers collide and leave no valid frame, so the programmer sends no answer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,13 +26,14 @@ namespace CalvarixStub
             firstOfPair = configuration && !repeated;
             lastFrame = frame;
             byte? answer = null;
+            bool collision = false;
             foreach (var gear in Gears)
             {
                 byte? a = gear.Process(address, command, configuration, configuration && !repeated);
-                if (a.HasValue)
-                    answer = answer.HasValue ? (byte)(answer.Value & a.Value) : a;
+                collision |= a.HasValue && answer.HasValue && a != answer;
+                answer ??= a;
             }
-            return answer;
+            return collision ? null : answer;
         }
 
         static bool IsConfiguration(byte address, byte command)

@@ -50,6 +50,24 @@ public class DaliProgrammingEngineTests
         Assert.Equal(("1", 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
     }
 
+    // Two gears answer a broadcast read with differing serials: the answers collide, so the engine addresses and programs each one.
+    [Fact]
+    public void ProgramsEachOfTwoGearsOnTheBus()
+    {
+        using var prg = CalvarixEmulator.Start("COM76", daliGears: 2);
+        var engine = new GeneralProgrammingEngine();
+        var programmed = new List<ProgrammedEcgData>();
+        engine.OnProgrammedSerialsUpdate += programmed.AddRange;
+        var options = new ProgrammingTaskOption { SelectedPI = new CalvarixProgrammerDali("COM76", "", ""), SingleProgramming = true, MaxEcgWaitTime_ms = 5000 };
+
+        var luminaire = LuminaireDescriptionData.Decode(Luminaire.Replace("<FW_Major>", "<Multiplicity>2</Multiplicity><FW_Major>"));
+        Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
+        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(luminaire, options));
+
+        Assert.All(prg.Dali.Gears, g => Assert.Equal(new byte[] { 0x02, 0xBC }, g.Banks[1][4..6]));
+        Assert.Equal(new[] { "1", "2" }, programmed.Select(p => p.SN).Order());
+    }
+
     [Fact]
     public void ScanFindsTheGearsOnTheBus()
     {

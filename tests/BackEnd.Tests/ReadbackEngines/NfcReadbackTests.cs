@@ -8,10 +8,10 @@ namespace BackEnd.Tests.ReadbackEngines;
 [Collection(NortavioReader.Name)]
 public class NfcReadbackTests
 {
-    static NfcSelretecInterface Reader(string test, byte[] memory)
+    static NfcSelretecInterface Reader(string test, byte[] memory, string chip = "ISO 15693")
     {
         NortavioReader.Use(test, new { readerType = 86, readerTypeName = "CPR30", deviceId = 0x4321, firmware = "2.1.7",
-                                       tags = new[] { NortavioReader.Tag("E004010000000011", "ISO 15693", memory) } });
+                                       tags = new[] { NortavioReader.Tag("E004010000000011", chip, memory) } });
         return new NfcSelretecInterface(ReaderPortType.Usb, 0x4321, "CPR30", 86, "2.1.7");
     }
 
@@ -95,5 +95,22 @@ public class NfcReadbackTests
         Assert.Equal(("NFC1", "305419896", "4"), (rb.Interface.Type, rb.Interface.Header.Gtin, rb.Interface.Header.Fw));
         Assert.Equal(memory[..384], Assert.Single(rb.Interface.Toc).DataBinary);
         Assert.Equal("258", engine.ReadDriverInfo().SerialNumber);
+    }
+
+    [Fact]
+    public void Nfc3ReadbackReadsTheBlocksAfterUnlocking()
+    {
+        // An NFC3 ECG on a 2-kbit chip: identification in blocks 7-8; block 4 takes the unlock check pattern.
+        byte[] memory = Enumerable.Range(0, 256).Select(i => (byte)(i * 7 + 1)).ToArray();
+        new byte[] { 0x03, 0xA3, 0x52, 0x94, 0x40, 0x1F, 2, 3 }.CopyTo(memory, 28);
+
+        var (engine, errors) = SerialReadbackTests.Engine(Reader("readback-nfc3", memory, "ST LRI2K"));
+        engine.StartReading(255, false, true);
+
+        var rb = engine.GetRawReadbackValues();
+        Assert.Empty(errors);
+        Assert.Equal(("NFC3", "4000000000031", "2", "3"), (rb.Interface.Type, rb.Interface.Header.Gtin, rb.Interface.Header.Fw, rb.Interface.Header.Hw));
+        byte[] blocks = Assert.Single(rb.Interface.Toc).DataBinary;
+        Assert.Equal(memory[..16].Concat(memory[20..48]), blocks[..16].Concat(blocks[20..]));
     }
 }
