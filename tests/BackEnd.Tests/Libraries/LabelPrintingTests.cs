@@ -60,14 +60,14 @@ public class LabelPrintingTests : IDisposable
     public void CsvLabelHoldsTheLuminaireAndSummaryValues()
     {
         var (luminaire, result) = Programmed();
-        string spool = Path.Combine(dir, "spool");
+        string spool = Directory.CreateDirectory(Path.Combine(dir, "spool")).FullName;
 
         LabelPrinter.PrintLabelDataToCsvFile(Summary(), result, luminaire, PrinterTypeEnum.LabelIstCSV, spool, "label.lbl", "", 0);
 
         Assert.Equal(new[] {
             "@label,GTIN,BC,Serial Number,Luminaire Name,Order Code,Operating_Current.Active,Operating_Current.Output_Current,Info.Year",
             "label.lbl,4052899123456,OTI-35,SN7,Hall,A-17,Yes,350 mA,-- " },
-            File.ReadAllLines(spool + "\\Output.csv"));
+            File.ReadAllLines(Path.Combine(spool, "Output.csv")));
     }
 
     [Fact]

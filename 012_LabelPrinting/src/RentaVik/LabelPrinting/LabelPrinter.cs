@@ -75,7 +75,7 @@ namespace RentaVik.LabelPrinting
         {
             // This list of names must stay in line with the names that CreateDataLabelCsv
             // produces: Output.csv and Output1.csv to Output20.csv.
-            string labelFile = spoolingFolderPath + "\\Output.csv";
+            string labelFile = Path.Combine(spoolingFolderPath, "Output.csv");
 
             try
             {
@@ -93,7 +93,7 @@ namespace RentaVik.LabelPrinting
             // in place.
             for (int i = 1; i <= 20; i++)
             {
-                labelFile = spoolingFolderPath + "\\Output" + i.ToString() + ".csv";
+                labelFile = Path.Combine(spoolingFolderPath, "Output" + i.ToString() + ".csv");
                 
                 // Each delete is tried separately, so one locked file does not stop the others
                 // from being removed.
@@ -155,7 +155,7 @@ namespace RentaVik.LabelPrinting
         {
             // Index 0 writes Output.csv and index n writes Outputn.csv. For example, 3 gives
             // Output3.csv.
-            string labelFile = ecgIndexInTheBox == 0 ?  spoolingFolderPath + "\\Output.csv" : spoolingFolderPath + "\\Output" + ecgIndexInTheBox.ToString() + ".csv";
+            string labelFile = ecgIndexInTheBox == 0 ?  Path.Combine(spoolingFolderPath, "Output.csv") : Path.Combine(spoolingFolderPath, "Output" + ecgIndexInTheBox.ToString() + ".csv");
 
             // The file name counts from 1 and is used only when there is more than one ECG report.
             int index = 1;
@@ -310,7 +310,7 @@ namespace RentaVik.LabelPrinting
                     // ecgIndexInTheBox is kept.
                     if (summaryData.EcgReports.Count > 1)
                     {
-                        labelFile = spoolingFolderPath + "\\Output" + index.ToString() + ".csv";
+                        labelFile = Path.Combine(spoolingFolderPath, "Output" + index.ToString() + ".csv");
                     }
 
                     // A failed write is only logged, and the loop goes on to the next report.
