@@ -800,15 +800,22 @@ namespace ProgrammingAPI
         {
             Barcode = null;
             ProgrammingInterfaceBase selectedPi;
-            ApplicationConstants.ReturnCode errorCode = CheckProgrammingInterface(piType, piName, out selectedPi);
+            ApplicationConstants.ReturnCode errorCode = CheckProgrammingInterfaceForReading(piType, piName, out selectedPi);
             if (errorCode != ApplicationConstants.ReturnCode.Success)
             {
                 return errorCode;
             }
             if (readbackEngine.ReadingStrategyFactory(selectedPi))
             {
-                readbackEngine.StartBarcodeReading(selectedPi);
-                Barcode = readbackEngine.GetReadBarcode();
+                try
+                {
+                    readbackEngine.StartBarcodeReading(selectedPi);
+                    Barcode = readbackEngine.GetReadBarcode();
+                }
+                catch (NotSupportedException)
+                {
+                    return ApplicationConstants.ReturnCode.PI_Not_Supported;
+                }
                 return ApplicationConstants.ReturnCode.Success;
             }
             return ApplicationConstants.ReturnCode.ReadFailed;

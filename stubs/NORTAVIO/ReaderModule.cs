@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 
 namespace NORTAVIO
 {
@@ -180,8 +181,8 @@ namespace NORTAVIO
             Barcode = 2,
         }
 
-        // The transponder type of ISO15693 tags in an inventory filter
-        private const int Iso15693Type = 0x03;
+        // The transponder types of ISO15693 tags and of barcodes in an inventory filter
+        private const int Iso15693Type = 0x03, BarcodeType = 0xC2;
         private readonly ReaderModule module;
         private readonly List<TagItem> items = new List<TagItem>();
         private readonly Queue<TagItem> queue = new Queue<TagItem>();
@@ -200,7 +201,8 @@ namespace NORTAVIO
 
         /// <summary>
         /// Lists the tags in the field (ISO15693 ones, so none when the filter leaves that type
-        /// out): 0 when some are found, 1 (no transponder) when none.
+        /// out), or in barcode usage mode the reader's barcode as one item whose ID is its ASCII
+        /// text: 0 when some are found, 1 (no transponder) when none.
         /// </summary>
         public int inventory(bool all, InventoryParam param = null)
         {
@@ -211,8 +213,15 @@ namespace NORTAVIO
             }
             items.Clear();
             queue.Clear();
-            bool iso = param == null || param.TransponderTypes.Count == 0 || param.TransponderTypes.Contains(Iso15693Type);
-            if (iso && reader.RfOn)
+            bool Wanted(int type) => param == null || param.TransponderTypes.Count == 0 || param.TransponderTypes.Contains(type);
+            if (usageMode == UsageMode.Barcode)
+            {
+                if (reader.Barcode != null && Wanted(BarcodeType))
+                {
+                    items.Add(new TagItem(new SimulatedTag { Uid = Encoding.ASCII.GetBytes(reader.Barcode) }));
+                }
+            }
+            else if (Wanted(Iso15693Type) && reader.RfOn)
             {
                 items.AddRange(reader.Tags.Select(t => new TagItem(t)));
             }

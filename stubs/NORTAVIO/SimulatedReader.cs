@@ -76,6 +76,8 @@ namespace NORTAVIO
         public string[] ComPorts;
         public string[] TcpAddresses;
         public string[] BluetoothAddresses;
+        /// <summary>The code the reader's barcode scanner reads; null: none.</summary>
+        public string Barcode;
         public List<SimulatedTag> Tags = new List<SimulatedTag>();
         public bool RfOn = true;
         public readonly Dictionary<byte, byte[]> ConfigBlocks = new Dictionary<byte, byte[]>();
@@ -117,6 +119,7 @@ namespace NORTAVIO
                 ComPorts = Texts(root, "com"),
                 TcpAddresses = Texts(root, "tcp"),
                 BluetoothAddresses = Texts(root, "bluetooth"),
+                Barcode = Text(root, "barcode", null),
             };
             reader.ReaderTypeName = Text(root, "readerTypeName", "Reader type " + reader.ReaderType);
             if (root.TryGetProperty("tags", out JsonElement tags))

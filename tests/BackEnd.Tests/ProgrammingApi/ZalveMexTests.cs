@@ -79,6 +79,15 @@ public class ZalveMexTests
         Assert.True(new FileInfo(readback).Length > 0);
     }
 
+    // The ComBox reads no barcodes: the API says the interface does not support it (GeneralApplicationError here).
+    [Fact]
+    public void BarcodeIsNotSupportedOnTheComBox()
+    {
+        using var box = ComboxEmulator.Start("COM45");
+        var (code, output) = Run("-barcode", "-PI", "OSRSER:COM45");
+        Assert.Equal((255, "GeneralApplicationError"), (code, output.Trim()));
+    }
+
     [Fact]
     public void ReportsAMissingInterfaceABadFileAndBadArguments()
     {
@@ -124,5 +133,13 @@ public class ZalveMexNfcTests
         string readback = Path.Combine(Directory.CreateTempSubdirectory().FullName, "back.osrtur");
         Assert.Equal(0, ZalveMexTests.Run("-r", "-o", readback, "-PI", "NFC:0x4321").Code);
         Assert.True(File.Exists(readback));
+    }
+
+    [Fact]
+    public void ReadsABarcodeThroughTheReader()
+    {
+        NortavioReader.Use("zalvemex-barcode", new { readerType = 0x28E, readerTypeName = "ECCO Smart HF 2D", deviceId = 0x5555, firmware = "2.1.7", barcode = "LUM-4711" });
+        var (code, output) = ZalveMexTests.Run("-barcode", "-PI", "NFC:0x5555");
+        Assert.Equal((0, "Barcode: LUM-4711"), (code, output.Split('\n')[0]));
     }
 }
