@@ -354,6 +354,7 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         Assert.Equal(["da"], (await Get($"{Drivers}/{driverId}/features?projectId={id}")).Select(f => (string)f["name"]!));
         var properties = (await Get($"{Drivers}/{driverId}/properties?projectId={id}")).ToDictionary(p => (string)p["info"]!["name"]!, p => (string)p["value"]!);
         Assert.Equal(("1", "254", "700", "1"), (properties["da.minlevel"], properties["da.maxlevel"], properties["led.current"], properties["led.ser"]));
+        Assert.Equal(HttpStatusCode.NotFound, (await _oem1.GetAsync($"{Drivers}/{driverId}/properties?projectId={id}&featureId=999999")).StatusCode);
         Assert.Equal("Standard", (string)(await Get($"{Drivers}/{driverId}/opmodes/selected?projectId={id}"))["name"]!);
         Assert.Equal([$"{Gtin}/2/1"], await DriverSummary(id));
 

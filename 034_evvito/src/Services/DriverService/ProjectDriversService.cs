@@ -11,6 +11,7 @@ using evvito.Models;
 using evvito.Services;
 using evvito.Services.DriverService;
 using evvito.Services.DriverService.Contracts;
+using evvito.Services.FeatureService;
 using evvito.Services.FeatureService.Contracts;
 using evvito.Services.PermissionService.Contracts;
 using evvito.Services.ProductionFileService;
@@ -122,7 +123,8 @@ namespace evvito.Services.DriverService
 
             if (featureId >= 0)
             {
-                Feature selectedFeature = _featureService.GetFeature(projectId, driverId, (long)featureId);
+                Feature selectedFeature = _featureService.GetFeature(projectId, driverId, (long)featureId)
+                    ?? throw new FeatureForDriverNotFoundException(projectId, featureId);
                 string featurePrefix = $"{selectedFeature.Name}.";
                 properties = properties.Where(x => x.Info.Name.StartsWith(featurePrefix)).ToList();
             }
