@@ -55,15 +55,12 @@ namespace RentaVik.ProgrammingCommon
         OTDriver = ProgrammingInteface_OTprogrammer,
         OPTICAL = ProgrammingInteface_OTprogrammer,
         OSRTSER = ProgrammingInteface_OTprogrammer,
+        SYROVIO = ProgrammingInteface_OTprogrammer,
         OneToTen = ProgrammingInteface_1_10V,
         /// <summary>
         /// The PRG-MUL2 programmer, the only 1-10V interface.
         /// </summary>
         Multi = ProgrammingInteface_1_10V,
-        /// <summary>
-        /// A kind of its own (5); no interface class here carries it.
-        /// </summary>
-        SYROVIO,
     }
 
     /// <summary>

@@ -258,9 +258,9 @@ namespace SimpleProgrammingTool.Views
         #endregion
 
         #region Private members
-        private readonly GlobalDataVM GlobalData = new GlobalDataVM();
-        private readonly SettingsPaneSharedVM SettingsVM = new SettingsPaneSharedVM();
-        private readonly ConfigurationViewSharedVM ConfigurationVM = new ConfigurationViewSharedVM();
+        private readonly GlobalDataVM GlobalData = GlobalDataVM.instance;
+        private readonly SettingsPaneSharedVM SettingsVM = SettingsPaneSharedVM.instance;
+        private readonly ConfigurationViewSharedVM ConfigurationVM = ConfigurationViewSharedVM.instance;
 
         private enum MainViewEnum
         {
@@ -279,7 +279,7 @@ namespace SimpleProgrammingTool.Views
 
         #region Public members
         /// <summary>
-        /// Returns the shared static instance, not the GlobalData field of this class.
+        /// Returns the shared static instance, which the GlobalData field also holds.
         /// </summary>
         public GlobalDataVM GlobalVM { get { return GlobalDataVM.instance; } }
         #endregion
@@ -436,6 +436,7 @@ namespace SimpleProgrammingTool.Views
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("wyUpdate.exe", "/skipinfo"));
                 }
+                ProgrammingPaneVM.instance.StopProgramming();
                 // The logger is closed before Application.Shutdown ends the process.
                 WindowClose();
                 Application.Current.Shutdown();
@@ -500,9 +501,9 @@ namespace SimpleProgrammingTool.Views
                     //retrieve correct XML that describes programming
                     ProgrammingPaneVM.instance.PrepareProgrammingOperationView();
 
-                    // The lookup uses GTIN, firmware and hardware from the header. A null or empty
-                    // result means the database has no entry for this device.
-                    var ecgData = EcgDatabaseImporter.GetEcgData(EcgDatabaseRequestType.PASSIVE, resultRB.Interface.Header.iGtin, resultRB.Interface.Header.iFw, resultRB.Interface.Header.iHw);
+                    // The OT read puts the driver's model ID in the header, so this is a SERIAL
+                    // lookup. A null or empty result means the database has no entry for this device.
+                    var ecgData = EcgDatabaseImporter.GetEcgData(EcgDatabaseRequestType.SERIAL, resultRB.Interface.Header.iGtin, resultRB.Interface.Header.iFw, resultRB.Interface.Header.iHw);
 
 
                     if (String.IsNullOrEmpty(ecgData) == false)
@@ -609,6 +610,7 @@ namespace SimpleProgrammingTool.Views
 
         internal void CloseProgrammingMode()
         {
+            ProgrammingPaneVM.instance.StopProgramming();
             SwitchView(MainViewEnum.ReadEcgView);
         }
 

@@ -82,7 +82,7 @@ namespace SimpleProgrammingTool.Views
                 || !config.UpdateConfigurationToEcgData(LuminaireConfiguration))
                 return;
 
-            var options = new ProgrammingTaskOption { SelectedPI = SettingsPaneVM.instance.GetSelectedProgrammingInterface(), UseThread = true };
+            var options = new ProgrammingTaskOption { SelectedPI = SettingsPaneVM.instance.GetSelectedProgrammingInterface(), UseThread = true, SingleProgramming = true };
             if (options.SelectedPI == null)
             {
                 CommonWpfUtils.ErrorBox(Languages.Resources.LangStrings.dNoProgrammingInterface);
@@ -95,6 +95,11 @@ namespace SimpleProgrammingTool.Views
                 return;
             }
             engine.StartProgramming(LuminaireConfiguration, options);
+        }
+
+        public void StopProgramming()
+        {
+            engine.StopProgramming();
         }
     }
 }
