@@ -38,9 +38,8 @@ namespace RentaVik.ProgrammingCommon
 
         /// <summary>
         /// The saved interfaces as programming interfaces (marked IsSaved, SaveId = UniqueID), when
-        /// the scan asks for them: SELRETEC readers on COM, IP or BT, and PRG-MUL2 programmers (INV)
-        /// in DALI mode. 027 has no descriptor for the old serial DALI interface (OSR), so those
-        /// entries are not listed.
+        /// the scan asks for them: SELRETEC readers on COM, IP or BT, PRG-MUL2 programmers (INV)
+        /// in DALI mode and OT programmers (OSR) on their port.
         /// </summary>
         public static List<ProgrammingInterfaceBase> LoadSavedInterface(InterfaceScanType scanType)
         {
@@ -64,6 +63,10 @@ namespace RentaVik.ProgrammingCommon
                 else if (Utils.StrCmp(saved.InterfaceType, "INV"))
                 {
                     pi = new CalvarixProgrammerDali(saved.Port, saved.Extra, saved.SerialNumber);
+                }
+                else if (Utils.StrCmp(saved.InterfaceType, "OSR"))
+                {
+                    pi = new OtProgrammerInterface(saved.Port, saved.Extra);
                 }
 
                 if (pi != null)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Input;
 using RentaVik.Common;
 using RentaVik.CommonWpf;
+using RentaVik.ProgrammingCommon;
 using RentaVik.XmlData;
 
 namespace DalteLio.Views
@@ -37,8 +38,10 @@ namespace DalteLio.Views
         {
             get
             {
+                // The search is a DALI Magic feature; other DALI interfaces program selectively
+                // without it.
                 if (_OpenSearchDialog == null)
-                    _OpenSearchDialog = new EasyCommand((object o) => { OpenEcgSearchDialog(); });
+                    _OpenSearchDialog = new EasyCommandObjectParameter((object o) => { OpenEcgSearchDialog(); }, o => SettingsPaneVM.instance.GetSelectedProgrammingInterface() is DaliMagicInterface);
                 return _OpenSearchDialog;
             }
             set

@@ -1448,7 +1448,7 @@ public class MainWindowVM : INotifyPropertyChanged
         }
         else
         {
-            if (IsProgrammingViewVisible) ProgrammingPaneVM.instance.PrepareProgramExit();
+            ProgrammingPaneVM.instance.PrepareProgramExit();
             onpremManager.CloseFamilyService();
             try
             {

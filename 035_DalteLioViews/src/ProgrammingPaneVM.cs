@@ -140,10 +140,10 @@ namespace DalteLio.Views
             Results.AllowMultipleSN = SettingsPaneVM.instance.AllowMultipleSN;
         }
 
+        /// <summary>Stops the engine also while it still waits for a gear (not yet running).</summary>
         public void PrepareProgramExit()
         {
-            if (IsProgrammingProcessRunning)
-                engine.StopProgramming();
+            engine.StopProgramming();
         }
 
         public void CloseProgrammingOperation()

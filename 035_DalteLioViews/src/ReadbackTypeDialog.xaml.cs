@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using RentaVik.Common;
+using RentaVik.ProgrammingCommon;
 
 namespace DalteLio.Views
 {
@@ -18,6 +19,8 @@ namespace DalteLio.Views
 		public ReadbackTypeDialog()
 		{
 			InitializeComponent();
+			// The DALI search is offered only on a DALI Magic.
+			searchButton.IsEnabled = SettingsPaneVM.instance.GetSelectedProgrammingInterface() is DaliMagicInterface;
 		}
 
 		void HasError(bool errorPresent)

@@ -1446,7 +1446,7 @@ namespace DalteLio.Views
                 // Scanned interfaces cannot be removed here.
                 EnableAddDeleteButtons = ProgrammingInterfacesList[ProgrammingInterfaceSelectedIndex].IsSaved;
 
-                if (ProgrammingInterfacesList[ProgrammingInterfaceSelectedIndex].Type == ProgrammingInterfaceType.DALI)
+                if (ProgrammingInterfacesList[ProgrammingInterfaceSelectedIndex] is DaliMagicInterface)
                     EnableRenameButton = true;
                 else
                     EnableRenameButton = false;
@@ -1933,8 +1933,7 @@ namespace DalteLio.Views
             PiRenameDialog dlg = new PiRenameDialog();
             if (dlg.ShowDialog() == true)
             {
-                // The rename button is enabled only for DALI entries, so the selected interface
-                // must be a DaliMagicInterface for this cast.
+                // The rename button is enabled only for DALI Magic entries.
                 InterfaceUtil.RenameDaliMagic((DaliMagicInterface)GetSelectedProgrammingInterface(), dlg.PiName);
                 RefreshProgrammingInterfaces();
                 // Select passed PI

@@ -31,7 +31,8 @@ namespace DalteLio.Properties
         [UserScopedSetting, DefaultSettingValue("30")]
         public int FamilyProgrammingCacheLife { get => (int)this["FamilyProgrammingCacheLife"]; set => this["FamilyProgrammingCacheLife"] = value; }
 
-        [UserScopedSetting, DefaultSettingValue("")]
+        // "xxx": no folder set; SettingsPaneVM then puts the Reports folder in its place.
+        [UserScopedSetting, DefaultSettingValue("xxx")]
         public string LogFileLocation { get => (string)this["LogFileLocation"]; set => this["LogFileLocation"] = value; }
 
         [UserScopedSetting, DefaultSettingValue("30")]
