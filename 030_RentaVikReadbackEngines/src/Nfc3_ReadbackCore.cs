@@ -64,29 +64,5 @@ namespace RentaVik.ReadbackEngines
 
             return new EcgFullInfo(tagInfo.GTIN, 0, 0, (int)tagInfo.Fw_high, (int)tagInfo.Hw_high);
         }
-
-        /// <summary>
-        /// Monitoring banks and the luminaire GTIN (memory bank 1) are found through the TOC of an
-        /// NFC2 tag; this generation has none.
-        /// </summary>
-        public List<EcgMonitoringReadbackBlock> PerformMonitoringDataRead(TagInfoData tag)
-        {
-            throw new NotSupportedException();
-        }
-
-        public void EditMonitorData(TagInfoData tag, byte bank, byte offset, int length, long newData)
-        {
-            throw new NotSupportedException();
-        }
-
-        public void ResetMonitoringBank(TagInfoData tag, byte bank)
-        {
-            throw new NotSupportedException();
-        }
-
-        public string ReadLuminaireGtin(TagInfoData tag)
-        {
-            return null;
-        }
     }
 }

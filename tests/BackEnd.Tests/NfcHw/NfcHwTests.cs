@@ -27,20 +27,9 @@ public class NfcHwTests
     /// </summary>
     private static object Nfc2Tag(string uid, bool goodCrc = true)
     {
-        byte[] memory = new byte[2048];
         byte[] id = { 0x00, 0x03, 0xAF, 0x9E, 0x2C, 0x40, 3, 1, 2, 0, 2, 0, 0x00, 0x80, 0x00, 0x40, 0x00, 0x48 };
-        NFC2_HwInterface.AppendCrc(ref id, 18);
-        id[19] ^= goodCrc ? (byte)0 : (byte)1;
-        byte[] toc = { 0, 0x00, 1, 32, 0x00, 0x80, 0, 0x1D, 1, 16, 0x00, 0xA0 };
-        NFC2_HwInterface.AppendCrc(ref toc);
-        byte[] status = { 0x01, 0x00 };
-        NFC2_HwInterface.AppendCrc(ref status);
-        byte[] control = { 0x80, 0, 0, 0x01, 0, 0, 0, 0, 0x00 };
-        NFC2_HwInterface.AppendCrc(ref control);
-        id.CopyTo(memory, 0);
-        toc.CopyTo(memory, 20);
-        status.CopyTo(memory, 0x40);
-        control.CopyTo(memory, 0x48);
+        byte[] memory = NortavioReader.Nfc2Layout(new byte[2048], id, new byte[] { 0, 0x00, 1, 32, 0x00, 0x80, 0, 0x1D, 1, 16, 0x00, 0xA0 }, status: 0x01);
+        memory[19] ^= goodCrc ? (byte)0 : (byte)1;
         byte[] security = Enumerable.Range(0, 512).Select(b => (byte)(b >= 32 ? 0x11 : 0)).ToArray();
         return NortavioReader.Tag(uid, "ISO 15693", memory, security, new[] { "", "", "CAFEBABE" });
     }

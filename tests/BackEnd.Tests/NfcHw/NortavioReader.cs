@@ -1,4 +1,5 @@
 using System.Text.Json;
+using RentaVik.NfcHw;
 
 namespace BackEnd.Tests.NfcHw;
 
@@ -20,6 +21,22 @@ public class NortavioReader
         string path = Path.Combine(Path.GetTempPath(), $"nortavio-{test}-{Environment.ProcessId}.json");
         File.WriteAllText(path, JsonSerializer.Serialize(reader));
         Environment.SetEnvironmentVariable("NORTAVIO_READER", path);
+    }
+
+    /// <summary>
+    /// An NFC2 tag's device ID, TOC, status and control registers, each with its CRC, written at 0,
+    /// 20, 0x40 and 0x48 of the tag's memory.
+    /// </summary>
+    public static byte[] Nfc2Layout(byte[] memory, byte[] id, byte[] toc, byte status = 0x00)
+    {
+        byte[] control = { 0x80, 0, 0, 0x01, 0, 0, 0, 0, 0x00 };
+        foreach (var (data, at) in new[] { (id, 0), (toc, 20), (new byte[] { status, 0x00 }, 0x40), (control, 0x48) })
+        {
+            byte[] withCrc = data;
+            NFC2_HwInterface.AppendCrc(ref withCrc);
+            withCrc.CopyTo(memory, at);
+        }
+        return memory;
     }
 
     public static object Tag(string uid, string name, byte[]? data = null, byte[]? security = null, string[]? passwords = null, string registers = "") =>

@@ -69,16 +69,8 @@ public class NfcProgrammingEngineTests
     /// </summary>
     private static byte[] Nfc2Memory()
     {
-        byte[] memory = new byte[2048];
         byte[] id = { 0x03, 0xA3, 0x52, 0x94, 0x40, 0x1F, 1, 0, 1, 0, 3, 0, 0x04, 0x00, 0x00, 0x40, 0x00, 0x48 };
-        byte[] toc = { 0, 0, 1, 32, 0x00, 0x80, 0, 1, 1, 16, 0x00, 0xA0, 0, 27, 1, 32, 0x00, 0xC0 };
-        byte[] status = { 0x00, 0x00 }, control = { 0x80, 0, 0, 0x01, 0, 0, 0, 0, 0x00 };
-        foreach (var (data, at) in new[] { (id, 0), (toc, 20), (status, 0x40), (control, 0x48) })
-        {
-            byte[] withCrc = data;
-            NFC2_HwInterface.AppendCrc(ref withCrc);
-            withCrc.CopyTo(memory, at);
-        }
+        byte[] memory = NortavioReader.Nfc2Layout(new byte[2048], id, new byte[] { 0, 0, 1, 32, 0x00, 0x80, 0, 1, 1, 16, 0x00, 0xA0, 0, 27, 1, 32, 0x00, 0xC0 });
         byte[] bank0 = { 0, 0x03, 0xA3, 0x52, 0x94, 0x40, 0x1F, 1, 0, 0, 0, 0, 0, 0, 0, 0x10, 0x92, 1, 0 };
         bank0.CopyTo(memory, 0x80);
         return memory;

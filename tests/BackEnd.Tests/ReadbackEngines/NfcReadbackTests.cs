@@ -24,18 +24,7 @@ public class NfcReadbackTests
     {
         byte[] memory = Enumerable.Range(0, 2048).Select(i => (byte)(i >= 0x80 && i < 0xB0 ? i * 3 : 0)).ToArray();
         byte[] id = { 0x00, 0x03, 0xAF, 0x9E, 0x2C, 0x40, 3, 1, 2, 0, 2, 0, 0x00, 0x80, 0x00, 0x40, 0x00, 0x48 };
-        NFC2_HwInterface.AppendCrc(ref id, 18);
-        byte[] toc = { 0, 0x00, 1, 32, 0x00, 0x80, 0, 28, 1, 16, 0x00, 0xA0 };
-        NFC2_HwInterface.AppendCrc(ref toc);
-        byte[] status = { 0x00, 0x00 };
-        NFC2_HwInterface.AppendCrc(ref status);
-        byte[] control = { 0x80, 0, 0, 0x01, 0, 0, 0, 0, 0x00 };
-        NFC2_HwInterface.AppendCrc(ref control);
-        id.CopyTo(memory, 0);
-        toc.CopyTo(memory, 20);
-        status.CopyTo(memory, 0x40);
-        control.CopyTo(memory, 0x48);
-        return memory;
+        return NortavioReader.Nfc2Layout(memory, id, new byte[] { 0, 0x00, 1, 32, 0x00, 0x80, 0, 28, 1, 16, 0x00, 0xA0 });
     }
 
     [Fact]
