@@ -53,7 +53,6 @@ namespace DalteLio.Views
                 selvolix_decoder.UpdateFileInSelvolix(results.FilePath, "LuminaireResults.xml", selvolix_decoder.EncryptText(xml_serial_importer.EncodeLuminaireResultXml(results)));
                 ReportViewVM.instance.FillReport(Results.GetDatabase());
                 ReportViewVM.instance.UpdateReportFile();
-                OnPropertyChanged("Results");
             });
             engine.OnProgrammingSuccessful += () => Application.Current.Dispatcher.Invoke(PrintLabels);
             Results.OnCountersChanged += () => OnPropertyChanged("Counters");
@@ -112,7 +111,6 @@ namespace DalteLio.Views
                 return false;
             LuminaireConfiguration = lum;
             OnPremServices = onPrem;
-            OnPropertyChanged("LuminaireConfiguration");
             return true;
         }
 
@@ -151,7 +149,6 @@ namespace DalteLio.Views
             PrepareProgramExit();
             IsProgramOpProgrammingViewVisible = false;
             LuminaireConfiguration = null;
-            OnPropertyChanged("LuminaireConfiguration");
             MainWindowVM.Instance.SwitchToFileOpenTab();
         }
 
