@@ -147,19 +147,5 @@ public class ProductionFileImportService : ImportBase, IProductionFileImportServ
         return DoesLedModuleExist(id) ? id : LedModuleImporter.Import(module, _logger, _ledModuleStoreClient);
     }
 
-    private bool DoesLedModuleExist(long ledModuleId)
-    {
-        if (ledModuleId == 0)
-        {
-            return false;
-        }
-        try
-        {
-            return _ledModuleStoreClient.Api.ModulesApi.GetModule(ledModuleId, null) != null;
-        }
-        catch (Exception)
-        {
-            return false;
-        }
-    }
+    private bool DoesLedModuleExist(long ledModuleId) => RawImport.DoesLedModuleExist(_ledModuleStoreClient, ledModuleId);
 }

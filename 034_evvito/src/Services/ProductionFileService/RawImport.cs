@@ -45,7 +45,7 @@ namespace evvito.Services.ProductionFileService
             var projectId = CreateProject(filename, owner, "device import");
             // The LED module id is checked before the driver is added so the stored feature file
             // never references an unknown module.
-            featureFile = HandleInvalidLedModuleId(featureFile, DoesLedModuleExist);
+            featureFile = HandleInvalidLedModuleId(featureFile, id => DoesLedModuleExist(_ledModuleStoreClient, id));
             var driverId = _projectDriversService.AddDriverFromFile(projectId, featureFile);
             UpdateLedModuleId(_propertyService, projectId, driverId);
             SetGeoLocationFromImport(projectId, driverId);
@@ -92,7 +92,7 @@ namespace evvito.Services.ProductionFileService
             }
         }
 
-        private bool DoesLedModuleExist(long ledModuleId)
+        internal static bool DoesLedModuleExist(ILedModuleStoreClient ledModuleStoreClient, long ledModuleId)
         {
             // Zero is treated as "no module" without calling the store.
             if (ledModuleId == 0)
@@ -102,7 +102,7 @@ namespace evvito.Services.ProductionFileService
 
             try
             {
-                var response = _ledModuleStoreClient.Api.ModulesApi.GetModule(ledModuleId, null);
+                var response = ledModuleStoreClient.Api.ModulesApi.GetModule(ledModuleId, null);
                 return response != null;
             }
             catch (Exception)
