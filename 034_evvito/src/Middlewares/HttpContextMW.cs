@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace evvito.Middlewares;
 
 /// <summary>
-/// Gives code outside the controllers the current request: base URL, API key (X-API-KEY),
+/// Gives code outside the controllers the current request: API key (X-API-KEY),
 /// locale (X-LANG, "en" without one) and translation into that locale. Also holds the
 /// transaction middleware for write requests.
 /// </summary>
@@ -14,15 +14,6 @@ public static class HttpContextMW
     private static IHttpContextAccessor _httpContextAccessor;
 
     private static HttpContext Current => _httpContextAccessor?.HttpContext;
-
-    public static string AppBaseUrl
-    {
-        get
-        {
-            var request = Current?.Request;
-            return request == null ? null : $"{request.Scheme}://{request.Host}{request.PathBase}";
-        }
-    }
 
     public static string GetCurrentApiKey()
     {
