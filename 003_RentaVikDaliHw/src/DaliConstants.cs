@@ -133,7 +133,9 @@ namespace RentaVik.DaliHw
     
     
     /// <summary>
-    /// DALI-2 (IEC 62386-102) standard command opcodes, sent in the opcode byte after an address byte.
+    /// DALI-2 (IEC 62386-102) standard command opcodes, sent in the opcode byte after an address byte;
+    /// the queries are the opcodes of cDaliSpecialCommands and cDaliSpecialOpcodes under the names
+    /// DaliHwInterface uses.
     /// </summary>
     public static class Dali2Constants
     {
@@ -141,10 +143,10 @@ namespace RentaVik.DaliHw
         public const byte DALI_ADD_TO_GROUP = 0x60;
         /// <summary>REMOVE FROM GROUP g is this opcode plus g (0..15).</summary>
         public const byte DALI_REMOVE_FROM_GROUP = 0x70;
-        public const byte DALI_QUERY_CONTENT_DTR = 0x98;
-        public const byte DALI_QUERY_DEVICE_TYPE = 0x99;
-        public const byte DALI_QUERY_CONTENT_DTR1 = 0x9C;
-        public const byte DALI_QUERY_CONTENT_DTR2 = 0x9D;
-        public const byte DALI_QUERY_NEXT_DEVICE_TYPE = 0xA7;
+        public const byte DALI_QUERY_CONTENT_DTR = cDaliSpecialCommands.QueryDtr;
+        public const byte DALI_QUERY_DEVICE_TYPE = cDaliSpecialOpcodes.QueryDeviceType;
+        public const byte DALI_QUERY_CONTENT_DTR1 = cDaliSpecialCommands.QueryDtr1;
+        public const byte DALI_QUERY_CONTENT_DTR2 = cDaliSpecialCommands.QueryDtr2;
+        public const byte DALI_QUERY_NEXT_DEVICE_TYPE = cDaliSpecialOpcodes.QueryNextDeviceType;
     }
 }
