@@ -262,10 +262,14 @@ namespace RentaVik.ProgrammingEngines
                         tagDetectionFailed = true;
                         break;
                     }
-                    // A generic tag is first read as NFC2; if its identification can't be read,
-                    // NFC1 is tried, and if that fails too, the session ends.
+                    // A generic tag, or one the inventory names by its NFC2 chip, is first read as
+                    // NFC2; if its identification can't be read, NFC1 is tried, and if that fails
+                    // too, the session ends.
                     case NfcHw.NfcTagType.Nfc2_GenericTag:
-                    case NfcHw.NfcTagType.ST_ST25DVC: case NfcHw.NfcTagType.FuDan_P04V: case NfcHw.NfcTagType.FuDan_T083V: case NfcHw.NfcTagType.Infineon_NLM001:
+                    case NfcHw.NfcTagType.ST_ST25DVC:
+                    case NfcHw.NfcTagType.FuDan_P04V:
+                    case NfcHw.NfcTagType.FuDan_T083V:
+                    case NfcHw.NfcTagType.Infineon_NLM001:
                     {
                         bool coreSelected = false;
                         NfcHw.NFC2_HwInterface nfc2HW_IF = new NfcHw.NFC2_HwInterface(IF);
