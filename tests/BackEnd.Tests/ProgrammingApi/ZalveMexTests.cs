@@ -2,6 +2,7 @@ using System.Diagnostics;
 using BackEnd.Tests.DDStore;
 using BackEnd.Tests.Evvito;
 using BackEnd.Tests.NfcHw;
+using BackEnd.Tests.ProgrammingEngines;
 using CalvarixStub;
 using ComboxStub;
 using Microsoft.AspNetCore.Hosting;
@@ -14,36 +15,16 @@ using RentaVik.Importers;
 
 namespace BackEnd.Tests.ProgrammingApi;
 
-// Exit codes are the CommandErrorCodes, cut to a byte on Linux. The command-line programmer (033) started as a process from its Main, through ProgrammingAPI (026),
-// against the ComBox stand-in linked as ./COMnn in the test folder.
+// The command-line programmer (033) started as a process from its Main, through ProgrammingAPI (026),
+// against the ComBox stand-in linked as ./COMnn in the test folder. Exit codes are the CommandErrorCodes,
+// cut to a byte on Linux.
 [Collection("SerialHw")]
 public class ZalveMexTests
 {
-    // One OT driver (model 1234), little-endian: its serial number at bytes 4-7, a 16-bit current at byte 16.
-    private const string Luminaire = """
-        <LuminaireDescription Version="4">
-          <MetaData><LuminaireName>OT</LuminaireName><Multiplicity>Single</Multiplicity><Rework selected="false" /></MetaData>
-          <ECGDescriptions>
-            <ECGDescription Programming="true">
-              <MetaData><ModelID>1234</ModelID><GTIN>4052899000001</GTIN><InterfaceType BoxQty="0">OSRSER</InterfaceType></MetaData>
-              <SubDevices>
-                <SubDevice PgmName="MODELINFO-0" Programming="false">
-                  <Property AccessType="R" PgmName="MODELINFO-0:SerialNumber">
-                    <Allocation Interface="OSRSER" Instance="0" NetworkByteOrder="false"><MemAddress Bank="0" Bit="0" Byte="4" /><Size BitCount="0" ByteCount="4" /></Allocation>
-                    <Format><Scale Instance="0" SetValue="0" Type="xsd:unsignedInt" /></Format>
-                  </Property>
-                </SubDevice>
-                <SubDevice PgmName="CFG-0" Programming="true">
-                  <Property AccessType="RW" PgmName="CFG-0:Current">
-                    <Allocation Interface="OSRSER" Instance="0" NetworkByteOrder="false"><MemAddress Bank="0" Bit="0" Byte="16" /><Size BitCount="0" ByteCount="2" /></Allocation>
-                    <Format><Scale Instance="0" SetValue="700" Type="xsd:unsignedShort" /></Format>
-                  </Property>
-                </SubDevice>
-              </SubDevices>
-            </ECGDescription>
-          </ECGDescriptions>
-        </LuminaireDescription>
-        """;
+    // The OT engine tests' driver (model 1234), its current little-endian too: 700 is BC 02 at byte 16.
+    private static readonly string Luminaire = OTProgrammingEngineTests.Luminaire
+        .Replace("</LuminaireName>", "</LuminaireName><Multiplicity>Single</Multiplicity><Rework selected=\"false\" />")
+        .Replace("NetworkByteOrder=\"true\"", "NetworkByteOrder=\"false\"");
 
     // The cloud settings the program writes go to a folder of the test's own.
     private static readonly string DataHome = Directory.CreateTempSubdirectory().FullName;
