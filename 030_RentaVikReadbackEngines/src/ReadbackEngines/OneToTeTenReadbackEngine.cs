@@ -75,12 +75,12 @@ namespace ReadbackEngines
 
         public string GetReadBarcode()
         {
-            throw new NotImplementedException();
+            throw new NotSupportedException();
         }
 
         public void ReadBarcodeBlocking(ProgrammingInterfaceBase PI)
         {
-            throw new NotImplementedException();
+            throw new NotSupportedException();
         }
 
         public void StopOperation()

@@ -69,13 +69,18 @@ public class ZalveMexTests
         Assert.True(new FileInfo(readback).Length > 0);
     }
 
-    // The ComBox reads no barcodes: the API says the interface does not support it (GeneralApplicationError here).
+    // The ComBox and the PRG-MUL2 in 1-10V mode read no barcodes: the API says the interface does not
+    // support it (GeneralApplicationError here).
     [Fact]
-    public void BarcodeIsNotSupportedOnTheComBox()
+    public void BarcodeIsNotSupportedOnTheComBoxOrThePrgMul2()
     {
         using var box = ComboxEmulator.Start("COM45");
-        var (code, output) = Run("-barcode", "-PI", "OSRSER:COM45");
-        Assert.Equal((255, "GeneralApplicationError"), (code, output.Trim()));
+        using var prg = CalvarixEmulator.Start("COM46");
+        foreach (string pi in new[] { "OSRSER:COM45", "INV1TO10:COM46" })
+        {
+            var (code, output) = Run("-barcode", "-PI", pi);
+            Assert.Equal((255, "GeneralApplicationError"), (code, output.Trim()));
+        }
     }
 
     [Fact]
