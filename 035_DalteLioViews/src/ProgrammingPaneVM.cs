@@ -162,6 +162,9 @@ namespace DalteLio.Views
                 CommonWpfUtils.ErrorBox(Languages.Resources.LangStrings.dNoProgrammingInterface);
                 return;
             }
+            // With the key from the file the options hold no key: the file's rework key unlocks, as in 026.
+            if (options.UnlockKey == null && LuminaireConfiguration.MetaData.Rework.selected)
+                options.UnlockKey = LuminaireConfiguration.GetLuminaireReworkKeyHex();
             if (GlobalDataVM.instance.IsExtendedDaliAvailable && DaliShortAddressVM.instance.IsSelectiveProgrammingEnable)
             {
                 options.AddressesToProgram = DaliShortAddressVM.instance.GetAddressesToProgram();
