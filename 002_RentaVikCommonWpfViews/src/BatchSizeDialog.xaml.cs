@@ -35,8 +35,11 @@ namespace RentaVik.CommonWpf.Views
             {
                 BatchSizeDialogVM.instance.BatchSize = 1;
                 IsBatchUnlimited = true;
+                chkUnlimited.IsChecked = true;
                 return;
             }
+
+            BatchSizeDialogVM.instance.BatchSize = BatchSize;
 
             if(BoxProgrammingEnable)
             {
