@@ -33,7 +33,7 @@ public partial class CheckUpdatesDialog : Window
         }
         else
         {
-            DialogResult = false;
+            Loaded += (s, e) => DialogResult = false;
         }
     }
 
