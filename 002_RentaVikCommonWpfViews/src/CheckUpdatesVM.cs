@@ -1,6 +1,7 @@
 using System.Windows.Input;
 using System.Windows;
 
+using System;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
@@ -111,9 +112,13 @@ namespace RentaVik.CommonWpf.Views
         {
             CheckUpdatesRunning = true;
 
-            // Runs on the thread pool. Any exception from PeformCheck stays inside the task and is
-            // not observed here.
-            var Task = new Task(() => { WorkerInstance.PeformCheck(cToken.Token); });
+            // Runs on the thread pool. An exception from PeformCheck is shown as the status and
+            // ends the running state.
+            var Task = new Task(() =>
+            {
+                try { WorkerInstance.PeformCheck(cToken.Token); }
+                catch (Exception ex) { CheckUpdatesStatus = ex.Message; CheckUpdatesRunning = false; }
+            });
             Task.Start();
         }
     }
