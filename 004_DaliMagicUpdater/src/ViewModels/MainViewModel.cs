@@ -536,7 +536,7 @@ namespace DaliMagicUpdater.ViewModels
 
         /// <summary>
         /// Buttons stay disabled while the adapter reports progress through UpdateWrite. They are
-        /// re-enabled only by the tail below or by the Finished step.
+        /// re-enabled by the tail below, by the catch, or by the Finished or Error step.
         /// </summary>
         private async void StartUpdateAsync()
         {
@@ -585,6 +585,11 @@ namespace DaliMagicUpdater.ViewModels
                     catch
                     {
                         OutPutText = GetTxtCommonEror();
+                        WaitingTxt = "";
+                        LoadingVisibility = Visibility.Hidden;
+                        IsStopScanVisible = Visibility.Hidden;
+                        EnableButtons(false, true, true);
+                        IsInProgress = false;
                         return;
                     }
                 }
@@ -679,6 +684,9 @@ namespace DaliMagicUpdater.ViewModels
                         LoadingVisibility = Visibility.Hidden;
                         IsStopScanVisible = Visibility.Hidden;
                         OutPutText = Resources.Error + " " + errorTxt;
+
+                        IsInProgress = false;
+                        EnableButtons(false, true, true);
                     }
                     break;
             }
