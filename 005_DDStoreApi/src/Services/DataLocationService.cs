@@ -25,9 +25,9 @@ namespace DDStoreApi.Services
             // first existing one wins.
             string dataDir = LocateDataDir("/data/");
             var localPath = AppDomain.CurrentDomain.BaseDirectory;
-            // A trailing backslash is removed so Directory.GetParent returns the real parent
+            // A trailing separator is removed so Directory.GetParent returns the real parent
             // rather than the same folder.
-            if (localPath.EndsWith('\\'))
+            if (Path.EndsInDirectorySeparator(localPath))
             {
                 localPath = localPath.Remove(localPath.Length - 1);
             }
