@@ -58,10 +58,12 @@ namespace EldeLix
                 if (!string.IsNullOrWhiteSpace(lines[l]))
                 {
                     // Rows keep empty fields so that column positions line up with the header. A
-                    // row with fewer fields than the header throws at startup.
+                    // row with fewer fields than the header skips the missing locales.
                     var tr = lines[l].Split([';'], StringSplitOptions.None);
-                    for (int i = 1; i < languages.Length; i++) // assume english is in value zero.
+                    for (int i = 1; i < languages.Length && i < tr.Length; i++) // assume english is in value zero.
                     {
+                        if (string.IsNullOrWhiteSpace(tr[i]))
+                            continue;
                         var hash = HashCode.Combine(tr[0].Trim(), languages[i]);
                         if (this._translations.ContainsKey(hash))
                         {
