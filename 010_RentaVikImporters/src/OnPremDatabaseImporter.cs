@@ -104,7 +104,8 @@ namespace RentaVik.Importers
                             Directory.CreateDirectory(actualFolder);
                         }
 
-                        entry.ExtractToFile(destinationPath, true);
+                        if (!string.IsNullOrEmpty(entry.Name))
+                            entry.ExtractToFile(destinationPath, true);
                     }
                 }
                 return 0;
