@@ -198,7 +198,7 @@ namespace RentaVik.Importers
             {
                 using (ZipArchive archive = ZipFile.Open(osrtupPath, ZipArchiveMode.Update))
                 {
-                    foreach (var name in OsrtupProductionLuminaireConfigurationNames)
+                    foreach (var name in OsrtupProductionLuminaireConfigurationNames.Concat(new[] { OsrtupLuminaireConfigurationName }))
                     {
                         var file = archive.GetEntry(name);
 
