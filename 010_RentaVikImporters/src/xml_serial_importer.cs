@@ -88,7 +88,7 @@ namespace RentaVik.Importers
             {
                 XmlDocument drivers = new XmlDocument();
                 drivers.XmlResolver = null;
-                drivers.LoadXml(File.ReadAllText(file));
+                try { drivers.LoadXml(File.ReadAllText(file)); } catch { continue; }
                 var node = drivers.SelectSingleNode("/ECGDescription/MetaData/GTIN");
                 if (node != null && string.Compare(node.InnerText, GTIN.ToString(), true) == 0)
                 {
@@ -186,7 +186,7 @@ namespace RentaVik.Importers
         {
             XmlSerializer serializer;
             var strm = new MemoryStream();
-            var sw = new StreamWriter(strm, Encoding.UTF8);
+            var sw = new StreamWriter(strm, new UTF8Encoding(false));
 
             serializer = new XmlSerializer(typeof(LuminaireDescriptionData), new XmlRootAttribute("LuminaireConfiguration"));
 
@@ -205,7 +205,7 @@ namespace RentaVik.Importers
         {
             XmlSerializer serializer;
             var strm = new MemoryStream();
-            var sw = new StreamWriter(strm, Encoding.UTF8);
+            var sw = new StreamWriter(strm, new UTF8Encoding(false));
 
             serializer = new XmlSerializer(typeof(ContentTypeData));
 
@@ -228,7 +228,9 @@ namespace RentaVik.Importers
 
             luminaire.LoadXml(xmlText);
 
-            XmlNode metadata = luminaire.SelectSingleNode("/LuminaireDescription/MetaData");
+            XmlNode metadata = luminaire.SelectSingleNode("/LuminaireDescription/MetaData") ?? luminaire.SelectSingleNode("/LuminaireConfiguration/MetaData");
+            if (metadata == null)
+                return luminaireInformation;
 
             var node = metadata.SelectSingleNode("LuminaireName");
             if (node != null)
