@@ -45,6 +45,7 @@ namespace RentaVik.Importers
                 try
                 {
                     // Copy the database to the location
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(GetDatabaseLocation()));
                     File.Copy(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources", EcgDataBaseFile), GetDatabaseLocation());
                 }
                 catch 
