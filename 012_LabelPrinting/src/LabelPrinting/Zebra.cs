@@ -155,7 +155,7 @@ namespace LabelPrinting
         public static int SendFileToPrinter(string szPrinterName, string szFileName)
         {
             // Open the file.
-            FileStream fs = new FileStream(szFileName, FileMode.Open);
+            FileStream fs = new FileStream(szFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // Create a BinaryReader on the file.
             BinaryReader br = new BinaryReader(fs);
             // This array is allocated but never used. The data comes from ReadBytes below.
