@@ -214,6 +214,7 @@ namespace RentaVik.LabelPrinting
                             labelBuilder.Append(entry.Name.Replace(" ", "_") + ".Active" + ",");
                         }
 
+                        if (entry.Values != null)
                         foreach (var subEntry in entry.Values)
                         {
                             labelBuilder.Append(entry.Name.Replace(" ", "_") + "." + subEntry.Name.Replace(" ", "_") + ",");
@@ -284,6 +285,7 @@ namespace RentaVik.LabelPrinting
                             labelBuilder.Append((entry.EnabledFlag.Value == true ? enabledTrueLabelStr : enabledFalseLabelStr) + ",");
                         }
 
+                        if (entry.Values != null)
                         foreach (var subEntry in entry.Values)
                         {
                             string unit = "";
