@@ -44,9 +44,9 @@ public class LanguageService : ILanguageService
             CacheMisses++;
             var translation = await _client.GetTranslation(englishStr, locale);
 
-            // Stores null on failure, so a failed lookup is not retried until the cache is
-            // cleared.
-            _cache.AddTranslation(hash, translation);
+            // Stores only successful lookups, so a failed lookup is retried on the next call.
+            if (translation != null)
+                _cache.AddTranslation(hash, translation);
 
             return translation ?? englishStr;
         }
