@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using RestSharp;
 using System.Net;
 using System.Net.Http;
+using System.Text.Json;
 
 namespace LanguageServiceClient.RestApiClient
 {
@@ -29,9 +30,10 @@ namespace LanguageServiceClient.RestApiClient
 
             if (response.StatusCode == HttpStatusCode.OK && !(response.Content  is null))
             {
-                // Strips spaces and double quotes from both ends, so a JSON string body loses its
-                // quotes; quotes belonging to the translation at either end are lost too.
-                var value = response.Content.Trim(new [] { ' ', '"' });
+                // A JSON string body is decoded with its escapes; any other body has spaces and
+                // double quotes stripped from both ends.
+                var content = response.Content.Trim();
+                var value = content.StartsWith("\"") ? JsonSerializer.Deserialize<string>(content) : content.Trim(new [] { ' ', '"' });
                 return value;
             }
             Console.WriteLine($"LanguageRestClient: Failed to get translation. Status = {response.StatusCode} Error: {response.ErrorMessage}");
