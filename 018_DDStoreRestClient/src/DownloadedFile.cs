@@ -58,7 +58,7 @@ namespace DDStoreRestClient
             _stream = null;
         }
 
-        public async void ToFileAsync(string filePath)
+        public async Task ToFileAsync(string filePath)
         {
             using (_stream)
             using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
@@ -88,6 +88,6 @@ namespace DDStoreRestClient
 
         public static async Task<Stream> ToStreamAsync(this Task<BinaryFile> task) => (await task).ToStream();
 
-        public static async Task ToFileAsync(this Task<BinaryFile> task, string filePath) => (await task).ToFileAsync(filePath);
+        public static async Task ToFileAsync(this Task<BinaryFile> task, string filePath) => await (await task).ToFileAsync(filePath);
     }
 }
