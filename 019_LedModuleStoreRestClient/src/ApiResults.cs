@@ -72,7 +72,7 @@ namespace LedModuleStoreRestClient
         /// <summary>
         /// Dispose of the stream.
         /// </summary>
-        public async void ToFileAsync(string filePath)
+        public async Task ToFileAsync(string filePath)
         {
             using (_stream)
             {
@@ -117,7 +117,7 @@ namespace LedModuleStoreRestClient
         /// </summary>
         public static async Task ToFileAsync(this Task<BinaryFile> task, string filePath)
         {
-            (await task).ToFileAsync(filePath);
+            await (await task).ToFileAsync(filePath);
         }
     }
 }
