@@ -49,8 +49,12 @@ namespace RentaVik.NfcHw {
 
             if (tag.Type == NfcTagType.FuDan_P04V || tag.Type == NfcTagType.FuDan_T083V) {
                 // On these FuDan tags, blocks above 199 need a different read command.
-                if (startBlock <= 199) {
+                if (startBlock + Amount - 1 <= 199) {
                     data = ReadBlocks(tag, startBlock, Amount); // normal read instruction
+                } else if (startBlock <= 199) {
+                    byte[] low = ReadBlocks(tag, startBlock, 200 - startBlock); // normal read instruction
+                    byte[] high = ReadMultipleMemoryFuDan(tag, 200, Amount - (200 - startBlock)); // different read command is sent
+                    data = (low == null || high == null) ? null : low.Concat(high).ToArray();
                 } else {
                     data = ReadMultipleMemoryFuDan(tag, startBlock, Amount); // different read command is sent
                 }
@@ -124,9 +128,9 @@ namespace RentaVik.NfcHw {
                 Array.Copy(dataStart, 0, dataToWrite, 0, startByteInBlock);
             }
 
-            // When the end falls inside the start block, only the head is merged. The tail bytes
-            // of that block are then zero-padded by the write.
-            if ((endBlock != startBlock) && (endByteInBlock != 0)) {
+            // The tail bytes of the last block are merged too, also when the end falls inside
+            // the start block.
+            if (endByteInBlock != 0) {
                 byte[] dataStop = ReadBlocks(tag, endBlock, 1);
                 if (dataStop == null) { throw new NfcExceptionReadingFailure("Impossible to read from tag!"); }
                 int dtwLength = dataToWrite.Length;
@@ -207,25 +211,24 @@ namespace RentaVik.NfcHw {
             int retInt;
 
             // For ST tags, the security status comes from the area boundaries stored on the tag,
-            // not from the tag itself. Bit 0 means protected, and bits 3–4 hold the area index.
+            // not from the tag itself. Bit 0 means protected, and bits 3–4 hold the password number.
             if (tag.Type == NfcTagType.ST_ST25DVC) {
                 int pwdNumber = -1;
-                int secArea = 0;
 
                 if (address < tag.StartArea2) {
-                    pwdNumber = tag.PwdArea1; secArea = 0;
+                    pwdNumber = tag.PwdArea1;
                 } else if (address < tag.StartArea3) {
-                    pwdNumber = tag.PwdArea2; secArea = 1;
+                    pwdNumber = tag.PwdArea2;
                 } else if (address < tag.StartArea4) {
-                    pwdNumber = tag.PwdArea3; secArea = 2;
+                    pwdNumber = tag.PwdArea3;
                 } else {
-                    pwdNumber = tag.PwdArea4; secArea = 3;
+                    pwdNumber = tag.PwdArea4;
                 }
 
                 if (pwdNumber < 0) { // security not enabled
                     return 0x00;
                 }
-                return (byte)(secArea << 3 | 0x01);
+                return (byte)(pwdNumber << 3 | 0x01);
             }
 
             // M24 tags need a second address byte, which makes the frame one byte longer and uses
