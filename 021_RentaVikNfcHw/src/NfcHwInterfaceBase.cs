@@ -30,6 +30,8 @@ namespace RentaVik.NfcHw
 			UseSlowRead = interfaceBase.UseSlowRead;
 			UseSlowWrite = interfaceBase.UseSlowWrite;
 			ExtraPasswordUnlockRequired = interfaceBase.ExtraPasswordUnlockRequired;
+			ReaderTypeCode = interfaceBase.ReaderTypeCode;
+			PortType = interfaceBase.PortType;
 		}
 
 		// Log Event
@@ -176,7 +178,7 @@ namespace RentaVik.NfcHw
 			// Does nothing if a reader is already held, even if the connection settings differ.
 			if (NfcReaderInstance == null)
 			{
-				NfcReaderInstance = new ReaderModule( (NORTAVIO.RequestMode) NORTAVIO.Hm.UsageMode.Inventory );
+				ReaderModule newReader = new ReaderModule( (NORTAVIO.RequestMode) NORTAVIO.Hm.UsageMode.Inventory );
 				Connector desiredConn;
 				switch (connection.Type)
 				{
@@ -240,12 +242,13 @@ namespace RentaVik.NfcHw
 						return false;
 				}
 
-				NfcReaderInstance.connect(desiredConn);
-				if (!NfcReaderInstance.isConnected())
+				newReader.connect(desiredConn);
+				if (!newReader.isConnected())
 				{
 					throw new Exception("Reader not connected!");
 				}
 
+				NfcReaderInstance = newReader;
 				PortType = connection.Type;
 			}
 			return true;
@@ -1166,8 +1169,7 @@ namespace RentaVik.NfcHw
 
 			if ((tag.Type == NfcTagType.FuDan_T083V || tag.Type == NfcTagType.FuDan_P04V) && start_block > 199)
 			{
-				WriteMultipleMemoryFuDan(tag, start_block, data);
-				return 0;
+				return WriteMultipleMemoryFuDan(tag, start_block, data);
 			}
 
 			string respData = string.Empty;
@@ -1426,8 +1428,7 @@ namespace RentaVik.NfcHw
 			}
 			if (((tag.Type == NfcTagType.FuDan_T083V) || (tag.Type == NfcTagType.FuDan_P04V)) && (start_block > 199))
 			{
-				WriteMultipleMemoryFuDan(tag, start_block, data);
-				return 0;
+				return WriteMultipleMemoryFuDan(tag, start_block, data);
 			}
 			else
 			{
@@ -1462,8 +1463,12 @@ namespace RentaVik.NfcHw
 					pkt.AddRange(data.Skip(i).Take(blockSize));
 					state = NfcReaderInstance.transceive("BF" + BitConverter.ToString(pkt.ToArray()).Replace("-", ""), out respData);
 					blockoffset++;
-					// Only the last status is returned. Earlier block failures are not reported.
+					// The first failing block ends the write and its status is returned.
 					Thread.Sleep(postDelay);
+					if (state != 0)
+					{
+						return state;
+					}
 				}
 				return state;
 			}
@@ -1537,9 +1542,8 @@ namespace RentaVik.NfcHw
 				for (int i = 4; i < refconfig.Length; i++)
 				{
 					int eep_data = ReadConfigurationST(tags[0], i);
-					// ReadConfigurationST never returns a negative value, so this check does not
-					// catch its failure code.
-					if (eep_data < 0)
+					// ReadConfigurationST returns a value above 0xFF when the read fails.
+					if (eep_data < 0 || eep_data > 0xFF)
 					{
 						throw new NfcExceptionReadingFailure("Cannot read the tag configuration data.");
 					}
@@ -1688,16 +1692,22 @@ namespace RentaVik.NfcHw
 			return result;
 		}
 
-		public void WriteMultipleMemoryFuDan(TagInfoData tag, int startblock, byte[] data)
+		public int WriteMultipleMemoryFuDan(TagInfoData tag, int startblock, byte[] data)
 		{
 			int i;
 			int tocopy;
+			int status = 0;
 			// Each 4-byte chunk goes to the next register, and a short last chunk is written
-			// short. Write statuses are ignored.
+			// short. The first failing status is returned.
 			for (i = 0, tocopy = 0; i < data.Length; i += 4, tocopy++)
 			{
-				WriteMemoryFuDan(tag, startblock + tocopy, data.Skip(i).Take(4).ToArray());
+				int result = WriteMemoryFuDan(tag, startblock + tocopy, data.Skip(i).Take(4).ToArray());
+				if (status == 0)
+				{
+					status = result;
+				}
 			}
+			return status;
 		}
 
 		/// <summary>
@@ -1771,34 +1781,41 @@ namespace RentaVik.NfcHw
 				NfcReaderInstance.softReset();
 			}
 			NfcReaderInstance.hm().setUsageMode(NORTAVIO.Hm.UsageMode.Barcode);
-			NORTAVIO.InventoryParam inventoryParam = new NORTAVIO.InventoryParam();
-			inventoryParam.addTransponderType(0xC2);
-			int result = NfcReaderInstance.hm().inventory(true, inventoryParam);
-			// A result of 1 means nothing was read, and an empty string is returned. Any other
-			// nonzero code gives null.
-			if (result == 1)
+			try
 			{
-				return "";
-			}
-			else if (result != 0)
-			{
-				return null;
-			}
-			if (NfcReaderInstance.hm().queueItemCount() > 0)
-			{
-				NORTAVIO.TagItem readItem = NfcReaderInstance.hm().popItem();
-				if (readItem != null)
+				NORTAVIO.InventoryParam inventoryParam = new NORTAVIO.InventoryParam();
+				inventoryParam.addTransponderType(0xC2);
+				int result = NfcReaderInstance.hm().inventory(true, inventoryParam);
+				// A result of 1 means nothing was read, and an empty string is returned. Any other
+				// nonzero code gives null.
+				if (result == 1)
 				{
-					return Encoding.ASCII.GetString(readItem.idd());
+					return "";
+				}
+				else if (result != 0)
+				{
+					return null;
+				}
+				if (NfcReaderInstance.hm().queueItemCount() > 0)
+				{
+					NORTAVIO.TagItem readItem = NfcReaderInstance.hm().popItem();
+					if (readItem != null)
+					{
+						return Encoding.ASCII.GetString(readItem.idd());
+					}
+					else
+					{
+						return "";
+					}
 				}
 				else
 				{
 					return "";
 				}
 			}
-			else
+			finally
 			{
-				return "";
+				NfcReaderInstance.hm().setUsageMode(NORTAVIO.Hm.UsageMode.Inventory);
 			}
 		}
 
