@@ -102,6 +102,7 @@ namespace OneToTenHW
             var rxData = WaitForData(8, 100);
             if (rxData == null || !VerifyChecksum(rxData) || rxData[4] != 0x55)
             {
+                ComPort.Close();
                 throw new Exception("Cannot change Programmer mode!");
             }
         }
