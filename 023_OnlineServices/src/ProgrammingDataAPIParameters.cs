@@ -196,8 +196,8 @@ namespace OnlineServices
 
 
         /// <summary>
-        /// Fixed at two slots, so a luminaire with more than two ECG descriptions overflows these
-        /// arrays in UpdateValuesFromLuminaire.
+        /// Fixed at two slots; ECG descriptions beyond the second are not read in
+        /// UpdateValuesFromLuminaire.
         /// </summary>
         private string[] multiplicityValues = new string[2];
         private string[] gtinValues = new string[2];
@@ -246,7 +246,7 @@ namespace OnlineServices
                     // Created falls back to LastChangeConverted, then to an empty string.
                     Created = luminaire.Created ?? luminaire.LastChangeConverted ?? "";
 
-                    for (int i = 0; i < luminaire.ECGDescriptions.ECGDescription.Count; i++)
+                    for (int i = 0; i < luminaire.ECGDescriptions.ECGDescription.Count && i < multiplicityValues.Length; i++)
                     {
                         if (luminaire.ECGDescriptions.ECGDescription[i] != null &&
                             luminaire.ECGDescriptions.ECGDescription[i].MetaData != null &&
