@@ -63,8 +63,17 @@ namespace onprem_runner
                 {
                     // Flushing after every line keeps the log current even if the process is
                     // killed later.
-                    log.WriteLine(a.Data);
-                    log.Flush();
+                    lock (log)
+                    {
+                        try
+                        {
+                            log.WriteLine(a.Data);
+                            log.Flush();
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                        }
+                    }
                 };
             }
             _process.StartInfo = info;
