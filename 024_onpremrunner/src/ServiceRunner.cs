@@ -150,7 +150,7 @@ namespace onprem_runner
 
                 foreach (Service s in _services)
                 {
-                    result = result && s.KillProcess();
+                    result = s.KillProcess() && result;
                 }
                 return result;
             }
@@ -160,8 +160,8 @@ namespace onprem_runner
             }
             finally
             {
-                // The stream is closed after the kills, so handlers of killed processes have
-                // stopped writing to it.
+                // The stream is closed after the kills; output that still arrives from a killed
+                // process is dropped by its handler.
                 if (_logEnabled)
                 {
                     _logStream?.Close();
