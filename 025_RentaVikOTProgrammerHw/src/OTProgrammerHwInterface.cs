@@ -614,7 +614,7 @@ namespace RentaVik.OTProgrammerHw
                     {
                         var versionPos = response.IndexOf(":");
                         var strFwVersion = response.Substring(versionPos + 2);
-                        firmwareVersion = float.Parse(strFwVersion);
+                        firmwareVersion = float.Parse(strFwVersion, System.Globalization.CultureInfo.InvariantCulture);
                         return strFwVersion;
                     }
                 }
