@@ -837,7 +837,7 @@ namespace RentaVik.ProgrammingEngines
         /// sets the device operating configuration. Unlock failures throw
         /// DaliExceptionCannotUnlock, and a missing MSK permission for a tertiary user throws
         /// PeExceptionInsufficientPermissions. Secondary users report missing permissions through
-        /// missingPemissions and are not stopped.
+        /// missingPemissions and the same exception, raised only after the configuration is set.
         /// </summary>
         private void UnlockBallastAndSetConfiguration(DaliHwInterface dMagic, EcgDescriptionData ecgDescription, byte daliAddress, int baseAddress, Dictionary<byte, MemoryBankDataBlock> memoryBankData, bool UnlockEcg, ProgrammingRoleEnum userType, uint UnlockPassword, bool UseSelectiveAddressing, bool IsSimulation, out uint missingPemissions, out bool multiChannelClear, out int specialChannelCount)
         {
@@ -859,6 +859,11 @@ namespace RentaVik.ProgrammingEngines
                         missingPemissions = missingPermissionMask;
                         break;
                     case UnlockResult.InsufficientPermissions:
+                        if (userType == ProgrammingRoleEnum.Secondary)
+                        {
+                            missingPemissions = missingPermissionMask;
+                            break;
+                        }
                         throw new PeExceptionInsufficientPermissions($"Insufficient permissione! ECG:  { ecgDescription.GetEcgReadableID()}", missingPermissionMask);
                     case UnlockResult.Unknown:
                     case UnlockResult.Locked:
@@ -929,6 +934,11 @@ namespace RentaVik.ProgrammingEngines
                         PrepareOperatingMode(out multiChannelClear, out specialChannelCount);
                     }
                 }
+            }
+
+            if (missingPemissions != 0)
+            {
+                throw new PeExceptionInsufficientPermissions($"Insufficient permissione! ECG:  { ecgDescription.GetEcgReadableID()}", missingPemissions);
             }
 
             // Reads the stored password and permission fields from the MSK bank, then writes the
@@ -1691,11 +1701,13 @@ namespace RentaVik.ProgrammingEngines
                         dMagic.Enqueue(new DaliActionEnableWriteMemory(addressToUse));
                         dMagic.Enqueue(new DaliActionEnableWriteMemory(addressToUse));
                         dMagic.Enqueue(new DaliActionWriteMemoryLocation((byte)(answers[0].Answer & 0xF9)));
+                        dMagic.Enqueue(new DaliActionSetDTR(6));
+                        dMagic.Enqueue(new DaliActionReadMemory(addressToUse));
                         dMagic.EnqueueLockCurrentMemoryBank(addressToUse);
                         dMagic.ExecuteSequence();
 
                         answers = dMagic.GetKeptAnswerList(); // diagnostic
-                        if (answers.Count < 2 || answers[1].Type != DaliAnswerType.Value || answers[1].Answer != 0x00)
+                        if (answers.Count < 2 || answers[1].Type != DaliAnswerType.Value || (answers[1].Answer & 0x06) != 0x00)
                         {
                             throw new DaliExceptionCannotConfigure($"Cannot unlock DALI parameters' lock. ECG: {ecgData.GetEcgReadableID()}");
                         }
@@ -1951,8 +1963,7 @@ namespace RentaVik.ProgrammingEngines
             bool isSimulation = taskConfiguration.DaliInterface.IsSimulation;
 
             // An invalid addressing layout is reported once and the loop is skipped entirely.
-            // dMagic stays null here, so the simulation branch under haltThread must not be
-            // reached with a null dMagic on this path.
+            // dMagic stays null here, so the simulation branch under haltThread checks for it.
             if (!IsAddressingInLuminaireValid(taskConfiguration.lumDescription, out baseDaliAddressMutiCh))
             {
                 Log(this.ToString(), LogMessageSeverity.Critical, LogDestination.Log, "Address settings are not compatible with DALI programming!");
@@ -1996,6 +2007,7 @@ namespace RentaVik.ProgrammingEngines
                 {
                     chAddressSetRequested = false;
                     useMultiChannelInterface = false;
+                    singleEcg = false;
 
                     OnDetectedEcgUpdated?.Invoke(0);
                     OnEcgProgrammingCycleStart?.Invoke();
@@ -2935,7 +2947,7 @@ namespace RentaVik.ProgrammingEngines
         // the hardware. Close errors are only printed, so the finished event is always raised.
         haltThread:
 
-            if (isSimulation) // simulation
+            if (isSimulation && dMagic != null) // simulation
             {
                 ((DaliSimulationInterface)(taskConfiguration.DaliInterface)).OutputData = dMagic.GetGeneratedCommandList(((DaliSimulationInterface)(taskConfiguration.DaliInterface)).OutputType);
             }
