@@ -239,7 +239,7 @@ namespace RentaVik.ProgrammingEngines
         public void ForceProgramming()
         {
             if(CanForce)
-                (ProgrammingEngineStrategy as IProgrammingEngineForceProgramming).Force_Programming();
+                (ProgrammingEngineStrategy as IProgrammingEngineForceProgramming)?.Force_Programming();
         }
     }
 }
