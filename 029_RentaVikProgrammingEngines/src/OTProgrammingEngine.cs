@@ -355,6 +355,8 @@ namespace RentaVik.ProgrammingEngines
         {
           OnCurrentStatusUpdated?.Invoke(ProgrammingMessagesEnum.INFO_VerifyingData, "tMSCVerifyData");
           Result = true;
+          try
+          {
           foreach (var prop in propertyGroups)
           {
             DaliPropertyData propertyInUse = prop.First();
@@ -402,6 +404,11 @@ namespace RentaVik.ProgrammingEngines
               break;
             }
           }
+          }
+          catch (UserHaltRequest)
+          {
+            break;
+          }
         }
         #endregion[VERIFY PROGRAMMING]
         // One record per unit. Its pass/fail code is either OK or ERR_CheckSumError, whatever the
@@ -425,7 +432,7 @@ namespace RentaVik.ProgrammingEngines
 
         OnProgressUpdated?.Invoke(100);
         OnEcgProgrammingEnded?.Invoke();
-        OnProgrammingSuccessful?.Invoke();
+        RaiseProgrammingSuccessful();
         OTDebug.ConsoleOut("OT Programming Thread: finished...");
 
         if (options.SingleProgramming)
@@ -479,8 +486,8 @@ namespace RentaVik.ProgrammingEngines
       otProgrammer?.Dispose();
 
       OnProgrammingThreadFinished?.Invoke();
-      // Returns the code of the last raised error, or its initial OK value when no error was
-      // raised.
+      // Returns the code of the last raised error, or OK when no error was raised or a unit
+      // succeeded after it.
       return LastResult;
     }
 
