@@ -393,10 +393,10 @@ namespace RentaVik.ProgrammingEngines
                     }
                     else
                     {
-                        // A failed block read only sets Error; its bytes stay as initialized and
-                        // still enter the CRC, so the readback comparison passes while the CRC is
-                        // built from those bytes.
+                        // A failed block read sets Error and ends the calculation without
+                        // writing a CRC, reporting the check as failed.
                         fullMemMap.tagBlocks[n].Error = true;
+                        return false;
                     }
                 }
             }
@@ -798,9 +798,9 @@ namespace RentaVik.ProgrammingEngines
                             out converted))
                     {
                         // The planned key is hex and is converted to the key type of the converted
-                        // description; a null key becomes 0. A non-hex key throws here, outside
-                        // any handler.
-                        uint originalUnlockKey = uint.Parse(taskConfiguration.UnlockKey ?? "0", NumberStyles.HexNumber);
+                        // description; a null or blank key becomes 0. A non-hex key throws here,
+                        // outside any handler.
+                        uint originalUnlockKey = uint.Parse(string.IsNullOrWhiteSpace(taskConfiguration.UnlockKey) ? "0" : taskConfiguration.UnlockKey, NumberStyles.HexNumber);
 
                         // Copy Metadata, OEM password and Tuning password data
                         converted.CopyMetadataPasswordData();
