@@ -374,8 +374,12 @@ namespace RentaVik.ProgrammingEngines
                             if (NfcReaderInstance.ReadByteAddressedWithCrc(Tags[i], mbEntry.address, (int)mbEntry.length,
                                     out data) == NfcReadResult.BlockInvalid)
                             {
-                                // If the configuration is not defined tag returns CRC ERROR, that can be ignored
-                                return MskUnlockingResultEnum.UnlockSuccessful;
+                                // An undefined configuration cannot match a master that holds passwords
+                                if (bankBio.MasterPassword != 0 || bankBio.ServicePassword != 0)
+                                {
+                                    return MskUnlockingResultEnum.DriverNotMatching;
+                                }
+                                continue;
                             }
 
                             mbCheck.DecodeNfcRawData(data);
@@ -587,7 +591,7 @@ namespace RentaVik.ProgrammingEngines
 
         /// <summary>
         /// Sets one bit per programmed bank. For example, banks 0 and 29 give 0x20000001. Negative
-        /// keys are skipped. C# masks a uint shift count to 5 bits, so bank 33 would set bit 1.
+        /// keys are skipped, and so are keys above 31, which have no bit in the register.
         /// </summary>
         private uint GeneratePRR(Dictionary<int, MemoryBankDataBlock> programmingData)
         {
@@ -595,7 +599,7 @@ namespace RentaVik.ProgrammingEngines
 
             foreach (KeyValuePair<int, MemoryBankDataBlock> pair in programmingData)
             {
-                if (pair.Key >= 0)
+                if (pair.Key >= 0 && pair.Key < 32)
                 {
                     PRR |= (uint)1 << pair.Key;
                 }
@@ -1325,7 +1329,8 @@ namespace RentaVik.ProgrammingEngines
                                     "NFC", instance));
                             }
 
-                            CompactProgrammingRawData(activeReferenceDataContent, rawData);
+                            CompactProgrammingRawData(activeReferenceDataContent,
+                                rawData.Where(o => activeReferenceDataContent.ContainsKey(o.bank)).ToList());
 
 							List<TagDataBlock> refDataBlocksToWrite = GenerateRawTagData(activeReferenceDataContent, TagTOC);
 
