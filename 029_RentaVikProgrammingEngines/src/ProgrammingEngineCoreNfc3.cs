@@ -97,13 +97,14 @@ namespace RentaVik.ProgrammingEngines
                     {
                         var tagData = new TagDataBlock();
 
-                        // Rounds the written span up to whole 4-byte words; with a Content length
-                        // of 4 and LowestAddressToWrite 1, three bytes are copied into a 4-byte
-                        // buffer whose last byte stays zero.
-                        int RawAddress = (row.Content.Length - row.LowestAddressToWrite + 3) / 4;
+                        // Rounds the written span up to whole 4-byte words; copying starts at the
+                        // word holding LowestAddressToWrite, so every byte keeps its position.
+                        // Content is indexed by byte address, so that word is block MB.
+                        int startByte = row.LowestAddressToWrite & ~3;
+                        int RawAddress = (row.Content.Length - startByte + 3) / 4;
                         tagData.address = (byte)row.MB;
                         tagData.data = new byte[RawAddress * 4];
-                        Array.Copy(row.Content, row.LowestAddressToWrite, tagData.data, 0, row.Content.Length - row.LowestAddressToWrite);
+                        Array.Copy(row.Content, startByte, tagData.data, 0, row.Content.Length - startByte);
                         output.Add(tagData);
                     }
                 }
