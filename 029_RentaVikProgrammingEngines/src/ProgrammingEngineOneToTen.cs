@@ -893,6 +893,7 @@ namespace RentaVik.ProgrammingEngines
                 catch (Exception e)
                 {
                     Log("Error Writing block! " + block.ToString() + " >> " + e.ToString(), LogMessageSeverity.WARNING);
+                    RaiseCriticalError(ProgrammingErrorsEnum.PGM205, "tProgrammingInterfaceError");
                     goto Finish;
                 }
             }
