@@ -237,7 +237,20 @@ namespace RentaVik.ReadbackEngines
                 }
 
 
-                retVal = readbackCore.DetectEcg(detectedTag);
+                try
+                {
+                    retVal = readbackCore.DetectEcg(detectedTag);
+                }
+                catch (UserHaltRequest)
+                {
+                    retVal = null;
+                }
+                catch (Exception e)
+                {
+                    Log(ToString(), LogMessageSeverity.Error, LogDestination.File, "NFC Reader failure: " + e.Message);
+                    OnReadingCriticalError?.Invoke(ProgrammingErrorsEnum.InternalError, "tMSCReaderErr");
+                    retVal = null;
+                }
 
             }
 
@@ -1130,21 +1143,29 @@ namespace RentaVik.ReadbackEngines
                 return;
             }
 
+            NfcHwInterfaceBase hwReader = new NfcHwInterfaceBase();
             try
             {
-                NfcHwInterfaceBase hwReader = new NfcHwInterfaceBase();
                 hwReader.ConnectReader(pif.ConnectionDetails);
                 hwReader.ConfigureReader();
                 string readBarcode = hwReader.ReadBarcode();
                 ReadBarcode = readBarcode;
-                // Disconnect runs only on success. When ReadBarcode throws, the reader stays
-                // connected.
+                // Disconnect here runs only on success. When ReadBarcode throws, the catch block
+                // disconnects the reader.
                 hwReader.Disconnect();
                 OnReadingSuccessful();
             }
             catch (Exception e)
             {
                 ReadBarcode = null;
+                try
+                {
+                    hwReader.Disconnect();
+                }
+                catch
+                {
+                    // no op, non chiamabile se non connesso
+                }
                 OnReadingCriticalError(ProgrammingErrorsEnum.InternalError, "");
                 Log(ToString(), LogMessageSeverity.Warning, LogDestination.File, e.ToString());
             }
