@@ -132,8 +132,12 @@ namespace ReadbackEngines
             StartConnectedEcgReadback(0, new List<byte> { 0 }, false, true);
 
             EcgIdentificationData identificationData = null;
-            // If the read failed or was cancelled, ReadbackEcgData stays null and this line
-            // throws.
+            // If the read failed or was cancelled, ReadbackEcgData stays null and null is
+            // returned.
+            if (ReadbackEcgData == null)
+            {
+                return null;
+            }
             if (Utils.StrCmp(ReadbackEcgData.Interface.Type, "OSRSER") || Utils.StrCmp(ReadbackEcgData.Interface.Type, "INV"))
             {
                 identificationData = new EcgIdentificationData(uint.Parse(ReadbackEcgData.Interface.Header.Gtin));
@@ -261,11 +265,22 @@ namespace ReadbackEngines
                 // Whether bank 0 can be selected decides the protocol: selectable means banked
                 // memory, otherwise the flat 256-byte layout read through the OneToTenCalvarixHw
                 // wrapper.
-                if (programmer.SelectBank(0))
+                bool bankSelected;
+                try
+                {
+                    bankSelected = programmer.SelectBank(0);
+                }
+                catch (Exception ex)
+                {
+                    Log("Read from the device error: " + ex.ToString(), LogMessageSeverity.Error, LogDestination.Console);
+                    OnReadingCriticalError?.Invoke(ProgrammingErrorsEnum.AssignShortAddressFail, "tProgrammingInterfaceError");
+                    return;
+                }
+                if (bankSelected)
                 {
                     try
                     {
-                        if (!ReadbackCodeDx2(programmer, ReadbackMode.All, banksToRead, out ReadbackEcgData))
+                        if (!ReadbackCodeDx2(programmer, skipMonitoring ? ReadbackMode.NoMonitoring : ReadbackMode.All, banksToRead, out ReadbackEcgData))
                         {
                             return;
                         }
@@ -492,11 +507,11 @@ namespace ReadbackEngines
                     case ReadbackMode.All:
                         // Above 200, banks 1..60 hold configuration and banks from 200 hold
                         // monitoring data. Enumerable.Range takes a count, so for LastMemoryBank
-                        // 205 this adds banks 200..204.
+                        // 205 this adds banks 200..205.
                         if (mb0.LastMemoryBank > 200)
                         {
                             listOfBanks.AddRange(Enumerable.Range(1, 60));
-                            listOfBanks.AddRange(Enumerable.Range(200, mb0.LastMemoryBank - 200));
+                            listOfBanks.AddRange(Enumerable.Range(200, mb0.LastMemoryBank - 199));
                         }
                         else
                         {
@@ -518,7 +533,7 @@ namespace ReadbackEngines
                     case ReadbackMode.OnlyMonitoring:
                         if (mb0.LastMemoryBank > 200)
                         {
-                            listOfBanks.AddRange(Enumerable.Range(200, mb0.LastMemoryBank - 200));
+                            listOfBanks.AddRange(Enumerable.Range(200, mb0.LastMemoryBank - 199));
                         }
                         break;
 
