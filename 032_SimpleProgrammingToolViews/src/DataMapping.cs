@@ -152,7 +152,7 @@ namespace SimpleProgrammingTool.Views
                             SubDeviceData nfc3 = ecgDescription.GetSubDevice("NFC3");
                             DaliPropertyData configOpCurrent = ecgDescription.GetSubDevice("OTConfig-2").GetProperty("OTConfig-2:DefaultOpCurrent");
                             DaliPropertyData currentOpCurrent = nfc3.GetProperty("NFC3:Current");
-                            DaliPropertyData configMaxPWM = nfc3.GetProperty("NominalPwmCycle");
+                            DaliPropertyData configMaxPWM = nfc3.GetProperty("NFC3:NominalPwmCycle");
                             DaliPropertyData calculatePwm = nfc3.GetProperty("NFC3:PWM-Cycle");
 
                             // The PWM cycle scales linearly, e.g. 500 mA with nominal cycle 1000
