@@ -15,6 +15,7 @@ namespace ZalveMex {
     /// </summary>
     public class Program {
         static AutoResetEvent programmingCompleteEvent = new AutoResetEvent(false);
+        static AutoResetEvent writeParameterStatusEvent = new AutoResetEvent(false);
         static CommandFunctions cmd = CommandFunctions.Program;
         static object setValue = 0;
         static ulong ulongValue = 0;
@@ -788,6 +789,7 @@ namespace ZalveMex {
             if (e.Value != null) {
                 Console.WriteLine("Parameter {0} successfully updated with value {1}", parameterType, e.Value);
             }
+            writeParameterStatusEvent.Set();
         }
 
         /// <summary>
@@ -961,10 +963,9 @@ namespace ZalveMex {
                     return Convert.ToInt32(retVal);
                 case CommandFunctions.WriteParameter:
                     ProgrammingAPI.ProgrammingAPI.WriteParameter(parameterType, (dynamic)setValue);
-                    // Gives the WriteParameterStatus handler time to set retVal before it is
-                    // checked. If the event arrives after 100 ms, the earlier success value is
-                    // what gets checked.
-                    Thread.Sleep(100);
+                    // Waits for the WriteParameterStatus handler to set retVal before it is
+                    // checked.
+                    writeParameterStatusEvent.WaitOne();
                     if (retVal != CommandErrorCodes.OperationCompletedSuccess) {
                         Console.WriteLine(retVal);
                         return Convert.ToInt32(retVal);
