@@ -80,7 +80,7 @@ namespace evvito.Database
                     Image = luminaireImage
                 };
                 _context.ProjectLuminaireImage.Add(newImage);
-                // A failed save is taken to mean another request inserted the same hash first;
+                // A failed save is accepted only if another request inserted the same hash first;
                 // detaching the entity keeps later SaveChanges calls from retrying it.
                 try
                 {
@@ -91,6 +91,10 @@ namespace evvito.Database
                     //could happen, if image got added faster than the hash check
                     //meaning, that the image already exists.
                     _context.ProjectLuminaireImage.Remove(newImage);
+                    if (!_context.ProjectLuminaireImage.Any(x => x.Hash == imageHash))
+                    {
+                        throw;
+                    }
                 }                               
             }            
         }
