@@ -99,6 +99,10 @@ namespace evvito.Migrations
                 nullable: false,
                 defaultValue: 0L);
 
+            migrationBuilder.Sql(@"UPDATE ""OperatingModes"" SET ""ProjectId"" = d.""ProjectId"" FROM ""ProjectDriverInfo"" d WHERE d.""Id"" = ""OperatingModes"".""DriverId"";");
+            migrationBuilder.Sql(@"UPDATE ""InternalProperty"" SET ""ProjectId"" = d.""ProjectId"" FROM ""ProjectDriverInfo"" d WHERE d.""Id"" = ""InternalProperty"".""DriverId"";");
+            migrationBuilder.Sql(@"UPDATE ""DDInfo"" SET ""ProjectId"" = d.""ProjectId"" FROM ""ProjectDriverInfo"" d WHERE d.""Id"" = ""DDInfo"".""DriverId"";");
+
             migrationBuilder.AddPrimaryKey(
                 name: "PK_DDInfo",
                 table: "DDInfo",
