@@ -248,6 +248,7 @@ namespace evvito.Migrations
                     // times with different subid values. An insert that leaves out subid gets 1,
                     // so a second insert of the same id without subid breaks the key.
                     table.PrimaryKey("pk_point", x => new { x.id, x.subid });
+                    table.UniqueConstraint("ak_point_id_gleisbildseite_id", x => new { x.id, x.gleisbildseite_id });
                     // Restrict stops a gleisbildseite row from being deleted while any point still
                     // refers to it. A point with a null gleisbildseite_id is not checked against
                     // this key.
