@@ -68,9 +68,9 @@ public class OperatingMode
 
     public int GetFeatureInstanceCount(string featureName)
     {
-        // Matching is by prefix, so a name that is the prefix of another matches both entries, and
-        // SingleOrDefault then throws. Example: "Dim" against "Dim:2" and "DimX".
-        var featureRef = GetAvailableFeatureRefNames().SingleOrDefault(f => f.StartsWith(featureName));
+        // Matching is by the whole name before any count suffix, so "Dim" matches "Dim:2" but not
+        // "DimX".
+        var featureRef = GetAvailableFeatureRefNames().SingleOrDefault(f => f.Split(':')[0] == featureName);
         if (featureRef == null)
         {
             return 0;
