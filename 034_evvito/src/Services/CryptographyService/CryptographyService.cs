@@ -121,6 +121,7 @@ namespace evvito.Services.CryptographyService
 
                 // Copy the Decrypted content to return Stream.
                 csDecrypt.CopyTo(toReturn);
+                toReturn.Position = 0;
             }
             catch (Exception ex)
             {
