@@ -90,8 +90,9 @@ namespace evvito.Services.DriverService
 
         public long ChangeDriver(long projectId, long driverId, string gtin, string fwVersion = "", string hwVersion = "")
         {
+            string xml = GetDriverXmlFromDDStore(gtin, fwVersion, hwVersion);
             DeleteDriver(projectId, driverId);
-            return AddDriver(projectId, gtin, fwVersion, hwVersion);
+            return AddDriverCommon(projectId, xml, gtin, fwVersion, hwVersion);
         }
 
         public long ChangeDriverFromXmlRef(long projectId, long driverId, string xmlRef)
@@ -243,10 +244,9 @@ namespace evvito.Services.DriverService
             }
 
             CheckMultiDriverRestrictions(projectId, driverInfo.Gtin);
-            var driverId = _driversService.AddDriver(projectId, driverInfo, xml);
 
             var driverFeatures = _driverInfoExtractor.Features;
-            var driverProperties = _driverInfoExtractor.Properties.ToList();
+            var driverProperties = _driverInfoExtractor.Properties?.ToList();
             var driverOPerationModes = _driverInfoExtractor.OperatingModes;
             var driverSwitches = _driverInfoExtractor.Switches;
             var driverConstants = _driverInfoExtractor.Constants;
@@ -256,6 +256,8 @@ namespace evvito.Services.DriverService
             {
                 throw new DriverDataParsingFailedException(gtin, fwVersion, hwVersion);
             }
+
+            var driverId = _driversService.AddDriver(projectId, driverInfo, xml);
 
             _generatedPropertyService.ModifyPropertyList(driverProperties, new DriverContext(driverFeatures));
 
