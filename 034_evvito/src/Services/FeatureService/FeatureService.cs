@@ -153,7 +153,11 @@ namespace evvito.Services.FeatureService
             var featureMap = features.ToDictionary(f => f.Name);
             //change the selection state
             SetProgrammingSelection(warnings, featureMap, selectedFeatures);
-            _dbService.UpdateFeatures(features);
+            //check fullfillment of minimal requirements for Partial Programming
+            if (CheckMinPartialProgramming(warnings, features))
+            {
+                _dbService.UpdateFeatures(features);
+            }
             return warnings.ToArray();
         }
 
