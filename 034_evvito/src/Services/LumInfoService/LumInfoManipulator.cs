@@ -100,7 +100,7 @@ public class LumInfoManipulator : ILumInfoManipulator
         int sizeByte = (int)propWithAlloc.Allocation.SizeByteCount;
         // A bits-only field (sizeByte 0) still reads one byte. The Span constructor throws
         // ArgumentOutOfRangeException if the field runs past the buffer end.
-        var bufferSlice = new Span<byte>(buffer, memByte, Math.Max(sizeByte, 1));
+        var bufferSlice = new Span<byte>(buffer, memByte, Math.Max((memBit + sizeByte * 8 + sizeBit + 7) / 8, 1));
         // Bits left unused at the low end of the last byte. Example: memBit 2, sizeBit 3, sizeByte
         // 0 gives a 1-byte slice and leftShift 8-0-3-2 = 3, so the field is bits 5..3 of that
         // byte.
@@ -115,7 +115,7 @@ public class LumInfoManipulator : ILumInfoManipulator
 
         if (memBit != 0 || sizeBit != 0)
         {
-            bool expaningByteList = sizeByte != 0 && sizeByte < bytesList.Count();
+            bool expaningByteList = sizeByte != 0 && sizeByte + Math.Min(1, sizeBit) < bytesList.Count();
             RightShiftByteList(ref bytesList, leftShift, expaningByteList);
         }
 
@@ -170,7 +170,7 @@ public class LumInfoManipulator : ILumInfoManipulator
         int memByte = (int)propWithAlloc.Allocation.MemAddressByte;
         int sizeBit = (int)propWithAlloc.Allocation.SizeBitCount;
         int sizeByte = (int)propWithAlloc.Allocation.SizeByteCount;
-        var bufferSlice = new Span<byte>(buffer, memByte, Math.Max(sizeByte, 1));
+        var bufferSlice = new Span<byte>(buffer, memByte, Math.Max((memBit + sizeByte * 8 + sizeBit + 7) / 8, 1));
         int leftShift = (bufferSlice.Length * 8) - (sizeByte * 8) - sizeBit - memBit;
         var masks = CreateBufferMask(bufferSlice.Length, memBit, leftShift);
 
@@ -204,7 +204,7 @@ public class LumInfoManipulator : ILumInfoManipulator
 
         if (memBit != 0 || sizeBit != 0)
         {
-            bool expandByOne = sizeByte != 0 && sizeBit != 0;
+            bool expandByOne = bufferSlice.Length > valueByteList.Count;
             LeftShiftByteList(ref valueByteList, leftShift, expandByOne);
         }
 
@@ -267,18 +267,16 @@ public class LumInfoManipulator : ILumInfoManipulator
         {
             list.Insert(0, 0xff);
         }
-        byte carryBits = 0;
         for (int i = 0; i < list.Count(); i++)
         {
             // carry holds the top shiftAmmount bits, which move into the preceding byte.
             byte leftShiftedPart = (byte)(list[i] << shiftAmmount);
             byte carry = (byte)(list[i] & ~(0xFF >> shiftAmmount));
             list[i] = leftShiftedPart;
-            if (i > 1)
+            if (i > 0)
             {
-                list[i - 1] = (byte)(list[i - 1] | (carryBits >> (8 - shiftAmmount)));
+                list[i - 1] = (byte)(list[i - 1] | (carry >> (8 - shiftAmmount)));
             }
-            carryBits = carry;
         }
     }
 
@@ -289,7 +287,7 @@ public class LumInfoManipulator : ILumInfoManipulator
         {
             byte rightShiftedPart = (byte)(list[i] >> shiftAmmount);
             byte carry = (byte)(list[i] & ~(0xFF << shiftAmmount));
-            list[i] = (byte)(rightShiftedPart | carryBits);
+            list[i] = (byte)(rightShiftedPart | (carryBits << (8 - shiftAmmount)));
             carryBits = carry;
         }
         // The leading byte is dropped after shifting.
