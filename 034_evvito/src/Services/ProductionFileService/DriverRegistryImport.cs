@@ -192,9 +192,9 @@ namespace evvito.Services.ProductionFileService
                     var instance = ExtractorUtils.GetIntAttributeOrDefault(ddFormat, "Instance", 0);
                     if (instance == p.Instance)
                     {
-                        // Only the first format with the matching instance gets the value; adding
-                        // SetValue twice to the same element throws.
-                        ddFormat.Add(new XAttribute("SetValue", p.Value));
+                        // Only the first format with the matching instance gets the value; a later
+                        // SetValue on the same element replaces the earlier one.
+                        ddFormat.SetAttributeValue("SetValue", p.Value);
                         return true;
                     }
                 }
@@ -248,9 +248,9 @@ namespace evvito.Services.ProductionFileService
             var instance = 0;
             if (nameParts.Length == 2)
             {
-                // Throws when the part after the dot is not an integer; three or more parts are
-                // treated as having no instance.
-                instance = int.Parse(nameParts[1]);
+                // Leading letters after the dot are skipped; throws when the rest is not an integer;
+                // three or more parts are treated as having no instance.
+                instance = int.Parse(string.Concat(nameParts[1].SkipWhile(char.IsLetter)));
             }
 
             string longName = NameTranslator.ConvertName(nameParts[0]);
