@@ -151,6 +151,10 @@ namespace evvito.Services.ProductionFileService
             foreach (var ddInfo in ddInfos)
             {
                 var programmingSelectionString = _featureService.GetProgrammingSelections(projectId, ddInfo.DriverId);
+                if (programmingSelectionString == null)
+                {
+                    continue;
+                }
                 var curFeatures = _featureService.GetCurrentOperatingModeFeatures(projectId, ddInfo.DriverId).Select(f => f.Name).ToHashSet();
                 curFeatures.Add("om");
                 var programmedFeatures = new List<string>(programmingSelectionString.Split(',', StringSplitOptions.RemoveEmptyEntries));
@@ -440,7 +444,8 @@ namespace evvito.Services.ProductionFileService
                     {
                         // Fire-and-forget: the deletion is not awaited, and its failures are not
                         // observed here.
-                        Task.Run(() => _ledModuleStoreClient.Api.ModulesApi.DeleteModule(module.Id));
+                        var newModuleId = module.Id;
+                        Task.Run(() => _ledModuleStoreClient.Api.ModulesApi.DeleteModule(newModuleId));
                     }
 
                     // The XML then carries the old id, matching the driver properties set above.
