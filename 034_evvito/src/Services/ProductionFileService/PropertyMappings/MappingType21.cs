@@ -95,23 +95,32 @@ namespace evvito.Services.ProductionFileService.PropertyMappings
         public UpdatableProperty TimeZone { get; private set; }
 
         /// <summary>
-        /// Requires context.GeoLocation to be non-null, unlike AstroDimHelper, which tolerates a
-        /// missing location.
+        /// Tolerates a missing context.GeoLocation, like AstroDimHelper; the imported values are
+        /// then kept.
         /// </summary>
         public GeoLocationHelper(MappingContext context, string featureName)
         {
             var latitude = context.PropertyMap[featureName + ".la"];
             // Value is set first so ProgrammingValue reflects the project location rather than the
             // imported value.
-            latitude.Value = context.GeoLocation.Latitude.ToString();
+            if (context.GeoLocation != null)
+            {
+                latitude.Value = context.GeoLocation.Latitude.ToString();
+            }
             Latitude = context.CreateUpdateableProperty(latitude.MappedElement, latitude.ProgrammingValue);
 
             var longitude = context.PropertyMap[featureName + ".lo"];
-            longitude.Value = context.GeoLocation.Longitude.ToString();
+            if (context.GeoLocation != null)
+            {
+                longitude.Value = context.GeoLocation.Longitude.ToString();
+            }
             Longitude = context.CreateUpdateableProperty(longitude.MappedElement, longitude.ProgrammingValue);
 
             var timeZone = context.PropertyMap[featureName + ".ts"];
-            timeZone.Value = context.GeoLocation.TimeZone.ToString();
+            if (context.GeoLocation != null)
+            {
+                timeZone.Value = context.GeoLocation.TimeZone.ToString();
+            }
             TimeZone = context.CreateUpdateableProperty(timeZone.MappedElement, timeZone.ProgrammingValue);
         }
     }
