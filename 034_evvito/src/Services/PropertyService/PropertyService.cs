@@ -361,6 +361,7 @@ namespace evvito.Services.PropertyService
             {
                 string mirekValue = MirekConverter.AdjustKelvin2Mirek(long.Parse(userValue)).ToString();
                 existingProperty.Value = mirekValue;
+                return;
             }
             else
             {
