@@ -103,7 +103,8 @@ namespace evvito.Services.ReportService
         {
             if (value.PropName == "ast.ts" || value.PropName == "asttw.ts")
             {
-                double timeZone = double.Parse(value.Value, CultureInfo.InvariantCulture);
+                if (!double.TryParse(value.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double timeZone))
+                    return;
                 int wholeHours = (int)timeZone;
                 int minutes = (int)(Math.Abs(timeZone - wholeHours) * 60.0);
                 value.Value = $"UTC{wholeHours:+00;-00}:{minutes:00}";
@@ -241,7 +242,7 @@ namespace evvito.Services.ReportService
         private static bool IsPropertyEnabled(List<ReportValue> values, string name)
         {
             var propInfoValue = values.SingleOrDefault(p => p.PropName.EndsWith(name));
-            if (propInfoValue?.Value != "0")
+            if (propInfoValue != null && propInfoValue.Value != "0")
                 return true;
 
             return false;
