@@ -61,8 +61,8 @@ public class TWCalculator
         var Tmmax1 = twMap["Temperature-Max-CH1"] + Tjmin1;
         var Tmmed1 = tmod_ch0 + Tjmin1;
         var Tjmin2 = imed2 * Vf2 / ns2 / 1000.00 * Rth_JS;
-        var Tmmin2 = twMap["Temperature-Min-CH1"] + Tjmin2;
-        var Tmmax2 = twMap["Temperature-Max-CH1"] + Tjmin2;
+        var Tmmin2 = twMap["Temperature-Min-CH2"] + Tjmin2;
+        var Tmmax2 = twMap["Temperature-Max-CH2"] + Tjmin2;
         var Tmmed2 = tmod_ch1 + Tjmin2;
 
         // --- Fluxmin1, Fluxmax1 calculation ---
