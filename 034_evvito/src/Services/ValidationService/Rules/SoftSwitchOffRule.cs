@@ -15,7 +15,7 @@ public class SoftSwitchOffRule : IValidationRule
         {
             // Reports only when both properties exist and jump-to-value is "0". A missing "sso.ti"
             // never reports.
-            if (ssoJumpToValue?.ProgrammingValue == "0")
+            if (ssoEnabled != null && ssoJumpToValue?.ProgrammingValue == "0")
             {
                 // note: during inhibit/suspension-setting the validation of the FW app will not report this been wrong
                 // but we want to allow this setting (jump-to-value = off) also in these situations.
