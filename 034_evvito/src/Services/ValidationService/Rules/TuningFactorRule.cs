@@ -11,10 +11,10 @@ public class TuningFactorRule : IValidationRule
         InternalProperty? tfSet = context.Properties.SingleOrDefault(x => x.Info.Name == "tf.set");
 
         // Only an explicit "0" counts as disabled. The set value must then be exactly "100". A
-        // missing "tf.set" leads to a null dereference when reporting.
+        // missing "tf.set" is not reported.
         if (tfEnabled?.ProgrammingValue == "0")
         {
-            if (tfSet?.ProgrammingValue != "100")
+            if (tfSet != null && tfSet.ProgrammingValue != "100")
             {
                 // note: don't change tfSet in a `tf.en`-context change to prevent deadlock
                 messageStore.PostDiagnosticMessage(new TuningFactorInconsistencyDiagnosticMsg(
