@@ -111,9 +111,9 @@ public static class AstroDimSavingCalculator
 
     private static double[] CalcTimeBasedIntervallLenInMin(double[] times)
     {
-        // Time-based mode reads times[5], so times needs at least 6 entries, that is 4 or more
-        // user times.
-        double dtFor5Steps = times[5] - times[0];
+        // Time-based mode reads the last entry (dawn), so the night span runs from dusk to
+        // dawn.
+        double dtFor5Steps = times[times.Length - 1] - times[0];
         // check
         for (int i = times.Length - 2; i > 0; i--)
         {
