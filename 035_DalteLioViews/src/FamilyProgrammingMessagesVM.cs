@@ -97,7 +97,10 @@ namespace DalteLio.Views
                 {
                     System.IO.File.WriteAllText(saveDlg.FileName, outputCsv);
                 }
-                catch { };
+                catch (Exception ex)
+                {
+                    System.Windows.Forms.MessageBox.Show(ex.Message, Languages.Resources.LangStrings.dTitleError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
     }
