@@ -1768,6 +1768,7 @@ namespace DalteLio.Views
                             options.Rework.selected = false;
                             options.Rework.code = LoadedLuminaireDescription.MetaData?.Rework?.code ?? ""; //no key selected keep the old one
                         }
+                        LoadedLuminaireDescription.MetaData.SetNewOptions(options);
                         SaveConfigToFile(options);
                     }
                     OptionProtectionSavedVisible = true;
