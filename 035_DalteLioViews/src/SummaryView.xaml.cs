@@ -372,7 +372,7 @@ namespace DalteLio.Views
                                 {
                                     if (prop.HasWriteAccess() && prop.InReport() && prop.GetFormatCount() > inst)
                                     {
-                                        this.SummaryItemsList.Add(new SummaryViewItem("", "", prop.GetDisaplyName(), prop.GetSetValue(0).ToString(), "", "", "", SummaryItemAccent.None));
+                                        this.SummaryItemsList.Add(new SummaryViewItem("", "", prop.GetDisaplyName(), prop.GetSetValue(inst).ToString(), "", "", "", SummaryItemAccent.None));
                                     }
                                 }
                                 // The close row is added once per instance because a section
@@ -387,7 +387,7 @@ namespace DalteLio.Views
         }
 
         /// <summary>
-        /// This needs luminaireDescription to be set. Export and print both rebuild the document
+        /// The device table is left out when luminaireDescription is not set. Export and print both rebuild the document
         /// from the current list each time.
         /// </summary>
         private DocGenerator GenerateDocStructure()
@@ -400,7 +400,7 @@ namespace DalteLio.Views
             #region basic code
 
             int decsCounter = 0;
-            foreach (var item in luminaireDescription.GetEcgDescriptions())
+            if (luminaireDescription != null) foreach (var item in luminaireDescription.GetEcgDescriptions())
             {
                 // A device is labelled "ECG" when its programming interfaces include DALI, and
                 // "iECG" otherwise.
