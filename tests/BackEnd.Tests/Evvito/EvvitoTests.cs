@@ -384,6 +384,19 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
+    public void RegistryImport_InstanceAfterALetter_SerialAlsoInTheJson()
+    {
+        // The file's own example key "al.Y15" names instance 15.
+        Assert.Equal(15, DriverRegistryImport.ExtractDDPropertiesFromJson(new() { ["al.Y15"] = "1" }).Single().Instance);
+        // A serial number sent in the json properties, then the file's DALI serial: the second replaces the first.
+        var property = System.Xml.Linq.XElement.Parse("""<Property PgmName="Bank0:SerialNumber"><Format><Scale Default="0" /></Format></Property>""");
+        var dd = new Dictionary<string, System.Xml.Linq.XElement> { ["Bank0:SerialNumber"] = property };
+        DriverRegistryImport.MergePropertyValue(dd, new() { Name = "Bank0:SerialNumber", Value = "11" });
+        Assert.True(DriverRegistryImport.MergePropertyValue(dd, new() { Name = "Bank0:SerialNumber", Value = "22" }));
+        Assert.Equal("22", property.Descendants("Scale").Single().Attribute("SetValue")!.Value);
+    }
+
+    [Fact]
     public async Task ProductionFile_ImportAndReport()
     {
         var pf = await ProductionFile("Exported");
