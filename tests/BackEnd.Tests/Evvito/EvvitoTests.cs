@@ -397,6 +397,16 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
+    public void ValidationRules_PartnerPropertyMissing_ReportNothing()
+    {
+        static InternalProperty Property(string name, string value) => new() { Info = new DisplayInfo { Name = name }, ProgrammingValue = value };
+        var store = new evvito.Services.ValidationService.DiagnosticMessageStore();
+        new evvito.Services.ValidationService.Rules.TuningFactorRule().Validate(store, new([Property("tf.en", "0")], [], []));
+        new evvito.Services.ValidationService.Rules.SoftSwitchOffRule().Validate(store, new([Property("sso.ti", "0")], [], []));
+        Assert.Empty(store.GetValidationResult().Messages);
+    }
+
+    [Fact]
     public async Task ProductionFile_ImportAndReport()
     {
         var pf = await ProductionFile("Exported");
