@@ -407,6 +407,15 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
+    public void AstroDimSaving_TimeBasedWithNineTimes_CountsTheWholeNight()
+    {
+        // Half the light all night long saves half, whatever the switch times.
+        string[] times = ["00:30", "01:00", "01:30", "02:00", "02:30", "03:00", "03:30", "04:00", "04:30"];
+        double[] levels = [50, 50, 50, 50, 50, 50, 50, 50, 50, 50, 0];
+        Assert.Equal(50m, AstroDimSavingCalculator.CalculateSaving(true, times, levels, 48.1, 11.6, 1));
+    }
+
+    [Fact]
     public async Task ProductionFile_ImportAndReport()
     {
         var pf = await ProductionFile("Exported");
