@@ -416,6 +416,18 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     }
 
     [Fact]
+    public void ReportStyler_TimeZoneWithoutValue_NoLuminaireInfo()
+    {
+        var timeZone = new evvito.Services.ReportService.ReportValue("Time zone", null, "", "ast.ts");
+        var context = new evvito.Services.ReportService.StylerContext([]);
+        evvito.Services.ReportService.ReportStyler.StyleFeature("ast", [timeZone], context);
+        Assert.Equal("Invalid", timeZone.Value);
+        var oemId = new evvito.Services.ReportService.ReportValue("OEM id", "1234", "", "inf.oemid");
+        evvito.Services.ReportService.ReportStyler.StyleFeature("inf", [oemId], context);
+        Assert.Equal("1234", oemId.Value);
+    }
+
+    [Fact]
     public async Task ProductionFile_ImportAndReport()
     {
         var pf = await ProductionFile("Exported");
