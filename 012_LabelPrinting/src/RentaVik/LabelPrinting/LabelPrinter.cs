@@ -672,6 +672,7 @@ namespace RentaVik.LabelPrinting
                         summaryLabels.Add((prefix + section.Name.Replace(" ", "_") + ".Active", section.EnabledFlag.Value ? enabledTrueLabelStr : enabledFalseLabelStr));
                     }
 
+                    if (section.Values != null)
                     foreach (var value in section.Values)
                     {
                         string unit = "";
