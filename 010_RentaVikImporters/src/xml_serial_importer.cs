@@ -267,7 +267,7 @@ namespace RentaVik.Importers
             try
             {
                 luminaire.LoadXml(xmlData);
-                XmlNode metaData = luminaire.SelectSingleNode("/LuminaireDescription/MetaData");
+                XmlNode metaData = luminaire.SelectSingleNode("/LuminaireDescription/MetaData") ?? luminaire.SelectSingleNode("/LuminaireConfiguration/MetaData");
 
                 var node = metaData.SelectSingleNode("LockSettings");
                 node.InnerText = newOptions.LockSettings.ToString().ToLower();
