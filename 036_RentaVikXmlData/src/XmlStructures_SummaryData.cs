@@ -46,8 +46,8 @@ namespace RentaVik.XmlData
 
         /// <summary>
         /// Sets Value on every summary item whose Ref equals refStr, or contains it when
-        /// searchSubstring is true, and returns how many were changed. A null report list gives 0.
-        /// Null Sections or Values lists throw.
+        /// searchSubstring is true, and returns how many were changed. A null report list gives 0,
+        /// and a section with a null Values list is skipped. Null Sections lists throw.
         /// </summary>
         public int UpdateRefValue(string refStr, string newValue, bool searchSubstring = false)
         {
@@ -60,6 +60,7 @@ namespace RentaVik.XmlData
             {
                 foreach (var section in report.Sections)
                 {
+                    if (section.Values != null)
                     foreach (var item in section.Values)
                     {
                         if (searchSubstring)
