@@ -71,6 +71,13 @@ public class ImportersTests : IDisposable
         Assert.Equal("<Report />", selvolix_decoder.RetrieveSummaryData(path));
         using (var zip = ZipFile.OpenRead(path))
             Assert.Equal(3, zip.Entries.Count);
+
+        // A file holding only the configuration, not the production file, keeps its options too.
+        string config = Path.Combine(dir, "config.osrtup");
+        selvolix_decoder.CreateZipFile(config);
+        selvolix_decoder.UpdateFileAndEncryptInSelvolix(config, selvolix_decoder.OsrtupLuminaireConfigurationName, xml_serial_importer.EncodeEcgConfigurationXml(luminaire));
+        selvolix_decoder.UpdateConfigurationOptions(config, new ProgramOptions { LockSettings = true, Rework = new ReworkData { code = "7", selected = true } });
+        Assert.True(xml_serial_importer.decode_luminaire_configuration(selvolix_decoder.Retrieve_luminaire_configuration(config)).MetaData.LockSettings);
     }
 
     [Fact]
@@ -97,10 +104,11 @@ public class ImportersTests : IDisposable
     public void SerialImporterEncodesAndDecodes()
     {
         var luminaire = LuminaireDescriptionData.Decode(LuminaireXml);
-        // Both encoders start with a byte order mark, which lands in the file written from them.
         string path = Path.Combine(dir, "config.xml");
         File.WriteAllText(path, xml_serial_importer.EncodeEcgConfigurationXml(luminaire));
+        Assert.Equal('<', xml_serial_importer.EncodeEcgConfigurationXml(luminaire)[0]);
         Assert.Equal("LuminaireConfiguration", XDocument.Load(path).Root.Name.LocalName);
+        Assert.Equal("Hall", xml_serial_importer.ReadLuminaireInformation(File.ReadAllText(path)).LuminaireName);
         Assert.Equal(Xml(luminaire), Xml(xml_serial_importer.open_luminaire_configuration(path)));
 
         var ecg = xml_serial_importer.decode_ECG_configuration(XDocument.Parse(LuminaireXml).Descendants("ECGDescription").Single().ToString());
@@ -108,6 +116,7 @@ public class ImportersTests : IDisposable
         Assert.Equal("Hall", xml_serial_importer.ReadLuminaireInformation(LuminaireXml).LuminaireName);
 
         string types = xml_serial_importer.EncodeContentTypes(new ContentTypeData { DefaultsTags = new() { new DefaultXmlTagData("raw", "") } });
+        Assert.Equal('<', types[0]);
         XNamespace ns = "http://schemas.openxmlformats.org/package/2006/content-types";
         Assert.Equal("raw", XDocument.Parse(types.TrimStart('\uFEFF')).Root.Element(ns + "Default").Attribute("Extension").Value);
     }
@@ -143,6 +152,8 @@ public class ImportersTests : IDisposable
             Assert.Equal("<a />", File.ReadAllText(Path.Combine(OnPremDatabaseImporter.OnPremDatabaseUpdateFolder, "sub", "a.xml")));
             Assert.Equal("1.2.0.0", OnPremDatabaseImporter.GetCurrentDatabaseVersion());
             Assert.Equal(DbUpdateResult.AlreadyUptoDate, OnPremDatabaseImporter.ProcessUpdateArchive(good, out _));
+            // Archives made by common zip tools also hold entries for their folders.
+            Assert.Equal(DbUpdateResult.Successful, OnPremDatabaseImporter.ProcessUpdateArchive(Zip("folders.zip", ("devices.xml", "<d />"), ("sub/", ""), ("sub/b.xml", "<b />"), ("VERSION", "1.3.0.0")), out _));
         }
         finally { Directory.Delete(OnPremDatabaseImporter.OnPremDatabaseProgDataFolder, true); }
     }
