@@ -68,6 +68,12 @@ public class LabelPrintingTests : IDisposable
             "@label,GTIN,BC,Serial Number,Luminaire Name,Order Code,Operating_Current.Active,Operating_Current.Output_Current,Info.Year",
             "label.lbl,4052899123456,SDC35D,SN7,Hall,A-17,Yes,350 mA,-- " },
             File.ReadAllLines(Path.Combine(spool, "Output.csv")));
+
+        // A section without a Values list adds only its Active column.
+        var summary = Summary();
+        summary.EcgReports[0].Sections.Add(new("Dimming", "false", null));
+        LabelPrinter.PrintLabelDataToCsvFile(summary, result, luminaire, PrinterTypeEnum.LabelIstCSV, spool, "label.lbl", "", 1);
+        Assert.Equal(new[] { ",Dimming.Active", ",No" }, File.ReadAllLines(Path.Combine(spool, "Output1.csv")).Select(l => l[l.LastIndexOf(',')..]));
     }
 
     [Fact]
@@ -85,5 +91,10 @@ public class LabelPrintingTests : IDisposable
         Assert.Equal((DateTime.Today.Year % 100).ToString(), summary.EcgReports[0].Sections[1].Values[0].Value);
         // Everything up to the Windows spooler runs; only sending the filled template fails here.
         Assert.StartsWith("Error while printing!", Assert.Single(log));
+
+        // So does a summary with a section without a Values list.
+        summary.EcgReports[0].Sections.Add(new("Dimming", "false", null));
+        LabelPrinter.PrintLabelDataToCsvFile(summary, result, luminaire, PrinterTypeEnum.ZebraPrint, dir, template, "Zebra", 0);
+        Assert.StartsWith("Error while printing!", log[1]);
     }
 }
