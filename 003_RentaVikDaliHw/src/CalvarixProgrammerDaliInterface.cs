@@ -259,6 +259,7 @@ namespace RentaVik.DaliHw
             if ((recData == null) || (!VerifyChecksum(recData)) || (recData[4] != 0x55))
             {
                 OnLog?.Invoke(this, new LogEventArgs(ToString(), LogMessageSeverity.LOG_WARNING, LogDestination.Session, "Cannot change Programmer mode!"));
+                comDevice.Close();
                 throw new Exception("Cannot change Programmer mode!");
             }
         }
