@@ -77,6 +77,8 @@ public class NfcHwTests
         // Unaligned bytes keep their neighbours in the blocks they share.
         Assert.Equal(0, nfc.WriteBytesAddressed(tags[0], 34, new byte[] { 0xAA, 0xBB, 0xCC }));
         Assert.Equal(new byte[] { 1, 2, 0xAA, 0xBB, 0xCC, 6, 7, 9 }, nfc.ReadBlocks(tags[0], 8, 2));
+        Assert.Equal(0, nfc.WriteBytesAddressed(tags[0], 32, new byte[] { 0x11, 0x22 }));
+        Assert.Equal(new byte[] { 0x11, 0x22, 0xAA, 0xBB }, nfc.ReadBlocks(tags[0], 8, 1));
 
         // A broadcast reaches every tag in the field.
         nfc.OverrideSlowRead(false);
@@ -106,6 +108,24 @@ public class NfcHwTests
         nfc.UnlockPassword2(new List<TagInfoData> { tag }, 40);
         Assert.Equal(0, nfc.WriteAddressed(tag, 40, data));
         Assert.Equal(data, nfc.ReadBlocks(tag, 40, 1));
+    }
+
+    [Fact]
+    public void StAreaTakesThePasswordItsConfigurationNames()
+    {
+        // Configuration bytes 5 and 6: area 2 starts at block 32, write-protected by password 2.
+        byte[] security = Enumerable.Range(0, 512).Select(b => (byte)(b >= 32 ? 0x11 : 0)).ToArray();
+        var nfc = Connect("st-areas", new { uid = St, name = "ST ST25DV64KC", handlerType = 3, blockSize = 4, blockCount = 512,
+            blockSecurity = Convert.ToHexString(security), passwords = new[] { "", "", "CAFEBABECAFEBABE" }, config = "00000000000306FF00FF00" });
+        var tag = nfc.PerformInventory().Single();
+
+        nfc.UpdateTagVariablePasswordAreas(tag);
+        tag.Rf_pwd = Password2;
+        nfc.UnlockPassword2(new List<TagInfoData> { tag }, 40);
+        Assert.Equal(0, nfc.WriteAddressed(tag, 40, new byte[] { 9, 8, 7, 6 }));
+
+        nfc.SwitchRf(false);
+        Assert.Throws<NfcExceptionReadingFailure>(() => nfc.UpdateTagVariablePasswordAreas(tag));
     }
 
     [Fact]
