@@ -97,14 +97,16 @@ namespace evvito.Services.DriverService
 
         public long ChangeDriverFromXmlRef(long projectId, long driverId, string xmlRef)
         {
+            string xml = GetDriverXmlFromDDStore(xmlRef);
             DeleteDriver(projectId, driverId);
-            return AddDriverFromXmlRef(projectId, xmlRef);
+            return AddDriverCommon(projectId, xml, xmlRef);
         }
 
         public long ChangeDriverFromModelId(long projectId, long driverId, string modelId)
         {
+            string xml = GetDriverXmlFromDDStoreFromModelId(modelId);
             DeleteDriver(projectId, driverId);
-            return AddDriverFromModelId(projectId, modelId);
+            return AddDriverCommon(projectId, xml, modelId);
         }
 
         /// <summary>
