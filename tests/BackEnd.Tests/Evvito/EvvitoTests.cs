@@ -3,6 +3,8 @@ using evvito.Database;
 using evvito.Models;
 using evvito.Services.DriverService;
 using evvito.Services.DriverService.Contracts;
+using evvito.Services.LumInfoService;
+using evvito.Services.LumInfoService.Contracts;
 using evvito.Services.ProductionFileService;
 using evvito.Services.ProductionFileService.Contracts;
 using evvito.Services.CryptographyService.Contracts;
@@ -16,6 +18,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using RentaVik.Common;
@@ -229,6 +232,24 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         properties = (await Get(query)).ToDictionary(p => (string)p["info"]!["name"]!);
         Assert.Equal(("24", "White", "1"), ((string)properties["LuminaireInfo-2:LuminaireYearOfManufacture"]["value"]!,
             (string)properties["LuminaireInfo-2:LuminaireColor"]["value"]!, (string)properties["LuminaireInfo-2:UseProgrammingDate"]["value"]!));
+    }
+
+    [Fact]
+    public void LumInfoManipulator_FieldsAcrossByteBoundaries_ReadAndWritten()
+    {
+        // A 10-bit field from bit 2 of byte 0, and a 4-bit one from bit 6 of byte 2.
+        var manipulator = new LumInfoManipulator(NullLogger<LumInfoManipulator>.Instance);
+        manipulator.Load("""
+            <LuminaireInfo><LuminaireInfoData PgmName="LuminaireInfo-2">
+              <Property PgmName="A"><Format><Scale Min="0" Max="1023" Default="0" /></Format><MemAddress Byte="0" Bit="2" /><Size ByteCount="1" BitCount="2" /></Property>
+              <Property PgmName="B"><Format><Scale Min="0" Max="15" Default="0" /></Format><MemAddress Byte="2" Bit="6" /><Size BitCount="4" /></Property>
+            </LuminaireInfoData></LuminaireInfo>
+            """, LumInfoType.type2);
+        Assert.Equal(["604", "10"], manipulator.ExtractProperties("A5C37E81").Select(p => p.Value));
+        var buffer = LumInfoManipulator.HexStringToByteArray("A5C37E81");
+        manipulator.SetProperty(buffer, 1, "341");
+        manipulator.SetProperty(buffer, 2, "5");
+        Assert.Equal("95537D41", LumInfoManipulator.ByteArray2HexString(buffer));
     }
 
     [Fact]
