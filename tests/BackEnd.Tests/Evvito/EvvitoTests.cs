@@ -373,6 +373,9 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         Assert.True(added.StatusCode == HttpStatusCode.OK, await added.Content.ReadAsStringAsync());
         var driverId = await added.Content.ReadAsStringAsync();
         Assert.Equal(["da"], (await Get($"{Drivers}/{driverId}/features?projectId={id}")).Select(f => (string)f["name"]!));
+        // A selection that names none of the driver's features keeps the stored one.
+        await _oem1.PutAsync($"{Drivers}/{driverId}/programmingselection?projectId={id}&features=xyz", null);
+        Assert.Equal("da,led", (string)(await Get($"{Drivers}/{driverId}/programmingselection?projectId={id}"))!);
         var properties = (await Get($"{Drivers}/{driverId}/properties?projectId={id}")).ToDictionary(p => (string)p["info"]!["name"]!, p => (string)p["value"]!);
         Assert.Equal(("1", "254", "700", "1"), (properties["da.minlevel"], properties["da.maxlevel"], properties["led.current"], properties["led.ser"]));
         Assert.Equal(HttpStatusCode.NotFound, (await _oem1.GetAsync($"{Drivers}/{driverId}/properties?projectId={id}&featureId=999999")).StatusCode);
