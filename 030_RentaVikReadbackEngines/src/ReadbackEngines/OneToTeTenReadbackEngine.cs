@@ -155,6 +155,10 @@ namespace ReadbackEngines
         {
             EcgIdentificationData identificationData = this.ReadDriverInfo(0);
 
+            if (identificationData == null)
+            {
+                return null;
+            }
             if (identificationData.ModelID != 0)
             {
                 return identificationData.ModelID.ToString();
