@@ -22,12 +22,12 @@ public class SerialReadbackTests
         return (engine, errors);
     }
 
-    internal static ReadbackFormat Read(ProgrammingInterfaceBase pi)
+    internal static ReadbackFormat Read(ProgrammingInterfaceBase pi, bool skipMonitoring = false)
     {
         var (engine, errors) = Engine(pi);
         bool ok = false;
         engine.OnReadingSuccessful += () => ok = true;
-        engine.StartReading(255, false, true);
+        engine.StartReading(255, skipMonitoring, true);
         Assert.Empty(errors);
         Assert.True(ok);
         return engine.GetRawReadbackValues();
@@ -61,6 +61,15 @@ public class SerialReadbackTests
                      rb.Interface.Data.Select(d => (d.Bank ?? -1, d.Data)));
         var info = Engine(pi).engine.ReadDriverInfo();
         Assert.Equal((4000000000017UL, "1001"), (info.GTIN, info.SerialNumber));
+        Assert.Null(Engine(new CalvarixProgrammer110V("COM89", "16", "1")).engine.ReadDriverInfo());   // no programmer on COM89
+
+        // Above bank 200 the monitoring banks run from 200 up to the last bank; a readback
+        // without monitoring leaves them out.
+        prg.OneToTen.Banks[0] = MemoryBankImages.Bank0(gtin: 4000000000017, serial: 1001, lastBank: 201);
+        prg.OneToTen.Banks[200] = MemoryBankImages.Blank(0x0F);
+        prg.OneToTen.Banks[201] = MemoryBankImages.Blank(0x0F);
+        Assert.Equal(new[] { 0, 1, 200, 201 }, Read(pi).Interface.Data.Select(d => d.Bank ?? -1));
+        Assert.Equal(new[] { 0, 1 }, Read(pi, skipMonitoring: true).Interface.Data.Select(d => d.Bank ?? -1));
     }
 
     [Fact]
