@@ -113,18 +113,21 @@ public class NfcProgrammingEngineTests
         Assert.Equal(new byte[] { 0x02, 0xBC }, ReadBack(64, 2));   // a flat address on NFC1
     }
 
-    [Fact]
-    public void ProgramsAVirtualNfc3Tag()
+    // At byte 21 the value does not start its 4-byte block.
+    [Theory]
+    [InlineData(20)]
+    [InlineData(21)]
+    public void ProgramsAVirtualNfc3Tag(int at)
     {
         // NFC3 on a 2-kbit chip: identification in blocks 7-8 (GTIN 0-5, firmware 6, hardware 7); the serial is the UID.
         byte[] memory = new byte[256];
         new byte[] { 0x03, 0xA3, 0x52, 0x94, 0x40, 0x1F, 1, 1 }.CopyTo(memory, 28);
-        string luminaire = Luminaire.Replace("Bank=\"1\" Bit=\"0\" Byte=\"4\"", "Bank=\"0\" Bit=\"0\" Byte=\"20\"");
+        string luminaire = Luminaire.Replace("Bank=\"1\" Bit=\"0\" Byte=\"4\"", $"Bank=\"0\" Bit=\"0\" Byte=\"{at}\"");
 
         var (result, programmed) = Program(luminaire, "E007000000000051", "ST LRI2K", memory);
 
         Assert.Equal(ProgrammingErrorsEnum.OK, result);
         Assert.Equal((0xE007000000000051.ToString(), 0), (Assert.Single(programmed).SN, programmed[0].PassFailCode));
-        Assert.Equal(new byte[] { 0x02, 0xBC }, ReadBack(20, 2));
+        Assert.Equal(new byte[] { 0x02, 0xBC }, ReadBack(at, 2));
     }
 }
