@@ -984,7 +984,7 @@ namespace RentaVik.ProgrammingEngines
                     {
                         // The key is re-encoded for the mapped configuration's lock key type. The
                         // later comparison then uses the scheme of the mapped data.
-                        uint originalPassword = uint.Parse(taskConfiguration.UnlockKey ?? "0", NumberStyles.HexNumber);
+                        uint originalPassword = uint.Parse(string.IsNullOrWhiteSpace(taskConfiguration.UnlockKey) ? "0" : taskConfiguration.UnlockKey, NumberStyles.HexNumber);
 
                         newLumData.CopyMetadataPasswordData();
 
