@@ -63,5 +63,10 @@ public class OTProgrammingEngineTests
         Assert.True(engine.ProgrammingStrategyFactory(luminaire, options));
         Assert.Equal(ProgrammingErrorsEnum.ERR_EcgModelIdMismatch, engine.StartProgramming(luminaire, options));
         Assert.Equal(new byte[2], box.Memory[16..18]);
+
+        // The right driver next: the same engine reports this run's success, not the earlier error.
+        box.Memory[2] = 1234 & 0xFF;
+        box.Memory[3] = 1234 >> 8;
+        Assert.Equal(ProgrammingErrorsEnum.OK, engine.StartProgramming(luminaire, options));
     }
 }
