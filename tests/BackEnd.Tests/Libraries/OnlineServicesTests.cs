@@ -63,6 +63,11 @@ public class OnlineServicesTests
         // Only readable-writable properties; a password only tells whether it is set.
         Assert.Equal(new Dictionary<string, string> { ["da:po"] = "200", ["cl0:EN"] = "1", ["ms0:MasterPwd"] = "mask" },
             json["data0"].ToObject<Dictionary<string, string>>());
+
+        // A third ECG description has no slot; the first two are still sent.
+        string ecg = LuminaireXml[LuminaireXml.IndexOf("<ECGDescription ")..(LuminaireXml.IndexOf("</ECGDescription>") + 17)];
+        var three = JObject.FromObject(new ProgrammingDataAPIParameters(LuminaireDescriptionData.Decode(LuminaireXml.Replace(ecg, ecg + ecg + ecg)), "tool", "1.0"));
+        Assert.Equal("4052899123456", (string)three["gtin1"]);
     }
 
     [Fact]
