@@ -279,6 +279,7 @@ namespace DalteLio.Views
                             labelDefinitionName = section.Name.Replace(" ", "_") + ".Active";
                         }
                         SummaryItemsList.Add(new SummaryViewItem("", section.Name ?? "", "", activeString, "", "",  labelDefinitionName, SummaryItemAccent.SectionName));
+                        if (section.Values != null)
                         foreach (SummaryValueData value in section.Values)
                         {
                             string unitString = "";
