@@ -126,7 +126,7 @@ namespace evvito.Services.DriverService
 
             if (featureId >= 0)
             {
-                Feature selectedFeature = _featureService.GetFeature(projectId, driverId, (long)featureId)
+                Feature selectedFeature = _featureService.GetFeature(projectId, driverId, featureId)
                     ?? throw new FeatureForDriverNotFoundException(projectId, featureId);
                 string featurePrefix = $"{selectedFeature.Name}.";
                 properties = properties.Where(x => x.Info.Name.StartsWith(featurePrefix)).ToList();

@@ -418,9 +418,7 @@ public class MappingType29 : IPropertyMapping
     {
         var moduleInfo = context.GetModuleFunc(moduleId);
 
-        // The cast assumes the module lookup returns a LedModuleInfo, and an InvalidCastException
-        // is thrown otherwise.
-        var moduleProperties = new TWPropertyMap(moduleInfo.Properties, ((LedModuleStoreRestClient.Models.LedModuleInfo)moduleInfo).Type);
+        var moduleProperties = new TWPropertyMap(moduleInfo.Properties, moduleInfo.Type);
 
         return moduleProperties;
     }

@@ -382,7 +382,7 @@ public class MappigType5 : IPropertyMapping
         var curValue = Int64.Parse(current.ProgrammingValue);
         var scaleContext = current.ScaleValue;
         var minValue = scaleContext.Min;
-        var maxValue = (long)scaleContext.Max;
+        var maxValue = scaleContext.Max;
 
         // Pulse width is scaled to 5000 at maximum current and then by the tuning factor in
         // percent. Example: current 350 of max 700 with tf 100 gives 2500.
@@ -428,7 +428,7 @@ public class MappigType33 : IPropertyMapping
         var curValue = Int64.Parse(current.ProgrammingValue);
         var scaleContext = current.ScaleValue;
         var minValue = scaleContext.Min;
-        var maxValue = (long)scaleContext.Max;
+        var maxValue = scaleContext.Max;
 
         // Same scaling as type 5, but relative to NominalPwmCycle (default 1024) and with no
         // top-bit offset. Example: 350/700 * 1024 = 512.

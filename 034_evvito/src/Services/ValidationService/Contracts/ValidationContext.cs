@@ -213,8 +213,7 @@ public class ValidationContext
         {
             if (p.ScaleValue is not null)
             {
-                // The maximum is truncated toward zero when cast to long.
-                return (long)p.ScaleValue.Max;
+                return p.ScaleValue.Max;
             }
 
             return defaultValue;
