@@ -94,9 +94,7 @@ namespace evvito.Services.DriverService
         {
             CheckProjectAndDriverExistence(projectId, driverId);
 
-            var result = _driverDatabaseService.GetDriverMultiplicity(projectId, driverId);
-
-            return result;
+            return _driverDatabaseService.GetDriverMultiplicity(projectId, driverId);
         }
 
         public void SetDriverMultiplicity(long projectId, long driverId, int driverCount)

@@ -131,9 +131,7 @@ namespace evvito.Services.DriverService
             var temp = _switchService.GetSwitches(projectId, driverId)
             .Select(p => new KeyValuePair<string, Switch>(p.Name, p));
 
-            var retVal = new Dictionary<string, Switch>(temp);
-
-            return retVal;
+            return new Dictionary<string, Switch>(temp);
         }
 
         public OperatingMode FindTheMatchingOperatingMode(List<OperatingMode> availableOperatingModes, Dictionary<string, Switch> switches)

@@ -84,7 +84,7 @@ namespace evvito.Services.FamilyProgService
             // The expected layout is Family[Name] > element[Index] > element > Device. A missing
             // attribute or ancestor throws NullReferenceException, and an Index that is not a
             // number throws a FormatException.
-            var tmp = new FamilyMappingInfo.DriverFamilyInfo()
+            return new FamilyMappingInfo.DriverFamilyInfo()
             {
                 Family = driver.Parent.Parent.Parent.Attribute("Name").Value,
                 Generation = int.Parse(driver.Parent.Parent.Attribute("Index").Value),
@@ -92,7 +92,6 @@ namespace evvito.Services.FamilyProgService
                 FW = driver.Attribute("FW").Value,
                 HW = driver.Attribute("HW").Value
             };
-            return tmp;
         }
     }
 }

@@ -422,8 +422,7 @@ namespace evvito.Services.FeatureService
             IEnumerable<string> featurePropNames = feature.GetPropertiesRefNames();
             // Properties are matched by their name without the instance part, so every instance of
             // a feature property is returned.
-            var res = properties.Where(p => featurePropNames.Contains(p.GetNonInstanceName()));
-            return res;
+            return properties.Where(p => featurePropNames.Contains(p.GetNonInstanceName()));
         }
     }
 }

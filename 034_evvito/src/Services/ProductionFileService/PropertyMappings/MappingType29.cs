@@ -408,8 +408,7 @@ public class MappingType29 : IPropertyMapping
         long parsedLedId = long.Parse(ledId.ProgrammingValue);
         long parsedSerialNumber = long.Parse(ledSerial.ProgrammingValue);
 
-        long result = TWCalculator.CalcLedModuleId(parsedLedId, parsedSerialNumber);
-        return result;
+        return TWCalculator.CalcLedModuleId(parsedLedId, parsedSerialNumber);
     }
 
     private TWPropertyMap LoadModuleProperties(

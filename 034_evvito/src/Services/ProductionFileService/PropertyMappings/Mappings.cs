@@ -20,8 +20,7 @@ public class MappingType8 : IPropertyMapping
         var mappedTimeLevelPairs = MapToFixedTimeBase(timeLevelPairs).ToList();
         var adjustedLevelPairs = AdjustedLevelPairs(mappedTimeLevelPairs).ToList();
 
-        var result = GenerateMappings(adjustedLevelPairs);
-        return result;
+        return GenerateMappings(adjustedLevelPairs);
     }
 
     private IEnumerable<UpdatableProperty> DefautMapping() 

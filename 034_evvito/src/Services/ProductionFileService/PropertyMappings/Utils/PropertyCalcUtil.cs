@@ -30,8 +30,7 @@ public static class PropertyCalcUtil
             return false;
         }
         long propertyValue = long.Parse(property.ProgrammingValue);
-        bool result = calcFuction.Invoke(propertyValue);
-        return result;
+        return calcFuction.Invoke(propertyValue);
     }
 
     public static string CalcBool(this InternalProperty property, Func<bool, bool> calcFuction)
