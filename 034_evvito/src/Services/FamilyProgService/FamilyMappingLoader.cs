@@ -41,7 +41,7 @@ namespace evvito.Services.FamilyProgService
             List<FamilyMappingInfo.DriverFamilyInfo> fullFamilyInfos = GetFamilyInfos(root);
 
             // This section is optional. Without it, the rebranding map is empty.
-            var rebrandings = GetGetinrebrandings(root.Element("InvSyrovioMapping"));
+            var rebrandings = GetGtinRebrandings(root.Element("InvSyrovioMapping"));
 
             return (fullFamilyInfos, rebrandings);
         }
@@ -61,7 +61,7 @@ namespace evvito.Services.FamilyProgService
             return familyInfos;
         }
 
-        private static Dictionary<string, string> GetGetinrebrandings(XElement? invSyrovioMappingElement)
+        private static Dictionary<string, string> GetGtinRebrandings(XElement? invSyrovioMappingElement)
         {
             if (invSyrovioMappingElement == null)
                 return new Dictionary<string, string>();
