@@ -664,7 +664,7 @@ namespace RentaVik.ProgrammingEngines
                             finalValue = ((uint)(tBase & 0x0F) | ((uint)(tMult & 0x07) << 4));
                         }
 
-                        vList.Add(new DaliVariable("CombinedExtendedFadeTime", (uint)finalValue, 1));
+                        vList.Add(new DaliVariable("CombinedExtendedFadeTime", finalValue, 1));
                         vList.RemoveAll(x => Utils.StrCmp(x.Name, "ExtendedFadeTimeBase"));
                         vList.RemoveAll(x => Utils.StrCmp(x.Name, "ExtendedFadeTimeMultiplier"));
                     }
@@ -675,13 +675,13 @@ namespace RentaVik.ProgrammingEngines
                     byte valLvl = (byte)vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "SystemFailureLevel")).Value;
                     // Packs the colour into the low 16 bits and the level above it. Colour 0x1234
                     // with level 0x80 gives 0x801234.
-                    vList.Add(new DaliVariable("CombinedSysFailureColourAndLevel", (uint)((valColor) | (uint)(valLvl << 16))));
+                    vList.Add(new DaliVariable("CombinedSysFailureColourAndLevel", (valColor) | (uint)(valLvl << 16)));
                 }
                 if (vList.Any(x => Utils.StrCmp(x.Name, "PowerOnColour")))
                 {
                     UInt16 valColor = (UInt16)vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "PowerOnColour")).Value;
                     byte valLvl = (byte)vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "PowerOnLevel")).Value;
-                    vList.Add(new DaliVariable("CombinedPowerOnColourAndLevel", (uint)((valColor) | (uint)(valLvl << 16))));
+                    vList.Add(new DaliVariable("CombinedPowerOnColourAndLevel", (valColor) | (uint)(valLvl << 16)));
                 }
                 if (vList.Any(x => Utils.StrCmp(x.Name, "MinLevelDummy")))
                 {
@@ -732,7 +732,7 @@ namespace RentaVik.ProgrammingEngines
                     {
                         if (vList.Any(x => Utils.StrCmp(x.Name, "PowerOnLevel")))
                         {
-                            byte[] valLvl = (byte[])vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "RGBWAFPowerOn")).ListData;
+                            byte[] valLvl = vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "RGBWAFPowerOn")).ListData;
                             byte valLvl2 = (byte)vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "PowerOnLevel")).Value;
                             byte valLvl4 = (byte)vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "RGBWAFControlPowerOn")).Value;
                             Array.Reverse(valLvl);
@@ -748,7 +748,7 @@ namespace RentaVik.ProgrammingEngines
                     {
                         if (vList.Any(x => Utils.StrCmp(x.Name, "SystemFailureLevel")))
                         {
-                            byte[] valLvl = (byte[])vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "RGBWAFSysFailure")).ListData;
+                            byte[] valLvl = vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "RGBWAFSysFailure")).ListData;
                             byte valLvl2 = (byte)vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "SystemFailureLevel")).Value;
                             byte valLvl4 = (byte)vList.FirstOrDefault(x => Utils.StrCmp(x.Name, "RGBWAFControlSysFailure")).Value;
                             Array.Reverse(valLvl);
@@ -1333,11 +1333,11 @@ namespace RentaVik.ProgrammingEngines
                 {
                     // Runs only if the file wants byte 29 written. Otherwise the driver keeps its
                     // configuration and only instance detection below applies.
-                    if (memoryBankData.ContainsKey((byte)daliMbNumber) && memoryBankData[(byte)daliMbNumber].ToWrite[29])
+                    if (memoryBankData.ContainsKey(daliMbNumber) && memoryBankData[daliMbNumber].ToWrite[29])
                     {
                         int operatingModeOverrideRequired = -1;
 
-                        byte RequiredMacSubdeviceConfiguration = memoryBankData[(byte)daliMbNumber].Content[29];
+                        byte RequiredMacSubdeviceConfiguration = memoryBankData[daliMbNumber].Content[29];
                         dMagic.ClearBuffer();
                         dMagic.EnqueueGetDaliVariable(DaliAction.GenerateCmdAddressByte(daliAddress), new DaliVariable("OperatingMode", 0, 1));
                         dMagic.ExecuteSequence();
@@ -1596,7 +1596,7 @@ namespace RentaVik.ProgrammingEngines
                 if (isSimulation && subdeviceEmyConfig.Programming == true)
                 {
                     dMagic.ClearBuffer();
-                    dMagic.EnqueueUnlockMemoryBank(addressToUse, (byte)mbNumber);
+                    dMagic.EnqueueUnlockMemoryBank(addressToUse, mbNumber);
                     dMagic.Enqueue(new DaliActionSetDTR(6));
                     dMagic.Enqueue(new DaliActionEnableWriteMemory(addressToUse));
                     dMagic.Enqueue(new DaliActionEnableWriteMemory(addressToUse));
@@ -1611,7 +1611,7 @@ namespace RentaVik.ProgrammingEngines
                     // The argument order differs from the other bank setups (bank first, then the
                     // device address as the offset); a DTR of 6 is set right after to select the
                     // byte.
-                    dMagic.EnqueueMemoryBankSetup((byte)mbNumber, addressToUse);
+                    dMagic.EnqueueMemoryBankSetup(mbNumber, addressToUse);
                     dMagic.Enqueue(new DaliActionSetDTR(6));
                     dMagic.Enqueue(new DaliActionReadMemory(addressToUse));
                     dMagic.ExecuteSequence();
@@ -1625,11 +1625,11 @@ namespace RentaVik.ProgrammingEngines
                     {
                         if (subdeviceEmyConfig.Programming == false)
                         {
-                            if (! BanksToProgram.ContainsKey((byte)mbNumber))
+                            if (! BanksToProgram.ContainsKey(mbNumber))
                             {
-                                BanksToProgram.Add(((byte)mbNumber), new MemoryBankDataBlock(mbNumber));
+                                BanksToProgram.Add(mbNumber, new MemoryBankDataBlock(mbNumber));
                             }
-                            BanksToProgram[((byte)mbNumber)].InsertByte(6, answers[0].Answer);
+                            BanksToProgram[mbNumber].InsertByte(6, answers[0].Answer);
                         }
                         dMagic.ClearBuffer();
                         dMagic.EnqueueUnlockCurrentMemoryBank(addressToUse);
@@ -1672,7 +1672,7 @@ namespace RentaVik.ProgrammingEngines
                 {
                     byte mbNumber = (byte)subdeviceEmyConfig.GetDaliMemoryBankNumber(0);
                     dMagic.ClearBuffer();
-                    dMagic.EnqueueMemoryBankSetup((byte)mbNumber, addressToUse);
+                    dMagic.EnqueueMemoryBankSetup(mbNumber, addressToUse);
                     dMagic.Enqueue(new DaliActionSetDTR(6));
                     dMagic.Enqueue(new DaliActionReadMemory(addressToUse));
                     dMagic.ExecuteSequence();
@@ -1688,11 +1688,11 @@ namespace RentaVik.ProgrammingEngines
                     {
                         if (subdeviceEmyConfig.Programming == false)
                         {
-                            if (!BanksToProgram.ContainsKey((byte)mbNumber))
+                            if (!BanksToProgram.ContainsKey(mbNumber))
                             {
-                                BanksToProgram.Add(((byte)mbNumber), new MemoryBankDataBlock(mbNumber));
+                                BanksToProgram.Add(mbNumber, new MemoryBankDataBlock(mbNumber));
                             }
-                            BanksToProgram[((byte)mbNumber)].InsertByte(6, answers[0].Answer);
+                            BanksToProgram[mbNumber].InsertByte(6, answers[0].Answer);
                         }
 
                         dMagic.ClearBuffer();
@@ -1738,7 +1738,7 @@ namespace RentaVik.ProgrammingEngines
                 if (! isSimulation)
                 {
                     dMagic.ClearBuffer();
-                    dMagic.EnqueueMemoryBankSetup((byte)mbNumber, addressToUse);
+                    dMagic.EnqueueMemoryBankSetup(mbNumber, addressToUse);
                     dMagic.Enqueue(new DaliActionSetDTR(6));
                     dMagic.Enqueue(new DaliActionReadMemory(addressToUse));
                     dMagic.ExecuteSequence();
@@ -1762,7 +1762,7 @@ namespace RentaVik.ProgrammingEngines
                 {
 
                     dMagic.ClearBuffer();
-                    dMagic.EnqueueMemoryBankSetup((byte)mbNumber, addressToUse);
+                    dMagic.EnqueueMemoryBankSetup(mbNumber, addressToUse);
                     dMagic.Enqueue(new DaliActionSetDTR(6));
                     dMagic.Enqueue(new DaliActionReadMemory(addressToUse));
                     dMagic.ExecuteSequence();
@@ -3054,7 +3054,7 @@ namespace RentaVik.ProgrammingEngines
 
                 foreach (KeyValuePair<int, MemoryBank0> connectedItem in ConnectedConfiguration)
                 {
-                    string connectedItemHash = Utils.GenerateEcgHash(FamilyProgrammingDeviceList.GetCalvarixGtinOrDefault(connectedItem.Value.GTIN), (byte)connectedItem.Value.Fw_high, (byte)connectedItem.Value.Hw_high);
+                    string connectedItemHash = Utils.GenerateEcgHash(FamilyProgrammingDeviceList.GetCalvarixGtinOrDefault(connectedItem.Value.GTIN), connectedItem.Value.Fw_high, connectedItem.Value.Hw_high);
                     if (!(ConnectedConfigurationInternal.ContainsKey(connectedItemHash)))
                     {
                         ConnectedConfigurationInternal.Add(connectedItemHash, 0);
@@ -3402,7 +3402,7 @@ namespace RentaVik.ProgrammingEngines
                 {
                     for (int i = 0; i < variable.Size; i++)
                     {
-                        dataD4ShadowData.Add((byte)(variable.ListData[i]));
+                        dataD4ShadowData.Add(variable.ListData[i]);
                     }
                 }
             }
@@ -3416,7 +3416,7 @@ namespace RentaVik.ProgrammingEngines
 
             for (int i = 0; i < dataD4MemoryData.Count; i++)
             {
-                if ((byte)(dataD4MemoryData[i].Answer) != dataD4ShadowData[i])
+                if (dataD4MemoryData[i].Answer != dataD4ShadowData[i])
                 {
                     Log(this.ToString(), LogMessageSeverity.Error, LogDestination.Log, string.Format("Verify DALI error! Index: {0}, expected: {1}, received {2}", i, dataD4ShadowData[i], dataD4MemoryData[i].Answer));
                     verifyFailed = true;

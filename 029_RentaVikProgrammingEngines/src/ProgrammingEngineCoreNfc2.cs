@@ -859,7 +859,7 @@ namespace RentaVik.ProgrammingEngines
 
                 // The block length is in bytes and is divided by 4 to count tag blocks. Each block
                 // is expected to be read back exactly as written, including the CRC and padding.
-                byte[] read_data = NfcReaderInstance.ReadBlocks(tag, data_block.address, (int)(data_block.data.Length / 4));
+                byte[] read_data = NfcReaderInstance.ReadBlocks(tag, data_block.address, data_block.data.Length / 4);
                 if ((read_data == null) || (!Utils.CompareArrayData(data_block.data, read_data)))
                 {
                     Log(ToString(), LogMessageSeverity.Warning, LogDestination.FileAndGui, "Error in verification: UUID = " + tag.UUID + ", address = " + data_block.address + ", Expected: " + BitConverter.ToString(data_block.data) + ", Read: " + BitConverter.ToString(read_data ?? new byte[0]));

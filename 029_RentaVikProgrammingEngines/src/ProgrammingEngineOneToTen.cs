@@ -193,7 +193,7 @@ namespace RentaVik.ProgrammingEngines
         /// </summary>
         private void ExtractFullData(EcgDescriptionData descriptionData, out List<OneToTenProgrammingBlock> blocksList)
         {
-            OneToTenMemory memory = new OneToTenMemory((int)0x100);
+            OneToTenMemory memory = new OneToTenMemory(0x100);
             List<RawProgrammablePropertyData> list = new List<RawProgrammablePropertyData>();
             foreach (SubDeviceData sub in descriptionData.SubDevices.SubDevice)
             {
