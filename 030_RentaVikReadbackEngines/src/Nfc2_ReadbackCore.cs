@@ -126,7 +126,7 @@ namespace RentaVik.ReadbackEngines
                 // 00 00 00 00 00 01 02 give "258".
                 Array.Copy(data, 9, serialNzmbr, 0, 8);
                 serialDec = ((ulong)serialNzmbr[0] << 56) + ((ulong)serialNzmbr[1] << 48) + ((ulong)serialNzmbr[2] << 40) + ((ulong)serialNzmbr[3] << 32) + ((ulong)serialNzmbr[4] << 24) + ((ulong)serialNzmbr[5] << 16) + ((ulong)serialNzmbr[6] << 8) + ((ulong)serialNzmbr[7]);
-                tagInfo.SerialNumber = ((ulong)serialDec).ToString();
+                tagInfo.SerialNumber = serialDec.ToString();
 
 
                 return new EcgIdentificationData(tagInfo);
