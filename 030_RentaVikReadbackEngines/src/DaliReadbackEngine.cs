@@ -375,8 +375,8 @@ namespace RentaVik.ReadbackEngines {
                 byte numberOfMonitoringBanks;
                 if (skipMonitoring) {
                     // With monitoring skipped, banks above 60 are not read at all.
-                    if (lastMB >= 60) {
-                        lastMB = 60;
+                    if (lastMB >= DaliReadbackConstants.MaxClassicBank) {
+                        lastMB = DaliReadbackConstants.MaxClassicBank;
                     }
 
                     numberOfMonitoringBanks = 255;
@@ -388,9 +388,9 @@ namespace RentaVik.ReadbackEngines {
                     // When the last bank is 200 or higher, reading jumps from bank 61 to 200,
                     // which leaves 60 + (lastMB - 199) banks. The progress divisor uses lastMB -
                     // 140, which is one more than that.
-                    if (lastMB >= 200) {
+                    if (lastMB >= DaliReadbackConstants.PmdBankStart) {
                         progressIncrements = (100 / (1 + (instancesNumeber * 1.0 * (lastMB - 140))));
-                        numberOfMonitoringBanks = 60;
+                        numberOfMonitoringBanks = DaliReadbackConstants.MaxClassicBank;
                     } else {
                         numberOfMonitoringBanks = 255;
                         progressIncrements = (100 / (1 + (instancesNumeber * 1.0 * lastMB)));
@@ -422,7 +422,7 @@ namespace RentaVik.ReadbackEngines {
                     // tagged 0.
                     if (instancesNumeber > 1) {
                         hwMagic.ClearBuffer();
-                        hwMagic.EnqueueMemoryBankSetup(0, 26);
+                        hwMagic.EnqueueMemoryBankSetup(0, DaliReadbackConstants.MemoryBank0InstanceAddress);
                         hwMagic.Enqueue(new DaliActionReadMemory(addr));
                         try {
                             hwMagic.ExecuteSequence();
@@ -446,8 +446,8 @@ namespace RentaVik.ReadbackEngines {
                         if (selectedBanks == null || selectedBanks.Count <= 0 || selectedBanks.Contains(mb)) {
                             // The check runs only for selected banks, so the jump to 200 only
                             // happens once a bank above the monitoring range has been selected.
-                            if (mb > numberOfMonitoringBanks && mb < 200) {
-                                mb = 200;
+                            if (mb > numberOfMonitoringBanks && mb < DaliReadbackConstants.PmdBankStart) {
+                                mb = DaliReadbackConstants.PmdBankStart;
                             }
                             hwMagic.ClearBuffer();
                             hwMagic.EnqueueMemoryBankSetup(mb, 0);
@@ -744,7 +744,7 @@ namespace RentaVik.ReadbackEngines {
                                 // Drivers that extend to bank 200 keep their monitoring data in
                                 // banks 201 to 209. Smaller ones keep it in bank 50. Bank 0 is
                                 // read in both cases.
-                                if (lastMB >= 200) {
+                                if (lastMB >= DaliReadbackConstants.PmdBankStart) {
                                     banksToRead = new List<byte>() { 0, 201, 202, 203, 204, 205, 206, 207, 208, 209 };
                                 } else if (lastMB >= 50) {
                                     banksToRead = new List<byte>() { 0, 50 };

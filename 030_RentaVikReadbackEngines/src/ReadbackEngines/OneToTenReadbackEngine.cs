@@ -512,10 +512,10 @@ namespace ReadbackEngines
                         // Above 200, banks 1..60 hold configuration and banks from 200 hold
                         // monitoring data. Enumerable.Range takes a count, so for LastMemoryBank
                         // 205 this adds banks 200..205.
-                        if (mb0.LastMemoryBank > 200)
+                        if (mb0.LastMemoryBank > ReadbackConstants.PmdMemoryBankStart)
                         {
-                            listOfBanks.AddRange(Enumerable.Range(1, 60));
-                            listOfBanks.AddRange(Enumerable.Range(200, mb0.LastMemoryBank - 199));
+                            listOfBanks.AddRange(Enumerable.Range(1, ReadbackConstants.ClassicMemoryBankEnd));
+                            listOfBanks.AddRange(Enumerable.Range(ReadbackConstants.PmdMemoryBankStart, mb0.LastMemoryBank - 199));
                         }
                         else
                         {
@@ -524,9 +524,9 @@ namespace ReadbackEngines
                         break;
 
                     case ReadbackMode.NoMonitoring:
-                        if (mb0.LastMemoryBank > 200)
+                        if (mb0.LastMemoryBank > ReadbackConstants.PmdMemoryBankStart)
                         {
-                            listOfBanks.AddRange(Enumerable.Range(1, 60));
+                            listOfBanks.AddRange(Enumerable.Range(1, ReadbackConstants.ClassicMemoryBankEnd));
                         }
                         else
                         {
@@ -535,9 +535,9 @@ namespace ReadbackEngines
                         break;
 
                     case ReadbackMode.OnlyMonitoring:
-                        if (mb0.LastMemoryBank > 200)
+                        if (mb0.LastMemoryBank > ReadbackConstants.PmdMemoryBankStart)
                         {
-                            listOfBanks.AddRange(Enumerable.Range(200, mb0.LastMemoryBank - 199));
+                            listOfBanks.AddRange(Enumerable.Range(ReadbackConstants.PmdMemoryBankStart, mb0.LastMemoryBank - 199));
                         }
                         break;
 
