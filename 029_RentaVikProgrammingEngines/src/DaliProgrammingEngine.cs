@@ -3440,8 +3440,8 @@ namespace RentaVik.ProgrammingEngines
         private ExecutionStatus ProgramLogicalUnit(DaliHwInterface dMagic, byte daliAddress, List<MemoryBankDataBlock> memoryBankData, List<DaliVariable> daliParametersData, DaliSpecialFlags bugFixes, bool verifyData, bool updateProgress, bool isSimulation)
         { // starts with edited bank (skippable) and continues with signature bank (noskippable)
 
-            List<Tuple<int, string>> razorContent = new List<Tuple<int, string>> { };
-            List<byte> razorVerify = new List<byte> { };
+            List<Tuple<int, string>> bankAnswerEnds = new List<Tuple<int, string>> { };
+            List<byte> expectedAnswers = new List<byte> { };
 
             OnCurrentStatusUpdated?.Invoke(ProgrammingMessagesEnum.P_ONGOING, "tMSCWriteCfg");
             if (memoryBankData != null && memoryBankData.Count > 0)
@@ -3454,17 +3454,17 @@ namespace RentaVik.ProgrammingEngines
                     dMagic.EnqueueUnlockMemoryBank(daliAddress, (byte)bankData.MB);
                     // 0x55 is the expected answer to the unlock sequence and 0xFF to a relock;
                     // they keep the verify list aligned with the kept answers.
-                    razorVerify.Add(0x55);
+                    expectedAnswers.Add(0x55);
                     // Byte 2 is never written; it is dropped from every bank before the queue is
                     // built.
                     bankData.RemoveByte(2);
-                    razorVerify.AddRange(CreateMemoryBankCommandQueue(dMagic, bankData, bugFixes, daliAddress));
-                    razorContent.Add(new Tuple<int, string>(razorVerify.Count, "MB: " + bankData.MB));
+                    expectedAnswers.AddRange(CreateMemoryBankCommandQueue(dMagic, bankData, bugFixes, daliAddress));
+                    bankAnswerEnds.Add(new Tuple<int, string>(expectedAnswers.Count, "MB: " + bankData.MB));
 
                     if (bugFixes.HasFlag(DaliSpecialFlags.OldRelockMemoryBanks) || Utils.StrContains(bankData.Name, "pwd1-") || Utils.StrContains(bankData.Name, "pwd2-"))
                     {
                         dMagic.EnqueueLockCurrentMemoryBank(daliAddress);
-                        razorVerify.Add(0xFF);
+                        expectedAnswers.Add(0xFF);
                     }
                 }
 
@@ -3482,28 +3482,28 @@ namespace RentaVik.ProgrammingEngines
                     List<DaliAnswerData> dataD2MemoryData = dMagic.GetKeptAnswerList();
                     bool verifyFailed = false;
 
-                    if (dataD2MemoryData.Count != razorVerify.Count)
+                    if (dataD2MemoryData.Count != expectedAnswers.Count)
                     {
-                        Log(this.ToString(), LogMessageSeverity.Error, LogDestination.Log, string.Format("Wrong answer count! Expected {0}, received {1}", razorVerify.Count, dataD2MemoryData.Count));
+                        Log(this.ToString(), LogMessageSeverity.Error, LogDestination.Log, string.Format("Wrong answer count! Expected {0}, received {1}", expectedAnswers.Count, dataD2MemoryData.Count));
                         return ExecutionStatus.Error;
                     }
                     else
                     {
                         for (int i = 0; i < dataD2MemoryData.Count; i++)
                         {
-                            if (dataD2MemoryData[i].Answer != razorVerify[i])
+                            if (dataD2MemoryData[i].Answer != expectedAnswers[i])
                             {
                                 string message = "---";
                                 // Finds the bank whose range contains the failing index, to name
                                 // it in the log.
-                                int msgIndex = razorContent.FindLastIndex(x => x.Item1 < i);
-                                if (msgIndex >= razorContent.Count - 1)
+                                int msgIndex = bankAnswerEnds.FindLastIndex(x => x.Item1 < i);
+                                if (msgIndex >= bankAnswerEnds.Count - 1)
                                 {
-                                    msgIndex = razorContent.Count - 1;
+                                    msgIndex = bankAnswerEnds.Count - 1;
                                 }
-                                message = razorContent[msgIndex + 1].Item2;
+                                message = bankAnswerEnds[msgIndex + 1].Item2;
 
-                                Log(this.ToString(), LogMessageSeverity.Error, LogDestination.Log, string.Format("Verify error! Index: {0}, expected: {1}, received {2}, {3}", i, razorVerify[i], dataD2MemoryData[i].Answer, message));
+                                Log(this.ToString(), LogMessageSeverity.Error, LogDestination.Log, string.Format("Verify error! Index: {0}, expected: {1}, received {2}, {3}", i, expectedAnswers[i], dataD2MemoryData[i].Answer, message));
                                 verifyFailed = true;
                             }
                         }
