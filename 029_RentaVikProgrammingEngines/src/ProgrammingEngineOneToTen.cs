@@ -785,7 +785,7 @@ namespace RentaVik.ProgrammingEngines
 
 
             EcgDescriptionData ecg = Settings.Luminaire.GetFirstEcg();
-            string PCobex = "";
+            string serialText = "";
             ulong serial = 0;
 
             // Dx1 drivers are reached through a wrapper around the same open Dx2 port.
@@ -814,7 +814,7 @@ namespace RentaVik.ProgrammingEngines
                     }
 
                     ok = hwInterface.Read(0x32, 7, out buffer2);
-                    PCobex = Utils.ByteArrayToString(buffer2);
+                    serialText = Utils.ByteArrayToString(buffer2);
 
                 }
                 else
@@ -837,7 +837,7 @@ namespace RentaVik.ProgrammingEngines
                         }
 
                         ok = hwInterface.Read(0x00, 8, out buffer);
-                        PCobex = Utils.ByteArrayToString(buffer);
+                        serialText = Utils.ByteArrayToString(buffer);
                     }
                     else
                     {
@@ -941,7 +941,7 @@ namespace RentaVik.ProgrammingEngines
 
                 // The serial text read from the driver is parsed as hex; text that is not hex
                 // throws here, and nothing here catches it.
-                serial = ulong.Parse(PCobex, System.Globalization.NumberStyles.HexNumber);
+                serial = ulong.Parse(serialText, System.Globalization.NumberStyles.HexNumber);
 
                 OnProgrammedSerialsUpdate?.Invoke(new List<ProgrammedEcgData> { new ProgrammedEcgData(ecg, serial.ToString(), 0, InterfaceString1to10,0,1) });
                 RaiseProgrammingSuccessful();
