@@ -42,10 +42,10 @@ namespace RentaVik.ResultsManager
         /// <param name="ecgName">DeviceTypeName of the programmed ECG</param>
         /// <param name="ecgBasicCode">BasicCode of the programmed ECG</param>
         /// <param name="isSmart">Is smart</param>
-        /// <param name="isPassed">Pass Fail code</param>
+        /// <param name="passFailCode">Pass Fail code</param>
         /// <param name="timeStamp">Current timestamp</param>
         public ProgrammedEcgResult(EcgDescriptionData programmedDescription, String sN, String groupID, UInt64 gTIN,
-            int fwMajor, int hwMajor, int modelID, String intefaceType, String ecgName, String ecgBasicCode, bool isSmart, int isPassed, String timeStamp)
+            int fwMajor, int hwMajor, int modelID, String intefaceType, String ecgName, String ecgBasicCode, bool isSmart, int passFailCode, String timeStamp)
         {
             SN = sN;
             GroupID = groupID;
@@ -56,7 +56,7 @@ namespace RentaVik.ResultsManager
             IntefaceType = intefaceType;
             // PassFailCode 0 means pass and any other value means fail; ResultsDB counts and saves
             // results by this rule.
-            PassFailCode = isPassed;
+            PassFailCode = passFailCode;
             EcgName = ecgName;
             EcgBC = ecgBasicCode;
             IsSmart = isSmart;
