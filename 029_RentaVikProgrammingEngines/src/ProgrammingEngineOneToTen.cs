@@ -739,8 +739,6 @@ namespace RentaVik.ProgrammingEngines
             // Masked blocks compare only the bits under the mask.
             bool VerifyPgm(OneToTenProgrammingBlock block)
             {
-                bool result;
-
                 if (block.Mask == 0)
                 {
                     bool ok = hwInterface.Read(block.StartAddress, block.Bytes.Length, out byte[] buffer);
