@@ -174,7 +174,7 @@ namespace RentaVik.CommonWpf.Views
 
                 foreach (ProgrammedEcgResult device in bunch)
                 {
-                    EcgDescriptionData foo = LuminaireDescription?.ECGDescriptions.FindEcg(device.GTIN, device.FwMajor, device.HwMajor);
+                    EcgDescriptionData ecgDescription = LuminaireDescription?.ECGDescriptions.FindEcg(device.GTIN, device.FwMajor, device.HwMajor);
                     String ecgType;
                     // A group of two or more devices is one box or luminaire. The first device's
                     // interface type decides between BOX and LUM for the whole group.
@@ -189,8 +189,8 @@ namespace RentaVik.CommonWpf.Views
                         bool isinterface = false;
                         // Without a matching description the device's own IsSmart flag decides;
                         // otherwise a DALI programming interface marks it as iECG.
-                        if (foo == null) isinterface = device.IsSmart;
-                        else isinterface = foo.GetProgrammingInterfaceList().Any(o => Utils.StrContains(o, "DALI"));
+                        if (ecgDescription == null) isinterface = device.IsSmart;
+                        else isinterface = ecgDescription.GetProgrammingInterfaceList().Any(o => Utils.StrContains(o, "DALI"));
                         if (isinterface) ecgType = "iECG" + index;
                         else ecgType = "ECG" + index;
                     }
@@ -202,13 +202,13 @@ namespace RentaVik.CommonWpf.Views
                     string basicCode;
                     // When the device is missing from the luminaire description, the name and code
                     // come from the result itself.
-                    if (foo == null)
+                    if (ecgDescription == null)
                     {
                         deviceName = device.EcgName ?? ""; basicCode = device.EcgBC ?? "";
                     }
                     else
                     {
-                        deviceName = foo.GetDeviceName(); basicCode = foo.GetBasicCode();
+                        deviceName = ecgDescription.GetDeviceName(); basicCode = ecgDescription.GetBasicCode();
                     }
                     // A PassFailCode of zero is the only value reported as a pass.
                     ReportItemsList.Add(new ReportViewItem(ecgType, deviceName, basicCode, device.SN, device.TimeStamp, device.OrderCode, device.SimpleCurrent, (device.PassFailCode == 0)));
