@@ -104,12 +104,12 @@ namespace RentaVik.DaliHw
         /// </summary>
         byte[] WaitForData(int length, int timeout)
         {
-            CancellationTokenSource Firmtimedout = new CancellationTokenSource(timeout);
+            CancellationTokenSource timedOut = new CancellationTokenSource(timeout);
 
             //Wait all data
             while (comDevice.BytesToRead < length)
             {
-                if (Firmtimedout.IsCancellationRequested)
+                if (timedOut.IsCancellationRequested)
                     //Timeout
                     return null;
             }
@@ -156,9 +156,9 @@ namespace RentaVik.DaliHw
             WriteData(packet);
 
             //Now wait for the answer
-            CancellationTokenSource Attemptual = new CancellationTokenSource(isDouble ? 70 : 90);
+            CancellationTokenSource answerTimeout = new CancellationTokenSource(isDouble ? 70 : 90);
 
-            byte[] answerData = WaitForData(9, Attemptual.Token);
+            byte[] answerData = WaitForData(9, answerTimeout.Token);
             if ((answerData == null) || (!VerifyChecksum(answerData)))
             {
                 if (answerData == null)
@@ -174,11 +174,11 @@ namespace RentaVik.DaliHw
             // bytes that arrive are discarded by the next WriteData.
             if (isDouble)
             {
-                while (!Attemptual.IsCancellationRequested);  //Wait until Answerless command sent then send again the DALI command
+                while (!answerTimeout.IsCancellationRequested);  //Wait until Answerless command sent then send again the DALI command
             }
             else
             {
-                answerData = WaitForData(8, Attemptual.Token);
+                answerData = WaitForData(8, answerTimeout.Token);
                 if (answerData == null)
                     return new DaliAnswerData(3, 0);
                 else if (!VerifyChecksum(answerData))
@@ -195,9 +195,9 @@ namespace RentaVik.DaliHw
             WriteData(packet);
 
             //Now wait for the answer
-            Attemptual = new CancellationTokenSource(90);
+            answerTimeout = new CancellationTokenSource(90);
 
-            answerData = WaitForData(9, Attemptual.Token);
+            answerData = WaitForData(9, answerTimeout.Token);
             if ((answerData == null) || (!VerifyChecksum(answerData)))
             {
                 if (answerData == null)
@@ -209,7 +209,7 @@ namespace RentaVik.DaliHw
                 }
             }
 
-            answerData = WaitForData(8, Attemptual.Token);
+            answerData = WaitForData(8, answerTimeout.Token);
             if (answerData == null)
                 return new DaliAnswerData(3, 0);
             else if (!VerifyChecksum(answerData))
