@@ -209,7 +209,7 @@ namespace RentaVik.CommonWpf.Views
                     comport = UInt32.Parse(port.Replace("COM", ""));
 
                     // This function detects SYROVIO USB-Stick programmer (Serial inteface).
-                    if (InterfacesScan.DetectOtProgrammer((uint)comport, out int version) && IsOsrPossible)
+                    if (InterfacesScan.DetectOtProgrammer(comport, out int version) && IsOsrPossible)
                     {
                         Application.Current.Dispatcher.Invoke(() => {
                             SerialDevices.Add(new SerialDeviceInfo(SerialInterfaceType.OSR, port, "OT Programmer", version.ToString(), 0, "---"));
@@ -218,14 +218,14 @@ namespace RentaVik.CommonWpf.Views
                     }
                     // Probes run in a fixed order and the first match wins. A port identified
                     // earlier is never probed by the later detectors.
-                    if (InterfacesScan.DetectComSelretecReader((uint)comport, out string SN, out SerSelretecRT, out string version2))
+                    if (InterfacesScan.DetectComSelretecReader(comport, out string SN, out SerSelretecRT, out string version2))
                     {                        
                         Application.Current.Dispatcher.Invoke(() => {
                             SerialDevices.Add(new SerialDeviceInfo(SerialInterfaceType.SELRETEC, port, InterfaceUtil.GetReaderNameFromType(SerSelretecRT), version2, SerSelretecRT, SN));
                         });
                         continue;
                     }
-                    if (InterfacesScan.DetectCalvarixProgrammer((uint)comport, out int verinv))
+                    if (InterfacesScan.DetectCalvarixProgrammer(comport, out int verinv))
                     {
                         Application.Current.Dispatcher.Invoke(() => {
                             SerialDevices.Add(new SerialDeviceInfo(SerialInterfaceType.Calvarix, port, "Calvarix PRG-MUL2", verinv.ToString(), 0, "---"));
