@@ -526,7 +526,7 @@ namespace RentaVik.DaliHw
             }
 
             var mbLen = readData[0].Answer;
-            return ReadMemoryBankOffset(daliAddress, MB, 0, (byte)mbLen);
+            return ReadMemoryBankOffset(daliAddress, MB, 0, mbLen);
         }
 
         public static byte[] ExtractDataFromAnswerList(List<DaliAnswerData> DaliAnswers)
