@@ -125,7 +125,7 @@ namespace RentaVik.CommonHw
 
 			// The request buffers are built fresh for each device; 65 bytes is the report plus a
 			// leading report-ID byte at index 0.
-			foreach (HidDevice devw in hidList)
+			foreach (HidDevice hidDevice in hidList)
 			{
 				HidStream stream;
 				byte[] AppRead = new byte[65];
@@ -140,7 +140,7 @@ namespace RentaVik.CommonHw
 				// aborting the scan.
 				try
 				{
-					if (devw.TryOpen(out stream))
+					if (hidDevice.TryOpen(out stream))
 					{
 						stream.Flush();
 						stream.ReadTimeout = 300;
@@ -161,7 +161,7 @@ namespace RentaVik.CommonHw
 						stream.Close();
 						// The name is read from the reply to the start command: ASCII from byte 6
 						// up to the first zero byte, taking at most 50 bytes.
-						magicList.Add(new DaliMagicInterface(devw.GetSerialNumber(), Encoding.ASCII.GetString(InfoAppInstalled.Skip(6).TakeWhile((element, index) => element != 0x00 && index < 50).ToArray()), SN, ""));
+						magicList.Add(new DaliMagicInterface(hidDevice.GetSerialNumber(), Encoding.ASCII.GetString(InfoAppInstalled.Skip(6).TakeWhile((element, index) => element != 0x00 && index < 50).ToArray()), SN, ""));
 					}
 				}
 				catch { } // ignore pbc magic in production App
