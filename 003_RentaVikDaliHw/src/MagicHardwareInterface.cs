@@ -397,10 +397,10 @@ namespace RentaVik.DaliHw
                 double version = AnswerData[2];
                 version += (AnswerData[0] / 100.0);
 
-                if (version < 2.54)
+                if (version < cDaliHwConstants.MagicMinimumVersion)
                 {
-                    Utils.ConsoleOut("DALI Magic: wrong version. Found: " + version + " Expected: >=" + 2.54);
-                    Log(ToString(), LogMessageSeverity.LOG_ERROR, LogDestination.SessionAndView, "DALI Magic: wrong version. Found: " + version + " Expected: >=" + 2.54);
+                    Utils.ConsoleOut("DALI Magic: wrong version. Found: " + version + " Expected: >=" + cDaliHwConstants.MagicMinimumVersion);
+                    Log(ToString(), LogMessageSeverity.LOG_ERROR, LogDestination.SessionAndView, "DALI Magic: wrong version. Found: " + version + " Expected: >=" + cDaliHwConstants.MagicMinimumVersion);
                     Close();
                     throw new MagicWrongVersion();
                 }
@@ -454,7 +454,7 @@ namespace RentaVik.DaliHw
 
             AnswersList.Clear();
             txIndex = 0;
-            AvailableBuffers = 2;  //Number of receive buffers available in the Magic
+            AvailableBuffers = cDaliHwConstants.DaliPipelineBuffers;  //Number of receive buffers available in the Magic
             ExecutionOperationStatus = DaliMagicOperationStatus.Good;
 
 
@@ -480,7 +480,7 @@ namespace RentaVik.DaliHw
                 if (tid == 0) tid = 1;
                 HidTransmissionDaliBlock packet = new HidTransmissionDaliBlock(tid);
 
-                int cmdsLeft = (ActionsBuffer.Count - txIndex) >= 12 ? 12 : (ActionsBuffer.Count - txIndex);
+                int cmdsLeft = (ActionsBuffer.Count - txIndex) >= cDaliHwConstants.DaliPipelineCommandNumber ? cDaliHwConstants.DaliPipelineCommandNumber : (ActionsBuffer.Count - txIndex);
 
                 for (int i = 0; i < cmdsLeft; i++)
                     packet.AppendCommand(ActionsBuffer[txIndex + i]);
@@ -557,7 +557,7 @@ namespace RentaVik.DaliHw
             {
                 gi++;
 
-                if (gi > 5)
+                if (gi > cDaliHwConstants.DaliMaxPowerOnRetry)
                     throw new MagicDaliMagicFailure("Dali Magic: Cannot power up!");
 
                 DaliSupplyAnswer = SupplyStatus.Unknown;
