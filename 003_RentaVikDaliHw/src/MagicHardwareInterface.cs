@@ -546,7 +546,7 @@ namespace RentaVik.DaliHw
         /// </summary>
         public override void CheckAndPowerOn(int currentLevel = 0)
         {
-            int gi = 0;
+            int powerOnRetries = 0;
 
             DaliSupplyAnswer = SupplyStatus.Unknown;
             FlushHidReceivedPackets();
@@ -555,9 +555,9 @@ namespace RentaVik.DaliHw
 
             while (DaliSupplyAnswer != SupplyStatus.On)
             {
-                gi++;
+                powerOnRetries++;
 
-                if (gi > cDaliHwConstants.DaliMaxPowerOnRetry)
+                if (powerOnRetries > cDaliHwConstants.DaliMaxPowerOnRetry)
                     throw new MagicDaliMagicFailure("Dali Magic: Cannot power up!");
 
                 DaliSupplyAnswer = SupplyStatus.Unknown;
