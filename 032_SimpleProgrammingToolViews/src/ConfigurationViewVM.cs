@@ -430,7 +430,7 @@ namespace SimpleProgrammingTool.Views
             // Simple mapping 24 reads the current from the NFC3 subdevice's "NFC3:Current"
             // property instead of this property. When that allocation is missing, 0 is returned,
             // and the load then treats it as out of range unless the minimum is 0 or below.
-            if (Common.Utils.ParseIntOrZero(prop.SimpleMapping) == 24)
+            if (Common.Utils.ParseIntOrZero(prop.SimpleMapping) == SimplePropertiesMappings.FitNFC3)
             {
                 var nfc3cur = ecgData?.GetSubDevice("NFC3")?.GetProperty("NFC3:Current")?.Allocations?.FirstOrDefault(x => x.InterfaceType == type);
                 if (nfc3cur == null)
@@ -509,7 +509,7 @@ namespace SimpleProgrammingTool.Views
                 {
                     TuningFactorValue = (int)ExtractPropertyDataFromReadback(tfMapping, ecg, ecgData);
                 }
-                else if (outputCurrentMapping.SimpleMapping != null && Common.Utils.ParseIntOrZero(outputCurrentMapping.SimpleMapping) == 5) // old UNIVERSAL_DALI fitting with PwmConfig-NR_LAMPS
+                else if (outputCurrentMapping.SimpleMapping != null && Common.Utils.ParseIntOrZero(outputCurrentMapping.SimpleMapping) == SimplePropertiesMappings.FitNFC2) // old UNIVERSAL_DALI fitting with PwmConfig-NR_LAMPS
                 {
                     var subDevOutCurrent = DataMapping.FindSubdeviceBySimpleID(ecg, "cur.0");
                     if (subDevOutCurrent != null)
@@ -596,7 +596,7 @@ namespace SimpleProgrammingTool.Views
                 // Simple mapping 11 or 12 on key.mp selects the 32-bit OEM key. Every other case
                 // uses the four-byte lock. The two visibility flags are always set as opposites
                 // here, and LockPassword gives the lock precedence.
-                if (keyMpProperty != null && int.TryParse(keyMpProperty.SimpleMapping, out int keyMpPropertyIndex) && (keyMpPropertyIndex == 12 || keyMpPropertyIndex == 11))
+                if (keyMpProperty != null && int.TryParse(keyMpProperty.SimpleMapping, out int keyMpPropertyIndex) && (keyMpPropertyIndex == SimplePasswordMappings.OEM || keyMpPropertyIndex == SimplePasswordMappings.OtConfig))
                 {
                     IsOemKeyVisible = true;
                     IsConfigLockVisible = false;
@@ -717,7 +717,7 @@ namespace SimpleProgrammingTool.Views
 
                     // temp fix for the old proto driver oem key. We don't know if it is not a port issue. However, 
                     // since specification is unknown we won't try to fix it for now
-                    if (Common.Utils.ParseIntOrZero(passwordMappings.First().SimpleMapping) == 12 ) //special case for OEM proto
+                    if (Common.Utils.ParseIntOrZero(passwordMappings.First().SimpleMapping) == SimplePasswordMappings.OEM ) //special case for OEM proto
                     {
                         lum.MetaData.OEM.code = LockPassword.ToString(); // because 32bit OEM lock is not on device's permanent memory. It will be lost after PS. We will save LockPassword here on PC instead!!
                         lum.MetaData.OEM.LockPartial = false;

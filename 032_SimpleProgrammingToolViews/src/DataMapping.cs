@@ -95,10 +95,10 @@ namespace SimpleProgrammingTool.Views
                 currentProperty.Format.GetFormatBase(0).SetValue = "" + outputCurrent;
                 switch (mappedPropertyValue)
                 {
-                    case 0: //nothing mapped
+                    case SimplePropertiesMappings.Default: //nothing mapped
                         return true;
 
-                    case 5:
+                    case SimplePropertiesMappings.FitNFC2:
                         {
                             //programming data
                             currentProperty.InternalSkipProgramming = false;
@@ -146,7 +146,7 @@ namespace SimpleProgrammingTool.Views
                             return true;
                         }
 
-                    case 24:
+                    case SimplePropertiesMappings.FitNFC3:
                         {
                             //located here because it is a very project-specific mapping
                             SubDeviceData nfc3 = ecgDescription.GetSubDevice("NFC3");
@@ -168,7 +168,7 @@ namespace SimpleProgrammingTool.Views
                             return true;
                         }
 
-                    case 33:
+                    case SimplePropertiesMappings.FitFudan:
                         {
                             DaliPropertyData pwm1 = FindPropertyBySimpleID(ecgDescription, "PWM");
 
@@ -226,16 +226,16 @@ namespace SimpleProgrammingTool.Views
             pwdProperty.InternalSkipProgramming = false;
             switch (mappedPropertyValue)
             {
-                case 0:
+                case SimplePasswordMappings.Default:
                 // The password property is already unskipped above, before the switch, for every
                 // mapping including unknown ones.
-                case 13:
+                case SimplePasswordMappings.MSK:
                     {
                         pwdProperty.GetFormatBase(0).SetValue = "0x" + password.ToString("X8");
                         return true;
                     }
 
-                case 14:
+                case SimplePasswordMappings.PwmConfig:
                     {
                         // PwmConfig-0 permission properties are re-enabled only when they exist. A
                         // missing subdevice is tolerated through the null checks.
@@ -256,13 +256,13 @@ namespace SimpleProgrammingTool.Views
                     }
 
 
-                case 12:
+                case SimplePasswordMappings.OEM:
                     {
                         pwdProperty.GetFormatBase(0).SetValue = password.ToString();
                         return true;
                     }
 
-                case 11:
+                case SimplePasswordMappings.OtConfig:
                     {
                         // Only the low 16 bits of the password reach Pin.Encrypt because of the
                         // ushort cast.
@@ -284,11 +284,11 @@ namespace SimpleProgrammingTool.Views
             int mappedPropertyValue = Utils.ParseIntOrZero(pwdProperty.SimpleMapping);
             switch (mappedPropertyValue)
             {
-                case 0:
-                case 13:
+                case SimplePasswordMappings.Default:
+                case SimplePasswordMappings.MSK:
                     pwdSubdevice.Programming = false;
                     return true;
-                case 14:
+                case SimplePasswordMappings.PwmConfig:
                     {
                         DaliPropertyData property = ecgDescription.GetSubDevice("PwmConfig-0")?.GetProperty("PwmConfig-0:PermUser");
                         if (property != null)
@@ -314,10 +314,10 @@ namespace SimpleProgrammingTool.Views
                         return true;
                     }
 
-                case 12:
+                case SimplePasswordMappings.OEM:
                     pwdSubdevice.Programming = false;
                     return true;
-                case 11:
+                case SimplePasswordMappings.OtConfig:
                     {
                         DaliPropertyData property = ecgDescription.GetSubDevice("OTConfig-0")?.GetProperty("OTConfig-0:ProgToolPassword");
                         if (property != null)
@@ -339,17 +339,17 @@ namespace SimpleProgrammingTool.Views
 
             switch (mappedPropertyValue)
             {
-                case 0:
-                case 13:
-                case 14:
+                case SimplePasswordMappings.Default:
+                case SimplePasswordMappings.MSK:
+                case SimplePasswordMappings.PwmConfig:
                     {
                         lum.MetaData.Rework.code = "0x" + password.ToString("X8");
                         lum.MetaData.Rework.selected = true;
                         return true;
                     }
 
-                case 11:
-                case 12:
+                case SimplePasswordMappings.OtConfig:
+                case SimplePasswordMappings.OEM:
                     {
                         // Mapping 11 stores the plain decimal password here, not the encrypted PIN
                         // that is written to the device.
