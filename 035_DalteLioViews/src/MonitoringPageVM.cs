@@ -362,7 +362,7 @@ namespace DalteLio.Views
                 // gives 5,400,000. The cast truncates toward zero.
                 if (double.TryParse(data.Replace(",", "."), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double lTmpDouble))
                 {
-                    return (long)((double)lTmpDouble * 1000 * 3600);
+                    return (long)(lTmpDouble * 1000 * 3600);
                 }
                 else
                 {
@@ -376,7 +376,7 @@ namespace DalteLio.Views
                 // "12.7" becomes 12 where '.' is the decimal separator.
                 if (long.TryParse(data, out long lTmpLong))
                 {
-                    return (long)lTmpLong;
+                    return lTmpLong;
                 }
 
                 if (double.TryParse(data, out double lTmpDouble))
@@ -759,7 +759,7 @@ namespace DalteLio.Views
                             {
                                 // The input is converted on the UI thread before any task starts,
                                 // so an invalid value is reported without touching the bus.
-                                tmpValue = ConvertInputValue((string)wndTmp!.TextValue!, sourceInfo.EditConverter!);
+                                tmpValue = ConvertInputValue(wndTmp!.TextValue!, sourceInfo.EditConverter!);
                             }
                             catch(Exception ex)
                             {
