@@ -302,7 +302,7 @@ namespace SimpleProgrammingTool.Views
             // The main window must already exist when this view model is built, because its
             // Closing and Loaded events are hooked here.
             Application.Current.MainWindow.Closing += MainWindow_Closing;
-            ((FrameworkElement)Application.Current.MainWindow).Loaded += WindowFinishedLoadingTasks;
+            Application.Current.MainWindow.Loaded += WindowFinishedLoadingTasks;
 
             // The static Instance always points to the most recently constructed view model.
             Instance = this;
