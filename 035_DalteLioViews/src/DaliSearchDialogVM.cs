@@ -375,12 +375,12 @@ namespace DalteLio.Views
         /// </summary>
         public List<int> GetFoundEcgsList()
         {
-            List<int> SelectedAddresses = new List<int>();
+            List<int> FoundAddresses = new List<int>();
             foreach (DaliAddressEntry entry in this.FoundDaliEcgs)
             {
-                SelectedAddresses.Add(entry.Address);
+                FoundAddresses.Add(entry.Address);
             }
-            return SelectedAddresses;
+            return FoundAddresses;
         }
 
         /// <summary>

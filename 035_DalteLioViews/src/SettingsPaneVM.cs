@@ -2251,8 +2251,8 @@ namespace DalteLio.Views
             // back off. Switching it off is never questioned.
             if (CheckDisableNfcPowerOnCheck)
             {
-                MessageBoxDontShowAgain test = new MessageBoxDontShowAgain(LangStrings.tDisablePowerOnCheckQuestion,LangStrings.wQuestion, System.Drawing.SystemIcons.Question.ToBitmap(), false);
-                if ( test.ShowDialog() != true)
+                MessageBoxDontShowAgain dialog = new MessageBoxDontShowAgain(LangStrings.tDisablePowerOnCheckQuestion,LangStrings.wQuestion, System.Drawing.SystemIcons.Question.ToBitmap(), false);
+                if ( dialog.ShowDialog() != true)
                 {
                     CheckDisableNfcPowerOnCheck = false;
                 }
