@@ -185,9 +185,9 @@ namespace RentaVik.XmlData
                         if (r.Length >= 3)
                         {
                             if (ulong.TryParse(r[0], out ulong gtin))
-                                if (int.TryParse(r[1], out int high))
-                                    if (int.TryParse(r[2], out int low))
-                                        Ecgs.Add(new EcgModelFingerprint(gtin, high, low));
+                                if (int.TryParse(r[1], out int fwHigh))
+                                    if (int.TryParse(r[2], out int hwHigh))
+                                        Ecgs.Add(new EcgModelFingerprint(gtin, fwHigh, hwHigh));
                         }
                     }
                 }
@@ -219,9 +219,9 @@ namespace RentaVik.XmlData
                         if (r.Length >= 3)
                         {
                             if (ulong.TryParse(r[0], out ulong gtin))
-                                if (int.TryParse(r[1], out int high))
-                                    if (int.TryParse(r[2], out int low))
-                                        Ecgs.Add(new EcgModelFingerprint(gtin, high, low));
+                                if (int.TryParse(r[1], out int fwHigh))
+                                    if (int.TryParse(r[2], out int hwHigh))
+                                        Ecgs.Add(new EcgModelFingerprint(gtin, fwHigh, hwHigh));
                         }
                     }
                 }
