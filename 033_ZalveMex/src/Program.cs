@@ -298,8 +298,7 @@ namespace ZalveMex {
                     case "zenbevio":
                         break;
                     case "-check":
-                        var res = ProgrammingAPI.ProgrammingAPI.CheckForUpdates();
-                        switch (res) {
+                        switch (ProgrammingAPI.ProgrammingAPI.CheckForUpdates()) {
                             case ProgrammingAPI.ProgrammingAPI.UpdateCheckEnum.CHECK_TIMEOUT:
                                 Console.WriteLine("Update check timeout!");
                                 return CommandErrorCodes.UpdateCheckError;
@@ -312,8 +311,7 @@ namespace ZalveMex {
                                 return CommandErrorCodes.UpdateCheckError;
                         }
                     case "-checkfp":
-                        var res1 = ProgrammingAPI.ProgrammingAPI.CheckForFamilyProgrammingUpdates();
-                        switch (res1) {
+                        switch (ProgrammingAPI.ProgrammingAPI.CheckForFamilyProgrammingUpdates()) {
                             case ProgrammingAPI.ProgrammingAPI.UpdateCheckEnum.CHECK_TIMEOUT:
                                 Console.WriteLine("Update check timeout!");
                                 return CommandErrorCodes.UpdateCheckError;
