@@ -290,8 +290,7 @@ namespace DalteLio.Views
         // Extracts the desired entry value from the data marime.
         private string ExtractEntryValue(byte[] data, MonitoringDataEntry entryInfo)
         {
-            var tmValue = GetBlockValidity(data, entryInfo);
-            switch (tmValue)
+            switch (GetBlockValidity(data, entryInfo))
             {
                 case MonitoringDataValidityEnum.NotImplemented:
                     return "N/I";
