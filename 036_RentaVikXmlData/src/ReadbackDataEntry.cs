@@ -37,7 +37,7 @@ namespace RentaVik.XmlData
         [XmlAttribute("Bank")]
         public string BankString
         {
-            get => Bank.HasValue ? ((int?)Bank).ToString() : null;
+            get => Bank.HasValue ? Bank.ToString() : null;
             set => Bank = String.IsNullOrEmpty(value) ? (int?)null : Int32.Parse(value);
         }
 
