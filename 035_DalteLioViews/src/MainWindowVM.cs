@@ -1562,7 +1562,7 @@ public class MainWindowVM : INotifyPropertyChanged
                         File.WriteAllBytes(path_to_file, bytes);
                         return path_to_file;
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                     }
 
