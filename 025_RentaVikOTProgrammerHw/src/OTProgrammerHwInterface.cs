@@ -146,13 +146,13 @@ namespace RentaVik.OTProgrammerHw
                 if (!IsOpen) Open();
                 DiscardInBuffer();
                 WriteLine("?");     // ?\r\n 
-                Thread.Sleep(10);
+                Thread.Sleep(OTCommands.Ping.Delay);
                 string response = ReadLine();
                 IsDeviceReady = (response == "Combox");
                 if (IsDeviceReady)
                 {
                     WriteLine("verbose0");
-                    Thread.Sleep(30);
+                    Thread.Sleep(OTCommands.Verbose.Delay);
                     IsVerboseOn = false;
                 }
                 Accessible = true;
@@ -227,7 +227,7 @@ namespace RentaVik.OTProgrammerHw
                 // A single 'o' is read as acknowledgement. Any other byte returns false without
                 // changing Accessible.
                 WriteLine("OUT 1");     // OUT 1
-                Thread.Sleep(10);
+                Thread.Sleep(OTCommands.Output.Delay);
                 if ((byte)ReadByte() == (byte)'o')
                 {
                     Accessible = true;
@@ -250,7 +250,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("OUT 0");     // OUT 0
-                Thread.Sleep(10);
+                Thread.Sleep(OTCommands.Output.Delay);
                 if ((byte)ReadByte() == (byte)'o')
                 {
                     Accessible = false;
@@ -383,7 +383,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("SETB " + address.ToString() + " " + value.ToString());         // SETB 5 20
-                Thread.Sleep(60);       // 50 ok didn't work, especially for address 11
+                Thread.Sleep(OTCommands.SetByte.Delay);       // 50 ok didn't work, especially for address 11
                 // If the 'o' acknowledgement is missing, the write still counts as good when a
                 // read-back returns the written value.
                 if ((byte)ReadByte() == (byte)'o')
@@ -414,7 +414,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("GETB " + address.ToString());         // GETB 5
-                Thread.Sleep(50);
+                Thread.Sleep(OTCommands.GetByte.Delay);
                 value = (byte)ReadByte();
                 return true;
             }
@@ -437,7 +437,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("SETW " + address.ToString() + " " + value.ToString());         // SETW 5 20
-                Thread.Sleep(150);
+                Thread.Sleep(OTCommands.SetWord.Delay);
             }
             catch  { return false;  }
 
@@ -509,7 +509,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("GETW " + address.ToString());         // GETW 0
-                Thread.Sleep(300);
+                Thread.Sleep(OTCommands.GetWordAsString.Delay);
                 retVal = ReadExisting();
             }
             catch (Exception e)
@@ -530,7 +530,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("verbose1");     // verbose
-                Thread.Sleep(30);
+                Thread.Sleep(OTCommands.Verbose.Delay);
                 String response = ReadLine();
                 if (response == "Verbose ON.")
                 {
@@ -554,7 +554,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("verbose0");     // verbose
-                Thread.Sleep(30);
+                Thread.Sleep(OTCommands.Verbose.Delay);
                 String response = ReadLine();
                 if (response == "Verbose OFF.")
                 {
@@ -582,7 +582,7 @@ namespace RentaVik.OTProgrammerHw
             {
                 DiscardInBuffer();
                 WriteLine("verbose");     // verbose
-                Thread.Sleep(30);
+                Thread.Sleep(OTCommands.Verbose.Delay);
                 IsVerboseOn = !IsVerboseOn;
                 return true;
             }
@@ -599,7 +599,7 @@ namespace RentaVik.OTProgrammerHw
             {
 				DiscardInBuffer ();
                 WriteLine("VERSION");     // VERSION
-                Thread.Sleep(50);
+                Thread.Sleep(OTCommands.Version.Delay);
                 // In non-verbose mode the reply is one raw byte, which is stored directly as the
                 // version number.
                 if (!IsVerboseOn)
