@@ -82,8 +82,7 @@ namespace onprem_runner
             try
             {
                 string[] version = File.ReadAllLines(versionFileName);
-                string res = version[lineNo];
-                return res;
+                return version[lineNo];
             }
             catch
             {
