@@ -33,8 +33,7 @@ namespace LanguageServiceClient.RestApiClient
                 // A JSON string body is decoded with its escapes; any other body has spaces and
                 // double quotes stripped from both ends.
                 var content = response.Content.Trim();
-                var value = content.StartsWith("\"") ? JsonSerializer.Deserialize<string>(content) : content.Trim(new [] { ' ', '"' });
-                return value;
+                return content.StartsWith("\"") ? JsonSerializer.Deserialize<string>(content) : content.Trim(new [] { ' ', '"' });
             }
             Console.WriteLine($"LanguageRestClient: Failed to get translation. Status = {response.StatusCode} Error: {response.ErrorMessage}");
             Console.WriteLine($"Uri: {_restClient.BuildUri(response.Request)}");
@@ -50,8 +49,7 @@ namespace LanguageServiceClient.RestApiClient
 
             if (response.StatusCode == HttpStatusCode.OK && !(response.Content is null))
             {
-                var value = response.Content.Trim(new[] { ' ', '"' });
-                return value;
+                return response.Content.Trim(new[] { ' ', '"' });
             }
             // Message says translation although this is the version request.
             Console.WriteLine($"LanguageRestClient: Failed to get translation. Status = {response.StatusCode} Error: {response.ErrorMessage}");
