@@ -298,8 +298,7 @@ namespace LedModuleStoreApi.Controllers
         {
             // Single throws if the principal has no OemId claim or has more than one, so every
             // caller must carry exactly one.
-            string owner = HttpContext.User.Claims.Single(x => x.Type == "OemId").Value;
-            return owner;
+            return HttpContext.User.Claims.Single(x => x.Type == "OemId").Value;
         }
     }
 }

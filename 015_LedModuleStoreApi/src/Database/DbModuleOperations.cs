@@ -94,18 +94,15 @@ public class DbModuleOperations : IDbModuleOperations
     {
         // The given id must be 0x10000 above the stored row Id, so id 0x10005 matches row Id 5.
         // SingleOrDefault throws if more than one row matches.
-        var entity = _context.Modules.Where(m => m.Owner == owner && m.Id == id - 0x10000)
+        return _context.Modules.Where(m => m.Owner == owner && m.Id == id - 0x10000)
             .SingleOrDefault();
-
-        return entity;
     }
 
     public DbEntity? GetImportEntity(long oldId, int hash, string owner)
     {
         // FirstOrDefault tolerates several rows sharing OldId and hash and returns one of them.
-        var entity = _context.Modules.Where(m => m.Owner == owner && m.OldId == oldId && m.Hash == hash)
+        return _context.Modules.Where(m => m.Owner == owner && m.OldId == oldId && m.Hash == hash)
             .FirstOrDefault();
-        return entity;
     }
 
     private DbEntity CreateDbEntity(LedModule module, string owner)
