@@ -116,8 +116,7 @@ namespace DDStoreRestClient
 
             // HttpStatusCode.Unused marks a null stream, so it can be told apart from real HTTP
             // failures, which carry their own status.
-            var stream = await Client.DownloadStreamAsync(request) ?? throw new DDStoreApiException(message: "API request returned no data.", statusCode: HttpStatusCode.Unused);
-            return stream;
+            return await Client.DownloadStreamAsync(request) ?? throw new DDStoreApiException(message: "API request returned no data.", statusCode: HttpStatusCode.Unused);
         }
 
         /// <summary>
@@ -129,8 +128,7 @@ namespace DDStoreRestClient
             SetApiKey(request, apiKey);
             request.Interceptors = _interceptors;
 
-            var stream = Client.DownloadStream(request) ?? throw new DDStoreApiException(message: "API request returned no data.", statusCode: HttpStatusCode.Unused);
-            return stream;
+            return Client.DownloadStream(request) ?? throw new DDStoreApiException(message: "API request returned no data.", statusCode: HttpStatusCode.Unused);
         }
 
         /// <summary>
