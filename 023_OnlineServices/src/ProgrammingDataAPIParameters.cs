@@ -268,9 +268,9 @@ namespace OnlineServices
                         }
                     }
 
-                    // The cast throws if MetaData is not a ProgramOptions; the catch logs the
-                    // error and rethrows it.
-                    ProgramOptions options = (ProgramOptions)luminaire.MetaData;
+                    // A missing MetaData throws on the next line; the catch logs the error and
+                    // rethrows it.
+                    ProgramOptions options = luminaire.MetaData;
                     IsLuminaireLocked = options.LockSettings;
                     IsSingleLuminaire = options.IsEnableSingleProgramming;
                     IsDisableFamilyProgramming = !options.FamilyProgramming;
