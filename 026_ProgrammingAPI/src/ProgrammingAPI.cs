@@ -640,7 +640,7 @@ namespace ProgrammingAPI
                 {
                     if (parameterType == ApplicationConstants.ParameterType.VendorSpecificContent)
                     {
-                        ((FormatDataBase)property.Format.HexBytes[i]).SetValue = setValue.ToString();
+                        property.Format.HexBytes[i].SetValue = setValue.ToString();
                     }
                     else
                     {
