@@ -7,6 +7,9 @@ using evvito.Services.LumInfoService;
 using evvito.Services.LumInfoService.Contracts;
 using evvito.Services.ProductionFileService;
 using evvito.Services.ProductionFileService.Contracts;
+using evvito.Services.ReportService;
+using evvito.Services.ValidationService;
+using evvito.Services.ValidationService.Rules;
 using evvito.Services.CryptographyService.Contracts;
 using evvito.Services.SecurityService;
 using evvito.Services.SecurityService.Contracts;
@@ -21,6 +24,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using System.Xml.Linq;
 using RentaVik.Common;
 using RentaVik.FamilyProgramming;
 using RentaVik.ProgrammingCommon;
@@ -413,8 +417,8 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         // The file's own example key "al.Y15" names instance 15.
         Assert.Equal(15, DriverRegistryImport.ExtractDDPropertiesFromJson(new() { ["al.Y15"] = "1" }).Single().Instance);
         // A serial number sent in the json properties, then the file's DALI serial: the second replaces the first.
-        var property = System.Xml.Linq.XElement.Parse("""<Property PgmName="Bank0:SerialNumber"><Format><Scale Default="0" /></Format></Property>""");
-        var dd = new Dictionary<string, System.Xml.Linq.XElement> { ["Bank0:SerialNumber"] = property };
+        var property = XElement.Parse("""<Property PgmName="Bank0:SerialNumber"><Format><Scale Default="0" /></Format></Property>""");
+        var dd = new Dictionary<string, XElement> { ["Bank0:SerialNumber"] = property };
         DriverRegistryImport.MergePropertyValue(dd, new() { Name = "Bank0:SerialNumber", Value = "11" });
         Assert.True(DriverRegistryImport.MergePropertyValue(dd, new() { Name = "Bank0:SerialNumber", Value = "22" }));
         Assert.Equal("22", property.Descendants("Scale").Single().Attribute("SetValue")!.Value);
@@ -424,9 +428,9 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     public void ValidationRules_PartnerPropertyMissing_ReportNothing()
     {
         static InternalProperty Property(string name, string value) => new() { Info = new DisplayInfo { Name = name }, ProgrammingValue = value };
-        var store = new evvito.Services.ValidationService.DiagnosticMessageStore();
-        new evvito.Services.ValidationService.Rules.TuningFactorRule().Validate(store, new([Property("tf.en", "0")], [], []));
-        new evvito.Services.ValidationService.Rules.SoftSwitchOffRule().Validate(store, new([Property("sso.ti", "0")], [], []));
+        var store = new DiagnosticMessageStore();
+        new TuningFactorRule().Validate(store, new([Property("tf.en", "0")], [], []));
+        new SoftSwitchOffRule().Validate(store, new([Property("sso.ti", "0")], [], []));
         Assert.Empty(store.GetValidationResult().Messages);
     }
 
@@ -442,12 +446,12 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
     [Fact]
     public void ReportStyler_TimeZoneWithoutValue_NoLuminaireInfo()
     {
-        var timeZone = new evvito.Services.ReportService.ReportValue("Time zone", null, "", "ast.ts");
-        var context = new evvito.Services.ReportService.StylerContext([]);
-        evvito.Services.ReportService.ReportStyler.StyleFeature("ast", [timeZone], context);
+        var timeZone = new ReportValue("Time zone", null, "", "ast.ts");
+        var context = new StylerContext([]);
+        ReportStyler.StyleFeature("ast", [timeZone], context);
         Assert.Equal("Invalid", timeZone.Value);
-        var oemId = new evvito.Services.ReportService.ReportValue("OEM id", "1234", "", "inf.oemid");
-        evvito.Services.ReportService.ReportStyler.StyleFeature("inf", [oemId], context);
+        var oemId = new ReportValue("OEM id", "1234", "", "inf.oemid");
+        ReportStyler.StyleFeature("inf", [oemId], context);
         Assert.Equal("1234", oemId.Value);
     }
 
