@@ -535,7 +535,18 @@ namespace RentaVik.ReadbackEngines {
                             // enables the colour temperature set.
                             if (devtype == DaliHwInterface.DT8_CODE) {
                                 cvarsToProcess = new List<DaliVariableDefinition>();
-                                int colorCapabilities = hwMagic.GetColourStatus(addr);
+                                int colorCapabilities;
+                                try {
+                                    colorCapabilities = hwMagic.GetColourStatus(addr);
+                                } catch (UserHaltRequest) {
+                                    aborted = true;
+                                    break;
+                                } catch (Exception e) {
+                                    Log(ToString(), LogMessageSeverity.Error, LogDestination.Display, "Magic failure: " + e.Message);
+                                    OnReadingCriticalError?.Invoke(ProgrammingErrorsEnum.MagicFailure, "tMSCMagicErr");
+                                    aborted = true;
+                                    break;
+                                }
                                 if ((colorCapabilities & 0x20) != 0) {
                                     cvarsToProcess.AddRange(DaliHwInterface.AvailableDaliVariables.Where(o => o.DeviceType == devtype && o.DeviceSubType == DaliDeviceSubType.ColorOnly).ToList());
                                 }
@@ -550,6 +561,9 @@ namespace RentaVik.ReadbackEngines {
                                 DALIvars.Add(new DaliVariable(vardef.Name, 0, vardef.Size));
                             }
 
+                        }
+                        if (aborted) {
+                            break;
                         }
 
                         try {
@@ -640,24 +654,34 @@ namespace RentaVik.ReadbackEngines {
                         // query sent as 0xFF96 gets no answer, addresses 0 to 63 are probed with a
                         // level query, and the first one that answers is stored. Otherwise FE is
                         // recorded.
-                        if (addr == 0xFF) {
-                            if (hwMagic.SendCommand(new DaliActionStandardQueryCommand(0xFF96, true)).Type == DaliAnswerType.NoAnswer) {
-                                byte waddr = 0;
-                                for (; waddr < 64; waddr++) {
-                                    if (hwMagic.SendCommand(new DaliActionQueryActualLevel(waddr)).Type == DaliAnswerType.DataReceived) {
-                                        break;
+                        try {
+                            if (addr == 0xFF) {
+                                if (hwMagic.SendCommand(new DaliActionStandardQueryCommand(0xFF96, true)).Type == DaliAnswerType.NoAnswer) {
+                                    byte waddr = 0;
+                                    for (; waddr < 64; waddr++) {
+                                        if (hwMagic.SendCommand(new DaliActionQueryActualLevel(waddr)).Type == DaliAnswerType.DataReceived) {
+                                            break;
+                                        }
                                     }
-                                }
-                                if (waddr < 64) {
-                                    readback.Interface.Data.Add(new ReadbackDataEntry(driverInstanceNumber, "Address", null, null, waddr.ToString("X2")));
+                                    if (waddr < 64) {
+                                        readback.Interface.Data.Add(new ReadbackDataEntry(driverInstanceNumber, "Address", null, null, waddr.ToString("X2")));
+                                    } else {
+                                        Log(ToString(), LogMessageSeverity.Info, LogDestination.Neither, "Cannot read the DALI address.");
+                                    }
                                 } else {
-                                    Log(ToString(), LogMessageSeverity.Info, LogDestination.Neither, "Cannot read the DALI address.");
+                                    readback.Interface.Data.Add(new ReadbackDataEntry(driverInstanceNumber, "Address", null, null, 0xfe.ToString("X2")));
                                 }
                             } else {
-                                readback.Interface.Data.Add(new ReadbackDataEntry(driverInstanceNumber, "Address", null, null, 0xfe.ToString("X2")));
+                                readback.Interface.Data.Add(new ReadbackDataEntry(driverInstanceNumber, "Address", null, null, addr.ToString("X2")));
                             }
-                        } else {
-                            readback.Interface.Data.Add(new ReadbackDataEntry(driverInstanceNumber, "Address", null, null, addr.ToString("X2")));
+                        } catch (UserHaltRequest) {
+                            aborted = true;
+                            break;
+                        } catch (Exception e) {
+                            Log(ToString(), LogMessageSeverity.Error, LogDestination.Display, "Magic failure: " + e.Message);
+                            OnReadingCriticalError?.Invoke(ProgrammingErrorsEnum.MagicFailure, "tMSCMagicErr");
+                            aborted = true;
+                            break;
                         }
                     }
                 }
@@ -839,12 +863,9 @@ namespace RentaVik.ReadbackEngines {
             try {
                 hwMagic.Open(selectedInterface.ID, selectedInterface.SerialNumber);
                 hwMagic.CheckAndPowerOn();
-                // The connection wait is given a 10-second token. However, the wrapper was built
-                // with the earlier token, so this only matters if the wrapper reads the field
-                // again.
-                haltRequestSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                hwMagic.WaitForEcgConnected(daliAddress);
-                haltRequestSource = new CancellationTokenSource();
+                // The connection wait gives up after 10 seconds; the wrapper keeps the operation's
+                // token, so a stop still reaches it.
+                hwMagic.WaitForEcgConnected(daliAddress, MaxTimeout_ms: 10000);
                 hwMagic.SwitchPowerOff();
                 Thread.Sleep(200);
                 hwMagic.CheckAndPowerOn();
@@ -899,9 +920,7 @@ namespace RentaVik.ReadbackEngines {
             try {
                 hwMagic.Open(selectedInterface.ID, selectedInterface.SerialNumber);
                 hwMagic.CheckAndPowerOn();
-                haltRequestSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                hwMagic.WaitForEcgConnected(DaliAddress);
-                haltRequestSource = new CancellationTokenSource();
+                hwMagic.WaitForEcgConnected(DaliAddress, MaxTimeout_ms: 10000);
                 hwMagic.SwitchPowerOff();
                 Thread.Sleep(200);
                 hwMagic.CheckAndPowerOn();

@@ -140,7 +140,13 @@ namespace ReadbackEngines
             }
             if (Utils.StrCmp(ReadbackEcgData.Interface.Type, "OSRSER") || Utils.StrCmp(ReadbackEcgData.Interface.Type, "INV"))
             {
-                identificationData = new EcgIdentificationData(uint.Parse(ReadbackEcgData.Interface.Header.Gtin));
+                // A flat memory that matches neither serial layout leaves the header serial empty:
+                // the driver cannot be identified.
+                if (!uint.TryParse(ReadbackEcgData.Interface.Header.Gtin, out uint modelId))
+                {
+                    return null;
+                }
+                identificationData = new EcgIdentificationData(modelId);
             }
             else
             {

@@ -70,6 +70,10 @@ public class SerialReadbackTests
         prg.OneToTen.Banks[201] = MemoryBankImages.Blank(0x0F);
         Assert.Equal(new[] { 0, 1, 200, 201 }, Read(pi).Interface.Data.Select(d => d.Bank ?? -1));
         Assert.Equal(new[] { 0, 1 }, Read(pi, skipMonitoring: true).Interface.Data.Select(d => d.Bank ?? -1));
+
+        // A flat-memory driver whose memory holds neither serial layout cannot be identified.
+        prg.OneToTen.Dx2 = false;
+        Assert.Null(Engine(pi).engine.ReadDriverInfo());
     }
 
     [Fact]
@@ -92,5 +96,18 @@ public class SerialReadbackTests
         var props = rb.Interface.Data.Where(d => d.Property != null).ToDictionary(d => d.Property, d => d.Data);
         Assert.Equal(("C8", "00"), (props["MaxLevel"], props["Address"]));
         Assert.Equal("4000000000005", Engine(pi).engine.ReadLuminaireGtin());
+
+        // A bank reset where no gear answers gives up after 10 s with an error; a stop ends an
+        // edit of monitor data at once.
+        var (reset, resetErrors) = Engine(pi);
+        reset.PrepareCancelToken();
+        Assert.True(Task.Run(() => reset.ResetMonitoringDataBank(5, 200)).Wait(30_000));
+        Assert.Equal(new[] { "ReaderError dErrorWhileResetting" }, resetErrors);
+        var (edit, editErrors) = Engine(pi);
+        var editing = Task.Run(() => edit.EditMonitoringData(5, 200, 0, 1, 1));
+        Thread.Sleep(1000);
+        edit.StopReading();
+        Assert.True(editing.Wait(5000));
+        Assert.Empty(editErrors);
     }
 }
