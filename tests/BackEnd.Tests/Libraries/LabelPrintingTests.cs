@@ -74,6 +74,11 @@ public class LabelPrintingTests : IDisposable
         summary.EcgReports[0].Sections.Add(new("Dimming", "false", null));
         LabelPrinter.PrintLabelDataToCsvFile(summary, result, luminaire, PrinterTypeEnum.LabelIstCSV, spool, "label.lbl", "", 1);
         Assert.Equal(new[] { ",Dimming.Active", ",No" }, File.ReadAllLines(Path.Combine(spool, "Output1.csv")).Select(l => l[l.LastIndexOf(',')..]));
+
+        // A name with a comma and quotes stays one quoted column.
+        luminaire.MetaData.LuminaireName = "Hall, \"east\"";
+        LabelPrinter.PrintLabelDataToCsvFile(Summary(), result, luminaire, PrinterTypeEnum.LabelIstCSV, spool, "label.lbl", "", 0);
+        Assert.Equal("label.lbl,4052899123456,SDC35D,SN7,\"Hall, \"\"east\"\"\",A-17,Yes,350 mA,-- ", File.ReadAllLines(Path.Combine(spool, "Output.csv"))[1]);
     }
 
     [Fact]

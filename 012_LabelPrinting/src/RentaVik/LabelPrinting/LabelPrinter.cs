@@ -236,8 +236,8 @@ namespace RentaVik.LabelPrinting
                         labelBuilder.Append(labelDefinitionFile);
                     }
 
-                    // Values are written unquoted, so a comma or line break inside any value
-                    // splits or breaks the CSV row.
+                    // Free text (file path, name, order code, customer, description) is quoted
+                    // when it holds a comma, a quote or a line break, so the row keeps its columns.
                     labelBuilder.Append(",");
                     // Any ECG with the OSR-SER interface switches the whole luminaire to GTIN/NAED
                     if (luminaireConfiguration.ECGDescriptions.ECGDescription.Any(x => x.GetProgrammingInterfaceList().Exists(o => Utils.StrCmp(o, "OSR-SER"))))
@@ -257,23 +257,23 @@ namespace RentaVik.LabelPrinting
 
                     if (luminaireConfiguration.FilePath != null)
                     {
-                        labelBuilder.Append(luminaireConfiguration.FilePath + ",");
+                        labelBuilder.Append(CsvValue(luminaireConfiguration.FilePath) + ",");
                     }
                     if (luminaireConfiguration.MetaData != null && luminaireConfiguration.MetaData.LuminaireName != null)
                     {
-                        labelBuilder.Append(luminaireConfiguration.MetaData.LuminaireName + ",");
+                        labelBuilder.Append(CsvValue(luminaireConfiguration.MetaData.LuminaireName) + ",");
                     }
                     if (luminaireConfiguration.MetaData != null && luminaireConfiguration.MetaData.OrderNumber != null)
                     {
-                        labelBuilder.Append(luminaireConfiguration.MetaData.OrderNumber + ",");
+                        labelBuilder.Append(CsvValue(luminaireConfiguration.MetaData.OrderNumber) + ",");
                     }
                     if (luminaireConfiguration.MetaData != null && luminaireConfiguration.MetaData.Customer != null)
                     {
-                        labelBuilder.Append(luminaireConfiguration.MetaData.Customer + ",");
+                        labelBuilder.Append(CsvValue(luminaireConfiguration.MetaData.Customer) + ",");
                     }
                     if (luminaireConfiguration.MetaData != null && luminaireConfiguration.MetaData.Description != null)
                     {
-                        labelBuilder.Append(luminaireConfiguration.MetaData.Description + ",");
+                        labelBuilder.Append(CsvValue(luminaireConfiguration.MetaData.Description) + ",");
                     }
 
                     foreach (var entry in ecgData.Sections)
@@ -328,6 +328,15 @@ namespace RentaVik.LabelPrinting
                     index++;
                 }
             }
+        }
+
+        /// <summary>
+        /// A CSV value: quoted, with its quotes doubled, when it holds a comma, a quote or a line
+        /// break; otherwise as it is.
+        /// </summary>
+        private static string CsvValue(string value)
+        {
+            return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
