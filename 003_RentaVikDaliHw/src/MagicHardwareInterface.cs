@@ -43,6 +43,10 @@ namespace RentaVik.DaliHw
         /// ExecuteSequence uses it to detect that the last block was processed.
         /// </summary>
         byte LastReceivedSequenceNumber;
+        /// <summary>
+        /// Set by the removal handler; the next wait for a packet throws it on the caller's thread.
+        /// </summary>
+        MagicDisconnectedException DisconnectedError;
 
 	    DaliMagicOperationStatus ExecutionOperationStatus;
 
@@ -103,12 +107,12 @@ namespace RentaVik.DaliHw
         /// <param name="e"></param>
         void CheckForRemovalHandler(object sender, EventArgs e)
         {
-            // This runs from the device-list change event, so the exception it throws is raised on
-            // that event's thread, not on the caller's.
+            // This runs from the device-list change event, so the exception is kept for the
+            // caller's thread instead of being thrown on that event's thread.
             if (DeviceList.Local.GetAllDevices().FirstOrDefault(x => x.DevicePath.Equals(SelectedDaliMagic.DevicePath)) == null)
             {
                 Log(ToString(), LogMessageSeverity.LOG_ERROR, LogDestination.Session, "DALI Magic was unexpectedly disconnected!");
-                throw new MagicDisconnectedException("DALI Magic disconnected!!");
+                DisconnectedError = new MagicDisconnectedException("DALI Magic disconnected!!");
             }
         }
 
@@ -144,6 +148,11 @@ namespace RentaVik.DaliHw
 
             while (true)
             {
+                if (DisconnectedError != null)
+                {
+                    throw DisconnectedError;
+                }
+
                 if (timedOut.IsCancellationRequested)
                 {
                     Utils.ConsoleOut(String.Format("Timeout! Waiting for COM: {0}, packet: {1}", comType, BitConverter.ToString(packetCodes)));
@@ -370,6 +379,7 @@ namespace RentaVik.DaliHw
             Utils.ConsoleOut(">> Trying to open Magic...");
 
             hidMagicStream = SelectedDaliMagic.Open();
+            DisconnectedError = null;
 
             //Setup receiver
             ReportDescriptor hidReportDescriptor = SelectedDaliMagic.GetReportDescriptor();
