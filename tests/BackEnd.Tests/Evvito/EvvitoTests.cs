@@ -7,6 +7,7 @@ using evvito.Services.LumInfoService;
 using evvito.Services.LumInfoService.Contracts;
 using evvito.Services.ProductionFileService;
 using evvito.Services.ProductionFileService.Contracts;
+using evvito.Services.PropertyService;
 using evvito.Services.ReportService;
 using evvito.Services.ValidationService;
 using evvito.Services.ValidationService.Rules;
@@ -431,6 +432,20 @@ public class EvvitoTests(EvvitoFixture fixture) : IClassFixture<EvvitoFixture>
         var store = new DiagnosticMessageStore();
         new TuningFactorRule().Validate(store, new([Property("tf.en", "0")], [], []));
         new SoftSwitchOffRule().Validate(store, new([Property("sso.ti", "0")], [], []));
+        Assert.Empty(store.GetValidationResult().Messages);
+    }
+
+    [Fact]
+    public void TW_SerialAndInputChangedWithTheModuleKept_InitAndRecalculate_LedFeatureOff_NoModuleNeeded()
+    {
+        var detector = new TWChangeDetector();
+        detector.CheckForTWRelatedChanges("led.ser", "1", "2");
+        detector.CheckForTWRelatedChanges("cur.0", "300", "350");
+        Assert.Equal(TWChangeDetector.ChangeType.InitAndRecalculate, detector.TWHandling);
+
+        var store = new DiagnosticMessageStore();
+        var ledId = new InternalProperty { Info = new DisplayInfo { Name = "led.id" }, ProgrammingValue = "0", Format = Format.Scale };
+        new TWRule().Validate(store, new([ledId], [], [new Feature { Name = "led", Programming = false }], new OperatingMode { FeatureSet = "cur,led" }));
         Assert.Empty(store.GetValidationResult().Messages);
     }
 

@@ -52,9 +52,10 @@ namespace evvito.Services.PropertyService
                     return ChangeType.RecalculationRequierd;
                 }
 
-                // Both flags set with a module id of 0 or less gives Nothing, so no recalculation
-                // runs without a valid module.
-                if (NewModuleAssigend && RecalculationRequired && _baseModuleId > 0)
+                // Both flags set with the module id set to 0 in this batch gives Nothing, so no
+                // recalculation runs without a valid module. A batch that leaves the module id
+                // alone (null) keeps the driver's module.
+                if (NewModuleAssigend && RecalculationRequired && _baseModuleId != 0)
                 {
                     return ChangeType.InitAndRecalculate;
                 }
@@ -83,7 +84,7 @@ namespace evvito.Services.PropertyService
             "led.ta"  // Color Temp Ambi
         };
 
-        private long _baseModuleId;
+        private long? _baseModuleId;
         private long _serial;
 
         /// <summary>

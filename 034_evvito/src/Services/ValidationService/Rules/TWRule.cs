@@ -10,7 +10,7 @@ public class TWRule : IValidationRule
 {
     public void Validate(IDiagnosticMessageStore messageStore, ValidationContext context)
     {
-        if (!context.OperatingMode.FeatureSet.Contains("led"))
+        if (!context.OperatingMode.FeatureSet.Contains("led") || !context.IsFeatureExistingAndEnabled("led"))
         {
             return;
         }
