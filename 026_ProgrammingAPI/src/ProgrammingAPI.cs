@@ -981,9 +981,9 @@ namespace ProgrammingAPI
             }
             if (PEngine.ProgrammingStrategyFactory(luminaireProductionDM, currentOptions))
             {
-                // InitFamilyProgramming sets FamilyProgrammingDisabled again after the strategy
-                // factory has run. It uses only forceDisableFamilyProgramming and does not look at
-                // the value chosen just above.
+                // InitFamilyProgramming sets the family programming engine after the strategy
+                // factory has run. It keeps the value chosen just above, and the forced global flag
+                // also disables it.
                 InitFamilyProgramming();
 
                 // This overrides the UseThread value set from legacyBehaviour just above. Every
@@ -1018,6 +1018,7 @@ namespace ProgrammingAPI
                 }
                 else
                 {
+                    isWorking = true;
                     return PEngine.StartProgramming(luminaireProductionDM, currentOptions);
                 }
             }
@@ -1030,7 +1031,7 @@ namespace ProgrammingAPI
 
         static void InitFamilyProgramming()
         {
-            if (forceDisableFamilyProgramming)
+            if (forceDisableFamilyProgramming || currentOptions.FamilyProgrammingDisabled)
             {
                 currentOptions.FamilyProgrammingDisabled = true;
                 currentOptions.FamilyProgrammingEngine = null;

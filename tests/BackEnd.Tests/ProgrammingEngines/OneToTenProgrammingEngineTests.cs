@@ -10,7 +10,7 @@ public class OneToTenProgrammingEngineTests
 {
     // The stand-in's Dx2 driver (GTIN 4000000000017, firmware 1, serial 1001): a 16-bit value at byte 4 of bank 2,
     // which the engine opens by writing 0x55 to its lock byte first.
-    private const string Luminaire = """
+    internal const string Luminaire = """
         <LuminaireDescription Version="4">
           <MetaData><LuminaireName>1-10V</LuminaireName></MetaData>
           <ECGDescriptions>
