@@ -52,10 +52,10 @@ namespace evvito.Services.PropertyService
                     return ChangeType.RecalculationRequierd;
                 }
 
-                // Both flags set with the module id set to 0 in this batch gives Nothing, so no
-                // recalculation runs without a valid module. A batch that leaves the module id
+                // Both flags set with a module id of 0 or less set in this batch gives Nothing, so
+                // no recalculation runs without a valid module. A batch that leaves the module id
                 // alone (null) keeps the driver's module.
-                if (NewModuleAssigend && RecalculationRequired && _baseModuleId != 0)
+                if (NewModuleAssigend && RecalculationRequired && _baseModuleId is null or > 0)
                 {
                     return ChangeType.InitAndRecalculate;
                 }
